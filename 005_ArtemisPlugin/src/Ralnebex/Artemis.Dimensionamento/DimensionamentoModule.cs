@@ -1,6 +1,5 @@
 using Autodesk.Revit.UI;
 using Artemis.Acesso;
-using DimensionamentoArtemis;
 using System;
 using System.Windows.Media;
 

@@ -1,6 +1,5 @@
 using System.Windows.Media;
 using Artemis.Acesso;
-using Artemis.FrontEnd.Exportar;
 using Autodesk.Revit.UI;
 
 namespace Artemis.Exportar

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using Autodesk.Revit.UI;
 using Autodesk.Revit.DB;
@@ -439,7 +440,7 @@ namespace Artemis
                         var src = Path.GetDirectoryName(currentDll);
                         if (src != null)
                         {
-                            foreach (var f in Directory.GetFiles(src, "Artemis.*.dll"))
+                            foreach (var f in Directory.GetFiles(src, "Artemis.*.dll").Append(Path.Combine(src, "Hidráulico.dll")))
                             {
                                 var dest = Path.Combine(artemisSubDir, Path.GetFileName(f));
                                 try { File.Copy(f, dest, overwrite: true); } catch { }

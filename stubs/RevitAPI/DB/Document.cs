@@ -1,0 +1,50 @@
+// Stand-in do RevitAPI: Document guarda seus elementos em memória; ids dados em ordem.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class Document
+    {
+        private readonly Dictionary<long, Element> _elementos = new Dictionary<long, Element>();
+        private long _proximoId = 100000;
+
+        public Document(string titulo = "Projeto") { Title = titulo; }
+
+        public string Title { get; set; }
+        public string PathName { get; set; } = "";
+        public bool IsReadOnly { get; set; }
+        public bool IsFamilyDocument { get; set; }
+        public View ActiveView { get; set; }
+
+        /// <summary>Põe um elemento no documento e lhe dá o próximo id (o que toda criação faz).</summary>
+        public T Adicionar<T>(T elemento) where T : Element
+        {
+            elemento.Document = this;
+            elemento.Id = new ElementId(_proximoId++);
+            _elementos[elemento.Id.Value] = elemento;
+            return elemento;
+        }
+
+        internal IEnumerable<Element> Elementos => _elementos.Values;
+
+        public Element GetElement(ElementId id) =>
+            id != null && _elementos.TryGetValue(id.Value, out var e) ? e : null;
+
+        public ICollection<ElementId> Delete(ElementId id)
+        {
+            var apagados = new List<ElementId>();
+            if (id != null && _elementos.Remove(id.Value)) apagados.Add(id);
+            return apagados;
+        }
+
+        public ICollection<ElementId> Delete(ICollection<ElementId> ids)
+        {
+            var apagados = new List<ElementId>();
+            foreach (var id in ids.ToList()) apagados.AddRange(Delete(id));
+            return apagados;
+        }
+
+        public void Regenerate() { }
+    }
+}

@@ -1,0 +1,114 @@
+// Stand-in do RevitAPI: Element, ElementType, Category e Parameter em memória.
+// Um elemento pertence a um Document, tem categoria, tipo, vista dona e parâmetros por nome.
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Autodesk.Revit.DB
+{
+    public class Element
+    {
+        internal readonly List<Parameter> _parametros = new List<Parameter>();
+        internal ElementId _tipoId = ElementId.InvalidElementId;
+
+        public Element(Document document) { Document = document; }
+
+        public Document Document { get; internal set; }
+        public ElementId Id { get; internal set; } = ElementId.InvalidElementId;
+        public virtual string Name { get; set; } = "";
+        public Category Category { get; set; }
+        public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
+        public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+        public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
+
+        public ParameterSet Parameters { get { var s = new ParameterSet(); foreach (var p in _parametros) s.Insert(p); return s; } }
+
+        public ElementId GetTypeId() => _tipoId;
+        public void ChangeTypeId(ElementId tipoId) { _tipoId = tipoId; }
+
+        public Parameter LookupParameter(string nome) => _parametros.FirstOrDefault(p => p.Definition.Name == nome);
+        public IList<Parameter> GetParameters(string nome) => _parametros.Where(p => p.Definition.Name == nome).ToList();
+        public Parameter get_Parameter(BuiltInParameter parametro) => _parametros.FirstOrDefault(p => p.Definition.BuiltInParameter == parametro);
+
+        /// <summary>Acrescenta (ou devolve) um parâmetro; é assim que o modelo de teste e as criações povoam os elementos.</summary>
+        public Parameter AdicionarParametro(string nome, StorageType tipo, BuiltInParameter bip = BuiltInParameter.INVALID)
+        {
+            var p = bip != BuiltInParameter.INVALID ? get_Parameter(bip) : LookupParameter(nome);
+            if (p != null) return p;
+            p = new Parameter(this, new Definition(nome, bip), tipo);
+            _parametros.Add(p);
+            return p;
+        }
+    }
+
+    public class ElementType : Element
+    {
+        public ElementType(Document document) : base(document) { }
+        public string FamilyName { get; set; } = "";
+    }
+
+    public class Category
+    {
+        public Category(BuiltInCategory bic, string nome)
+        {
+            BuiltInCategory = bic;
+            Id = new ElementId((long)bic);
+            Name = nome;
+        }
+        public ElementId Id { get; }
+        public string Name { get; }
+        public BuiltInCategory BuiltInCategory { get; }
+    }
+
+    public enum StorageType { None, Integer, Double, String, ElementId }
+
+    public class Definition
+    {
+        public Definition(string nome, BuiltInParameter bip = BuiltInParameter.INVALID) { Name = nome; BuiltInParameter = bip; }
+        public string Name { get; }
+        internal BuiltInParameter BuiltInParameter { get; }
+    }
+
+    public class Parameter
+    {
+        private object _valor;
+
+        public Parameter(Element dono, Definition definicao, StorageType tipo)
+        {
+            Element = dono; Definition = definicao; StorageType = tipo;
+        }
+
+        public Element Element { get; }
+        public Definition Definition { get; }
+        public StorageType StorageType { get; }
+        public bool IsReadOnly { get; set; }
+        public bool HasValue => _valor != null;
+
+        public string AsString() => _valor as string;
+        public double AsDouble() => _valor is double d ? d : 0.0;
+        public int AsInteger() => _valor is int i ? i : 0;
+        public ElementId AsElementId() => _valor as ElementId ?? ElementId.InvalidElementId;
+        public string AsValueString() => _valor == null ? null : System.Convert.ToString(_valor, System.Globalization.CultureInfo.InvariantCulture);
+
+        public bool Set(string valor) { if (IsReadOnly || StorageType != StorageType.String) return false; _valor = valor; return true; }
+        public bool Set(double valor) { if (IsReadOnly || StorageType != StorageType.Double) return false; _valor = valor; return true; }
+        public bool Set(int valor) { if (IsReadOnly || StorageType != StorageType.Integer) return false; _valor = valor; return true; }
+        public bool Set(ElementId valor) { if (IsReadOnly || StorageType != StorageType.ElementId) return false; _valor = valor; return true; }
+    }
+
+    public class ParameterSet : IEnumerable<Parameter>
+    {
+        private readonly List<Parameter> _itens = new List<Parameter>();
+        public int Size => _itens.Count;
+        public bool IsEmpty => _itens.Count == 0;
+        public bool Insert(Parameter p) { _itens.Add(p); return true; }
+        public IEnumerator<Parameter> GetEnumerator() => _itens.GetEnumerator();
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+    }
+}
+
+namespace Autodesk.Revit.DB
+{
+    public class ElementSet : System.Collections.Generic.List<Element>
+    {
+    }
+}

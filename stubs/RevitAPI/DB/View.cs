@@ -1,0 +1,9 @@
+// Stand-in do RevitAPI: vistas.
+namespace Autodesk.Revit.DB
+{
+    public class View : Element
+    {
+        public View(Document document) : base(document) { }
+        public bool IsTemplate { get; set; }
+    }
+}

@@ -1,0 +1,9 @@
+// Stand-in do RevitAPIUI: argumentos do evento Idling.
+using System;
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class IdlingEventArgs : EventArgs
+    {
+    }
+}
