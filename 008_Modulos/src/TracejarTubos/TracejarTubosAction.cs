@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.Exceptions;
 
 namespace ProdutividadeArtemis.TracejarTubos
 {

@@ -8,5 +8,6 @@ namespace Autodesk.Revit.ApplicationServices
 
     public class Application : ControlledApplication
     {
+        public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
     }
 }

@@ -16,6 +16,20 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsFamilyDocument { get; set; }
         public View ActiveView { get; set; }
+        public ProjectInfo ProjectInformation { get; set; }
+
+        private Autodesk.Revit.Creation.Document _criacao;
+        public Autodesk.Revit.Creation.Document Create => _criacao ?? (_criacao = new Autodesk.Revit.Creation.Document(this));
+
+        /// <summary>Sem o formato .rvt aqui: grava um arquivo vazio no caminho e o documento passa a ser ele.</summary>
+        public void SaveAs(string filepath, SaveAsOptions options)
+        {
+            if (System.IO.File.Exists(filepath) && (options == null || !options.OverwriteExistingFile))
+                throw new System.InvalidOperationException("File already exists: " + filepath);
+            System.IO.File.WriteAllBytes(filepath, new byte[0]);
+            PathName = filepath;
+            Title = System.IO.Path.GetFileName(filepath);
+        }
 
         /// <summary>Põe um elemento no documento e lhe dá o próximo id (o que toda criação faz).</summary>
         public T Adicionar<T>(T elemento) where T : Element

@@ -19,6 +19,21 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
+        public Location Location { get; set; }
+
+        /// <summary>Caixa da posição do elemento (extremos da curva ou o ponto); null sem posição.</summary>
+        public BoundingBoxXYZ get_BoundingBox(View view)
+        {
+            XYZ a, b;
+            if (Location is LocationCurve lc && lc.Curve != null) { a = lc.Curve.GetEndPoint(0); b = lc.Curve.GetEndPoint(1); }
+            else if (Location is LocationPoint lp && lp.Point != null) { a = lp.Point; b = lp.Point; }
+            else return null;
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(System.Math.Min(a.X, b.X), System.Math.Min(a.Y, b.Y), System.Math.Min(a.Z, b.Z)),
+                Max = new XYZ(System.Math.Max(a.X, b.X), System.Math.Max(a.Y, b.Y), System.Math.Max(a.Z, b.Z))
+            };
+        }
 
         public ParameterSet Parameters { get { var s = new ParameterSet(); foreach (var p in _parametros) s.Insert(p); return s; } }
 

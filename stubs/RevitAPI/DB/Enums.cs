@@ -14,5 +14,11 @@ namespace Autodesk.Revit.DB
     public enum BuiltInParameter
     {
         INVALID = -1,
+        RBS_PIPING_SYSTEM_TYPE_PARAM = -1140096,
+        RBS_PIPE_DIAMETER_PARAM = -1140228,
+        RBS_CURVE_DIAMETER_PARAM = -1140226,
+        RBS_PIPE_OUTER_DIAMETER = -1140225,
+        RBS_PIPE_SLOPE = -1140218,
+        VIEW_DESCRIPTION = -1012201,
     }
 }

@@ -54,12 +54,14 @@ namespace Autodesk.Revit.UI
         public UIApplication(Application application) { Application = application; }
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
+        public event EventHandler<IdlingEventArgs> Idling;
     }
 
     public class UIDocument
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new Autodesk.Revit.UI.Selection.Selection();
     }
 
     public class ExternalCommandData
@@ -69,6 +71,12 @@ namespace Autodesk.Revit.UI
 
     public class TaskDialog
     {
+        public TaskDialog(string title) { Title = title; }
+        public string Title { get; }
+        public bool TitleAutoPrefix { get; set; } = true;
+        public string MainContent { get; set; }
+        public TaskDialogResult Show() => Show(Title, MainContent);
+
         /// <summary>Sem interface aqui: escreve título e texto no console.</summary>
         public static TaskDialogResult Show(string title, string mainInstruction)
         {

@@ -1,6 +1,5 @@
 using System;
 using Artemis.Acesso;
-using Artemis.Core;
 using Artemis.FrontEnd.Produtividade;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;

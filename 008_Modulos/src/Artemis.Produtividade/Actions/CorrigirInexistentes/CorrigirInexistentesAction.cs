@@ -129,6 +129,48 @@ namespace ProdutividadeArtemis.CorrigirInexistentes
             return r;
         }
 
+        /// <summary>Varre tubos e peças (conexões, acessórios, aparelhos) atrás de sistema ausente ou
+        /// inexistente, tipo inexistente, instância sem símbolo e parâmetros de texto com valor lixo.</summary>
+        public static List<ProblemaDetectado> Varrer(Document doc)
+        {
+            List<ProblemaDetectado> r = new List<ProblemaDetectado>();
+
+            foreach (Pipe p in new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Cast<Pipe>())
+            {
+                string rotulo = "Tubo " + p.Id.ValorId().ToString();
+                string sistema = LerNomeSistema(p);
+                if (sistema == "")
+                    r.Add(new ProblemaDetectado { ElementoId = p.Id, Tipo = TipoProblema.SemMEPSystem, CategoriaElemento = "Tubo", Descricao = rotulo + " — sem sistema" });
+                else if (EhLixo(sistema))
+                    r.Add(new ProblemaDetectado { ElementoId = p.Id, Tipo = TipoProblema.SistemaInexistente, CategoriaElemento = "Tubo", Descricao = rotulo + " — sistema \"" + sistema + "\"" });
+
+                string tipo = p.PipeType?.Name;
+                if (EhLixo(tipo))
+                    r.Add(new ProblemaDetectado { ElementoId = p.Id, Tipo = TipoProblema.TipoInexistente, CategoriaElemento = "Tubo", Descricao = rotulo + " — tipo \"" + (tipo ?? "") + "\"" });
+
+                ChecarParametrosLixo(p, r, "Tubo");
+            }
+
+            BuiltInCategory[] categorias = { BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory, BuiltInCategory.OST_PlumbingFixtures };
+            foreach (BuiltInCategory bic in categorias)
+            {
+                foreach (FamilyInstance fi in new FilteredElementCollector(doc).OfCategory(bic).WhereElementIsNotElementType()
+                             .OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>())
+                {
+                    string cat = fi.Category?.Name ?? "Elemento";
+                    string rotulo = cat + " " + fi.Id.ValorId().ToString();
+                    FamilySymbol simbolo = fi.Symbol;
+                    if (simbolo == null)
+                        r.Add(new ProblemaDetectado { ElementoId = fi.Id, Tipo = TipoProblema.SimboloNulo, CategoriaElemento = cat, Descricao = rotulo + " — sem tipo (símbolo nulo)" });
+                    else if (EhLixo(simbolo.Name))
+                        r.Add(new ProblemaDetectado { ElementoId = fi.Id, Tipo = TipoProblema.TipoInexistente, CategoriaElemento = cat, Descricao = rotulo + " — tipo \"" + simbolo.Name + "\"" });
+
+                    ChecarParametrosLixo(fi, r, cat);
+                }
+            }
+            return r;
+        }
+
         private static string LerNomeSistema(Pipe p)
         {
             try
