@@ -202,9 +202,11 @@ namespace ProdutividadeArtemis.Transicoes
             // Ordem importa: tentar termos mais específicos primeiro
             ("cpvc",        "CPVC"),
             ("pvc reforc",  "PVC Reforçado"),
+            ("pvc reforç",  "PVC Reforçado"),
             ("silentium",   "PVC Silentium"),
             ("pvc serie",   "PVC Série Normal"),
             ("pvc soldav",  "PVC Soldável"),
+            ("pvc soldáv",  "PVC Soldável"),
             ("pvc s",       "PVC Série Normal"),  // famílias PVC-Série-S (Tigre etc.)
             ("pvc esgoto",  "PVC Esgoto"),
             ("pvc",         "PVC"),
@@ -215,7 +217,9 @@ namespace ProdutividadeArtemis.Transicoes
             ("ferro fund",  "Ferro Fundido"),
             ("ferro galv",  "Ferro Galvanizado"),
             ("aco carbo",   "Aço Carbono"),
+            ("aço carbo",   "Aço Carbono"),
             ("aco inox",    "Aço Inox"),
+            ("aço inox",    "Aço Inox"),
             ("inox",        "Inox"),
             ("latao",       "Latão"),
             ("latão",       "Latão"),
