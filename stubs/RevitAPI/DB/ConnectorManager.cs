@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
 
         internal ConnectorManager(Element dono) { _dono = dono; }
 
-        public Element Owner => _dono;
         public ConnectorSet Connectors { get; } = new ConnectorSet();
 
         internal Connector Adicionar(Func<XYZ> origem, Func<double> raio)

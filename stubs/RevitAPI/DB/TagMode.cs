@@ -1,5 +1,5 @@
 // Stand-in do RevitAPI: TagMode, como uma etiqueta é criada.
 namespace Autodesk.Revit.DB
 {
-    public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
+    public enum TagMode { TM_ADDBY_CATEGORY }
 }

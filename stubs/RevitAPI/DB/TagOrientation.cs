@@ -1,5 +1,5 @@
 // Stand-in do RevitAPI: TagOrientation, orientação de uma etiqueta.
 namespace Autodesk.Revit.DB
 {
-    public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
+    public enum TagOrientation { Horizontal }
 }

@@ -1,5 +1,5 @@
 // Stand-in do RevitAPI: StructuralType, tipo estrutural de uma instância nova.
 namespace Autodesk.Revit.DB.Structure
 {
-    public enum StructuralType { NonStructural, Beam, Brace, Column, Footing, UnknownFraming }
+    public enum StructuralType { NonStructural }
 }

@@ -1,5 +1,5 @@
 // Stand-in do RevitAPIUI: ObjectType, o que PickObject deixa escolher.
 namespace Autodesk.Revit.UI.Selection
 {
-    public enum ObjectType { Nothing, Element, PointOnElement, Edge, Face, LinkedElement, Subelement }
+    public enum ObjectType { PointOnElement }
 }
