@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         public Category Category { get; set; }
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
+        public Location Location { get; set; }
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
 
         public ParameterSet Parameters { get { var s = new ParameterSet(); foreach (var p in _parametros) s.Insert(p); return s; } }

@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
         public TransactionStatus Start() => _status = TransactionStatus.Started;
         public TransactionStatus Start(string name) { Name = name; return Start(); }
         public TransactionStatus Commit() => _status = TransactionStatus.Committed;

@@ -401,6 +401,106 @@ namespace DimensionamentoHidraulico
         }
 
         /// <summary>
+        /// Varre o modelo: tubos, conexoes, acessorios, aparelhos e equipamentos com conectores,
+        /// indexa os conectores livres, classifica pontos finais e possiveis erros e monta o grafo.
+        /// As folhas recebem vazao e peso do aparelho (FixtureHydraulicTable); os acumulados sobem ate a raiz.
+        /// </summary>
+        public void AnalyzeNetwork(double searchRadiusMm = 50.0)
+        {
+            _endpoints.Clear();
+            _possibleErrors.Clear();
+            _networkElements.Clear();
+            _networkElementIds.Clear();
+            _analysisCache.Clear();
+            _freeConnectorIndex.Clear();
+
+            var categorias = new[] { "Pipe", "Fitting", "Accessory", "Fixture", "Equipment" };
+            foreach (Element elem in new FilteredElementCollector(_doc).WhereElementIsNotElementType())
+            {
+                if (elem.Category == null || !categorias.Contains(_GetCategoryString(elem))) continue;
+                var connectors = _GetConnectors(elem);
+                if (connectors.Count == 0) continue;
+
+                _networkElements.Add(elem);
+                _networkElementIds.Add(elem.Id);
+                foreach (var c in connectors)
+                    if (!c.IsConnected) _freeConnectorIndex.Add((elem.Id, c));
+            }
+
+            foreach (var elem in _networkElements)
+            {
+                var analysis = _AnalyzeElementConnectors(elem, searchRadiusMm);
+                _analysisCache[elem.Id] = analysis;
+                if (analysis.IsPossibleError) _possibleErrors.Add(_CreateEndpointInfo(elem, analysis));
+                else if (analysis.IsEndpoint) _endpoints.Add(_CreateEndpointInfo(elem, analysis));
+            }
+
+            BuildNetworkGraph();
+
+            foreach (var ep in _endpoints)
+            {
+                var node = _allNodes.FirstOrDefault(n => n.ElementId == ep.ElementId);
+                if (node == null || !node.IsLeaf) continue;
+                node.FlowRate = ep.SuggestedFlowRate;
+                node.HydraulicWeight = ep.SuggestedWeight;
+            }
+            _Accumulate(_rootNode, new HashSet<NetworkNode>());
+        }
+
+        /// <summary>
+        /// Monta o EndpointInfo de um elemento (aparelhos recebem a sugestao da tabela NBR 5626).
+        /// </summary>
+        private EndpointInfo _CreateEndpointInfo(Element elem, ConnectorAnalysis analysis)
+        {
+            var node = _CreateNodeFromElement(elem);
+            var info = new EndpointInfo
+            {
+                ElementId = elem.Id,
+                Name = elem.Name ?? "",
+                Category = node.Category,
+                Position = node.Position,
+                DisconnectedConnector = _GetConnectors(elem).FirstOrDefault(c => !c.IsConnected),
+                Analysis = analysis
+            };
+
+            switch (analysis.EndpointTypeName)
+            {
+                case "unico_conector_conectado": info.Type = EndpointType.SingleConnectorConnected; break;
+                case "unico_conector_simbolicamente_conectado": info.Type = EndpointType.SingleConnectorSymbolic; break;
+                case "unico_conector_totalmente_livre": info.Type = EndpointType.SingleConnectorFree; break;
+                default: info.Type = EndpointType.MultipleConnectorsOneFree; break;
+            }
+
+            if (info.Category == "Fixture")
+            {
+                var fixture = FixtureHydraulicTable.SuggestFromContext(null, elem.Name);
+                if (fixture != null)
+                {
+                    info.SuggestedFixtureType = fixture.FixtureType;
+                    info.SuggestedFlowRate = fixture.FlowRate;
+                    info.SuggestedWeight = fixture.HydraulicWeight;
+                }
+            }
+            return info;
+        }
+
+        /// <summary>
+        /// Soma em pos-ordem a vazao e o peso dos filhos (AccumulatedFlow / AccumulatedWeight).
+        /// </summary>
+        private void _Accumulate(NetworkNode node, HashSet<NetworkNode> visited)
+        {
+            if (node == null || !visited.Add(node)) return;
+            node.AccumulatedFlow = node.FlowRate;
+            node.AccumulatedWeight = node.HydraulicWeight;
+            foreach (var child in node.Children)
+            {
+                _Accumulate(child, visited);
+                node.AccumulatedFlow += child.AccumulatedFlow;
+                node.AccumulatedWeight += child.AccumulatedWeight;
+            }
+        }
+
+        /// <summary>
         /// Constroi o grafo de rede hierarquico a partir dos tracos.
         /// </summary>
         public void BuildNetworkGraph()

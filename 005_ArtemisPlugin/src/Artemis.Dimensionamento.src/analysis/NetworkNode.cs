@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
-using DimensionamentoHidraulico.Hydraulic;
 
 namespace DimensionamentoHidraulico
 {

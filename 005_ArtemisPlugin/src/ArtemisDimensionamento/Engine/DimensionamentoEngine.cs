@@ -547,11 +547,10 @@ namespace DimensionamentoHidraulico
 
         /// <summary>
         /// Fair-Whipple-Hsiao: y = coef · Q^expQ · D^-expD, com coeficiente e expoentes por material.
-        /// Q em L/s, D em metros, resultado em m/m.
+        /// Q em m³/s, D em metros, resultado em m/m.
         /// </summary>
         private double _FairWhippleHsiao(double Q, double D, PipeMaterial material)
         {
-            double QLs = Q * 1000.0; // L/s para fórmula
             double coef, expQ, expD;
 
             switch (material)
@@ -561,14 +560,14 @@ namespace DimensionamentoHidraulico
                     break;
                 case PipeMaterial.AcoGalvanizado:
                 case PipeMaterial.Inox:
-                    coef = 0.002021; expQ = 1.88; expD = 5.02;
+                    coef = 0.002021; expQ = 1.88; expD = 4.88;
                     break;
                 default:
                     coef = 0.000862; expQ = 1.75; expD = 4.75;
                     break;
             }
 
-            double num = coef * Math.Pow(QLs, expQ);
+            double num = coef * Math.Pow(Q, expQ);
             double D_exp = Math.Pow(D, expD);
             if (D_exp <= 0) return 0;
             return num / D_exp;

@@ -1,5 +1,6 @@
 using Autodesk.Revit.UI;
 using Artemis.Acesso;
+using DimensionamentoArtemis;
 using System;
 using System.Windows.Media;
 
@@ -66,6 +67,14 @@ namespace Artemis.Dimensionamento
             AcessoManager.Registrar(extraItems[0], "botao_agua_quente");
             AcessoManager.Registrar(extraItems[1], "botao_mem_descritivo");
             AcessoManager.Registrar(extraItems[2], "botao_mem_calculo");
+
+            // Equivalencia pluvial (D^8/3) — botao proprio depois das pilhas.
+            PushButtonData b8 = new PushButtonData(
+                "cmdEquivalencia", "Equivalência", asm, "DimensionamentoArtemis.EquivalenciaCommand");
+            b8.ToolTip = "Equivalencia entre descidas pluviais — quantos tubos de um DN equivalem a outro (Manning, D^8/3).";
+            b8.Image = img(isDark, "EquivalenciaIcon16");
+            b8.LargeImage = img(isDark, "EquivalenciaIcon32");
+            AcessoManager.Registrar(panel.AddItem(b8), "botao_equivalencia");
         }
 
         private static RibbonPanel _GetOrCreate(UIControlledApplication app, string tab, string name)

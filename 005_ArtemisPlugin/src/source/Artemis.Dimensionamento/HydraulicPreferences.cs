@@ -154,7 +154,7 @@ namespace DimensionamentoHidraulico
                             if (key.StartsWith("fixture_"))
                             {
                                 // fixture_CHAVE=tipo;vazao;peso;pressMin;sistema;descricao
-                                var fixtureKey = key.Substring(8);
+                                var fixtureKey = line.Substring(8, eqIdx - 8).Trim();
                                 _ParseCustomFixture(prefs, fixtureKey, value);
                             }
                             break;

@@ -1,0 +1,20 @@
+// Stand-in do RevitAPIUI (Autodesk.Revit.UI.ExternalEvent): Raise executa o handler na hora
+// (no Revit ele roda quando o Revit fica ocioso). Aqui não há UIApplication ativa: o handler recebe null.
+namespace Autodesk.Revit.UI
+{
+    public class ExternalEvent
+    {
+        private readonly IExternalEventHandler _handler;
+        private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
+
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+
+        public ExternalEventRequest Raise()
+        {
+            _handler.Execute(null);
+            return ExternalEventRequest.Accepted;
+        }
+    }
+
+    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+}

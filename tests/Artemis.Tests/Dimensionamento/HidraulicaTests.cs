@@ -1,0 +1,195 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Plumbing;
+using DimensionamentoHidraulico;
+using Xunit;
+
+namespace Artemis.Tests.Dimensionamento
+{
+    public class HidraulicaTests
+    {
+        private static readonly XYZ Leste = new XYZ(1, 0, 0), Oeste = new XYZ(-1, 0, 0), Norte = new XYZ(0, 1, 0), Sul = new XYZ(0, -1, 0);
+        private const double Raio25 = 12.5 / 304.8; // pés
+
+        private static Pipe Tubo(Document doc, string nome, XYZ a, XYZ b, XYZ dirA, XYZ dirB, out Connector ca, out Connector cb)
+        {
+            var p = doc.Adicionar(new Pipe(doc) { Name = nome, Category = new Category(BuiltInCategory.OST_PipeCurves, "Tubulações"), Location = new LocationCurve(Line.CreateBound(a, b)) });
+            p.AdicionarParametro("Diametro", StorageType.Double, BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(25 / 304.8);
+            foreach (var nomeParam in new[] { "Vazao_Dimensionada", "Peso_Hidraulico", "Perda_de_Carga", "Pressao" })
+                p.AdicionarParametro(nomeParam, StorageType.Double);
+            ca = p.ConnectorManager.Adicionar(a, dirA, Raio25);
+            cb = p.ConnectorManager.Adicionar(b, dirB, Raio25);
+            return p;
+        }
+
+        private static FamilyInstance Peca(Document doc, string nome, BuiltInCategory bic, XYZ ponto)
+        {
+            return doc.Adicionar(new FamilyInstance(doc) { Name = nome, Category = new Category(bic, bic.ToString()), Location = new LocationPoint(ponto) });
+        }
+
+        /// <summary>Alimentação → tê → dois ramais (chuveiro e lavatório), tudo ligado por conectores.</summary>
+        private static Document RedeComDoisAparelhos()
+        {
+            var doc = new Document("Casa");
+            XYZ o = new XYZ(0, 0, 10), t = new XYZ(10, 0, 10), n = new XYZ(10, 10, 10), l = new XYZ(20, 0, 10);
+
+            Tubo(doc, "Alimentacao", o, t, Oeste, Leste, out _, out var p0t);
+            var te = Peca(doc, "Te 25", BuiltInCategory.OST_PipeFitting, t);
+            var te0 = te.MEPModel.ConnectorManager.Adicionar(t, Oeste, Raio25);
+            var te1 = te.MEPModel.ConnectorManager.Adicionar(t, Norte, Raio25);
+            var te2 = te.MEPModel.ConnectorManager.Adicionar(t, Leste, Raio25);
+            Tubo(doc, "Ramal chuveiro", t, n, Sul, Norte, out var p1a, out var p1b);
+            Tubo(doc, "Ramal lavatorio", t, l, Oeste, Leste, out var p2a, out var p2b);
+            var chuveiro = Peca(doc, "Chuveiro", BuiltInCategory.OST_PlumbingFixtures, n);
+            var lavatorio = Peca(doc, "Lavatorio", BuiltInCategory.OST_PlumbingFixtures, l);
+
+            p0t.ConnectTo(te0);
+            te1.ConnectTo(p1a);
+            te2.ConnectTo(p2a);
+            p1b.ConnectTo(chuveiro.MEPModel.ConnectorManager.Adicionar(n, Sul, Raio25));
+            p2b.ConnectTo(lavatorio.MEPModel.ConnectorManager.Adicionar(l, Oeste, Raio25));
+            return doc;
+        }
+
+        [Fact]
+        public void Hidraulica_le_a_rede_calcula_e_gera_csv_html_e_parametros()
+        {
+            Document doc = RedeComDoisAparelhos();
+
+            var analyzer = new NetworkAnalyzer(doc);
+            analyzer.AnalyzeNetwork(50);
+
+            Assert.Equal("Te 25", analyzer.RootNode.ElementName);
+            Assert.Equal(6, analyzer.AllNodes.Count);
+            Assert.Equal(3, analyzer.Endpoints.Count); // dois aparelhos e a ponta livre da alimentação
+            Assert.Equal(0.35, analyzer.RootNode.AccumulatedFlow, 6);
+            Assert.Equal(0.7, analyzer.RootNode.AccumulatedWeight, 6);
+
+            var engine = new HydraulicEngine(doc, analyzer.RootNode, analyzer.AllNodes);
+            DimensionamentoResult r = engine.Calculate(HydraulicMethod.HazenWilliams, 15.0);
+
+            Assert.Equal(6, r.Segments.Count);
+            var ramal = r.Segments.Single(s => s.Node.ElementName == "Ramal chuveiro");
+            Assert.Equal(0.2, ramal.FlowRate, 6);
+            Assert.Equal(25.0, ramal.Diameter, 6);
+            Assert.Equal(3.048, ramal.Length, 6);
+            Assert.True(ramal.HeadLoss > 0);
+            Assert.True(r.MinPressure < 15.0);
+            Assert.Equal(r.MinPressure, r.CriticalPoint.Pressure);
+
+            string dir = Path.Combine(Path.GetTempPath(), "artemis-dh-" + Guid.NewGuid().ToString("N"));
+            var rel = new ReportGenerator(r, analyzer.AllNodes, doc);
+            rel.GenerateExcel(Path.Combine(dir, "rel.csv"));
+            rel.GenerateHtmlReport(Path.Combine(dir, "rel.html"));
+            rel.WriteParametersToModel(doc);
+
+            byte[] csv = File.ReadAllBytes(Path.Combine(dir, "rel.csv"));
+            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, csv.Take(3).ToArray());
+            string texto = File.ReadAllText(Path.Combine(dir, "rel.csv"));
+            Assert.Contains("Projeto;Casa", texto);
+            Assert.Contains("Total de trechos;6", texto);
+            Assert.Contains("Ramal chuveiro", File.ReadAllText(Path.Combine(dir, "rel.html")));
+
+            Element tubo = doc.GetElement(ramal.Node.ElementId);
+            Assert.Equal(0.2, tubo.LookupParameter("Vazao_Dimensionada").AsDouble(), 6);
+            Assert.Equal(ramal.Pressure, tubo.LookupParameter("Pressao").AsDouble(), 6);
+            Directory.Delete(dir, true);
+        }
+
+        [Fact]
+        public void Ponta_com_mais_de_um_conector_livre_e_possivel_erro_e_nao_ponto_final()
+        {
+            var doc = new Document();
+            Tubo(doc, "Solto", XYZ.Zero, new XYZ(5, 0, 0), Oeste, Leste, out _, out _);
+
+            var analyzer = new NetworkAnalyzer(doc);
+            analyzer.AnalyzeNetwork(50);
+
+            Assert.Single(analyzer.PossibleErrors);
+            Assert.Empty(analyzer.Endpoints);
+            Assert.Null(analyzer.RootNode);
+        }
+
+        private static NetworkNode TrechoUnico(double qLs, double dMm, double lM) =>
+            new NetworkNode { ElementId = null, ElementName = "T1", DiameterMm = dMm, LengthM = lM, FlowRateLs = qLs };
+
+        [Theory]
+        [InlineData(HydraulicMethod.HazenWilliams, PipeMaterial.PVC_Soldavel, 2.036, 0.01)]
+        [InlineData(HydraulicMethod.FairWhippleHsiao, PipeMaterial.PVC_Soldavel, 1.974, 0.01)]
+        [InlineData(HydraulicMethod.DarcyWeisbach, PipeMaterial.PVC_Soldavel, 1.775, 0.03)]
+        [InlineData(HydraulicMethod.FairWhippleHsiao, PipeMaterial.AcoGalvanizado, 3.04, 0.02)]
+        public void Perda_de_carga_de_1_Ls_em_10m_de_DN25(HydraulicMethod metodo, PipeMaterial material, double esperadoMca, double tolRelativa)
+        {
+            var no = TrechoUnico(1.0, 25, 10);
+            var r = new HydraulicEngine(null, no, new System.Collections.Generic.List<NetworkNode> { no }).Calculate(metodo, 30, material);
+
+            Assert.InRange(r.TotalHeadLoss, esperadoMca * (1 - tolRelativa), esperadoMca * (1 + tolRelativa));
+            Assert.Equal(30 - r.TotalHeadLoss, r.MinPressure, 9);
+        }
+
+        [Fact]
+        public void Comparacao_dos_metodos_da_perdas_da_mesma_ordem_e_conexao_soma_comprimento_equivalente()
+        {
+            var raiz = TrechoUnico(0, 32, 5);
+            var filho = TrechoUnico(0.5, 25, 4);
+            filho.Parent = raiz; filho.FittingType = "Joelho 90"; filho.ElevationM = 3;
+            raiz.Children.Add(filho);
+            var engine = new HydraulicEngine(null, raiz, new System.Collections.Generic.List<NetworkNode> { raiz, filho });
+
+            var cmp = engine.CompareAllMethods(20);
+            Assert.Equal(3, cmp.Count);
+            double min = cmp.Min(c => c.TotalHeadLoss), max = cmp.Max(c => c.TotalHeadLoss);
+            Assert.True(max < 1.3 * min, $"perdas {min} .. {max}");
+
+            var r = engine.Calculate(HydraulicMethod.HazenWilliams, 20, PipeMaterial.PVC_Soldavel);
+            var seg = r.Segments[1];
+            Assert.Equal(0.5, r.Segments[0].FlowRate, 9);               // vazão do filho sobe para a raiz
+            Assert.Equal(seg.HeadLoss / 4 * 1.1, seg.LocalLosses, 9);    // joelho 90° DN25 = 1,1 m
+            Assert.Equal(r.Segments[0].Pressure - seg.TotalLoss - 3, seg.Pressure, 9); // 3 m acima
+        }
+
+        [Fact]
+        public void Sugestao_de_diametro_pela_velocidade_maxima()
+        {
+            Assert.Equal(25, NominalDiameterTable.SuggestDiameter(1.0, 3.0, PipeMaterial.PVC_Soldavel)); // Dint DN20 = 17 mm < 20,6 mm
+            Assert.Equal(32, NominalDiameterTable.SuggestDiameter(1.0, 2.0, PipeMaterial.PVC_Soldavel));
+            Assert.Equal(20, NominalDiameterTable.SuggestDiameter(0, 3.0, PipeMaterial.PVC_Soldavel));
+            Assert.Equal(110, NominalDiameterTable.SuggestDiameter(100, 3.0, PipeMaterial.PVC_Soldavel));
+            Assert.Equal(25, HydraulicEngine.SuggestMinDiameter(1.0));
+        }
+
+        [Fact]
+        public void Preferencias_exportadas_voltam_iguais_na_importacao()
+        {
+            string arq = Path.Combine(Path.GetTempPath(), "artemis-prefs-" + Guid.NewGuid().ToString("N"), "p.cfg");
+            var prefs = new HydraulicPreferences
+            {
+                PreferredMethod = HydraulicMethod.DarcyWeisbach,
+                InitialPressure = 22.5,
+                MaxVelocity = 2.5,
+                SearchRadius = 80,
+                ConsiderVirtualConnections = false,
+            };
+            prefs.CustomFixtures["MeuAparelho"] = new FixtureHydraulicData { FixtureType = "Ducha; alta", FlowRate = 0.35, HydraulicWeight = 1.2, MinPressure = 10, System = "AQ", Description = "teste" };
+            prefs.ExportTo(arq);
+
+            var lidas = HydraulicPreferences.ImportFrom(arq);
+
+            Assert.Equal(HydraulicMethod.DarcyWeisbach, lidas.PreferredMethod);
+            Assert.Equal(22.5, lidas.InitialPressure);
+            Assert.Equal(2.5, lidas.MaxVelocity);
+            Assert.Equal(80, lidas.SearchRadius);
+            Assert.False(lidas.ConsiderVirtualConnections);
+            var f = lidas.CustomFixtures["MeuAparelho"];
+            Assert.Equal("Ducha, alta", f.FixtureType);
+            Assert.Equal(0.35, f.FlowRate);
+            Assert.Equal("AQ", f.System);
+
+            Assert.Throws<FileNotFoundException>(() => HydraulicPreferences.ImportFrom(arq + ".nao"));
+            Assert.Throws<ArgumentException>(() => prefs.ExportTo(" "));
+            Directory.Delete(Path.GetDirectoryName(arq), true);
+        }
+    }
+}
