@@ -99,6 +99,19 @@ namespace Artemis.Tests.Dimensionamento
         }
 
         [Fact]
+        public void Aparelho_customizado_das_preferencias_vale_antes_da_tabela()
+        {
+            var prefs = new HydraulicPreferences();
+            prefs.CustomFixtures["lavat"] = new FixtureHydraulicData { FixtureType = "Lavatorio especial", FlowRate = 0.5, HydraulicWeight = 2 };
+
+            var analyzer = new NetworkAnalyzer(RedeComDoisAparelhos());
+            analyzer.AnalyzeNetwork(50, prefs.CustomFixtures);
+
+            Assert.Equal(0.7, analyzer.RootNode.AccumulatedFlow, 6);
+            Assert.Equal("Lavatorio especial", analyzer.Endpoints.Single(e => e.Name == "Lavatorio").SuggestedFixtureType);
+        }
+
+        [Fact]
         public void Ponta_com_mais_de_um_conector_livre_e_possivel_erro_e_nao_ponto_final()
         {
             var doc = new Document();

@@ -19,6 +19,7 @@ namespace DimensionamentoHidraulico
         private Dictionary<ElementId, ConnectorAnalysis> _analysisCache = new Dictionary<ElementId, ConnectorAnalysis>();
         private List<Ramal> _ramais = new List<Ramal>();
         private List<EndpointInfo> _possibleErrors = new List<EndpointInfo>();
+        private Dictionary<string, FixtureHydraulicData> _customFixtures = new Dictionary<string, FixtureHydraulicData>();
 
         // Conversao
         private const double CM_TO_FEET = 0.0328084;
@@ -403,10 +404,12 @@ namespace DimensionamentoHidraulico
         /// <summary>
         /// Varre o modelo: tubos, conexoes, acessorios, aparelhos e equipamentos com conectores,
         /// indexa os conectores livres, classifica pontos finais e possiveis erros e monta o grafo.
-        /// As folhas recebem vazao e peso do aparelho (FixtureHydraulicTable); os acumulados sobem ate a raiz.
+        /// As folhas recebem vazao e peso do aparelho (os customizados das preferencias, cuja chave ou tipo
+        /// aparece no nome do elemento, antes da FixtureHydraulicTable); os acumulados sobem ate a raiz.
         /// </summary>
-        public void AnalyzeNetwork(double searchRadiusMm = 50.0)
+        public void AnalyzeNetwork(double searchRadiusMm = 50.0, Dictionary<string, FixtureHydraulicData> customFixtures = null)
         {
+            _customFixtures = customFixtures ?? new Dictionary<string, FixtureHydraulicData>();
             _endpoints.Clear();
             _possibleErrors.Clear();
             _networkElements.Clear();
@@ -473,7 +476,12 @@ namespace DimensionamentoHidraulico
 
             if (info.Category == "Fixture")
             {
-                var fixture = FixtureHydraulicTable.SuggestFromContext(null, elem.Name);
+                string nome = elem.Name ?? "";
+                var fixture = _customFixtures
+                    .Where(kv => kv.Value != null && (nome.IndexOf(kv.Key, StringComparison.OrdinalIgnoreCase) >= 0
+                        || (!string.IsNullOrEmpty(kv.Value.FixtureType) && nome.IndexOf(kv.Value.FixtureType, StringComparison.OrdinalIgnoreCase) >= 0)))
+                    .Select(kv => kv.Value).FirstOrDefault()
+                    ?? FixtureHydraulicTable.SuggestFromContext(null, nome);
                 if (fixture != null)
                 {
                     info.SuggestedFixtureType = fixture.FixtureType;
