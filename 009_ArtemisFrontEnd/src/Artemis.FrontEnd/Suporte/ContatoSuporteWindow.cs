@@ -18,8 +18,8 @@ namespace Artemis.FrontEnd.Suporte
         public ContatoSuporteWindow()
         {
             ProdutividadeUI.ConfigurarJanela(this, "Suporte",
-                                              larguraInicial: 1180,
-                                              alturaInicial: 800);
+                                              largura: 1180,
+                                              altura: 800);
             MinWidth  = 1000;
             MinHeight = 680;
             

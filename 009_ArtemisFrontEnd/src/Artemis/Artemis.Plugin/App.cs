@@ -445,6 +445,14 @@ namespace Artemis
                                 var dest = Path.Combine(artemisSubDir, Path.GetFileName(f));
                                 try { File.Copy(f, dest, overwrite: true); } catch { }
                             }
+                            // Conteudo da Central de Suporte (IndiceLoader le ao lado do Artemis.dll).
+                            var conteudo = Path.Combine(src, "Conteudo");
+                            if (Directory.Exists(conteudo))
+                                foreach (var f in Directory.GetFiles(conteudo, "*", SearchOption.AllDirectories))
+                                {
+                                    var dest = Path.Combine(artemisSubDir, Path.GetRelativePath(src, f));
+                                    try { Directory.CreateDirectory(Path.GetDirectoryName(dest)); File.Copy(f, dest, overwrite: true); } catch { }
+                                }
                         }
                     }
                     catch { /* fallback: plugin pode nao auto-carregar; usuario ainda consegue carregar manual */ }

@@ -149,14 +149,14 @@ namespace Artemis.FrontEnd.Suporte.Secoes
 
             var overlay = new TourOverlay();
             overlay.Iniciar(passos,
-                aoConcluir: () =>
+                onConcluido: () =>
                 {
                     ProgressoUsuario.MarcarTourFeito(tour.Id);
                     _ReabrirCentral();
                     _janela.MostrarToast("Tour concluido. Conquista desbloqueada!", "★");
                     ProgressoUsuario.DesbloquearConquista("primeiro-tour");
                 },
-                aoFechar: () => _ReabrirCentral()
+                onCancelado: () => _ReabrirCentral()
             );
         }
 

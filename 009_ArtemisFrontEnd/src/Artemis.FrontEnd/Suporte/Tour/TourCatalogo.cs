@@ -130,7 +130,7 @@ namespace Artemis.FrontEnd.Suporte.Tour
                 new TourPasso(
                     titulo: "7. Lista de materiais",
                     texto:  "Exporte quantitativos em Excel ou PDF — completo ou por pavimento.",
-                    alvoCommandId: "cmdMaterialList",
+                    alvoCommandId: "cmdMaterialListHub",
                     posicao: PosicaoBalao.Auto),
 
                 new TourPasso(

@@ -1,7 +1,7 @@
 namespace Artemis.FrontEnd.Suporte.Tour {
     public class TourPasso {
         public string Titulo, Texto, AlvoCommandId; public PosicaoBalao Posicao; public string TextoBotaoPrimario;
-        public TourPasso(string titulo, string texto, string alvoCommandId="", PosicaoBalao pos=PosicaoBalao.Auto, string textoBtn=null)
-        { Titulo=titulo; Texto=texto; AlvoCommandId=alvoCommandId; Posicao=pos; TextoBotaoPrimario=textoBtn; }
+        public TourPasso(string titulo, string texto, string alvoCommandId="", PosicaoBalao posicao=PosicaoBalao.Auto, string textoBotaoPrimario=null)
+        { Titulo=titulo; Texto=texto; AlvoCommandId=alvoCommandId; Posicao=posicao; TextoBotaoPrimario=textoBotaoPrimario; }
     }
 }
