@@ -46,5 +46,22 @@ namespace Autodesk.Revit.DB
         }
 
         public void Regenerate() { }
+
+        /// <summary>Exportações pedidas (pasta, nome, vistas, opções): não há exportador aqui, só o registro.</summary>
+        public List<(string Pasta, string Nome, IList<ElementId> Vistas, object Opcoes)> Exportacoes { get; } = new List<(string, string, IList<ElementId>, object)>();
+
+        public bool Export(string folder, IList<ElementId> viewIds, PDFExportOptions options) =>
+            _Exportar(folder, options.FileName, viewIds, options);
+
+        public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options) =>
+            _Exportar(folder, name, views.ToList(), options);
+
+        // Como o Revit, recusa vistas que não estão no documento.
+        private bool _Exportar(string pasta, string nome, IList<ElementId> vistas, object opcoes)
+        {
+            if (vistas.Count == 0 || vistas.Any(id => !(GetElement(id) is View))) return false;
+            Exportacoes.Add((pasta, nome, vistas, opcoes));
+            return true;
+        }
     }
 }

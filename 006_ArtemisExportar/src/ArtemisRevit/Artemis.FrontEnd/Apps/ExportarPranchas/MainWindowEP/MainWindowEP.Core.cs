@@ -16,7 +16,6 @@ using System.Windows.Shapes;
 using System.Xml;
 using System.Xml.Linq;
 using System.Xml.XPath;
-using Artemis.DataClass;
 using Artemis.FrontEnd.Apps;
 using Artemis.FrontEnd.Shared;
 using Artemis.FrontEnd.TelaCarregamento;
@@ -157,10 +156,10 @@ namespace Artemis.FrontEnd.ExportarPranchasFE
                     <!-- Logo com animacao Euler Disk -->
                     <Border Name='navLogo' Padding='0,14,0,16' Cursor='Hand' ClipToBounds='False'>
                         <Grid Name='sidebarLogoGrid' HorizontalAlignment='Center'>
-                            <Image Source='W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png'
+                            <Image Source='pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png'
                                    Width='56' Height='56' Opacity='1.0'/>
                             <Image Name='sidebarLogoGlow'
-                                   Source='W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png'
+                                   Source='pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png'
                                    Width='56' Height='56'>
                                 <Image.Effect>
                                     <DropShadowEffect Color='#00D9FF' ShadowDepth='0' BlurRadius='15' Opacity='1'/>

@@ -155,7 +155,7 @@ namespace Artemis.FrontEnd.ExportarPranchas.Splash
 
             try
             {
-                var imgPath = @"W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png";
+                var imgPath = "pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png";
 
                 var bmp = new System.Windows.Media.Imaging.BitmapImage(new Uri(imgPath));
 
