@@ -20,7 +20,7 @@ namespace Artemis.Tests.ExportarPranchas
 
         private static Document Projeto()
         {
-            var doc = new Document("Residencial Aurora");
+            var doc = new Document("Residencial Aurora.rvt");
             Prancha(doc, "H-102", "Esgoto Térreo");
             Prancha(doc, "H-101", "Água Fria Térreo");
             Prancha(doc, "H-900", "Reservada", marcador: true);

@@ -29,7 +29,7 @@ namespace ExportarPranchas
                 .Replace("{numero}", sheet?.SheetNumber ?? "")
                 .Replace("{nome_folha}", sheet?.Name ?? "")
                 .Replace("{revisao}", (sheet?.LookupParameter("Current Revision") ?? sheet?.LookupParameter("Revisão Atual"))?.AsString() ?? "")
-                .Replace("{projeto}", doc?.Title ?? "")
+                .Replace("{projeto}", NomeProjeto(doc))
                 .Replace("{data}", DateTime.Now.ToString("dd-MM-yyyy"));
 
             // Os {...} restantes: o parâmetro homônimo da prancha (ou vazio)
@@ -45,6 +45,9 @@ namespace ExportarPranchas
             r = Regex.Replace(r.Trim(), @"^-\s+|\s+-$", "").Trim();
             return r.Length > 0 ? r : (sheet?.SheetNumber ?? "");
         }
+
+        /// <summary>O título do documento sem a extensão .rvt (o Title a mostra quando o Windows mostra extensões).</summary>
+        public static string NomeProjeto(Document doc) => Regex.Replace(doc?.Title ?? "", @"\.rvt$", "", RegexOptions.IgnoreCase).Trim();
 
         /// <summary>Nome de arquivo (sem extensão): o padrão resolvido sem caracteres inválidos, como na prévia da janela.</summary>
         public static string NomeArquivo(Document doc, string pattern, ViewSheet sheet) => Limpar(ResolvePattern(doc, pattern, sheet));

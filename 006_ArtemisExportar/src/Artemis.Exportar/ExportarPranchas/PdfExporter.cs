@@ -27,7 +27,8 @@ namespace ExportarPranchas
             else
             {
                 // Um PDF só, com o nome do projeto (como o Revit faz ao combinar).
-                opcoes.FileName = ExportUtils.Limpar(string.IsNullOrWhiteSpace(doc.Title) ? "Pranchas" : doc.Title);
+                string projeto = ExportUtils.NomeProjeto(doc);
+                opcoes.FileName = ExportUtils.Limpar(projeto.Length > 0 ? projeto : "Pranchas");
                 string erro = _Exportar(doc, pasta, sheets.Select(s => s.Id).ToList(), opcoes);
                 if (erro != null) falhas.Add(opcoes.FileName + erro);
             }
