@@ -16,6 +16,8 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsFamilyDocument { get; set; }
         public View ActiveView { get; set; }
+        private Autodesk.Revit.Creation.Document _criacao;
+        public Autodesk.Revit.Creation.Document Create => _criacao ??= new Autodesk.Revit.Creation.Document(this);
 
         /// <summary>Põe um elemento no documento e lhe dá o próximo id (o que toda criação faz).</summary>
         public T Adicionar<T>(T elemento) where T : Element

@@ -5,5 +5,15 @@ namespace Autodesk.Revit.DB
     {
         public View(Document document) : base(document) { }
         public bool IsTemplate { get; set; }
+        public Level GenLevel { get; set; }
+        public int Scale { get; set; } = 50;
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        public ViewDetailLevel DetailLevel { get; set; }
+        public DisplayStyle DisplayStyle { get; set; }
+
+        private System.Collections.Generic.List<ElementId> _isolados;
+        public bool IsTemporaryHideIsolateActive() => _isolados != null;
+        public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> ids) { _isolados = new System.Collections.Generic.List<ElementId>(ids); }
+        public void DisableTemporaryViewMode(TemporaryViewMode modo) { _isolados = null; }
     }
 }
