@@ -21,16 +21,20 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
         public Location Location { get; set; }
 
-        /// <summary>Caixa do elemento: a dada ao stand-in ou, para uma curva, a caixa dos seus extremos.</summary>
+        /// <summary>Caixa do elemento: a dada ao stand-in ou, para uma curva, a caixa dos seus extremos
+        /// alargada pela meia seção (diâmetro, ou a maior entre largura e altura).</summary>
         public BoundingBoxXYZ CaixaEnvolvente { get; set; }
         public BoundingBoxXYZ get_BoundingBox(View vista)
         {
             if (CaixaEnvolvente != null || !(Location is LocationCurve lc)) return CaixaEnvolvente;
             XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);
+            double r = System.Math.Max(get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)?.AsDouble() ?? 0,
+                System.Math.Max(get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM)?.AsDouble() ?? 0,
+                                get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM)?.AsDouble() ?? 0)) / 2;
             return new BoundingBoxXYZ
             {
-                Min = new XYZ(System.Math.Min(a.X, b.X), System.Math.Min(a.Y, b.Y), System.Math.Min(a.Z, b.Z)),
-                Max = new XYZ(System.Math.Max(a.X, b.X), System.Math.Max(a.Y, b.Y), System.Math.Max(a.Z, b.Z)),
+                Min = new XYZ(System.Math.Min(a.X, b.X) - r, System.Math.Min(a.Y, b.Y) - r, System.Math.Min(a.Z, b.Z) - r),
+                Max = new XYZ(System.Math.Max(a.X, b.X) + r, System.Math.Max(a.Y, b.Y) + r, System.Math.Max(a.Z, b.Z) + r),
             };
         }
 
