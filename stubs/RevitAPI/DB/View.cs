@@ -6,7 +6,7 @@ namespace Autodesk.Revit.DB
         public View(Document document) : base(document) { }
         public bool IsTemplate { get; set; }
         public Level GenLevel { get; set; }
-        public int Scale { get; set; } = 50;
+        public int Scale { get; set; }
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
         public ViewDetailLevel DetailLevel { get; set; }
         public DisplayStyle DisplayStyle { get; set; }
