@@ -9,7 +9,7 @@ namespace Autodesk.Revit.DB
         public Connector(Element dono, int id, XYZ origem, XYZ direcao)
         {
             Owner = dono; Id = id;
-            CoordinateSystem = new Transform { Origin = origem, BasisZ = direcao };
+            CoordinateSystem = new Transform(origem, XYZ.BasisX, XYZ.BasisY, direcao);
         }
 
         public Element Owner { get; }

@@ -1,4 +1,4 @@
-// Stand-in do RevitAPI (Autodesk.Revit.DB.ElementFilter): base dos filtros de FilteredElementCollector.WherePasses.
+// Stand-in do RevitAPI (Autodesk.Revit.DB.ElementFilter): filtro de elementos para o coletor.
 namespace Autodesk.Revit.DB
 {
     public abstract class ElementFilter

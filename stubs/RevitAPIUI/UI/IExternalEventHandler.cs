@@ -1,4 +1,4 @@
-// Stand-in do RevitAPIUI (Autodesk.Revit.UI.IExternalEventHandler): o trabalho que um ExternalEvent executa.
+// Stand-in do RevitAPIUI (Autodesk.Revit.UI.IExternalEventHandler): o trabalho que um ExternalEvent roda.
 namespace Autodesk.Revit.UI
 {
     public interface IExternalEventHandler
