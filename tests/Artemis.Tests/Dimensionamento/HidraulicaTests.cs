@@ -99,6 +99,41 @@ namespace Artemis.Tests.Dimensionamento
         }
 
         [Fact]
+        public void Trecho_entre_duas_juncoes_entra_no_grafo_e_a_vazao_chega_a_raiz()
+        {
+            // Alimentação → tê 1 → (chuveiro) e (trecho → tê 2 → dois lavatórios)
+            var doc = new Document();
+            XYZ s = new XYZ(0, 0, 0), t1 = new XYZ(10, 0, 0), a = new XYZ(10, 10, 0), t2 = new XYZ(20, 0, 0), b = new XYZ(20, 10, 0), c = new XYZ(30, 0, 0);
+            Tubo(doc, "Alimentacao", s, t1, Oeste, Leste, out _, out var ps);
+            var te1 = Peca(doc, "Te 1", BuiltInCategory.OST_PipeFitting, t1);
+            Tubo(doc, "Ramal chuveiro", t1, a, Sul, Norte, out var pa0, out var pa1);
+            Tubo(doc, "Trecho", t1, t2, Oeste, Leste, out var pm0, out var pm1);
+            var te2 = Peca(doc, "Te 2", BuiltInCategory.OST_PipeFitting, t2);
+            Tubo(doc, "Ramal lav 1", t2, b, Sul, Norte, out var pb0, out var pb1);
+            Tubo(doc, "Ramal lav 2", t2, c, Oeste, Leste, out var pc0, out var pc1);
+            ps.ConnectTo(te1.MEPModel.ConnectorManager.Adicionar(t1, Oeste, Raio25));
+            pa0.ConnectTo(te1.MEPModel.ConnectorManager.Adicionar(t1, Norte, Raio25));
+            pm0.ConnectTo(te1.MEPModel.ConnectorManager.Adicionar(t1, Leste, Raio25));
+            pm1.ConnectTo(te2.MEPModel.ConnectorManager.Adicionar(t2, Oeste, Raio25));
+            pb0.ConnectTo(te2.MEPModel.ConnectorManager.Adicionar(t2, Norte, Raio25));
+            pc0.ConnectTo(te2.MEPModel.ConnectorManager.Adicionar(t2, Leste, Raio25));
+            pa1.ConnectTo(Peca(doc, "Chuveiro", BuiltInCategory.OST_PlumbingFixtures, a).MEPModel.ConnectorManager.Adicionar(a, Sul, Raio25));
+            pb1.ConnectTo(Peca(doc, "Lavatorio 1", BuiltInCategory.OST_PlumbingFixtures, b).MEPModel.ConnectorManager.Adicionar(b, Sul, Raio25));
+            pc1.ConnectTo(Peca(doc, "Lavatorio 2", BuiltInCategory.OST_PlumbingFixtures, c).MEPModel.ConnectorManager.Adicionar(c, Oeste, Raio25));
+
+            var analyzer = new NetworkAnalyzer(doc);
+            analyzer.AnalyzeNetwork(50);
+
+            Assert.Equal(10, analyzer.AllNodes.Count);
+            Assert.Single(analyzer.AllNodes, n => n.Parent == null);
+            Assert.Equal("Te 1", analyzer.RootNode.ElementName); // o lado da alimentação
+            Assert.Equal(0.5, analyzer.RootNode.AccumulatedFlow, 6);
+            var r = new HydraulicEngine(doc, analyzer.RootNode, analyzer.AllNodes).Calculate(HydraulicMethod.HazenWilliams, 15.0);
+            Assert.Equal(10, r.Segments.Count);
+            Assert.Equal(0.3, r.Segments.Single(x => x.Node.ElementName == "Trecho").FlowRate, 6);
+        }
+
+        [Fact]
         public void Aparelho_customizado_das_preferencias_vale_antes_da_tabela()
         {
             var prefs = new HydraulicPreferences();

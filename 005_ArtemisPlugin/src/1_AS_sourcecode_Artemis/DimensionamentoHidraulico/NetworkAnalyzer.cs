@@ -544,6 +544,7 @@ namespace DimensionamentoHidraulico
                 }
             }
 
+            _LinkJunctions(nodeMap);
             _allNodes = nodeMap.Values.ToList();
 
             _rootNode = _allNodes
@@ -560,6 +561,97 @@ namespace DimensionamentoHidraulico
             {
                 _rootNode.IsSource = true;
             }
+        }
+
+        /// <summary>
+        /// Liga as juncoes que ficaram sem pai: cada ramal para na primeira juncao, entao os trechos
+        /// entre juncoes sao percorridos aqui, a partir de cada juncao sem pai, ate um no ja existente
+        /// ou a proxima juncao (que passa a ser o pai). Nao liga o que fecharia um ciclo. As juncoes que
+        /// levam a uma ponta livre que nao e aparelho (a alimentacao) vao por ultimo: ficam como raiz.
+        /// </summary>
+        private void _LinkJunctions(Dictionary<ElementId, NetworkNode> nodeMap)
+        {
+            var sources = new HashSet<ElementId>(_endpoints.Where(ep => ep.Category != "Fixture").Select(ep => ep.ElementId));
+            bool linked = true;
+            while (linked)
+            {
+                linked = false;
+                var junctions = nodeMap.Values.Where(n => n.Parent == null && n.Children.Count > 0)
+                    .OrderBy(n => _SubtreeContains(n, sources) ? 1 : 0).ToList();
+                foreach (var junction in junctions)
+                {
+                    var elem = _doc.GetElement(junction.ElementId);
+                    if (elem == null) continue;
+
+                    foreach (var conn in _GetConnectors(elem).Where(c => c.IsConnected))
+                    {
+                        Connector incoming;
+                        Element current = _GetConnectedElement(conn, out incoming);
+                        if (current == null || !_networkElementIds.Contains(current.Id)) continue;
+                        if (nodeMap.TryGetValue(current.Id, out var known) && known.Parent == junction) continue;
+
+                        var chain = new List<NetworkNode>();
+                        var seen = new HashSet<ElementId> { junction.ElementId };
+                        NetworkNode target = null;
+                        while (current != null && seen.Add(current.Id))
+                        {
+                            if (nodeMap.TryGetValue(current.Id, out target)) break;
+                            var connected = _GetConnectors(current).Where(c => c.IsConnected).ToList();
+                            if (connected.Count >= 3)
+                            {
+                                target = _CreateNodeFromElement(current);
+                                break;
+                            }
+                            chain.Add(_CreateNodeFromElement(current));
+
+                            Element next = null;
+                            Connector nextIncoming = null;
+                            foreach (var c in connected)
+                            {
+                                if (incoming != null && c.Id == incoming.Id) continue;
+                                Connector rc;
+                                var e = _GetConnectedElement(c, out rc);
+                                if (e != null && _networkElementIds.Contains(e.Id)) { next = e; nextIncoming = rc; break; }
+                            }
+                            current = next;
+                            incoming = nextIncoming;
+                        }
+
+                        if (target == null) continue;
+                        bool cycle = false;
+                        for (var a = target; a != null; a = a.Parent)
+                            if (a == junction) { cycle = true; break; }
+                        if (cycle) continue;
+
+                        nodeMap[target.ElementId] = target;
+                        NetworkNode child = junction;
+                        foreach (var node in chain.Append(target))
+                        {
+                            nodeMap[node.ElementId] = node;
+                            child.Parent = node;
+                            node.Children.Add(child);
+                            child = node;
+                        }
+                        linked = true;
+                        break;
+                    }
+                    if (linked) break;
+                }
+            }
+        }
+
+        private static bool _SubtreeContains(NetworkNode node, HashSet<ElementId> ids)
+        {
+            var stack = new Stack<NetworkNode>(new[] { node });
+            var visited = new HashSet<NetworkNode>();
+            while (stack.Count > 0)
+            {
+                var n = stack.Pop();
+                if (!visited.Add(n)) continue;
+                if (ids.Contains(n.ElementId)) return true;
+                foreach (var c in n.Children) stack.Push(c);
+            }
+            return false;
         }
 
         /// <summary>
