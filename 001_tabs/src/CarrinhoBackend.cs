@@ -328,7 +328,44 @@ namespace ComprasDoMeuJeito
                                       Window ownerWindow,
                                       TextBlock lblStatus)
         {
-            Document doc = app.ActiveUIDocument.Document;
+            // A janela só repassa: a coleta e os relatórios ficam em GerarRelatorios; aqui, diálogos e abrir os arquivos.
+            List<string> arquivos = GerarRelatorios(app.ActiveUIDocument.Document, nodesAtivos, cats, exportarHtml, exportarExcel, totalGeral, margemStr,
+                pendentes => _PerguntarMapeamento(pendentes, ownerWindow),
+                aviso => MessageBox.Show(aviso, "Artemis", MessageBoxButton.OK, MessageBoxImage.Information),
+                texto => ownerWindow?.Dispatcher.Invoke(() => { if (lblStatus != null) lblStatus.Text = texto; }));
+
+            foreach (string arquivo in arquivos)
+                Process.Start(new ProcessStartInfo(arquivo) { UseShellExecute = true });
+        }
+
+        // Abre o Mapeamento para as chaves novas; null = o usuário cancelou
+        private static List<SugestaoNome> _PerguntarMapeamento(List<SugestaoNome> pendentes, Window ownerWindow)
+        {
+            List<SugestaoNome> resultados = new List<SugestaoNome>();
+            ownerWindow?.Dispatcher.Invoke(() =>
+            {
+                var mw = new MapeamentoWindow(pendentes)
+                {
+                    Owner = ownerWindow
+                };
+                resultados = mw.ShowDialog() == true ? mw.Resultados : null;
+            });
+            return resultados;
+        }
+
+        // Coleta os elementos das faixas ativas, nomeia pelo dicionário e grava HTML/XLS no %TEMP%.
+        // Devolve os arquivos gravados (vazio quando não há elementos ou o mapeamento foi cancelado).
+        public static List<string> GerarRelatorios(Document doc,
+                                      List<NivelNode> nodesAtivos,
+                                      BuiltInCategory[] cats,
+                                      bool exportarHtml, bool exportarExcel,
+                                      bool totalGeral,
+                                      string margemStr,
+                                      Func<List<SugestaoNome>, List<SugestaoNome>> mapear,
+                                      Action<string> avisar,
+                                      Action<string> status)
+        {
+            var arquivos = new List<string>();
             
             double margemSeguranca = 0.10;
             if (double.TryParse(margemStr, out double m)) margemSeguranca = m / 100.0;
@@ -513,39 +550,25 @@ namespace ComprasDoMeuJeito
 
             if (elementosValidos.Count == 0)
             {
-                MessageBox.Show("Nenhum elemento válido encontrado nas faixas marcadas (ou todos foram excluídos).", "Artemis", MessageBoxButton.OK, MessageBoxImage.Information);
-                ownerWindow?.Dispatcher.Invoke(() => { if (lblStatus != null) lblStatus.Text = ""; });
-                return;
+                avisar("Nenhum elemento válido encontrado nas faixas marcadas (ou todos foram excluídos).");
+                status("");
+                return arquivos;
             }
 
             // Prompt de mapeamento caso existam NOVOS PADROES sem nome
             if (novosMapeamentos.Count > 0)
             {
-                bool cancelou = false;
-                ownerWindow?.Dispatcher.Invoke(() =>
+                List<SugestaoNome> resultados = mapear(novosMapeamentos.Values.OrderBy(x => x.ChaveOriginal).ToList());
+                if (resultados == null)
                 {
-                    var mw = new MapeamentoWindow(novosMapeamentos.Values.OrderBy(x => x.ChaveOriginal).ToList())
-                    {
-                        Owner = ownerWindow
-                    };
-                    
-                    bool? result = mw.ShowDialog();
-                    if (result == true)
-                    {
-                        foreach (var res in mw.Resultados)
-                        {
-                            dicionarioApp[res.ChaveOriginal] = res.NomeEscolhido;
-                        }
-                        NomenclaturaManager.SalvarDicionario(dicionarioApp);
-                    }
-                    else cancelou = true;
-                });
-
-                if (cancelou) 
-                {
-                    ownerWindow?.Dispatcher.Invoke(() => { if (lblStatus != null) lblStatus.Text = "Cancelado."; });
-                    return;
+                    status("Cancelado.");
+                    return arquivos;
                 }
+                foreach (var res in resultados)
+                {
+                    dicionarioApp[res.ChaveOriginal] = res.NomeEscolhido;
+                }
+                NomenclaturaManager.SalvarDicionario(dicionarioApp);
             }
 
             List<_Item> itensPorPavimento = new List<_Item>();
@@ -599,17 +622,18 @@ namespace ComprasDoMeuJeito
             {
                 string file = Path.Combine(tempPath, $"Artemis_Carrinho_{stamp}.html");
                 GerarHtml(file, docTitle, porPavimento, margemSeguranca, totalGeral);
-                Process.Start(new ProcessStartInfo(file) { UseShellExecute = true });
+                arquivos.Add(file);
             }
 
             if (exportarExcel)
             {
                 string filex = Path.Combine(tempPath, $"Artemis_Carrinho_{stamp}.xls");
                 GerarXmlExcel(filex, docTitle, porPavimento);
-                Process.Start(new ProcessStartInfo(filex) { UseShellExecute = true });
+                arquivos.Add(filex);
             }
 
-            ownerWindow?.Dispatcher.Invoke(() => { if (lblStatus != null) lblStatus.Text = "Relatorios gerados!"; });
+            status("Relatorios gerados!");
+            return arquivos;
         }
 
         // FUNÇÃO AUXILIAR PARA EXTRAIR METADADOS PADRÃO (DESCRICAO -> FAMÍLIA-TIPO)
@@ -839,7 +863,7 @@ namespace ComprasDoMeuJeito
                         .Select(g =>
                         {
                             double qtdBruto = g.Sum(x => x.Quantidade);
-                            double qtdCompra = qtdBruto * (1.0 + margem);
+                            double qtdCompra = Math.Round(qtdBruto * (1.0 + margem), 6); // tira o resíduo binário (10 un x 1,10 = 11,000000000000002) antes de arredondar para cima
                             int barras = 0;
                             if (g.Key.Unidade == "m")
                             {

@@ -6,7 +6,7 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using Artemis.FrontEnd.Shared;
 
-namespace Artemis.FrontEnd.CriarCarrinhoFE
+namespace Artemis.FrontEnd.Shared
 {
     /// <summary>Helpers pra construir diálogos no mesmo padrão visual do app:
     /// chrome arredondado, header com ícone, rodapé com botões, tokens do app.</summary>

@@ -28,6 +28,8 @@ namespace Autodesk.Revit.DB
         public Parameter LookupParameter(string nome) => _parametros.FirstOrDefault(p => p.Definition.Name == nome);
         public IList<Parameter> GetParameters(string nome) => _parametros.Where(p => p.Definition.Name == nome).ToList();
         public Parameter get_Parameter(BuiltInParameter parametro) => _parametros.FirstOrDefault(p => p.Definition.BuiltInParameter == parametro);
+        /// <summary>Caixa envolvente; um elemento sem geometria não tem caixa (null), como no Revit.</summary>
+        public virtual BoundingBoxXYZ get_BoundingBox(View view) => null;
 
         /// <summary>Acrescenta (ou devolve) um parâmetro; é assim que o modelo de teste e as criações povoam os elementos.</summary>
         public Parameter AdicionarParametro(string nome, StorageType tipo, BuiltInParameter bip = BuiltInParameter.INVALID)

@@ -51,7 +51,9 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
-        public UIApplication(Application application) { Application = application; }
+        public UIApplication(Application application) { Application = application; Atual = this; }
+        /// <summary>A aplicação em uso (a última criada): a que o ExternalEvent passa ao seu handler.</summary>
+        internal static UIApplication Atual { get; private set; }
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
     }
@@ -60,6 +62,8 @@ namespace Autodesk.Revit.UI
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public void ShowElements(Element element) { }
     }
 
     public class ExternalCommandData
@@ -69,6 +73,12 @@ namespace Autodesk.Revit.UI
 
     public class TaskDialog
     {
+        public TaskDialog(string title) { Title = title; }
+        public string Title { get; }
+        public bool TitleAutoPrefix { get; set; }
+        public string MainContent { get; set; }
+        public TaskDialogResult Show() => Show(Title, MainContent);
+
         /// <summary>Sem interface aqui: escreve título e texto no console.</summary>
         public static TaskDialogResult Show(string title, string mainInstruction)
         {

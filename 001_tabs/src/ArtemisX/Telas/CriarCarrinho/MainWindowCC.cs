@@ -129,10 +129,10 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                 <StackPanel>
                     <Border Name='navLogo' Padding='0,12,0,20' Cursor='Hand' ClipToBounds='False'>
                         <Grid Name='sidebarLogoGrid' HorizontalAlignment='Center'>
-                            <Image Source='W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png'
+                            <Image Source='pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png'
                                    Width='60' Height='60' Opacity='1.0'/>
                             <Image Name='sidebarLogoGlow'
-                                   Source='W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png'
+                                   Source='pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png'
                                    Width='60' Height='60'>
                                 <Image.Effect>
                                     <DropShadowEffect Color='#00D9FF' ShadowDepth='0' BlurRadius='15' Opacity='1'/>

@@ -49,7 +49,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             _handler = handler;
             _exEvent = exEvent;
             _cats = cats;
-            var root = DlgUI.MontarChrome(this, width: 1000, height: 600);
+            var root = DlgUI.MontarChrome(this, largura: 1000, altura: 600);
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // header
             root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // tabs / colunas
             root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // lista
@@ -264,7 +264,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             btnAuto.Margin = new Thickness(0, 0, 16, 0);
             rightStack.Children.Add(btnAuto);
 
-            var btnCancelar = DlgUI.BotaoAcao("Cancelar", DlgUI.TipoBotao.Outline, out var btnCancelarInner, width: 84);
+            var btnCancelar = DlgUI.BotaoAcao("Cancelar", DlgUI.TipoBotao.Outline, out var btnCancelarInner, minLargura: 84);
             btnCancelar.Margin = new Thickness(0, 0, 8, 0);
             rightStack.Children.Add(btnCancelar);
             var btnSalvar = DlgUI.BotaoAcao("Salvar Alteracoes", DlgUI.TipoBotao.Verde, out var btnSalvarInner, glifo: 59643);

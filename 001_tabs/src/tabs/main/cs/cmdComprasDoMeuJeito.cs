@@ -13,10 +13,8 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.UI;
-using Autodesk.Revit.UI.Selection;
 using Artemis.Acesso;
 
-using Artemis.Core.DataStructures;
 using RevitElement = Autodesk.Revit.DB.Element;
 
 namespace ComprasDoMeuJeito

@@ -1,4 +1,3 @@
-using Artemis.Core.DataStructures;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;

@@ -156,7 +156,7 @@ public class SplashPageCC
 
         // Carrega a logo PNG
         try {
-            var logoUri = new System.Uri(@"W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png");
+            var logoUri = new System.Uri("pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png");
             var logoImg = new BitmapImage(logoUri);
             
             // Imagem base
