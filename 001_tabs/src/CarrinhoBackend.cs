@@ -239,6 +239,8 @@ namespace ComprasDoMeuJeito
             string typ = parts.Length > 1 ? parts[1] : "";
             string ang = parts.Length > 2 ? parts[2] : "";
             string diam = parts.Length > 3 ? parts[3] : "";
+            // A chave sem ângulo perde a posição vazia ("Fam || Tipo || 50 mm"): a terceira parte é o diâmetro
+            if (parts.Length == 3 && ang != "45" && ang != "90" && !ang.Contains("INEXISTENTE")) { diam = ang; ang = ""; }
 
             string nomeBase = string.IsNullOrEmpty(typ) ? fam : $"{fam} - {typ}";
             string updated = nomeBase;
@@ -372,6 +374,7 @@ namespace ComprasDoMeuJeito
 
             var categoriasConfig = ParametrosManager.Carregar();
             var dicionarioApp = NomenclaturaManager.CarregarDicionario();
+            var statusDicionario = NomenclaturaManager.CarregarComStatus(); // "Listar" desmarcado no Dicionario = fora da lista
             var novosMapeamentos = new Dictionary<string, SugestaoNome>();
 
             var elementosValidos = new List<Tuple<Element, NivelNode, string, string>>(); // El, NivelNode, Chave, NomeFinal
@@ -514,6 +517,7 @@ namespace ComprasDoMeuJeito
                     }
 
                     string chaveCompilada = $"{prefixoError}{familyName} || {typeName} || {anguloStr} || {diam}".Replace(" ||  || ", " || ").TrimEnd('|', ' ');
+                    if (statusDicionario.TryGetValue(chaveCompilada, out var entradaDic) && !entradaDic.Incluir) continue;
 
                     // COLETOR DE NÃO-MAPEADOS
                     if (!dicionarioApp.ContainsKey(chaveCompilada))

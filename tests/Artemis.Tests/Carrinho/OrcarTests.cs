@@ -106,5 +106,57 @@ namespace Artemis.Tests.Carrinho
             Assert.Equal(new[] { "Tubo - PVC Soldavel - 50 mm", "m", F2(12), F2(13.2), "3" }, abas["TOTAL GERAL"][1]);
             Assert.Equal("3 barras", abas["TOTAL GERAL"][2][4]);
         }
+
+        [Fact]
+        public void Orcar_le_parametro_configurado_e_deixa_fora_o_desmarcado_o_nao_listar_e_o_fora_das_faixas()
+        {
+            var (doc, nodos, pvc) = Modelo();
+            var ppr = doc.Adicionar(new ElementType(doc) { Name = "PPR", FamilyName = "Tubo" });
+            var cobre = doc.Adicionar(new ElementType(doc) { Name = "Cobre", FamilyName = "Tubo" });
+            var naoListar = doc.Adicionar(new ElementType(doc) { Name = "Provisorio", FamilyName = "Tubo NAO LISTAR" });
+            ParametrosManager.Salvar(new Dictionary<string, string> { { "OST_PipeCurves", "Descricao Compra" } });
+            NomenclaturaManager.SalvarComStatus(new Dictionary<string, EntradaNomenclatura>
+            {
+                { "Tubo || Cobre || 50 mm", new EntradaNomenclatura { Nome = "Cobre 50", Incluir = false } },
+            });
+
+            Tubo(doc, pvc, 1, 3).AdicionarParametro("Descricao Compra", StorageType.String).Set("Tubo PVC 50");
+            Tubo(doc, ppr, 1, 2);                                                                          // sem o parâmetro
+            Tubo(doc, cobre, 1, 2).AdicionarParametro("Descricao Compra", StorageType.String).Set("Cobre"); // desmarcado no Dicionario
+            Tubo(doc, naoListar, 1, 2).AdicionarParametro("Descricao Compra", StorageType.String).Set("X");
+            Tubo(doc, pvc, 7, 2).AdicionarParametro("Descricao Compra", StorageType.String).Set("Fora");     // acima da última faixa
+            var perguntados = new List<SugestaoNome>();
+
+            List<string> arquivos = CarrinhoBackend.GerarRelatorios(doc, nodos, CATS, false, true, false, "0",
+                pendentes => { perguntados.AddRange(pendentes); pendentes.ForEach(p => p.NomeEscolhido = "PPR 50"); return pendentes; },
+                aviso => throw new Exception(aviso), s => { });
+
+            // Só o tubo sem o parâmetro vai para o Mapeamento, marcado com o parâmetro que falta
+            var pergunta = Assert.Single(perguntados);
+            Assert.Equal("[FALTA DESCRICAO COMPRA] Tubo || PPR || 50 mm", pergunta.ChaveOriginal);
+            Assert.Equal("[FALTA DESCRICAO COMPRA] Tubo - PPR - 50 mm", pergunta.Sugestoes.Single());
+            // O nome lido do parâmetro entra no dicionário sem perguntar
+            Assert.Equal("Tubo PVC 50", NomenclaturaManager.CarregarDicionario()["Tubo || PVC Soldavel || 50 mm"]);
+
+            var abas = LerPlanilhas(Assert.Single(arquivos));
+            Assert.Equal(new[] { "Terreo" }, abas.Keys.ToArray());
+            Assert.Equal(new[] { "Material / Peca", "PPR 50", "Tubo PVC 50", "TOTAL: Terreo" }, abas["Terreo"].Select(r => r[0]).ToArray());
+            Assert.Equal(F2(3), abas["Terreo"][2][2]);
+        }
+
+        [Fact]
+        public void Orcar_cancelado_no_mapeamento_nao_grava_relatorio()
+        {
+            var (doc, nodos, pvc) = Modelo();
+            Tubo(doc, pvc, 1, 3);
+            var status = new List<string>();
+
+            List<string> arquivos = CarrinhoBackend.GerarRelatorios(doc, nodos, CATS, true, true, true, "10",
+                pendentes => null, aviso => throw new Exception(aviso), status.Add);
+
+            Assert.Empty(arquivos);
+            Assert.Empty(Directory.GetFiles(_temp));
+            Assert.Equal("Cancelado.", status.Last());
+        }
     }
 }
