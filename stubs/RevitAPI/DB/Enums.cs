@@ -18,6 +18,8 @@ namespace Autodesk.Revit.DB
         OST_StructuralColumns = -2001330,
         OST_StructuralFraming = -2001320,
         OST_StructuralFoundation = -2001300,
+        OST_FabricationHangers = -2008193,
+        OST_FabricationPipework = -2008208,
     }
 
     public enum BuiltInParameter
@@ -27,16 +29,18 @@ namespace Autodesk.Revit.DB
         FAMILY_LEVEL_OFFSET_PARAM,
         FLOOR_ATTR_THICKNESS_PARAM,
         MATERIAL_ID_PARAM,
-        RBS_PIPE_DIAMETER_PARAM,
         RBS_PIPE_OUTER_DIAMETER,
         RBS_PIPING_SYSTEM_TYPE_PARAM,
         RBS_DUCT_SYSTEM_TYPE_PARAM,
         RBS_CURVE_WIDTH_PARAM,
         RBS_CURVE_HEIGHT_PARAM,
+        CURVE_ELEM_LENGTH = -1004005,
+        RBS_PIPE_DIAMETER_PARAM = -1140246,
+        RBS_CONDUIT_DIAMETER_PARAM = -1140120,
     }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors }
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, RealisticWithEdges, FlatColors }
     public enum TemporaryViewMode { TemporaryHideIsolate, RevealHiddenElements, WorksharingDisplay }
     public enum SetComparisonResult { LeftEmpty, RightEmpty, BothEmpty, Disjoint, Overlap, Subset, Superset, Equal }
     public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }

@@ -51,7 +51,9 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
-        public UIApplication(Application application) { Application = application; }
+        public UIApplication(Application application) { Application = application; Atual = this; }
+        /// <summary>A aplicação em uso (a última criada): a que o ExternalEvent passa ao seu handler.</summary>
+        internal static UIApplication Atual { get; private set; }
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
     }
@@ -63,6 +65,7 @@ namespace Autodesk.Revit.UI
         public Selection.Selection Selection { get; } = new Selection.Selection();
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
         public void ShowElements(ElementId id) { }
+        public void ShowElements(Element element) { }
     }
 
     public class ExternalCommandData
