@@ -20,6 +20,8 @@ namespace Autodesk.Revit.DB
         OST_StructuralFoundation = -2001300,
         OST_FlexPipeCurves = -2008050,
         OST_MechanicalEquipment = -2001140,
+        OST_FabricationHangers = -2008193,
+        OST_FabricationPipework = -2008208,
     }
 
     public enum BuiltInParameter
@@ -29,7 +31,6 @@ namespace Autodesk.Revit.DB
         FAMILY_LEVEL_OFFSET_PARAM,
         FLOOR_ATTR_THICKNESS_PARAM,
         MATERIAL_ID_PARAM,
-        RBS_PIPE_DIAMETER_PARAM,
         RBS_PIPE_OUTER_DIAMETER,
         RBS_PIPING_SYSTEM_TYPE_PARAM,
         RBS_DUCT_SYSTEM_TYPE_PARAM,
@@ -37,14 +38,16 @@ namespace Autodesk.Revit.DB
         RBS_CURVE_HEIGHT_PARAM,
         ALL_MODEL_TYPE_NAME,
         ALL_MODEL_TYPE_MARK,
-        CURVE_ELEM_LENGTH,
         RBS_CURVE_DIAMETER_PARAM,
         RBS_SYSTEM_CLASSIFICATION_PARAM,
         RBS_SYSTEM_MATERIAL_PARAM,
+        CURVE_ELEM_LENGTH = -1004005,
+        RBS_PIPE_DIAMETER_PARAM = -1140246,
+        RBS_CONDUIT_DIAMETER_PARAM = -1140120,
     }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
-    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors }
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, RealisticWithEdges, FlatColors }
     public enum TemporaryViewMode { TemporaryHideIsolate, RevealHiddenElements, WorksharingDisplay }
     public enum SetComparisonResult { LeftEmpty, RightEmpty, BothEmpty, Disjoint, Overlap, Subset, Superset, Equal }
     public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }
