@@ -103,9 +103,9 @@ namespace Artemis.FrontEnd.DetalharVistasFE
                 <StackPanel>
                     <Border Name='navLogo' Padding='0,12,0,20' Cursor='Hand'>
                         <Grid Name='logoGrid' HorizontalAlignment='Center'>
-                            <Image Source='W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png'
+                            <Image Source='pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png'
                                    Width='60' Height='60' Opacity='1.0'/>
-                            <Image Source='W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png'
+                            <Image Source='pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png'
                                    Width='60' Height='60' Name='logoGlow'>
                                 <Image.Effect>
                                     <DropShadowEffect Color='#00D9FF' ShadowDepth='0' BlurRadius='15' Opacity='1'/>

@@ -1,8 +1,8 @@
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Artemis.Core;
 using Artemis.FrontEnd;
+using MainWindow = Artemis.FrontEnd.DetalharVistasFE.PreferenciasViewer;
 
 namespace Preferencias_Detalhamento
 {

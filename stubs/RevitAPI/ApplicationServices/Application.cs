@@ -8,5 +8,16 @@ namespace Autodesk.Revit.ApplicationServices
 
     public class Application : ControlledApplication
     {
+        /// <summary>Documentos gravados com SaveAs, pelo caminho completo: o que OpenDocumentFile abre.</summary>
+        internal static readonly System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.Document> Gravados =
+            new System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.Document>(System.StringComparer.OrdinalIgnoreCase);
+
+        public string DefaultProjectTemplate { get; set; } = "";
+
+        public Autodesk.Revit.DB.Document OpenDocumentFile(Autodesk.Revit.DB.ModelPath caminho, Autodesk.Revit.DB.OpenOptions opcoes) =>
+            Gravados.TryGetValue(System.IO.Path.GetFullPath(caminho.Caminho), out var doc) ? doc : null;
+
+        public Autodesk.Revit.DB.Document NewProjectDocument(string template) =>
+            System.IO.File.Exists(template) ? new Autodesk.Revit.DB.Document("Projeto") { Application = this } : null;
     }
 }

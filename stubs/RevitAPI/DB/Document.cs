@@ -46,5 +46,44 @@ namespace Autodesk.Revit.DB
         }
 
         public void Regenerate() { }
+
+        public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = new Autodesk.Revit.ApplicationServices.Application();
+
+        /// <summary>Carrega a família de um .rfa existente: uma Family com o nome do arquivo (o editor de famílias não é refeito).</summary>
+        public bool LoadFamily(string caminho, IFamilyLoadOptions opcoes, out Family familia)
+        {
+            familia = null;
+            if (!System.IO.File.Exists(caminho)) return false;
+            string nome = System.IO.Path.GetFileNameWithoutExtension(caminho);
+            var existente = Elementos.OfType<Family>().FirstOrDefault(f => f.Name == nome);
+            if (existente != null)
+            {
+                if (opcoes == null || !opcoes.OnFamilyFound(false, out _)) return false;
+                familia = existente;
+                return true;
+            }
+            familia = Adicionar(new Family(this) { Name = nome });
+            return true;
+        }
+
+        /// <summary>Abre a família para edição: um documento de família vazio (o editor não é refeito).</summary>
+        public Document EditFamily(Family familia) => new Document(familia.Name) { IsFamilyDocument = true, Application = Application };
+
+        public FamilyManager FamilyManager { get; } = new FamilyManager();
+
+        /// <summary>Grava: o documento passa a responder por esse caminho em Application.OpenDocumentFile.</summary>
+        public void SaveAs(string caminho, SaveAsOptions opcoes)
+        {
+            if (System.IO.File.Exists(caminho) && (opcoes == null || !opcoes.OverwriteExistingFile))
+                throw new System.InvalidOperationException("O arquivo já existe: " + caminho);
+            System.IO.File.WriteAllText(caminho, Title);
+            PathName = caminho;
+            Autodesk.Revit.ApplicationServices.Application.Gravados[System.IO.Path.GetFullPath(caminho)] = this;
+        }
+
+        public bool Close(bool salvar) => true;
+
+        /// <summary>Exportação de imagens não é refeita: não gera arquivo.</summary>
+        public void ExportImage(ImageExportOptions opcoes) { }
     }
 }

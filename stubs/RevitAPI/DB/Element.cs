@@ -30,6 +30,8 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parametro) => _parametros.FirstOrDefault(p => p.Definition.BuiltInParameter == parametro);
 
         /// <summary>Acrescenta (ou devolve) um parâmetro; é assim que o modelo de teste e as criações povoam os elementos.</summary>
+        internal Element Clonar() => (Element)MemberwiseClone();
+
         public Parameter AdicionarParametro(string nome, StorageType tipo, BuiltInParameter bip = BuiltInParameter.INVALID)
         {
             var p = bip != BuiltInParameter.INVALID ? get_Parameter(bip) : LookupParameter(nome);
@@ -57,7 +59,10 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
+        public CategoryType CategoryType => BuiltInCategory.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model;
     }
+
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 

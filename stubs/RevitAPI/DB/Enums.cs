@@ -9,10 +9,16 @@ namespace Autodesk.Revit.DB
         OST_PipeAccessory = -2008055,
         OST_PlumbingFixtures = -2001160,
         OST_Levels = -2000240,
+        OST_PipeTags = -2008206,
+        OST_MultiCategoryTags = -2008208,
+        OST_PipingSystem = -2008043,
+        OST_PlumbingEquipment = -2001350,
+        OST_MechanicalEquipment = -2001140,
     }
 
     public enum BuiltInParameter
     {
         INVALID = -1,
+        SYMBOL_NAME_PARAM = -1002002,
     }
 }

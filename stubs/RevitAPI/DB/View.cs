@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         public View(Document document) : base(document) { }
         public bool IsTemplate { get; set; }
+        public bool CanBePrinted { get; set; } = true;
     }
 }

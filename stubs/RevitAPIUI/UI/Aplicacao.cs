@@ -75,9 +75,14 @@ namespace Autodesk.Revit.UI
             Console.WriteLine("[" + title + "] " + mainInstruction);
             return TaskDialogResult.Close;
         }
+
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) => Show(title, mainInstruction);
     }
 
     public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close }
+
+    [Flags]
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
 
     public enum UITheme { Light, Dark }
 

@@ -10,7 +10,7 @@ namespace Artemis.FrontEnd.Detalhamento
     internal static class SchematicBuilder
     {
         private const string LOGO =
-            @"W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\" +
+            "pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/" +
             "IconLightBlue" +
             ".png";
 

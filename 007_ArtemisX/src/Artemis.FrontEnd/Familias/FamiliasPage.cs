@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Interop;
 using System.Windows.Media;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Structure;
 using Artemis.FrontEnd.Familias.TagColuna;
 using Artemis.FrontEnd.Familias.TagTubo;
 using Artemis.FrontEnd.Familias.TagPeca;

@@ -1,7 +1,5 @@
-using Artemis.Core;
 using Artemis.FrontEnd.Familias.TagPeca;
 using Artemis.FrontEnd.Shared;
-using Artemis.FrontEnd.Shared.DescriptionWidget;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using System;

@@ -145,6 +145,10 @@ namespace Artemis.FrontEnd.Shared
         // Cor da marca sempre roxa — quando precisa de cor de marca fixa independente do tema.
         public static Brush RoxoMarcaBrush => _Brush(RoxoMarcaHex);
 
+        /// <summary>Lê o XAML de um realce de sintaxe trocando as cores do tema escuro pelas do claro.</summary>
+        public static object AplicarSintaxeXaml(string xml) =>
+            System.Windows.Markup.XamlReader.Parse(xml.Replace("#B0BEC5", TextoTituloHex).Replace("#C7D2FE", BotaoPrimarioHex));
+
         // ---- helpers de leitura ----
 
         private static void _LerDoDisco()

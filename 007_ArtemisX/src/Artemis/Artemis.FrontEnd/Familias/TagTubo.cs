@@ -9,7 +9,6 @@ using System.Windows.Markup;
 using System.Windows.Media;
 using System.Xml;
 using Autodesk.Revit.DB;
-using Artemis.Acesso.Revit.Bideq;
 using Artemis.FrontEnd.Shared;
 using Artemis.FrontEnd.Familias.Actions;
 

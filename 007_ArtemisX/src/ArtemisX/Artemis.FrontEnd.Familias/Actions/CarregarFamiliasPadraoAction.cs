@@ -27,7 +27,7 @@ public static class CarregarFamiliasPadraoAction
     /// <summary>
     /// Pasta padrao de origem das familias.
     /// </summary>
-    private const string _pastaPadrao = @"W:\Meu Drive\Artemis\Artemis\Families";
+    internal static string _pastaPadrao = @"W:\Meu Drive\Artemis\Artemis\Families";
 
     /// <summary>
     /// Lista de familias padrao gerenciadas pela extensao. Cada entrada

@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shell;
 using System.Xml;
-using Artemis.Core;
 using Artemis.FrontEnd.Familias.TagPeca;
 using Artemis.FrontEnd.Shared;
 using Autodesk.Revit.DB;

@@ -1,0 +1,24 @@
+// Stand-in do RevitAPI: cópia de elementos entre documentos (cada elemento vira uma cópia no destino, com id novo).
+using System.Collections.Generic;
+
+namespace Autodesk.Revit.DB
+{
+    public class CopyPasteOptions
+    {
+    }
+
+    public static class ElementTransformUtils
+    {
+        public static ICollection<ElementId> CopyElements(Document origem, ICollection<ElementId> ids, Document destino,
+                                                          Transform transformacao, CopyPasteOptions opcoes)
+        {
+            var novos = new List<ElementId>();
+            foreach (var id in ids)
+            {
+                var e = origem.GetElement(id);
+                if (e != null) novos.Add(destino.Adicionar(e.Clonar()).Id);
+            }
+            return novos;
+        }
+    }
+}
