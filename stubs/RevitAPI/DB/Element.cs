@@ -59,6 +59,8 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
+        public Color LineColor { get; set; }
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType tipo) => null;
         public CategoryType CategoryType => BuiltInCategory.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model;
     }
 

@@ -14,11 +14,19 @@ namespace Autodesk.Revit.DB
         OST_PipingSystem = -2008043,
         OST_PlumbingEquipment = -2001350,
         OST_MechanicalEquipment = -2001140,
+        OST_Dimensions = -2000260,
     }
 
     public enum BuiltInParameter
     {
         INVALID = -1,
         SYMBOL_NAME_PARAM = -1002002,
+        ALL_MODEL_TYPE_NAME = -1002052,
+        TEXT_SIZE = -1001000,
+        TEXT_FONT = -1001001,
+        TEXT_STYLE_BOLD = -1001002,
+        TEXT_STYLE_ITALIC = -1001003,
+        LINE_PEN = -1001004,
+        DIM_LEADER_ARROWHEAD = -1001005,
     }
 }

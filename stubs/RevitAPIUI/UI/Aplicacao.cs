@@ -77,6 +77,12 @@ namespace Autodesk.Revit.UI
         }
 
         public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) => Show(title, mainInstruction);
+
+        public TaskDialog(string title) { Title = title; }
+        public string Title { get; }
+        public bool TitleAutoPrefix { get; set; } = true;
+        public string MainContent { get; set; }
+        public TaskDialogResult Show() => Show(Title, MainContent);
     }
 
     public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close }

@@ -11,6 +11,7 @@ using System.Xml;
 using Autodesk.Revit.DB;
 using Artemis.FrontEnd.Shared;
 using Artemis.FrontEnd.Familias.Actions;
+using Color = System.Windows.Media.Color;
 
 namespace Artemis.FrontEnd.Familias.TagTubo
 {
@@ -660,7 +661,7 @@ namespace Artemis.FrontEnd.Familias.TagTubo
                 {
                     if (f.PrimeiroSimboloId == null || f.PrimeiroSimboloId == ElementId.InvalidElementId) continue;
                     var sym = _doc.GetElement(f.PrimeiroSimboloId) as FamilySymbol;
-                    if (sym?.Category?.Id?.IntegerValue != (int)BuiltInCategory.OST_PipeTags) continue;
+                    if (sym?.Category?.Id?.ValorId() != (int)BuiltInCategory.OST_PipeTags) continue;
                     v.LstFam.Items.Add(f.Nome);
                 }
             }
@@ -679,7 +680,7 @@ namespace Artemis.FrontEnd.Familias.TagTubo
                 {
                     if (f.PrimeiroSimboloId == null || f.PrimeiroSimboloId == ElementId.InvalidElementId) continue;
                     var sym = _doc.GetElement(f.PrimeiroSimboloId) as FamilySymbol;
-                    if (sym?.Category?.Id?.IntegerValue != (int)CATEGORIA_FILTRO) continue;
+                    if (sym?.Category?.Id?.ValorId() != (int)CATEGORIA_FILTRO) continue;
                     v.LstFam.Items.Add(f.Nome);
                 }
                 if (!string.IsNullOrEmpty(selNome))

@@ -436,8 +436,8 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
             {
                 cmbTagTipo.Items.Clear();
                 var fam = _familias.FirstOrDefault(f => f.Nome == nomeFamilia);
-                if (fam is { TiposTag.Count: > 0 })
-                    foreach (var t in fam.TiposTag) cmbTagTipo.Items.Add(t.Nome);
+                if (fam is { Tipos.Count: > 0 })
+                    foreach (var t in fam.Tipos) cmbTagTipo.Items.Add(t);
                 else
                     cmbTagTipo.Items.Add(nomeFamilia);
             };

@@ -1,0 +1,12 @@
+// Stand-in do RevitAPI: cor RGB.
+namespace Autodesk.Revit.DB
+{
+    public class Color
+    {
+        public Color(byte red, byte green, byte blue) { Red = red; Green = green; Blue = blue; }
+        public byte Red { get; }
+        public byte Green { get; }
+        public byte Blue { get; }
+        public bool IsValid => true;
+    }
+}

@@ -1,0 +1,20 @@
+// Stand-in do RevitAPI: unidades. Unidade interna de comprimento = pé; conversão real para as unidades pedidas.
+namespace Autodesk.Revit.DB
+{
+    public class ForgeTypeId
+    {
+        public ForgeTypeId(string typeId) { TypeId = typeId; }
+        public string TypeId { get; }
+    }
+
+    public static class UnitTypeId
+    {
+        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters");
+    }
+
+    public static class UnitUtils
+    {
+        public static double ConvertFromInternalUnits(double valor, ForgeTypeId unidade) =>
+            unidade == UnitTypeId.Millimeters ? valor * 304.8 : valor;
+    }
+}
