@@ -11,10 +11,8 @@ namespace Autodesk.Revit.DB
         OST_Levels = -2000240,
         OST_PipeTags = -2008206,
         OST_MultiCategoryTags = -2008208,
-        OST_PipingSystem = -2008043,
         OST_PlumbingEquipment = -2001350,
         OST_MechanicalEquipment = -2001140,
-        OST_Dimensions = -2000260,
     }
 
     public enum BuiltInParameter

@@ -9,7 +9,6 @@ namespace Autodesk.Revit.DB
         internal readonly List<ElementId> _simbolos = new List<ElementId>();
         public Family(Document document) : base(document) { }
         public ISet<ElementId> GetFamilySymbolIds() => new SortedSet<ElementId>(_simbolos);
-        public Category FamilyCategory { get; set; }
         public bool IsEditable { get; set; } = true;
 
         /// <summary>Põe um tipo na família (é assim que o modelo de teste monta famílias com tipos).</summary>
@@ -26,7 +25,5 @@ namespace Autodesk.Revit.DB
     {
         public FamilySymbol(Document document) : base(document) { }
         public Family Family { get; internal set; }
-        public bool IsActive { get; private set; }
-        public void Activate() { IsActive = true; }
     }
 }

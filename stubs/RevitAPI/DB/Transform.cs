@@ -4,6 +4,5 @@ namespace Autodesk.Revit.DB
     public class Transform
     {
         public static Transform Identity => new Transform();
-        public bool IsIdentity => true;
     }
 }

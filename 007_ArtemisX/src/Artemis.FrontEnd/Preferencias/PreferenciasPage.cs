@@ -36,8 +36,7 @@ namespace Artemis.FrontEnd.Preferencias
             _root.Children.Add(LayoutHelper.MakeSectionLabel("Nomes das vistas"));
             foreach (var n in NOMES)
             {
-                var oculto = new TextBox { Text = ArtemisConfig.GetRaw(n[0], ""), Visibility = Visibility.Collapsed };
-                if (oculto.Text == "") oculto.Text = _PadraoArtemisConfig(n[0]);
+                var oculto = new TextBox { Text = _ValorAtual(n[0]), Visibility = Visibility.Collapsed };
                 var chips = new NomeChipsCtrl(n[0], oculto) { Tokens = NomeChipsCtrl.ParsearPadrao(oculto.Text) };
                 _Linha(n[1], chips.Construir());
                 _root.Children.Add(oculto);
@@ -47,13 +46,14 @@ namespace Artemis.FrontEnd.Preferencias
             _root.Children.Add(LayoutHelper.MakeSectionLabel("Modelos de vista"));
             foreach (var m in MODELOS)
             {
-                var txt = new TextBox { Text = _PadraoArtemisConfig(m[0]), Padding = new Thickness(4, 2, 4, 2) };
+                var txt = new TextBox { Text = _ValorAtual(m[0]), Padding = new Thickness(4, 2, 4, 2) };
                 _Linha(m[1], txt);
                 _campos[m[0]] = txt;
             }
         }
 
-        private static string _PadraoArtemisConfig(string chave) => chave switch
+        // O valor que ArtemisConfig usa hoje (gravado ou o padrão dele).
+        private static string _ValorAtual(string chave) => chave switch
         {
             "nome_planta_hid" => ArtemisConfig.NomePlantaHid, "nome_planta_esg" => ArtemisConfig.NomePlantaEsg,
             "nome_depend_hid" => ArtemisConfig.NomeDependHid, "nome_depend_esg" => ArtemisConfig.NomeDependEsg,

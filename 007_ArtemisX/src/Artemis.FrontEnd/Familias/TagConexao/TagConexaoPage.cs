@@ -25,11 +25,10 @@ namespace Artemis.FrontEnd.Familias.TagConexao
 
         public TagConexaoPage(Document doc, Window window) : base(doc, window, "conexao", false) { }
 
-        /// <summary>Chaves do mapeamento: nomes dos sistemas de tubulação ou dos tipos de tubo do projeto.</summary>
-        public static List<string> ColetarChaves(Document doc, string modo) =>
+        /// <summary>Chaves do mapeamento (as que DetalharConexoes procura): tipos de sistema ou tipos de tubo do projeto.</summary>
+        private static List<string> _ColetarChaves(Document doc, string modo) =>
             new FilteredElementCollector(doc)
-                .OfCategory(modo == "familia" ? BuiltInCategory.OST_PipeCurves : BuiltInCategory.OST_PipingSystem)
-                .WhereElementIsElementType()
+                .OfClass(modo == "familia" ? typeof(Autodesk.Revit.DB.Plumbing.PipeType) : typeof(Autodesk.Revit.DB.Plumbing.PipingSystemType))
                 .Select(e => e.Name).Where(n => !string.IsNullOrEmpty(n)).Distinct().OrderBy(n => n).ToList();
 
         private void _Montar()
@@ -61,7 +60,7 @@ namespace Artemis.FrontEnd.Familias.TagConexao
             _stackMapeamento.Children.Clear();
             _linhas.Clear();
             var tipos = _familias.FirstOrDefault(f => f.Nome == FamiliaSelecionada)?.Tipos ?? new List<string>();
-            foreach (var chave in ColetarChaves(_doc, _cmbModo.SelectedItem as string))
+            foreach (var chave in _ColetarChaves(_doc, _cmbModo.SelectedItem as string))
             {
                 var linha = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
                 linha.Children.Add(new TextBlock { Text = chave, Width = 200, VerticalAlignment = VerticalAlignment.Center });
