@@ -54,7 +54,7 @@ namespace Artemis.FrontEnd.Familias
             DockPanel.SetDock(rotulo, Dock.Top);
             esquerda.Children.Add(rotulo);
             _lstFamilias = new ListBox { ItemsSource = _familias.Select(f => f.Nome).ToList() };
-            _lstFamilias.SelectionChanged += (s, e) => _PreencherTipos(null);
+            _lstFamilias.SelectionChanged += (s, e) => { _PreencherTipos(null); _FamiliaTrocada(); };
             esquerda.Children.Add(_lstFamilias);
             _root.Children.Add(esquerda);
 
@@ -84,7 +84,8 @@ namespace Artemis.FrontEnd.Familias
             else if (_cmbTipo.Items.Count > 0) _cmbTipo.SelectedIndex = 0;
         }
 
-        // Métodos / campos próprios da aba (padrão: nenhum)
+        // Campos próprios da aba (padrão: nenhum)
+        protected virtual void _FamiliaTrocada() { }
         public virtual void SalvarMetodos() { }
         public virtual void CarregarMetodos() { }
 

@@ -30,9 +30,11 @@ namespace Artemis.FrontEnd.Preferencias
 
         private readonly Dictionary<string, TextBox> _campos = new Dictionary<string, TextBox>();
         private readonly StackPanel _root = new StackPanel { Margin = new Thickness(16) };
+        private readonly ScrollViewer _scroll;
 
         public PreferenciasPage()
         {
+            _scroll = new ScrollViewer { Content = _root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
             _root.Children.Add(LayoutHelper.MakeSectionLabel("Nomes das vistas"));
             foreach (var n in NOMES)
             {
@@ -73,7 +75,7 @@ namespace Artemis.FrontEnd.Preferencias
             _root.Children.Add(linha);
         }
 
-        public UIElement GetContent() => new ScrollViewer { Content = _root, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
+        public UIElement GetContent() => _scroll;
 
         public Dictionary<string, string> ColetarValores() => _campos.ToDictionary(kv => kv.Key, kv => kv.Value.Text ?? "");
 

@@ -55,6 +55,14 @@ namespace Artemis.FrontEnd.Familias.TagConexao
             }
         }
 
+        // Os tipos oferecidos são os da família escolhida; a escolha de cada chave é mantida.
+        protected override void _FamiliaTrocada()
+        {
+            if (_cmbModo == null) return;
+            _RefreshMapeamento(_linhas.ToDictionary(kv => kv.Key, kv => kv.Value.tipo.SelectedItem as string ?? "")
+                .Concat(_linhas.ToDictionary(kv => "nom_" + kv.Key, kv => kv.Value.nome.Text)).ToDictionary(kv => kv.Key, kv => kv.Value));
+        }
+
         private void _RefreshMapeamento(Dictionary<string, string> salvos)
         {
             _stackMapeamento.Children.Clear();
