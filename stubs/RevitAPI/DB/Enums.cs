@@ -22,6 +22,9 @@ namespace Autodesk.Revit.DB
         OST_MechanicalEquipment = -2001140,
         OST_FabricationHangers = -2008193,
         OST_FabricationPipework = -2008208,
+        OST_PipeTags = -2008206,
+        OST_MultiCategoryTags = -2008209,
+        OST_PlumbingEquipment = -2001350,
     }
 
     public enum BuiltInParameter
@@ -36,7 +39,6 @@ namespace Autodesk.Revit.DB
         RBS_DUCT_SYSTEM_TYPE_PARAM,
         RBS_CURVE_WIDTH_PARAM,
         RBS_CURVE_HEIGHT_PARAM,
-        ALL_MODEL_TYPE_NAME,
         ALL_MODEL_TYPE_MARK,
         RBS_CURVE_DIAMETER_PARAM,
         RBS_SYSTEM_CLASSIFICATION_PARAM,
@@ -44,6 +46,14 @@ namespace Autodesk.Revit.DB
         CURVE_ELEM_LENGTH = -1004005,
         RBS_PIPE_DIAMETER_PARAM = -1140246,
         RBS_CONDUIT_DIAMETER_PARAM = -1140120,
+        SYMBOL_NAME_PARAM = -1002002,
+        ALL_MODEL_TYPE_NAME = -1002052,
+        TEXT_SIZE = -1001000,
+        TEXT_FONT = -1001001,
+        TEXT_STYLE_BOLD = -1001002,
+        TEXT_STYLE_ITALIC = -1001003,
+        LINE_PEN = -1001004,
+        DIM_LEADER_ARROWHEAD = -1001005,
     }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }

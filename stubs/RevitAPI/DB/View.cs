@@ -15,5 +15,6 @@ namespace Autodesk.Revit.DB
         public bool IsTemporaryHideIsolateActive() => _isolados != null;
         public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> ids) { _isolados = new System.Collections.Generic.List<ElementId>(ids); }
         public void DisableTemporaryViewMode(TemporaryViewMode modo) { _isolados = null; }
+        public bool CanBePrinted { get; set; } = true;
     }
 }
