@@ -128,7 +128,7 @@ namespace CriarPranchasEngine
                 lines.Add($"TEMPLATE|{tpl.Id}|{tpl.Name}|{tpl.SheetSizeName}");
                 foreach (var r in tpl.Regions)
                 {
-                    lines.Add($"REGION|{r.Id}|{r.Name}|{r.RegionType}|{r.XPercent}|{r.YPercent}|{r.WidthPercent}|{r.HeightPercent}");
+                    lines.Add(FormattableString.Invariant($"REGION|{r.Id}|{r.Name}|{r.RegionType}|{r.XPercent}|{r.YPercent}|{r.WidthPercent}|{r.HeightPercent}"));
                 }
                 lines.Add("END");
             }
@@ -163,10 +163,10 @@ namespace CriarPranchasEngine
                         Id = parts[1],
                         Name = parts[2],
                         RegionType = parts[3],
-                        XPercent = double.Parse(parts[4]),
-                        YPercent = double.Parse(parts[5]),
-                        WidthPercent = double.Parse(parts[6]),
-                        HeightPercent = double.Parse(parts[7])
+                        XPercent = double.Parse(parts[4], System.Globalization.CultureInfo.InvariantCulture),
+                        YPercent = double.Parse(parts[5], System.Globalization.CultureInfo.InvariantCulture),
+                        WidthPercent = double.Parse(parts[6], System.Globalization.CultureInfo.InvariantCulture),
+                        HeightPercent = double.Parse(parts[7], System.Globalization.CultureInfo.InvariantCulture)
                     });
                 }
                 else if (parts[0] == "END" && current != null)
