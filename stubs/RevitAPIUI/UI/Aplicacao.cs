@@ -69,6 +69,12 @@ namespace Autodesk.Revit.UI
 
     public class TaskDialog
     {
+        public TaskDialog(string title) { Title = title; }
+        public string Title { get; }
+        public bool TitleAutoPrefix { get; set; } = true;
+        public string MainContent { get; set; }
+        public TaskDialogResult Show() => Show(Title, MainContent);
+
         /// <summary>Sem interface aqui: escreve título e texto no console.</summary>
         public static TaskDialogResult Show(string title, string mainInstruction)
         {

@@ -2,14 +2,8 @@ using Artemis.Acesso;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Artemis.Preferencias.Configuracoes;
-using Artemis.Preferencias.Servicos;
 using Artemis.FrontEnd.CriarPranchasFE;
-using CriarPranchas;
-using Artemis.Core.Servicos;
-using Artemis.FrontEnd.CriarPastaFE;
 using Artemis.FrontEnd;
-using Artemis.FrontEnd.WinFormsHost;
 
 namespace CriarPranchas_FrontEnd
 {

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Artemis.BackEnd.CriarPranchasBE;
 
 namespace Artemis.FrontEnd.CriarPranchasFE;
 
