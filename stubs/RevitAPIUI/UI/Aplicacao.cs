@@ -60,6 +60,9 @@ namespace Autodesk.Revit.UI
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
+        public Selection.Selection Selection { get; } = new Selection.Selection();
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public void ShowElements(ElementId id) { }
     }
 
     public class ExternalCommandData

@@ -1,6 +1,5 @@
-// Stand-in do RevitAPIUI: evento externo. Sem Revit não há fila: Raise executa o tratador na hora.
-using Autodesk.Revit.ApplicationServices;
-
+// Stand-in do RevitAPIUI (Autodesk.Revit.UI.ExternalEvent): Raise roda o handler na hora
+// (no Revit ele roda quando o Revit fica livre).
 namespace Autodesk.Revit.UI
 {
     public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
@@ -9,13 +8,7 @@ namespace Autodesk.Revit.UI
     {
         private readonly IExternalEventHandler _handler;
         private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
-
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
-
-        public ExternalEventRequest Raise()
-        {
-            _handler.Execute(new UIApplication(new Application()));
-            return ExternalEventRequest.Accepted;
-        }
+        public ExternalEventRequest Raise() { _handler.Execute(null); return ExternalEventRequest.Accepted; }
     }
 }
