@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
             doc.Adicionar(curva);
             curva.ChangeTypeId(tipoId);
             curva.AdicionarParametro("Tipo de sistema", StorageType.ElementId, parSistema).Set(sistemaId);
+            curva.AdicionarParametro("Comprimento", StorageType.Double, BuiltInParameter.CURVE_ELEM_LENGTH).Set(inicio.DistanceTo(fim));
             return curva;
         }
     }
