@@ -7,5 +7,8 @@ namespace Autodesk.Revit.DB
     {
         public FamilyInstance(Document document) : base(document) { }
         public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
+
+        private MEPModel _mepModel;
+        public MEPModel MEPModel => _mepModel ??= new MEPModel(this);
     }
 }

@@ -5,6 +5,10 @@ namespace Autodesk.Revit.DB
     {
         public MEPCurve(Document document) : base(document) { }
 
+        private ConnectorManager _conectores;
+        public ConnectorManager ConnectorManager => _conectores ??= new ConnectorManager(this);
+        public MEPSystem MEPSystem { get; set; }
+
         /// <summary>O que Pipe.Create e Duct.Create fazem: põe a curva no documento com tipo, nível e sistema.
         /// Como no Revit, o nome do elemento é o nome do seu tipo.</summary>
         internal static T Criar<T>(T curva, Category categoria, ElementId sistemaId, BuiltInParameter parSistema,
