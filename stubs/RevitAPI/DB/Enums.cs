@@ -9,6 +9,8 @@ namespace Autodesk.Revit.DB
         OST_PipeAccessory = -2008055,
         OST_PlumbingFixtures = -2001160,
         OST_Levels = -2000240,
+        OST_TitleBlocks = -2000280,
+        OST_Viewports = -2000510,
         OST_DuctCurves = -2008000,
         OST_DuctFitting = -2008010,
         OST_Floors = -2000032,
@@ -54,6 +56,8 @@ namespace Autodesk.Revit.DB
         TEXT_STYLE_ITALIC = -1001003,
         LINE_PEN = -1001004,
         DIM_LEADER_ARROWHEAD = -1001005,
+        VIEW_SCALE = -1005010,
+        VIEW_DISCIPLINE = -1005123,
     }
 
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
