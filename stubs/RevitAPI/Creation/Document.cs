@@ -1,4 +1,4 @@
-// Stand-in do RevitAPI: Autodesk.Revit.Creation.Document (doc.Create), criação de instâncias e conexões.
+// Stand-in do RevitAPI (Autodesk.Revit.Creation.Document): criações de anotação, instâncias e conexões no documento.
 using System;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Structure;
@@ -8,17 +8,17 @@ namespace Autodesk.Revit.Creation
     public class Document
     {
         private readonly Autodesk.Revit.DB.Document _doc;
-
         internal Document(Autodesk.Revit.DB.Document doc) { _doc = doc; }
+
+        public Dimension NewDimension(View vista, Line linha, ReferenceArray referencias) =>
+            _doc.Adicionar(new Dimension(_doc) { OwnerViewId = vista.Id });
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType)
         {
             if (symbol == null) throw new ArgumentNullException(nameof(symbol));
             if (!symbol.IsActive) throw new InvalidOperationException("The symbol is not active.");
-            var fi = _doc.Adicionar(new FamilyInstance(_doc));
-            fi.Category = symbol.Category;
+            var fi = _doc.Adicionar(new FamilyInstance(_doc) { Category = symbol.Category, Location = new LocationPoint(location) });
             fi.ChangeTypeId(symbol.Id);
-            fi.Location = new LocationPoint(location);
             return fi;
         }
 
@@ -28,8 +28,8 @@ namespace Autodesk.Revit.Creation
             var fi = _doc.Adicionar(new FamilyInstance(_doc));
             fi.Category = new Category(BuiltInCategory.OST_PipeFitting, "Conexões de tubo");
             fi.Location = new LocationPoint((connector1.Origin + connector2.Origin) * 0.5);
-            fi.MEPModel.ConnectorManager.AdicionarConector(connector1.Origin, connector1.Radius).ConnectTo(connector1);
-            fi.MEPModel.ConnectorManager.AdicionarConector(connector2.Origin, connector2.Radius).ConnectTo(connector2);
+            fi.MEPModel.ConnectorManager.Adicionar(connector1.Origin, -connector1.CoordinateSystem.BasisZ, connector1.Radius).ConnectTo(connector1);
+            fi.MEPModel.ConnectorManager.Adicionar(connector2.Origin, -connector2.CoordinateSystem.BasisZ, connector2.Radius).ConnectTo(connector2);
             return fi;
         }
     }

@@ -1,24 +1,25 @@
-// Stand-in do RevitAPI: ConnectorManager, os conectores de um elemento MEP.
-using System;
-
+// Stand-in do RevitAPI (Autodesk.Revit.DB.ConnectorManager): os conectores de um elemento.
 namespace Autodesk.Revit.DB
 {
     public class ConnectorManager
     {
-        private readonly Element _dono;
-
-        internal ConnectorManager(Element dono) { _dono = dono; }
-
+        public ConnectorManager(Element dono) { Owner = dono; }
+        public Element Owner { get; }
         public ConnectorSet Connectors { get; } = new ConnectorSet();
 
-        internal Connector Adicionar(Func<XYZ> origem, Func<double> raio)
+        /// <summary>Acrescenta um conector ao elemento (o que a família ou o tubo define no Revit).</summary>
+        public Connector Adicionar(XYZ origem, XYZ direcao, double raioPes = 0)
         {
-            var c = new Connector(_dono, Connectors.Size, origem, raio);
+            var c = new Connector(Owner, Connectors.Size, origem, direcao) { Radius = raioPes };
             Connectors.Insert(c);
             return c;
         }
 
-        /// <summary>Acrescenta um conector fixo (o que a família define); assim o modelo de teste monta peças e aparelhos.</summary>
-        public Connector AdicionarConector(XYZ origem, double raio) => Adicionar(() => origem, () => raio);
+        internal Connector Adicionar(System.Func<XYZ> origem, XYZ direcao, System.Func<double> raio)
+        {
+            var c = new Connector(Owner, Connectors.Size, origem, direcao, raio);
+            Connectors.Insert(c);
+            return c;
+        }
     }
 }

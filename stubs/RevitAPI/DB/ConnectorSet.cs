@@ -1,4 +1,4 @@
-// Stand-in do RevitAPI: ConnectorSet, conjunto enumerável de conectores.
+// Stand-in do RevitAPI (Autodesk.Revit.DB.ConnectorSet): conjunto enumerável de conectores.
 using System.Collections;
 using System.Collections.Generic;
 
@@ -10,7 +10,7 @@ namespace Autodesk.Revit.DB
         public int Size => _itens.Count;
         public bool IsEmpty => _itens.Count == 0;
         public bool Contains(Connector c) => _itens.Contains(c);
-        public bool Insert(Connector c) { if (_itens.Contains(c)) return false; _itens.Add(c); return true; }
+        public bool Insert(Connector c) { _itens.Add(c); return true; }
         public void Erase(Connector c) { _itens.Remove(c); }
         public IEnumerator GetEnumerator() => new List<Connector>(_itens).GetEnumerator();
     }

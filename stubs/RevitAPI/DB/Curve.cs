@@ -1,14 +1,16 @@
-// Stand-in do RevitAPI: Curve, curva paramétrica (aqui só segmentos retos: ver Line).
+// Stand-in do RevitAPI (Autodesk.Revit.DB.Curve): curva com dois extremos.
 namespace Autodesk.Revit.DB
 {
-    public abstract class Curve
+    public abstract class Curve : GeometryObject
     {
+        public Reference Reference { get; internal set; }
         public abstract XYZ GetEndPoint(int indice);
         public abstract double Length { get; }
-
+        /// <summary>Ponto no parâmetro dado (normalizado: 0 = início, 1 = fim).</summary>
+        public abstract XYZ Evaluate(double parametro, bool normalizado);
+        public abstract Curve CreateTransformed(Transform transformacao);
         /// <summary>Projeta o ponto na curva; o parâmetro é o bruto (distância desde o início).</summary>
         public abstract IntersectionResult Project(XYZ ponto);
-
         public double ComputeNormalizedParameter(double parametroBruto) => Length <= 0 ? 0 : parametroBruto / Length;
     }
 }

@@ -17,19 +17,8 @@ namespace Autodesk.Revit.DB
         public bool IsFamilyDocument { get; set; }
         public View ActiveView { get; set; }
         public ProjectInfo ProjectInformation { get; set; }
-
         private Autodesk.Revit.Creation.Document _criacao;
-        public Autodesk.Revit.Creation.Document Create => _criacao ?? (_criacao = new Autodesk.Revit.Creation.Document(this));
-
-        /// <summary>Sem o formato .rvt aqui: grava um arquivo vazio no caminho e o documento passa a ser ele.</summary>
-        public void SaveAs(string filepath, SaveAsOptions options)
-        {
-            if (System.IO.File.Exists(filepath) && (options == null || !options.OverwriteExistingFile))
-                throw new System.InvalidOperationException("File already exists: " + filepath);
-            System.IO.File.WriteAllBytes(filepath, new byte[0]);
-            PathName = filepath;
-            Title = System.IO.Path.GetFileName(filepath);
-        }
+        public Autodesk.Revit.Creation.Document Create => _criacao ??= new Autodesk.Revit.Creation.Document(this);
 
         /// <summary>Põe um elemento no documento e lhe dá o próximo id (o que toda criação faz).</summary>
         public T Adicionar<T>(T elemento) where T : Element
@@ -60,5 +49,61 @@ namespace Autodesk.Revit.DB
         }
 
         public void Regenerate() { }
+
+        /// <summary>Exportações pedidas (pasta, nome, vistas, opções): não há exportador aqui, só o registro.</summary>
+        public List<(string Pasta, string Nome, IList<ElementId> Vistas, object Opcoes)> Exportacoes { get; } = new List<(string, string, IList<ElementId>, object)>();
+
+        public bool Export(string folder, IList<ElementId> viewIds, PDFExportOptions options) =>
+            _Exportar(folder, options.FileName, viewIds, options);
+
+        public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options) =>
+            _Exportar(folder, name, views.ToList(), options);
+
+        // Como o Revit, recusa vistas que não estão no documento.
+        private bool _Exportar(string pasta, string nome, IList<ElementId> vistas, object opcoes)
+        {
+            if (vistas.Count == 0 || vistas.Any(id => !(GetElement(id) is View))) return false;
+            Exportacoes.Add((pasta, nome, vistas, opcoes));
+            return true;
+        }
+
+        public Autodesk.Revit.ApplicationServices.Application Application { get; set; } = new Autodesk.Revit.ApplicationServices.Application();
+
+        /// <summary>Carrega a família de um .rfa existente: uma Family com o nome do arquivo (o editor de famílias não é refeito).</summary>
+        public bool LoadFamily(string caminho, IFamilyLoadOptions opcoes, out Family familia)
+        {
+            familia = null;
+            if (!System.IO.File.Exists(caminho)) return false;
+            string nome = System.IO.Path.GetFileNameWithoutExtension(caminho);
+            var existente = Elementos.OfType<Family>().FirstOrDefault(f => f.Name == nome);
+            if (existente != null)
+            {
+                if (opcoes == null || !opcoes.OnFamilyFound(false, out _)) return false;
+                familia = existente;
+                return true;
+            }
+            familia = Adicionar(new Family(this) { Name = nome });
+            return true;
+        }
+
+        /// <summary>Abre a família para edição: um documento de família vazio (o editor não é refeito).</summary>
+        public Document EditFamily(Family familia) => new Document(familia.Name) { IsFamilyDocument = true, Application = Application };
+
+        public FamilyManager FamilyManager { get; } = new FamilyManager();
+
+        /// <summary>Grava: o documento passa a responder por esse caminho em Application.OpenDocumentFile.</summary>
+        public void SaveAs(string caminho, SaveAsOptions opcoes)
+        {
+            if (System.IO.File.Exists(caminho) && (opcoes == null || !opcoes.OverwriteExistingFile))
+                throw new System.InvalidOperationException("O arquivo já existe: " + caminho);
+            System.IO.File.WriteAllText(caminho, Title);
+            PathName = caminho;
+            Autodesk.Revit.ApplicationServices.Application.Gravados[System.IO.Path.GetFullPath(caminho)] = this;
+        }
+
+        public bool Close(bool salvar) => true;
+
+        /// <summary>Exportação de imagens não é refeita: não gera arquivo.</summary>
+        public void ExportImage(ImageExportOptions opcoes) { }
     }
 }

@@ -21,19 +21,26 @@ namespace Autodesk.Revit.DB
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
         public Location Location { get; set; }
 
-        /// <summary>Caixa da posição do elemento (extremos da curva ou o ponto); null sem posição.</summary>
-        public BoundingBoxXYZ get_BoundingBox(View view)
+        /// <summary>Caixa do elemento: a dada ao stand-in ou, para uma curva, a caixa dos seus extremos
+        /// alargada pela meia seção (diâmetro, ou a maior entre largura e altura).</summary>
+        public BoundingBoxXYZ CaixaEnvolvente { get; set; }
+        public BoundingBoxXYZ get_BoundingBox(View vista)
         {
-            XYZ a, b;
-            if (Location is LocationCurve lc && lc.Curve != null) { a = lc.Curve.GetEndPoint(0); b = lc.Curve.GetEndPoint(1); }
-            else if (Location is LocationPoint lp && lp.Point != null) { a = lp.Point; b = lp.Point; }
-            else return null;
+            if (CaixaEnvolvente != null || !(Location is LocationCurve lc)) return CaixaEnvolvente;
+            XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);
+            double r = System.Math.Max(get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM)?.AsDouble() ?? 0,
+                System.Math.Max(get_Parameter(BuiltInParameter.RBS_CURVE_WIDTH_PARAM)?.AsDouble() ?? 0,
+                                get_Parameter(BuiltInParameter.RBS_CURVE_HEIGHT_PARAM)?.AsDouble() ?? 0)) / 2;
             return new BoundingBoxXYZ
             {
-                Min = new XYZ(System.Math.Min(a.X, b.X), System.Math.Min(a.Y, b.Y), System.Math.Min(a.Z, b.Z)),
-                Max = new XYZ(System.Math.Max(a.X, b.X), System.Math.Max(a.Y, b.Y), System.Math.Max(a.Z, b.Z))
+                Min = new XYZ(System.Math.Min(a.X, b.X) - r, System.Math.Min(a.Y, b.Y) - r, System.Math.Min(a.Z, b.Z) - r),
+                Max = new XYZ(System.Math.Max(a.X, b.X) + r, System.Math.Max(a.Y, b.Y) + r, System.Math.Max(a.Z, b.Z) + r),
             };
         }
+
+        /// <summary>Sem núcleo geométrico: os elementos não têm geometria aqui.</summary>
+        public GeometryElement get_Geometry(Options opcoes) => null;
+        public GeometryObject GetGeometryObjectFromReference(Reference referencia) => null;
 
         public ParameterSet Parameters { get { var s = new ParameterSet(); foreach (var p in _parametros) s.Insert(p); return s; } }
 
@@ -45,6 +52,8 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parametro) => _parametros.FirstOrDefault(p => p.Definition.BuiltInParameter == parametro);
 
         /// <summary>Acrescenta (ou devolve) um parâmetro; é assim que o modelo de teste e as criações povoam os elementos.</summary>
+        internal Element Clonar() => (Element)MemberwiseClone();
+
         public Parameter AdicionarParametro(string nome, StorageType tipo, BuiltInParameter bip = BuiltInParameter.INVALID)
         {
             var p = bip != BuiltInParameter.INVALID ? get_Parameter(bip) : LookupParameter(nome);
@@ -59,6 +68,21 @@ namespace Autodesk.Revit.DB
     {
         public ElementType(Document document) : base(document) { }
         public string FamilyName { get; set; } = "";
+
+        /// <summary>Cópia do tipo com outro nome, posta no documento (propriedades e parâmetros iguais).</summary>
+        public ElementType Duplicate(string nome)
+        {
+            var copia = (ElementType)System.Activator.CreateInstance(GetType(), Document);
+            foreach (var prop in GetType().GetProperties())
+                if (prop.CanRead && prop.CanWrite && prop.Name != nameof(Id) && prop.Name != nameof(Document) && prop.GetIndexParameters().Length == 0)
+                    prop.SetValue(copia, prop.GetValue(this));
+            foreach (var p in _parametros)
+                copia.AdicionarParametro(p.Definition.Name, p.StorageType, p.Definition.BuiltInParameter).CopiarDe(p);
+            copia.Name = nome;
+            Document.Adicionar(copia);
+            copia._tipoId = _tipoId;
+            return copia;
+        }
     }
 
     public class Category
@@ -72,7 +96,12 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
+        public Color LineColor { get; set; }
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType tipo) => null;
+        public CategoryType CategoryType => BuiltInCategory.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model;
     }
+
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 
@@ -108,6 +137,7 @@ namespace Autodesk.Revit.DB
         public bool Set(double valor) { if (IsReadOnly || StorageType != StorageType.Double) return false; _valor = valor; return true; }
         public bool Set(int valor) { if (IsReadOnly || StorageType != StorageType.Integer) return false; _valor = valor; return true; }
         public bool Set(ElementId valor) { if (IsReadOnly || StorageType != StorageType.ElementId) return false; _valor = valor; return true; }
+        internal void CopiarDe(Parameter outro) { _valor = outro._valor; IsReadOnly = outro.IsReadOnly; }
     }
 
     public class ParameterSet : IEnumerable<Parameter>

@@ -1,10 +1,16 @@
-// Stand-in do RevitAPI: FamilyInstance, instância de família (tipo = FamilySymbol, conectores no MEPModel).
+// Stand-in do RevitAPI (Autodesk.Revit.DB.FamilyInstance): instância de família e suas subcomponentes.
+using System.Collections.Generic;
+
 namespace Autodesk.Revit.DB
 {
     public class FamilyInstance : Element
     {
-        public FamilyInstance(Document document) : base(document) { MEPModel = new MEPModel(this); }
-        public FamilySymbol Symbol => Document?.GetElement(GetTypeId()) as FamilySymbol;
-        public MEPModel MEPModel { get; }
+        public FamilyInstance(Document document) : base(document) { }
+        /// <summary>O tipo da instância (o FamilySymbol do seu GetTypeId); pôr outro troca o tipo.</summary>
+        public FamilySymbol Symbol { get => Document?.GetElement(GetTypeId()) as FamilySymbol; set => ChangeTypeId(value?.Id ?? ElementId.InvalidElementId); }
+        public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
+
+        private MEPModel _mepModel;
+        public MEPModel MEPModel => _mepModel ??= new MEPModel(this);
     }
 }

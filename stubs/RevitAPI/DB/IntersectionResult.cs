@@ -1,10 +1,11 @@
-// Stand-in do RevitAPI: resultado de Curve.Project (parâmetro, ponto e distância).
+// Stand-in do RevitAPI (Autodesk.Revit.DB.IntersectionResult): resultado de projeção/interseção.
 namespace Autodesk.Revit.DB
 {
     public class IntersectionResult
     {
-        public double Parameter { get; internal set; }
-        public XYZ XYZPoint { get; internal set; }
-        public double Distance { get; internal set; }
+        public double Distance { get; set; }
+        public UV UVPoint { get; set; }
+        public double Parameter { get; set; }
+        public XYZ XYZPoint { get; set; }
     }
 }

@@ -1,30 +1,27 @@
-// Stand-in do RevitAPI: Line, segmento reto entre dois pontos (parâmetro bruto = distância desde o início).
-using System;
-
+// Stand-in do RevitAPI (Autodesk.Revit.DB.Line): segmento de reta com a matemática real.
 namespace Autodesk.Revit.DB
 {
     public class Line : Curve
     {
-        private readonly XYZ _p0, _p1;
+        private readonly XYZ _inicio;
+        private readonly XYZ _fim;
 
-        private Line(XYZ p0, XYZ p1) { _p0 = p0; _p1 = p1; }
+        private Line(XYZ inicio, XYZ fim) { _inicio = inicio; _fim = fim; }
 
-        public static Line CreateBound(XYZ inicio, XYZ fim)
-        {
-            if (inicio.DistanceTo(fim) < 1e-9) throw new ArgumentException("Curve length is too small for Revit's tolerance.");
-            return new Line(inicio, fim);
-        }
+        public static Line CreateBound(XYZ inicio, XYZ fim) => new Line(inicio, fim);
 
-        public XYZ Origin => _p0;
-        public XYZ Direction => (_p1 - _p0).Normalize();
-
-        public override XYZ GetEndPoint(int indice) => indice == 0 ? _p0 : _p1;
-        public override double Length => _p0.DistanceTo(_p1);
+        public XYZ Origin => _inicio;
+        public XYZ Direction => (_fim - _inicio).Normalize();
+        public override XYZ GetEndPoint(int indice) => indice == 0 ? _inicio : _fim;
+        public override double Length => _inicio.DistanceTo(_fim);
+        public override XYZ Evaluate(double parametro, bool normalizado) =>
+            _inicio + (_fim - _inicio) * (normalizado ? parametro : parametro / Length);
+        public override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(_inicio), t.OfPoint(_fim));
 
         public override IntersectionResult Project(XYZ ponto)
         {
-            double t = Math.Max(0, Math.Min(Length, (ponto - _p0).DotProduct(Direction)));
-            XYZ q = _p0 + Direction * t;
+            double t = System.Math.Max(0, System.Math.Min(Length, (ponto - _inicio).DotProduct(Direction)));
+            XYZ q = _inicio + Direction * t;
             return new IntersectionResult { Parameter = t, XYZPoint = q, Distance = q.DistanceTo(ponto) };
         }
     }

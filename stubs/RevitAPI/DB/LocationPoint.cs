@@ -1,4 +1,4 @@
-// Stand-in do RevitAPI: LocationPoint, posição de elemento por ponto (famílias).
+// Stand-in do RevitAPI (Autodesk.Revit.DB.LocationPoint): elemento posicionado por um ponto.
 namespace Autodesk.Revit.DB
 {
     public class LocationPoint : Location

@@ -1,4 +1,4 @@
-// Stand-in do RevitAPI: MEPSystem, o sistema MEP a que um tubo pertence.
+// Stand-in do RevitAPI (Autodesk.Revit.DB.MEPSystem): sistema MEP (elemento com tipo e parâmetros).
 namespace Autodesk.Revit.DB
 {
     public class MEPSystem : Element

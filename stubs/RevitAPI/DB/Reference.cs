@@ -1,10 +1,11 @@
-// Stand-in do RevitAPI: Reference, referência a um elemento (o que uma etiqueta aponta).
+// Stand-in do RevitAPI (Autodesk.Revit.DB.Reference): referência a um elemento (local ou de um vínculo).
 namespace Autodesk.Revit.DB
 {
     public class Reference
     {
-        public Reference(Element element) { ElementId = element.Id; }
-        public ElementId ElementId { get; }
+        public Reference(Element elemento) { ElementId = elemento.Id; }
+        public ElementId ElementId { get; internal set; }
+        public ElementId LinkedElementId { get; internal set; } = ElementId.InvalidElementId;
         public XYZ GlobalPoint { get; set; }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in do RevitAPI: SaveAsOptions, opções de Document.SaveAs.
+// Stand-in do RevitAPI: opções de Document.SaveAs.
 namespace Autodesk.Revit.DB
 {
     public class SaveAsOptions

@@ -1,12 +1,11 @@
-// Stand-in do RevitAPI: ViewPlan, vista de planta ligada a um nível (GenLevel).
+// Stand-in do RevitAPI (Autodesk.Revit.DB.ViewPlan): planta.
 namespace Autodesk.Revit.DB
 {
     public class ViewPlan : View
     {
         public ViewPlan(Document document) : base(document) { }
 
-        public Level GenLevel { get; set; }
-
+        /// <summary>Planta do nível dado (GenLevel), com o nome do nível.</summary>
         public static ViewPlan Create(Document document, ElementId viewFamilyTypeId, ElementId levelId)
         {
             var nivel = document.GetElement(levelId) as Level;

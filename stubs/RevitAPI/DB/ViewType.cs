@@ -1,5 +1,10 @@
-// Stand-in do RevitAPI: ViewType, o tipo de uma vista.
+// Stand-in do RevitAPI: o tipo de cada vista (View.ViewType).
 namespace Autodesk.Revit.DB
 {
-    public enum ViewType { Undefined, FloorPlan, DrawingSheet, ProjectBrowser, SystemBrowser, Internal }
+    public enum ViewType
+    {
+        Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet,
+        Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail,
+        ProjectBrowser, SystemBrowser, Internal,
+    }
 }

@@ -1,8 +1,9 @@
-// Stand-in do RevitAPI: Autodesk.Revit.Exceptions.OperationCanceledException (o usuário cancelou a operação).
+// Stand-in do RevitAPI (Autodesk.Revit.Exceptions.OperationCanceledException): o usuário cancelou (ex. Esc ao selecionar).
 namespace Autodesk.Revit.Exceptions
 {
-    public class OperationCanceledException : System.InvalidOperationException
+    public class OperationCanceledException : System.Exception
     {
-        public OperationCanceledException(string message) : base(message) { }
+        public OperationCanceledException() { }
+        public OperationCanceledException(string mensagem) : base(mensagem) { }
     }
 }

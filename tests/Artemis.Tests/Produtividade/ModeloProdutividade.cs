@@ -27,7 +27,7 @@ namespace Artemis.Tests.Produtividade
         public static FamilySymbol Simbolo(Document doc, BuiltInCategory categoria, string familia, string nome)
         {
             Family f = doc.Adicionar(new Family(doc) { Name = familia });
-            return doc.Adicionar(new FamilySymbol(doc) { Name = nome, Family = f, Category = new Category(categoria, familia) });
+            return f.AdicionarSimbolo(new FamilySymbol(doc) { Name = nome, Category = new Category(categoria, familia) });
         }
 
         /// <summary>Aparelho sanitário com um conector em <paramref name="ponto"/>.</summary>
@@ -35,7 +35,7 @@ namespace Artemis.Tests.Produtividade
         {
             simbolo.Activate();
             FamilyInstance fi = doc.Create.NewFamilyInstance(ponto, simbolo, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
-            fi.MEPModel.ConnectorManager.AdicionarConector(ponto, 25 * MM);
+            fi.MEPModel.ConnectorManager.Adicionar(ponto, XYZ.BasisZ, 25 * MM);
             return fi;
         }
 

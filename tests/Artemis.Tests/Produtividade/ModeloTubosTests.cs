@@ -31,7 +31,7 @@ namespace Artemis.Tests.Produtividade
             Assert.Equal(2, r.LuvasInseridas);
             Assert.True(luva.IsActive);
             var trechos = new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Cast<Pipe>()
-                .Where(p => p.get_BoundingBox(null).Min.Y == 0)
+                .Where(p => ((LocationCurve)p.Location).Curve.GetEndPoint(0).Y == 0)
                 .Select(p => ((LocationCurve)p.Location).Curve.Length / MM).OrderBy(x => x).ToList();
             Assert.Equal(new[] { 1000.0, 6000.0, 6000.0 }, trechos.Select(x => System.Math.Round(x, 3)));
             Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Count());

@@ -1,4 +1,6 @@
-// Stand-in do RevitAPI: PipeType, tipo de tubo (nome e família dizem o material).
+// Stand-in do RevitAPI (Autodesk.Revit.DB.Plumbing.PipeType): tipo de tubo.
+using Autodesk.Revit.DB;
+
 namespace Autodesk.Revit.DB.Plumbing
 {
     public class PipeType : ElementType

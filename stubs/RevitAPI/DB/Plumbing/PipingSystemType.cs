@@ -1,4 +1,6 @@
-// Stand-in do RevitAPI: PipingSystemType, tipo de sistema de tubulação (Água Fria, Esgoto...).
+// Stand-in do RevitAPI (Autodesk.Revit.DB.Plumbing.PipingSystemType): tipo de sistema de tubulação.
+using Autodesk.Revit.DB;
+
 namespace Autodesk.Revit.DB.Plumbing
 {
     public class PipingSystemType : ElementType

@@ -34,6 +34,7 @@ namespace Autodesk.Revit.DB.Plumbing
             }
             original.Location = new LocationCurve(Line.CreateBound(p0, proj.XYZPoint));
             novo.Location = new LocationCurve(Line.CreateBound(proj.XYZPoint, p1));
+            novo.AdicionarConectoresDosExtremos(p1 - p0);
 
             Connector fimOriginal = null, fimNovo = null;
             foreach (Connector c in original.ConnectorManager.Connectors) if (c.Id == 1) fimOriginal = c;
