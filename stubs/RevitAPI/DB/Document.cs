@@ -16,6 +16,8 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsFamilyDocument { get; set; }
         public View ActiveView { get; set; }
+        private Autodesk.Revit.Creation.Document _criacao;
+        public Autodesk.Revit.Creation.Document Create => _criacao ??= new Autodesk.Revit.Creation.Document(this);
 
         /// <summary>Põe um elemento no documento e lhe dá o próximo id (o que toda criação faz).</summary>
         public T Adicionar<T>(T elemento) where T : Element
@@ -46,5 +48,27 @@ namespace Autodesk.Revit.DB
         }
 
         public void Regenerate() { }
+
+        /// <summary>Estado que uma transação desfaz: o conjunto de elementos e o estado de cada um.</summary>
+        internal System.Action Fotografar()
+        {
+            var elementos = new Dictionary<long, Element>(_elementos);
+            var estados = _elementos.Values.Select(e => e.Fotografar()).ToList();
+            return () =>
+            {
+                _elementos.Clear();
+                foreach (var kv in elementos) _elementos[kv.Key] = kv.Value;
+                estados.ForEach(desfazer => desfazer());
+            };
+        }
+
+        /// <summary>Exportações pedidas (pasta, nome, opções). O exportador não é refeito: nenhum arquivo é escrito.</summary>
+        public List<(string Pasta, string Nome, object Opcoes)> Exportacoes { get; } = new List<(string, string, object)>();
+
+        public bool Export(string pasta, string nome, IFCExportOptions opcoes)
+        {
+            Exportacoes.Add((pasta, nome, opcoes));
+            return true;
+        }
     }
 }

@@ -19,6 +19,40 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
+        public bool IsHidden(View vista) => vista != null && vista.OcultosNaVista.Contains(Id);
+
+        /// <summary>Estado que uma transação desfaz: tipo, parâmetros e seus valores.</summary>
+        internal System.Action Fotografar()
+        {
+            var tipo = _tipoId;
+            var parametros = _parametros.ToList();
+            var valores = parametros.Select(p => p.Valor).ToList();
+            return () =>
+            {
+                _tipoId = tipo;
+                _parametros.Clear();
+                _parametros.AddRange(parametros);
+                for (int i = 0; i < parametros.Count; i++) parametros[i].Valor = valores[i];
+            };
+        }
+        public Location Location { get; set; }
+
+        /// <summary>Caixa do elemento: a dada ao stand-in ou, para uma curva, a caixa dos seus extremos.</summary>
+        public BoundingBoxXYZ CaixaEnvolvente { get; set; }
+        public BoundingBoxXYZ get_BoundingBox(View vista)
+        {
+            if (CaixaEnvolvente != null || !(Location is LocationCurve lc)) return CaixaEnvolvente;
+            XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(System.Math.Min(a.X, b.X), System.Math.Min(a.Y, b.Y), System.Math.Min(a.Z, b.Z)),
+                Max = new XYZ(System.Math.Max(a.X, b.X), System.Math.Max(a.Y, b.Y), System.Math.Max(a.Z, b.Z)),
+            };
+        }
+
+        /// <summary>Sem núcleo geométrico: os elementos não têm geometria aqui.</summary>
+        public GeometryElement get_Geometry(Options opcoes) => null;
+        public GeometryObject GetGeometryObjectFromReference(Reference referencia) => null;
 
         public ParameterSet Parameters { get { var s = new ParameterSet(); foreach (var p in _parametros) s.Insert(p); return s; } }
 
@@ -44,6 +78,21 @@ namespace Autodesk.Revit.DB
     {
         public ElementType(Document document) : base(document) { }
         public string FamilyName { get; set; } = "";
+
+        /// <summary>Cópia do tipo com outro nome, posta no documento (propriedades e parâmetros iguais).</summary>
+        public ElementType Duplicate(string nome)
+        {
+            var copia = (ElementType)System.Activator.CreateInstance(GetType(), Document);
+            foreach (var prop in GetType().GetProperties())
+                if (prop.CanRead && prop.CanWrite && prop.Name != nameof(Id) && prop.Name != nameof(Document) && prop.GetIndexParameters().Length == 0)
+                    prop.SetValue(copia, prop.GetValue(this));
+            foreach (var p in _parametros)
+                copia.AdicionarParametro(p.Definition.Name, p.StorageType, p.Definition.BuiltInParameter).CopiarDe(p);
+            copia.Name = nome;
+            Document.Adicionar(copia);
+            copia._tipoId = _tipoId;
+            return copia;
+        }
     }
 
     public class Category
@@ -57,6 +106,7 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
+        public CategoryType CategoryType { get; set; } = CategoryType.Model;
     }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
@@ -71,6 +121,7 @@ namespace Autodesk.Revit.DB
     public class Parameter
     {
         private object _valor;
+        internal object Valor { get => _valor; set => _valor = value; }
 
         public Parameter(Element dono, Definition definicao, StorageType tipo)
         {
@@ -93,6 +144,7 @@ namespace Autodesk.Revit.DB
         public bool Set(double valor) { if (IsReadOnly || StorageType != StorageType.Double) return false; _valor = valor; return true; }
         public bool Set(int valor) { if (IsReadOnly || StorageType != StorageType.Integer) return false; _valor = valor; return true; }
         public bool Set(ElementId valor) { if (IsReadOnly || StorageType != StorageType.ElementId) return false; _valor = valor; return true; }
+        internal void CopiarDe(Parameter outro) { _valor = outro._valor; IsReadOnly = outro.IsReadOnly; }
     }
 
     public class ParameterSet : IEnumerable<Parameter>

@@ -9,10 +9,43 @@ namespace Autodesk.Revit.DB
         OST_PipeAccessory = -2008055,
         OST_PlumbingFixtures = -2001160,
         OST_Levels = -2000240,
+        OST_DuctCurves = -2008000,
+        OST_DuctFitting = -2008010,
+        OST_Floors = -2000032,
+        OST_Walls = -2000011,
+        OST_Columns = -2000100,
+        OST_GenericModel = -2000151,
+        OST_StructuralColumns = -2001330,
+        OST_StructuralFraming = -2001320,
+        OST_StructuralFoundation = -2001300,
+        OST_CLines = -2000530,
+        OST_Cameras = -2000500,
+        OST_SectionBox = -2000301,
+        OST_Elev = -2000535,
+        OST_Grids = -2000220,
+        OST_Sections = -2000200,
     }
 
     public enum BuiltInParameter
     {
         INVALID = -1,
+        ELEM_FAMILY_AND_TYPE_PARAM,
+        FAMILY_LEVEL_OFFSET_PARAM,
+        FLOOR_ATTR_THICKNESS_PARAM,
+        MATERIAL_ID_PARAM,
+        RBS_PIPE_DIAMETER_PARAM,
+        RBS_PIPE_OUTER_DIAMETER,
+        RBS_PIPING_SYSTEM_TYPE_PARAM,
+        RBS_DUCT_SYSTEM_TYPE_PARAM,
+        RBS_CURVE_WIDTH_PARAM,
+        RBS_CURVE_HEIGHT_PARAM,
+        ELEM_TYPE_PARAM,
+        STRUCTURAL_MATERIAL_PARAM,
     }
+
+    public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+    public enum DisplayStyle { Undefined, Wireframe, HLR, Shading, ShadingWithEdges, Rendering, Realistic, FlatColors }
+    public enum TemporaryViewMode { TemporaryHideIsolate, RevealHiddenElements, WorksharingDisplay }
+    public enum SetComparisonResult { LeftEmpty, RightEmpty, BothEmpty, Disjoint, Overlap, Subset, Superset, Equal }
+    public enum ConnectorProfileType { Invalid, Round, Rectangular, Oval }
 }

@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
         public FilteredElementCollector OfCategoryId(ElementId id) { _conjunto = _conjunto.Where(e => e.Category != null && e.Category.Id == id); return this; }
         public FilteredElementCollector WhereElementIsElementType() { _conjunto = _conjunto.Where(e => e is ElementType); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { _conjunto = _conjunto.Where(e => !(e is ElementType)); return this; }
+        public FilteredElementCollector WherePasses(ElementFilter filtro) { _conjunto = _conjunto.Where(filtro.PassesFilter); return this; }
         public FilteredElementCollector Excluding(ICollection<ElementId> ids) { _conjunto = _conjunto.Where(e => !ids.Contains(e.Id)); return this; }
 
         public IList<Element> ToElements() => _conjunto.ToList();

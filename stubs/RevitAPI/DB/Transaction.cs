@@ -1,4 +1,5 @@
-// Stand-in do RevitAPI: transações que só guardam seu estado (não há desfazer).
+// Stand-in do RevitAPI: transações guardam seu estado; RollBack (ou Dispose sem Commit) desfaz
+// o que mudou desde Start no Document (elementos acrescentados ou apagados, tipos e parâmetros).
 using System;
 
 namespace Autodesk.Revit.DB
@@ -7,16 +8,19 @@ namespace Autodesk.Revit.DB
 
     public class Transaction : IDisposable
     {
-        public Transaction(Document document) { }
-        public Transaction(Document document, string name) { Name = name; }
+        private readonly Document _doc;
+        private Action _desfazer;
+        public Transaction(Document document) { _doc = document; }
+        public Transaction(Document document, string name) { _doc = document; Name = name; }
         public string Name { get; set; }
         private TransactionStatus _status = TransactionStatus.Uninitialized;
         public TransactionStatus GetStatus() => _status;
         public bool HasStarted() => _status == TransactionStatus.Started;
-        public TransactionStatus Start() => _status = TransactionStatus.Started;
+        public bool HasEnded() => _status == TransactionStatus.Committed || _status == TransactionStatus.RolledBack;
+        public TransactionStatus Start() { _desfazer = _doc?.Fotografar(); return _status = TransactionStatus.Started; }
         public TransactionStatus Start(string name) { Name = name; return Start(); }
         public TransactionStatus Commit() => _status = TransactionStatus.Committed;
-        public TransactionStatus RollBack() => _status = TransactionStatus.RolledBack;
-        public void Dispose() { if (_status == TransactionStatus.Started) _status = TransactionStatus.RolledBack; }
+        public TransactionStatus RollBack() { _desfazer?.Invoke(); return _status = TransactionStatus.RolledBack; }
+        public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
     }
 }

@@ -5,5 +5,36 @@ namespace Autodesk.Revit.DB
     {
         public View(Document document) : base(document) { }
         public bool IsTemplate { get; set; }
+        public Level GenLevel { get; set; }
+        public int Scale { get; set; } = 50;
+        public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
+        public ViewDetailLevel DetailLevel { get; set; }
+        public DisplayStyle DisplayStyle { get; set; }
+
+        private System.Collections.Generic.List<ElementId> _isolados;
+        public bool IsTemporaryHideIsolateActive() => _isolados != null;
+        public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> ids) { _isolados = new System.Collections.Generic.List<ElementId>(ids); }
+        public void DisableTemporaryViewMode(TemporaryViewMode modo) { _isolados = null; }
+
+        public ViewType ViewType { get; set; }
+
+        // Sobreposições gráficas por elemento e filtros da vista (com visibilidade e sobreposição).
+        private readonly System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings> _overrides = new System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings>();
+        private readonly System.Collections.Generic.List<ElementId> _filtros = new System.Collections.Generic.List<ElementId>();
+        private readonly System.Collections.Generic.Dictionary<ElementId, bool> _visibFiltro = new System.Collections.Generic.Dictionary<ElementId, bool>();
+        private readonly System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings> _overridesFiltro = new System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings>();
+        internal readonly System.Collections.Generic.HashSet<ElementId> OcultosNaVista = new System.Collections.Generic.HashSet<ElementId>();
+        private readonly System.Collections.Generic.HashSet<ElementId> _categoriasOcultas = new System.Collections.Generic.HashSet<ElementId>();
+
+        public OverrideGraphicSettings GetElementOverrides(ElementId id) => _overrides.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
+        public void SetElementOverrides(ElementId id, OverrideGraphicSettings o) { _overrides[id] = o; }
+        public System.Collections.Generic.ICollection<ElementId> GetFilters() => new System.Collections.Generic.List<ElementId>(_filtros);
+        public bool IsFilterApplied(ElementId id) => _filtros.Contains(id);
+        public void AddFilter(ElementId id) { if (!_filtros.Contains(id)) _filtros.Add(id); }
+        public bool GetFilterVisibility(ElementId id) => !_visibFiltro.TryGetValue(id, out var v) || v;
+        public void SetFilterVisibility(ElementId id, bool visivel) { _visibFiltro[id] = visivel; }
+        public OverrideGraphicSettings GetFilterOverrides(ElementId id) => _overridesFiltro.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
+        public void SetFilterOverrides(ElementId id, OverrideGraphicSettings o) { _overridesFiltro[id] = o; }
+        public bool GetCategoryHidden(ElementId categoriaId) => _categoriasOcultas.Contains(categoriaId);
     }
 }

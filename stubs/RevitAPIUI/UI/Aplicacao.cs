@@ -60,6 +60,9 @@ namespace Autodesk.Revit.UI
     {
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
+        public Selection.Selection Selection { get; } = new Selection.Selection();
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public void ShowElements(ElementId id) { }
     }
 
     public class ExternalCommandData
@@ -69,6 +72,12 @@ namespace Autodesk.Revit.UI
 
     public class TaskDialog
     {
+        public TaskDialog(string title) { Title = title; }
+        public string Title { get; }
+        public bool TitleAutoPrefix { get; set; } = true;
+        public string MainContent { get; set; }
+        public TaskDialogResult Show() => Show(Title, MainContent);
+
         /// <summary>Sem interface aqui: escreve título e texto no console.</summary>
         public static TaskDialogResult Show(string title, string mainInstruction)
         {

@@ -57,7 +57,7 @@ namespace Artemis.Exportar.Sketchfab
                 try
                 {
                     onLog("Aplicando colorizacao por sistema...");
-                    ColorizadorPipes.AplicarPorSistema(doc, sistemas, lblInfo: null);
+                    ColorizadorPipes.AplicarPorSistema(doc, sistemas, onLog: null);
                     ColorizadorPipes.AplicarOverridesNaVistaPorSistema(doc, vista3D, sistemas, onLog);
                     doc.Regenerate();
 
@@ -100,7 +100,7 @@ namespace Artemis.Exportar.Sketchfab
                 try
                 {
                     onLog("Aplicando colorizacao por familia/tipo...");
-                    ColorizadorPipes.AplicarPorFamilia(doc, tipos, lblInfo: null);
+                    ColorizadorPipes.AplicarPorFamilia(doc, tipos, onLog: null);
                     ColorizadorPipes.AplicarOverridesNaVistaPorFamilia(doc, vista3D, tipos, onLog);
                     doc.Regenerate();
 

@@ -110,6 +110,12 @@ public static class ColorizadorPipes
 
     private static void _PumpUI()
     {
+        // Os tipos WPF ficam num método à parte: sem o runtime de desktop, a falha ao carregá-los cai neste catch.
+        try { _PumpUIWpf(); } catch { }
+    }
+
+    private static void _PumpUIWpf()
+    {
         try
         {
             System.Windows.Threading.Dispatcher? disp =

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Windows.Media.Media3D;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Visual;
-using Artemis.Produtividade.ListaMateriais;
+using Material = Autodesk.Revit.DB.Material;
 
 namespace Artemis.Exportar.Sketchfab
 {

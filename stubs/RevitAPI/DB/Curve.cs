@@ -1,0 +1,13 @@
+// Stand-in do RevitAPI (Autodesk.Revit.DB.Curve): curva com dois extremos.
+namespace Autodesk.Revit.DB
+{
+    public abstract class Curve : GeometryObject
+    {
+        public Reference Reference { get; internal set; }
+        public abstract XYZ GetEndPoint(int indice);
+        public abstract double Length { get; }
+        /// <summary>Ponto no parâmetro dado (normalizado: 0 = início, 1 = fim).</summary>
+        public abstract XYZ Evaluate(double parametro, bool normalizado);
+        public abstract Curve CreateTransformed(Transform transformacao);
+    }
+}

@@ -1,0 +1,7 @@
+// Stand-in do RevitAPI (Autodesk.Revit.DB.GeometryObject): base das geometrias.
+namespace Autodesk.Revit.DB
+{
+    public class GeometryObject
+    {
+    }
+}

@@ -1,0 +1,115 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using Artemis.Exportar.Sketchfab;
+using Xunit;
+
+namespace Artemis.Tests.IFCSketchfab
+{
+    [Collection("Sessao")]
+    public class SketchfabTests
+    {
+        private readonly string _home;
+
+        public SketchfabTests()
+        {
+            _home = Path.Combine(Path.GetTempPath(), "artemis-glb-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(_home, ".config"));
+            Environment.SetEnvironmentVariable("HOME", _home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(_home, ".config"));
+        }
+
+        private static GlbMeshBuilder Malha(byte r, byte a, float[] pos, uint[] idx)
+        {
+            var m = new GlbMeshBuilder { R = r, G = 10, B = 20, A = a, Metallic = 0.5f };
+            m.Positions.AddRange(pos);
+            for (int i = 0; i < pos.Length / 3; i++) m.Normals.AddRange(new[] { 0f, 1f, 0f });
+            m.Indices.AddRange(idx);
+            return m;
+        }
+
+        [Fact]
+        public void Sketchfab_GlbWriter_EscreveGlbValido_ComCabecalhoJsonEBin()
+        {
+            var tri = Malha(255, 255, new float[] { 0, 0, 0, 1, 0, 0, 0, 0, 1 }, new uint[] { 0, 1, 2 });
+            var quad = Malha(0, 128, new float[] { 0, 1, 0, 2, 1, 0, 2, 1, 2, 0, 1, 2 }, new uint[] { 0, 1, 2, 0, 2, 3 });
+            var vazia = new GlbMeshBuilder();
+            string caminho = Path.Combine(_home, "modelo.glb");
+            var log = new List<string>();
+
+            GlbWriter.Escrever(caminho, new List<GlbMeshBuilder> { tri, vazia, quad }, log.Add);
+
+            byte[] glb = File.ReadAllBytes(caminho);
+            Assert.Equal("glTF", Encoding.ASCII.GetString(glb, 0, 4));
+            Assert.Equal(2u, BitConverter.ToUInt32(glb, 4));
+            Assert.Equal((uint)glb.Length, BitConverter.ToUInt32(glb, 8));
+            int jsonLen = (int)BitConverter.ToUInt32(glb, 12);
+            Assert.Equal("JSON", Encoding.ASCII.GetString(glb, 16, 4));
+            Assert.Equal(0, jsonLen % 4);
+            int binHdr = 20 + jsonLen;
+            int binLen = (int)BitConverter.ToUInt32(glb, binHdr);
+            Assert.Equal("BIN\0", Encoding.ASCII.GetString(glb, binHdr + 4, 4));
+            Assert.Equal(glb.Length, binHdr + 8 + binLen);
+
+            using var json = JsonDocument.Parse(Encoding.UTF8.GetString(glb, 20, jsonLen).TrimEnd(' ', '\0'));
+            var raiz = json.RootElement;
+            Assert.Equal("2.0", raiz.GetProperty("asset").GetProperty("version").GetString());
+            Assert.Equal(binLen, raiz.GetProperty("buffers")[0].GetProperty("byteLength").GetInt32());
+            Assert.Equal(2, raiz.GetProperty("meshes").GetArrayLength());   // a malha vazia fica de fora
+            Assert.Equal(2, raiz.GetProperty("nodes").GetArrayLength());
+            Assert.Equal(2, raiz.GetProperty("materials").GetArrayLength());
+            var acessores = raiz.GetProperty("accessors");
+            var vistas = raiz.GetProperty("bufferViews");
+            foreach (var (malha, i) in raiz.GetProperty("meshes").EnumerateArray().Select((m, i) => (m, i)))
+            {
+                var prim = malha.GetProperty("primitives")[0];
+                var pos = acessores[prim.GetProperty("attributes").GetProperty("POSITION").GetInt32()];
+                var ind = acessores[prim.GetProperty("indices").GetInt32()];
+                Assert.Equal(i == 0 ? 3 : 4, pos.GetProperty("count").GetInt32());
+                Assert.Equal(i == 0 ? 3 : 6, ind.GetProperty("count").GetInt32());
+                var vista = vistas[pos.GetProperty("bufferView").GetInt32()];
+                Assert.True(vista.GetProperty("byteOffset").GetInt32() + vista.GetProperty("byteLength").GetInt32() <= binLen);
+            }
+            // Primeira posição do primeiro triângulo no BIN: (0,0,0); a segunda: (1,0,0).
+            int binIni = binHdr + 8;
+            var vPos = vistas[acessores[raiz.GetProperty("meshes")[0].GetProperty("primitives")[0].GetProperty("attributes").GetProperty("POSITION").GetInt32()].GetProperty("bufferView").GetInt32()];
+            int off = binIni + vPos.GetProperty("byteOffset").GetInt32();
+            Assert.Equal(1f, BitConverter.ToSingle(glb, off + 12));
+            // Material semitransparente vira BLEND.
+            Assert.Equal("BLEND", raiz.GetProperty("materials")[1].GetProperty("alphaMode").GetString());
+
+            Assert.Throws<InvalidOperationException>(() =>
+                GlbWriter.Escrever(Path.Combine(_home, "vazio.glb"), new List<GlbMeshBuilder> { vazia }, null));
+        }
+
+        [Fact]
+        public void LinkOverrideStore_CarregaDoDisco_EGravaCadaMudanca()
+        {
+            string arq = Path.Combine(_home, ".config", "Artemis", "sketchfab_overrides.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(arq));
+            File.WriteAllText(arq, "# sessão anterior\n7|cg|10,20,30\n7|cm|Aço\\pInox|1,2,3\n7|vm|Vidro|false\nlixo\n8|cc|Paredes|9,9,x\n");
+
+            Assert.Equal(new byte[] { 10, 20, 30 }, LinkOverrideStore.GetCorGeral(7));
+            Assert.Equal(new byte[] { 1, 2, 3 }, LinkOverrideStore.GetCorMaterial(7, "Aço|Inox"));
+            Assert.False(LinkOverrideStore.GetVisivelMaterial(7, "Vidro"));
+            Assert.Null(LinkOverrideStore.GetCorCategoria(8, "Paredes"));
+
+            LinkOverrideStore.SetPbrMaterial(9, "Cromo", 2f, 0f);
+            LinkOverrideStore.SetCorCategoria(9, "Tubos", 200, 100, 0);
+            Assert.Equal(new[] { 1f, 0.04f }, LinkOverrideStore.GetPbrMaterial(9, "Cromo"));
+            string gravado = File.ReadAllText(arq);
+            Assert.Contains("7|cg|10,20,30", gravado);
+            Assert.Contains("7|cm|Aço\\pInox|1,2,3", gravado);
+            Assert.Contains("9|pm|Cromo|1,0.04", gravado);
+            Assert.Contains("9|cc|Tubos|200,100,0", gravado);
+
+            LinkOverrideStore.LimparVinculo(7);
+            Assert.Null(LinkOverrideStore.GetCorGeral(7));
+            Assert.DoesNotContain("7|", File.ReadAllText(arq));
+            Assert.Contains("9|cc|Tubos", File.ReadAllText(arq));
+        }
+    }
+}
