@@ -36,5 +36,7 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings GetFilterOverrides(ElementId id) => _overridesFiltro.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
         public void SetFilterOverrides(ElementId id, OverrideGraphicSettings o) { _overridesFiltro[id] = o; }
         public bool GetCategoryHidden(ElementId categoriaId) => _categoriasOcultas.Contains(categoriaId);
+        public void HideElements(System.Collections.Generic.ICollection<ElementId> ids) { foreach (var id in ids) OcultosNaVista.Add(id); }
+        public void UnhideElements(System.Collections.Generic.ICollection<ElementId> ids) { foreach (var id in ids) OcultosNaVista.Remove(id); }
     }
 }

@@ -153,6 +153,19 @@ namespace Artemis.Tests.IFCSketchfab
             Assert.DoesNotContain(Tubos(doc), t => doc.GetElement(t.GetTypeId()).Name.StartsWith("ARTEMIS"));
         }
 
+        // A faixa (ExportarModule) nomeia os comandos por texto: "ExportarIFCColorido.Exportar" e
+        // "ExportarSketchfab.Exportar" em Artemis.dll. As janelas são WPF e não rodam aqui.
+        [Theory]
+        [InlineData("ExportarIFCColorido.Exportar")]
+        [InlineData("ExportarSketchfab.Exportar")]
+        public void BotoesDaFaixa_ApontamParaComandosDeArtemisDll(string classe)
+        {
+            var tipo = typeof(Artemis.Exportar.ExportarModule).Assembly.GetType(classe);
+            Assert.NotNull(tipo);
+            Assert.True(typeof(Autodesk.Revit.UI.IExternalCommand).IsAssignableFrom(tipo));
+            Assert.NotNull(tipo.GetConstructor(Type.EmptyTypes));
+        }
+
         [Fact]
         public void IFCConfigRepository_PresetDoUsuario_IdaEVolta_RenomeiaEExclui()
         {

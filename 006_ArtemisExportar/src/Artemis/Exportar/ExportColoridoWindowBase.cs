@@ -48,7 +48,7 @@ namespace Artemis.FrontEnd.Exportar
             };
             swatch.MouseLeftButtonUp += delegate
             {
-                Color c = ExportColoridoWindowBase._AbrirColorDialog(grupo.CorReferencia);
+                Color c = _AbrirColorDialog(grupo.CorReferencia);
                 if (c != null)
                 {
                     if (sistemaMep != null)
@@ -93,7 +93,7 @@ namespace Artemis.FrontEnd.Exportar
             wrapper.Cursor = System.Windows.Input.Cursors.Hand;
             wrapper.MouseLeftButtonUp += delegate
             {
-                Color c = ExportColoridoWindowBase._AbrirColorDialog(grupo.CorReferencia);
+                Color c = _AbrirColorDialog(grupo.CorReferencia);
                 if (c != null)
                 {
                     if (sistemaMep != null)
@@ -134,7 +134,7 @@ namespace Artemis.FrontEnd.Exportar
             };
             swatch.MouseLeftButtonUp += (s, e) =>
             {
-                var c = ExportColoridoWindowBase._AbrirColorDialog(tp.CorEscolhida);
+                var c = _AbrirColorDialog(tp.CorEscolhida);
                 if (c != null)
                 {
                     tp.CorEscolhida = c;
@@ -172,7 +172,7 @@ namespace Artemis.FrontEnd.Exportar
             {
                 if (e.Handled)
                     return;
-                var c = ExportColoridoWindowBase._AbrirColorDialog(tp.CorEscolhida);
+                var c = _AbrirColorDialog(tp.CorEscolhida);
                 if (c != null)
                 {
                     tp.CorEscolhida = c;
@@ -242,7 +242,7 @@ namespace Artemis.FrontEnd.Exportar
                 bool temFilhasComCorCustom = sis.SubTipos != null && sis.SubTipos.Any(x => x.CorEscolhida != null);
                 if (temFilhasComCorCustom)
                 {
-                    var (c, propagar) = ExportColoridoWindowBase._AbrirColorDialogComCascade(sis.CorEscolhida);
+                    var (c, propagar) = _AbrirColorDialogComCascade(sis.CorEscolhida);
                     if (c != null)
                     {
                         sis.CorEscolhida = c;
@@ -260,7 +260,7 @@ namespace Artemis.FrontEnd.Exportar
                 }
                 else
                 {
-                    var c = ExportColoridoWindowBase._AbrirColorDialog(sis.CorEscolhida);
+                    var c = _AbrirColorDialog(sis.CorEscolhida);
                     if (c != null)
                     {
                         sis.CorEscolhida = c;
@@ -370,7 +370,7 @@ namespace Artemis.FrontEnd.Exportar
                 }
                 else
                 {
-                    var c = ExportColoridoWindowBase._AbrirColorDialog(sis.CorEscolhida);
+                    var c = _AbrirColorDialog(sis.CorEscolhida);
                     if (c != null)
                     {
                         sis.CorEscolhida = c;
@@ -421,7 +421,7 @@ namespace Artemis.FrontEnd.Exportar
             };
             swatch.MouseLeftButtonUp += (s, e) =>
             {
-                var c = ExportColoridoWindowBase._AbrirColorDialog(corEfetiva());
+                var c = _AbrirColorDialog(corEfetiva());
                 if (c != null)
                 {
                     sub.CorEscolhida = c;
@@ -504,7 +504,7 @@ namespace Artemis.FrontEnd.Exportar
             {
                 if (e.Handled)
                     return;
-                var c = ExportColoridoWindowBase._AbrirColorDialog(corEfetiva());
+                var c = _AbrirColorDialog(corEfetiva());
                 if (c != null)
                 {
                     sub.CorEscolhida = c;
@@ -550,7 +550,7 @@ namespace Artemis.FrontEnd.Exportar
             };
             swatch.MouseLeftButtonUp += (s, e) =>
             {
-                var c = ExportColoridoWindowBase._AbrirColorDialog(corAtual());
+                var c = _AbrirColorDialog(corAtual());
                 if (c != null)
                 {
                     setCor(c);
@@ -588,7 +588,7 @@ namespace Artemis.FrontEnd.Exportar
             {
                 if (e.Handled)
                     return;
-                var c = ExportColoridoWindowBase._AbrirColorDialog(corAtual());
+                var c = _AbrirColorDialog(corAtual());
                 if (c != null)
                 {
                     setCor(c);

@@ -87,7 +87,7 @@ namespace Artemis.FrontEnd.Exportar
             byte g = corAtual?.Green ?? 128;
             byte b = corAtual?.Blue  ?? 128;
 
-            var dlg = new PaletaCoresWindow(r, g, b, mostrarCascade: false);
+            var dlg = new PaletaCoresWindow(r, g, b, mostrarUsarParaTodos: false);
             dlg.Owner = this;
             bool? ok = dlg.ShowDialog();
             if (ok == true)
@@ -109,7 +109,7 @@ namespace Artemis.FrontEnd.Exportar
             byte g = corAtual?.Green ?? 128;
             byte b = corAtual?.Blue  ?? 128;
 
-            var dlg = new PaletaCoresWindow(r, g, b, mostrarCascade: true);
+            var dlg = new PaletaCoresWindow(r, g, b, mostrarUsarParaTodos: true);
             dlg.Owner = this;
             bool? ok = dlg.ShowDialog();
             if (ok == true)
@@ -472,6 +472,8 @@ namespace Artemis.FrontEnd.Exportar
             public string Familia;
             public List<TipoTuboInfo> Tipos = new List<TipoTuboInfo>();
             public int QtdeTotalTubos { get { return Tipos.Sum(t => t.QtdeTubos); } }
+            /// <summary>Cor de referência da família: a do primeiro tipo com cor.</summary>
+            public Autodesk.Revit.DB.Color CorReferencia => Tipos.Select(t => t.CorEscolhida).FirstOrDefault(c => c != null);
 
             /// <summary>
             /// Agrega os SistemasUsando de todos os tipos da família

@@ -7,7 +7,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Artemis.FrontEnd.Shared;
 using WpfBrush     = System.Windows.Media.Brush;
-using WpfFont      = System.Windows.FontFamily;
+using WpfFont      = System.Windows.Media.FontFamily;
 using WpfColor     = System.Windows.Media.Color;
 using WpfColors    = System.Windows.Media.Colors;
 using WpfMouse     = System.Windows.Input.Mouse;

@@ -1,7 +1,6 @@
 using Artemis.Acesso;
 using Artemis.Exportar.IFCColorido;
 using Artemis.FrontEnd.Shared;
-using Artemis.Preferencias;
 using Artemis.Produtividade;
 using Autodesk.Revit.DB;
 using Microsoft.Win32;

@@ -255,7 +255,7 @@ namespace Artemis.FrontEnd.Exportar
                 byte gIni = existente != null ? existente[1] : (byte)128;
                 byte bIni = existente != null ? existente[2] : (byte)128;
 
-                var paleta = new PaletaCoresWindow(rIni, gIni, bIni, apenasContorno: false)
+                var paleta = new PaletaCoresWindow(rIni, gIni, bIni, mostrarUsarParaTodos: false)
                 {
                     Owner = this
                 };
