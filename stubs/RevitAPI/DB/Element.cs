@@ -68,6 +68,8 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parametro) => _parametros.FirstOrDefault(p => p.Definition.BuiltInParameter == parametro);
 
         /// <summary>Acrescenta (ou devolve) um parâmetro; é assim que o modelo de teste e as criações povoam os elementos.</summary>
+        internal Element Clonar() => (Element)MemberwiseClone();
+
         public Parameter AdicionarParametro(string nome, StorageType tipo, BuiltInParameter bip = BuiltInParameter.INVALID)
         {
             var p = bip != BuiltInParameter.INVALID ? get_Parameter(bip) : LookupParameter(nome);
@@ -110,8 +112,12 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
-        public CategoryType CategoryType { get; set; } = CategoryType.Model;
+        public Color LineColor { get; set; }
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType tipo) => null;
+        public CategoryType CategoryType => BuiltInCategory.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model;
     }
+
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 

@@ -4,6 +4,9 @@ namespace Autodesk.Revit.DB
     public class MEPCurve : Element
     {
         public MEPCurve(Document document) : base(document) { }
+
+        private ConnectorManager _conectores;
+        public ConnectorManager ConnectorManager => _conectores ??= new ConnectorManager(this);
         public MEPSystem MEPSystem { get; set; }
 
         /// <summary>O que Pipe.Create e Duct.Create fazem: põe a curva no documento com tipo, nível e sistema.
@@ -19,6 +22,7 @@ namespace Autodesk.Revit.DB
             doc.Adicionar(curva);
             curva.ChangeTypeId(tipoId);
             curva.AdicionarParametro("Tipo de sistema", StorageType.ElementId, parSistema).Set(sistemaId);
+            curva.AdicionarParametro("Comprimento", StorageType.Double, BuiltInParameter.CURVE_ELEM_LENGTH).Set(inicio.DistanceTo(fim));
             return curva;
         }
     }

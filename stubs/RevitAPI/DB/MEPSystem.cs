@@ -1,4 +1,4 @@
-// Stand-in do RevitAPI (Autodesk.Revit.DB.MEPSystem): sistema MEP de um tubo; seu tipo é o PipingSystemType.
+// Stand-in do RevitAPI (Autodesk.Revit.DB.MEPSystem): sistema MEP (elemento com tipo e parâmetros).
 namespace Autodesk.Revit.DB
 {
     public class MEPSystem : Element

@@ -5,6 +5,10 @@ namespace Autodesk.Revit.DB
     {
         public View(Document document) : base(document) { }
         public bool IsTemplate { get; set; }
+        public ViewType ViewType { get; set; } = ViewType.FloorPlan;
+        public bool CanBePrinted { get; set; } = true;
+        public bool CropBoxActive { get; set; }
+        public BoundingBoxXYZ CropBox { get; set; }
         public Level GenLevel { get; set; }
         public int Scale { get; set; }
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
@@ -15,8 +19,6 @@ namespace Autodesk.Revit.DB
         public bool IsTemporaryHideIsolateActive() => _isolados != null;
         public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> ids) { _isolados = new System.Collections.Generic.List<ElementId>(ids); }
         public void DisableTemporaryViewMode(TemporaryViewMode modo) { _isolados = null; }
-
-        public ViewType ViewType { get; set; }
 
         // Sobreposições gráficas por elemento e filtros da vista (com visibilidade e sobreposição).
         private readonly System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings> _overrides = new System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings>();

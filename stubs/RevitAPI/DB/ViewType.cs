@@ -1,5 +1,9 @@
-// Stand-in do RevitAPI (Autodesk.Revit.DB.ViewType): tipos de vista que o projeto distingue.
+// Stand-in do RevitAPI: o tipo de cada vista (View.ViewType).
 namespace Autodesk.Revit.DB
 {
-    public enum ViewType { Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, EngineeringPlan, AreaPlan, Section, Detail }
+    public enum ViewType
+    {
+        Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet,
+        Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail,
+    }
 }

@@ -51,7 +51,9 @@ namespace Autodesk.Revit.UI
 
     public class UIApplication
     {
-        public UIApplication(Application application) { Application = application; }
+        public UIApplication(Application application) { Application = application; Atual = this; }
+        /// <summary>A aplicação em uso (a última criada): a que o ExternalEvent passa ao seu handler.</summary>
+        internal static UIApplication Atual { get; private set; }
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
     }
@@ -63,6 +65,7 @@ namespace Autodesk.Revit.UI
         public Selection.Selection Selection { get; } = new Selection.Selection();
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
         public void ShowElements(ElementId id) { }
+        public void ShowElements(Element element) { }
     }
 
     public class ExternalCommandData
@@ -84,9 +87,15 @@ namespace Autodesk.Revit.UI
             Console.WriteLine("[" + title + "] " + mainInstruction);
             return TaskDialogResult.Close;
         }
+
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) => Show(title, mainInstruction);
+
     }
 
     public enum TaskDialogResult { None, Ok, Cancel, Retry, Yes, No, Close }
+
+    [Flags]
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
 
     public enum UITheme { Light, Dark }
 

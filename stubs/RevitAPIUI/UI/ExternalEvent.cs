@@ -9,6 +9,6 @@ namespace Autodesk.Revit.UI
         private readonly IExternalEventHandler _handler;
         private ExternalEvent(IExternalEventHandler handler) { _handler = handler; }
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
-        public ExternalEventRequest Raise() { _handler.Execute(null); return ExternalEventRequest.Accepted; }
+        public ExternalEventRequest Raise() { _handler.Execute(UIApplication.Atual); return ExternalEventRequest.Accepted; }
     }
 }

@@ -19,6 +19,7 @@ namespace DimensionamentoHidraulico
         private Dictionary<ElementId, ConnectorAnalysis> _analysisCache = new Dictionary<ElementId, ConnectorAnalysis>();
         private List<Ramal> _ramais = new List<Ramal>();
         private List<EndpointInfo> _possibleErrors = new List<EndpointInfo>();
+        private Dictionary<string, FixtureHydraulicData> _customFixtures = new Dictionary<string, FixtureHydraulicData>();
 
         // Conversao
         private const double CM_TO_FEET = 0.0328084;
@@ -401,6 +402,113 @@ namespace DimensionamentoHidraulico
         }
 
         /// <summary>
+        /// Varre o modelo: tubos, conexoes, acessorios, aparelhos e equipamentos com conectores,
+        /// indexa os conectores livres, classifica pontos finais e possiveis erros e monta o grafo.
+        /// As folhas recebem vazao e peso do aparelho (os customizados das preferencias, cuja chave ou tipo
+        /// aparece no nome do elemento, antes da FixtureHydraulicTable); os acumulados sobem ate a raiz.
+        /// </summary>
+        public void AnalyzeNetwork(double searchRadiusMm = 50.0, Dictionary<string, FixtureHydraulicData> customFixtures = null)
+        {
+            _customFixtures = customFixtures ?? new Dictionary<string, FixtureHydraulicData>();
+            _endpoints.Clear();
+            _possibleErrors.Clear();
+            _networkElements.Clear();
+            _networkElementIds.Clear();
+            _analysisCache.Clear();
+            _freeConnectorIndex.Clear();
+
+            var categorias = new[] { "Pipe", "Fitting", "Accessory", "Fixture", "Equipment" };
+            foreach (Element elem in new FilteredElementCollector(_doc).WhereElementIsNotElementType())
+            {
+                if (elem.Category == null || !categorias.Contains(_GetCategoryString(elem))) continue;
+                var connectors = _GetConnectors(elem);
+                if (connectors.Count == 0) continue;
+
+                _networkElements.Add(elem);
+                _networkElementIds.Add(elem.Id);
+                foreach (var c in connectors)
+                    if (!c.IsConnected) _freeConnectorIndex.Add((elem.Id, c));
+            }
+
+            foreach (var elem in _networkElements)
+            {
+                var analysis = _AnalyzeElementConnectors(elem, searchRadiusMm);
+                _analysisCache[elem.Id] = analysis;
+                if (analysis.IsPossibleError) _possibleErrors.Add(_CreateEndpointInfo(elem, analysis));
+                else if (analysis.IsEndpoint) _endpoints.Add(_CreateEndpointInfo(elem, analysis));
+            }
+
+            BuildNetworkGraph();
+
+            foreach (var ep in _endpoints)
+            {
+                var node = _allNodes.FirstOrDefault(n => n.ElementId == ep.ElementId);
+                if (node == null || !node.IsLeaf) continue;
+                node.FlowRate = ep.SuggestedFlowRate;
+                node.HydraulicWeight = ep.SuggestedWeight;
+            }
+            _Accumulate(_rootNode, new HashSet<NetworkNode>());
+        }
+
+        /// <summary>
+        /// Monta o EndpointInfo de um elemento (aparelhos recebem a sugestao da tabela NBR 5626).
+        /// </summary>
+        private EndpointInfo _CreateEndpointInfo(Element elem, ConnectorAnalysis analysis)
+        {
+            var node = _CreateNodeFromElement(elem);
+            var info = new EndpointInfo
+            {
+                ElementId = elem.Id,
+                Name = elem.Name ?? "",
+                Category = node.Category,
+                Position = node.Position,
+                DisconnectedConnector = _GetConnectors(elem).FirstOrDefault(c => !c.IsConnected),
+                Analysis = analysis
+            };
+
+            switch (analysis.EndpointTypeName)
+            {
+                case "unico_conector_conectado": info.Type = EndpointType.SingleConnectorConnected; break;
+                case "unico_conector_simbolicamente_conectado": info.Type = EndpointType.SingleConnectorSymbolic; break;
+                case "unico_conector_totalmente_livre": info.Type = EndpointType.SingleConnectorFree; break;
+                default: info.Type = EndpointType.MultipleConnectorsOneFree; break;
+            }
+
+            if (info.Category == "Fixture")
+            {
+                string nome = elem.Name ?? "";
+                var fixture = _customFixtures
+                    .Where(kv => kv.Value != null && (nome.IndexOf(kv.Key, StringComparison.OrdinalIgnoreCase) >= 0
+                        || (!string.IsNullOrEmpty(kv.Value.FixtureType) && nome.IndexOf(kv.Value.FixtureType, StringComparison.OrdinalIgnoreCase) >= 0)))
+                    .Select(kv => kv.Value).FirstOrDefault()
+                    ?? FixtureHydraulicTable.SuggestFromContext(null, nome);
+                if (fixture != null)
+                {
+                    info.SuggestedFixtureType = fixture.FixtureType;
+                    info.SuggestedFlowRate = fixture.FlowRate;
+                    info.SuggestedWeight = fixture.HydraulicWeight;
+                }
+            }
+            return info;
+        }
+
+        /// <summary>
+        /// Soma em pos-ordem a vazao e o peso dos filhos (AccumulatedFlow / AccumulatedWeight).
+        /// </summary>
+        private void _Accumulate(NetworkNode node, HashSet<NetworkNode> visited)
+        {
+            if (node == null || !visited.Add(node)) return;
+            node.AccumulatedFlow = node.FlowRate;
+            node.AccumulatedWeight = node.HydraulicWeight;
+            foreach (var child in node.Children)
+            {
+                _Accumulate(child, visited);
+                node.AccumulatedFlow += child.AccumulatedFlow;
+                node.AccumulatedWeight += child.AccumulatedWeight;
+            }
+        }
+
+        /// <summary>
         /// Constroi o grafo de rede hierarquico a partir dos tracos.
         /// </summary>
         public void BuildNetworkGraph()
@@ -436,6 +544,7 @@ namespace DimensionamentoHidraulico
                 }
             }
 
+            _LinkJunctions(nodeMap);
             _allNodes = nodeMap.Values.ToList();
 
             _rootNode = _allNodes
@@ -452,6 +561,97 @@ namespace DimensionamentoHidraulico
             {
                 _rootNode.IsSource = true;
             }
+        }
+
+        /// <summary>
+        /// Liga as juncoes que ficaram sem pai: cada ramal para na primeira juncao, entao os trechos
+        /// entre juncoes sao percorridos aqui, a partir de cada juncao sem pai, ate um no ja existente
+        /// ou a proxima juncao (que passa a ser o pai). Nao liga o que fecharia um ciclo. As juncoes que
+        /// levam a uma ponta livre que nao e aparelho (a alimentacao) vao por ultimo: ficam como raiz.
+        /// </summary>
+        private void _LinkJunctions(Dictionary<ElementId, NetworkNode> nodeMap)
+        {
+            var sources = new HashSet<ElementId>(_endpoints.Where(ep => ep.Category != "Fixture").Select(ep => ep.ElementId));
+            bool linked = true;
+            while (linked)
+            {
+                linked = false;
+                var junctions = nodeMap.Values.Where(n => n.Parent == null && n.Children.Count > 0)
+                    .OrderBy(n => _SubtreeContains(n, sources) ? 1 : 0).ToList();
+                foreach (var junction in junctions)
+                {
+                    var elem = _doc.GetElement(junction.ElementId);
+                    if (elem == null) continue;
+
+                    foreach (var conn in _GetConnectors(elem).Where(c => c.IsConnected))
+                    {
+                        Connector incoming;
+                        Element current = _GetConnectedElement(conn, out incoming);
+                        if (current == null || !_networkElementIds.Contains(current.Id)) continue;
+                        if (nodeMap.TryGetValue(current.Id, out var known) && known.Parent == junction) continue;
+
+                        var chain = new List<NetworkNode>();
+                        var seen = new HashSet<ElementId> { junction.ElementId };
+                        NetworkNode target = null;
+                        while (current != null && seen.Add(current.Id))
+                        {
+                            if (nodeMap.TryGetValue(current.Id, out target)) break;
+                            var connected = _GetConnectors(current).Where(c => c.IsConnected).ToList();
+                            if (connected.Count >= 3)
+                            {
+                                target = _CreateNodeFromElement(current);
+                                break;
+                            }
+                            chain.Add(_CreateNodeFromElement(current));
+
+                            Element next = null;
+                            Connector nextIncoming = null;
+                            foreach (var c in connected)
+                            {
+                                if (incoming != null && c.Id == incoming.Id) continue;
+                                Connector rc;
+                                var e = _GetConnectedElement(c, out rc);
+                                if (e != null && _networkElementIds.Contains(e.Id)) { next = e; nextIncoming = rc; break; }
+                            }
+                            current = next;
+                            incoming = nextIncoming;
+                        }
+
+                        if (target == null) continue;
+                        bool cycle = false;
+                        for (var a = target; a != null; a = a.Parent)
+                            if (a == junction) { cycle = true; break; }
+                        if (cycle) continue;
+
+                        nodeMap[target.ElementId] = target;
+                        NetworkNode child = junction;
+                        foreach (var node in chain.Append(target))
+                        {
+                            nodeMap[node.ElementId] = node;
+                            child.Parent = node;
+                            node.Children.Add(child);
+                            child = node;
+                        }
+                        linked = true;
+                        break;
+                    }
+                    if (linked) break;
+                }
+            }
+        }
+
+        private static bool _SubtreeContains(NetworkNode node, HashSet<ElementId> ids)
+        {
+            var stack = new Stack<NetworkNode>(new[] { node });
+            var visited = new HashSet<NetworkNode>();
+            while (stack.Count > 0)
+            {
+                var n = stack.Pop();
+                if (!visited.Add(n)) continue;
+                if (ids.Contains(n.ElementId)) return true;
+                foreach (var c in n.Children) stack.Push(c);
+            }
+            return false;
         }
 
         /// <summary>
