@@ -4,5 +4,6 @@ namespace Autodesk.Revit.DB
     public abstract class ElementFilter
     {
         public abstract bool PassesFilter(Element elemento);
+        public bool PassesFilter(Document doc, ElementId id) => PassesFilter(doc.GetElement(id));
     }
 }

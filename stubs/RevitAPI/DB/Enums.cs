@@ -27,6 +27,12 @@ namespace Autodesk.Revit.DB
         OST_PipeTags = -2008206,
         OST_MultiCategoryTags = -2008209,
         OST_PlumbingEquipment = -2001350,
+        OST_CLines = -2000530,
+        OST_Cameras = -2000500,
+        OST_SectionBox = -2000301,
+        OST_Elev = -2000535,
+        OST_Grids = -2000220,
+        OST_Sections = -2000200,
     }
 
     public enum BuiltInParameter
@@ -45,6 +51,8 @@ namespace Autodesk.Revit.DB
         RBS_CURVE_DIAMETER_PARAM,
         RBS_SYSTEM_CLASSIFICATION_PARAM,
         RBS_SYSTEM_MATERIAL_PARAM,
+        ELEM_TYPE_PARAM,
+        STRUCTURAL_MATERIAL_PARAM,
         CURVE_ELEM_LENGTH = -1004005,
         RBS_PIPE_DIAMETER_PARAM = -1140246,
         RBS_CONDUIT_DIAMETER_PARAM = -1140120,

@@ -12,5 +12,7 @@ namespace Autodesk.Revit.DB
             return SetComparisonResult.Disjoint;
         }
         public bool IsInside(UV ponto) => false;
+        public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
+        public Mesh Triangulate(double nivelDeDetalhe) => null;
     }
 }
