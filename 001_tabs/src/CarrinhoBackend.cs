@@ -341,7 +341,7 @@ namespace ComprasDoMeuJeito
         }
 
         // Abre o Mapeamento para as chaves novas; null = o usuário cancelou
-        private static List<SugestaoNome> _PerguntarMapeamento(List<SugestaoNome> pendentes, Window ownerWindow)
+        internal static List<SugestaoNome> _PerguntarMapeamento(List<SugestaoNome> pendentes, Window ownerWindow)
         {
             List<SugestaoNome> resultados = new List<SugestaoNome>();
             ownerWindow?.Dispatcher.Invoke(() =>
@@ -372,6 +372,53 @@ namespace ComprasDoMeuJeito
             double margemSeguranca = 0.10;
             if (double.TryParse(margemStr, out double m)) margemSeguranca = m / 100.0;
 
+            List<_Item> itensPorPavimento = ColetarItens(doc, nodesAtivos, cats, mapear, avisar, status);
+            if (itensPorPavimento == null) return arquivos;
+
+            // GROUPING
+            Dictionary<string, List<ResumoItem>> porPavimento = itensPorPavimento
+                .GroupBy(i => i.Pavimento)
+                .ToDictionary(g => g.Key, g => AgruparResumo(g, margemSeguranca));
+
+            if (totalGeral)
+            {
+                List<ResumoItem> todosTotal = AgruparResumo(itensPorPavimento, margemSeguranca);
+                porPavimento = new Dictionary<string, List<ResumoItem>> { { "TOTAL GERAL", todosTotal } }
+                                .Concat(porPavimento)
+                                .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
+            }
+
+            string docTitle = doc.Title ?? "Modelo";
+            string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
+            string tempPath = Path.GetTempPath();
+
+            if (exportarHtml)
+            {
+                string file = Path.Combine(tempPath, $"Artemis_Carrinho_{stamp}.html");
+                GerarHtml(file, docTitle, porPavimento, margemSeguranca, totalGeral);
+                arquivos.Add(file);
+            }
+
+            if (exportarExcel)
+            {
+                string filex = Path.Combine(tempPath, $"Artemis_Carrinho_{stamp}.xls");
+                GerarXmlExcel(filex, docTitle, porPavimento);
+                arquivos.Add(filex);
+            }
+
+            status("Relatorios gerados!");
+            return arquivos;
+        }
+
+        // Coleta os elementos das faixas ativas e os nomeia pelo dicionário (um _Item por elemento).
+        // Devolve null quando não há elementos ou o mapeamento foi cancelado.
+        public static List<_Item> ColetarItens(Document doc,
+                                      List<NivelNode> nodesAtivos,
+                                      BuiltInCategory[] cats,
+                                      Func<List<SugestaoNome>, List<SugestaoNome>> mapear,
+                                      Action<string> avisar,
+                                      Action<string> status)
+        {
             var categoriasConfig = ParametrosManager.Carregar();
             var dicionarioApp = NomenclaturaManager.CarregarDicionario();
             var statusDicionario = NomenclaturaManager.CarregarComStatus(); // "Listar" desmarcado no Dicionario = fora da lista
@@ -556,7 +603,7 @@ namespace ComprasDoMeuJeito
             {
                 avisar("Nenhum elemento válido encontrado nas faixas marcadas (ou todos foram excluídos).");
                 status("");
-                return arquivos;
+                return null;
             }
 
             // Prompt de mapeamento caso existam NOVOS PADROES sem nome
@@ -566,7 +613,7 @@ namespace ComprasDoMeuJeito
                 if (resultados == null)
                 {
                     status("Cancelado.");
-                    return arquivos;
+                    return null;
                 }
                 foreach (var res in resultados)
                 {
@@ -600,44 +647,12 @@ namespace ComprasDoMeuJeito
                     Pavimento = node.Name, 
                     Descricao = nomeDone, 
                     Unidade = isLinear ? "m" : "un", 
-                    Quantidade = isLinear ? qtd : 1 
+                    Quantidade = isLinear ? qtd : 1,
+                    Categoria = el.Category?.Name
                 });
             }
 
-
-            // GROUPING
-            Dictionary<string, List<ResumoItem>> porPavimento = itensPorPavimento
-                .GroupBy(i => i.Pavimento)
-                .ToDictionary(g => g.Key, g => AgruparResumo(g, margemSeguranca));
-
-            if (totalGeral)
-            {
-                List<ResumoItem> todosTotal = AgruparResumo(itensPorPavimento, margemSeguranca);
-                porPavimento = new Dictionary<string, List<ResumoItem>> { { "TOTAL GERAL", todosTotal } }
-                                .Concat(porPavimento)
-                                .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
-            }
-
-            string docTitle = doc.Title ?? "Modelo";
-            string stamp = DateTime.Now.ToString("yyyyMMdd_HHmmss");
-            string tempPath = Path.GetTempPath();
-
-            if (exportarHtml)
-            {
-                string file = Path.Combine(tempPath, $"Artemis_Carrinho_{stamp}.html");
-                GerarHtml(file, docTitle, porPavimento, margemSeguranca, totalGeral);
-                arquivos.Add(file);
-            }
-
-            if (exportarExcel)
-            {
-                string filex = Path.Combine(tempPath, $"Artemis_Carrinho_{stamp}.xls");
-                GerarXmlExcel(filex, docTitle, porPavimento);
-                arquivos.Add(filex);
-            }
-
-            status("Relatorios gerados!");
-            return arquivos;
+            return itensPorPavimento;
         }
 
         // FUNÇÃO AUXILIAR PARA EXTRAIR METADADOS PADRÃO (DESCRICAO -> FAMÍLIA-TIPO)

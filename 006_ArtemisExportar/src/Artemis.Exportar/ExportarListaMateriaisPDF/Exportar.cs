@@ -9,8 +9,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Electrical;
-using Artemis.Preferencias.Core.Ui;
 using Autodesk.Revit.UI;
 
 namespace ExportarListaMateriaisPDF

@@ -9,9 +9,6 @@ using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.DB.Plumbing;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Structure;
-using Artemis.Preferencias.Core.Ui;
 using Autodesk.Revit.UI;
 
 namespace ExportarListaMateriaisPavimentoExcel

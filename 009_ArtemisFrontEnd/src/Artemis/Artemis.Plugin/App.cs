@@ -436,11 +436,11 @@ namespace Artemis
                         if (File.Exists(currentPdb))
                             File.Copy(currentPdb, copyPdb, overwrite: true);
 
-                        // Copia os DLLs irmaos (Artemis.*.dll) da mesma pasta.
+                        // Copia os DLLs irmaos (Artemis.*.dll, Hidráulico.dll, PDFsharp da Lista de Materiais) da mesma pasta.
                         var src = Path.GetDirectoryName(currentDll);
                         if (src != null)
                         {
-                            foreach (var f in Directory.GetFiles(src, "Artemis.*.dll").Append(Path.Combine(src, "Hidráulico.dll")))
+                            foreach (var f in Directory.GetFiles(src, "*.dll").Where(d => !string.Equals(d, currentDll, StringComparison.OrdinalIgnoreCase)))
                             {
                                 var dest = Path.Combine(artemisSubDir, Path.GetFileName(f));
                                 try { File.Copy(f, dest, overwrite: true); } catch { }

@@ -144,10 +144,10 @@ namespace Artemis.FrontEnd.ListaMateriais
             gridCores.RowDefinitions.Add(new WpfRowDefinition { Height = WPF.GridLength.Auto });
             gridCores.RowDefinitions.Add(new WpfRowDefinition { Height = WPF.GridLength.Auto });
 
-            AdicionarCelulaCor(0, "Header tabela",    () => estiloPdf.CorHeaderHex,     v => estiloPdf.CorHeaderHex = v);
-            AdicionarCelulaCor(1, "Linha de total",   () => estiloPdf.CorTotalHex,      v => estiloPdf.CorTotalHex = v);
-            AdicionarCelulaCor(2, "Titulo grande",    () => estiloPdf.CorTituloHex,     v => estiloPdf.CorTituloHex = v);
-            AdicionarCelulaCor(3, "Faixa categoria",  () => estiloPdf.CorFaixaCatHex,   v => estiloPdf.CorFaixaCatHex = v);
+            AdicionarCelulaCor(0, "Header tabela",    () => estiloPdf.CorHeader,     v => estiloPdf.CorHeader = v);
+            AdicionarCelulaCor(1, "Linha de total",   () => estiloPdf.CorTotal,      v => estiloPdf.CorTotal = v);
+            AdicionarCelulaCor(2, "Titulo grande",    () => estiloPdf.CorTitulo,     v => estiloPdf.CorTitulo = v);
+            AdicionarCelulaCor(3, "Faixa categoria",  () => estiloPdf.CorCategoria,   v => estiloPdf.CorCategoria = v);
             spE.Children.Add(gridCores);
 
             // Linha da fonte (combo editável + tamanho)
@@ -260,6 +260,146 @@ namespace Artemis.FrontEnd.ListaMateriais
             root.Children.Add(scrollCfg);
 
             return root;
+
+            // ── helpers locais da página (usam os controles e configs acima) ──
+            void _Add(System.Windows.UIElement el, int row, int col, int span)
+            {
+                WpfGrid.SetRow(el, row);
+                WpfGrid.SetColumn(el, col);
+                WpfGrid.SetColumnSpan(el, span);
+                grid.Children.Add(el);
+            }
+
+            // Célula de cor do estilo: rótulo + amostra + hex editável (salva ao confirmar).
+            void AdicionarCelulaCor(int col, string rotulo, Func<string> getCor, Action<string> setCor)
+            {
+                var sp = new WpfStackPanel { Margin = new WpfThickness(0, 0, 10, 0) };
+                sp.Children.Add(new WpfTextBlock { Text = rotulo, FontSize = 11, Foreground = ArtemisTheme.TextoCorpoBrush, Margin = new WpfThickness(0, 0, 0, 4) });
+                var amostra = new WpfBorder { Height = 22, CornerRadius = new WpfCornerRadius(4), BorderBrush = ArtemisTheme.BordaBrush, BorderThickness = new WpfThickness(1) };
+                var txtHex = new WpfTextBox { FontSize = 11, Margin = new WpfThickness(0, 4, 0, 0), TextAlignment = WPF.TextAlignment.Center };
+                void Pintar()
+                {
+                    txtHex.Text = getCor();
+                    try { amostra.Background = new WpfSolidColorBrush((WpfColor)WpfColorConverter.ConvertFromString(getCor())); } catch { }
+                }
+                void Confirmar()
+                {
+                    setCor(txtHex.Text);
+                    PdfEstiloManager.Salvar(estiloPdf);
+                    estiloPdf = PdfEstiloManager.Carregar();   // o gerente saneia o hex (volta ao anterior se inválido)
+                    Pintar();
+                }
+                txtHex.LostFocus += (s, e) => Confirmar();
+                txtHex.KeyDown   += (s, e) => { if (e.Key == System.Windows.Input.Key.Return) Confirmar(); };
+                Pintar();
+                sp.Children.Add(amostra);
+                sp.Children.Add(txtHex);
+                WpfGrid.SetColumn(sp, col);
+                gridCores.Children.Add(sp);
+            }
+
+            void AtualizarFonteDoCombo()
+            {
+                string fonte = cmbFonte.SelectedItem as string ?? cmbFonte.Text;
+                if (string.IsNullOrWhiteSpace(fonte)) return;
+                estiloPdf.FonteFamilia = fonte.Trim();
+                PdfEstiloManager.Salvar(estiloPdf);
+            }
+
+            void AtualizarTamanhoLinhas()
+            {
+                if (double.TryParse(txtTamanho.Text.Replace(',', '.'), NumberStyles.Float, ptInv, out double t) && t >= 6 && t <= 24)
+                {
+                    estiloPdf.FonteTamanhoLinhas = t;
+                    PdfEstiloManager.Salvar(estiloPdf);
+                }
+                txtTamanho.Text = estiloPdf.FonteTamanhoLinhas.ToString("0.#", ptInv);
+            }
+
+            void AtualizarTamanhoBarra()
+            {
+                if (double.TryParse(txtBarra.Text.Replace(',', '.'), NumberStyles.Float, ptInv, out double tb) && tb > 0 && tb <= 24)
+                {
+                    cfgLM.TamanhoBarra = tb;
+                    ListaMateriaisConfigManager.Salvar(cfgLM);
+                }
+                txtBarra.Text = cfgLM.TamanhoBarra.ToString("0.#", ptInv);
+            }
+
+            void BtnOffsets_Click(object sender, WpfRoutedEventArgs e)
+            {
+                try
+                {
+                    var nodos = new List<NivelNode>();
+                    if (_lstNiveis != null)
+                        foreach (System.Windows.Controls.CheckBox cb in _lstNiveis.Items) nodos.Add((NivelNode)cb.Tag);
+                    var win = new Artemis.FrontEnd.CriarCarrinhoFE.ConfigOffsetsWindow(nodos) { Owner = _window };
+                    if (win.ShowDialog() == true)
+                    {
+                        _rbHidraulico.IsChecked = false;
+                        _rbSanitario.IsChecked = false;
+                        _AtualizarDiagrama();
+                    }
+                }
+                catch (Exception ex) { System.Windows.MessageBox.Show("Erro: " + ex.Message, "ArtemisX - Lista de Materiais"); }
+            }
+
+            void BtnDic_Click(object sender, WpfRoutedEventArgs e)
+            {
+                try
+                {
+                    if (_dicioAberto != null && _dicioAberto.IsVisible) { _dicioAberto.Activate(); return; }
+                    _dicioAberto = new Artemis.FrontEnd.CriarCarrinhoFE.DicionarioWindow(_handler, _exEvent, CATS) { Owner = _window };
+                    _dicioAberto.Closed += (s2, e2) => _dicioAberto = null;
+                    _dicioAberto.Show();
+                }
+                catch (Exception ex) { System.Windows.MessageBox.Show("Erro: " + ex.Message, "ArtemisX - Lista de Materiais"); }
+            }
+
+            void BtnParams_Click(object sender, WpfRoutedEventArgs e)
+            {
+                try { new Artemis.FrontEnd.CriarCarrinhoFE.ParametrosWindow(_parametrosPorCat) { Owner = _window }.ShowDialog(); }
+                catch (Exception ex) { System.Windows.MessageBox.Show("Erro: " + ex.Message, "ArtemisX - Lista de Materiais"); }
+            }
+
+            void BtnDrawer_Click(object sender, WpfRoutedEventArgs e)
+            {
+                try { new Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas.CondicoesAvancadasWindow { Owner = _window }.Show(); }
+                catch (Exception ex) { System.Windows.MessageBox.Show("Erro: " + ex.Message, "ArtemisX - Lista de Materiais"); }
+            }
+
+            void BtnFundo_Click(object sender, WpfRoutedEventArgs e)
+            {
+                var dlg = new OpenFileDialog
+                {
+                    Filter = "PDF (*.pdf)|*.pdf|Todos os arquivos|*.*",
+                    Title  = "Escolher Fundo PDF (papel timbrado)"
+                };
+                var atual = FundoPdfManager.CarregarCaminhoCustomizado();
+                if (!string.IsNullOrEmpty(atual) && System.IO.File.Exists(atual)) dlg.FileName = atual;
+                if (dlg.ShowDialog() != true) return;
+                FundoPdfManager.SalvarCaminhoCustomizado(dlg.FileName);
+                lblFundoAtual.Text = FundoPdfManager.DescricaoFundoAtual();
+            }
+
+            void BtnResetar_Click(object sender, WpfRoutedEventArgs e)
+            {
+                FundoPdfManager.ResetarParaPadrao();
+                lblFundoAtual.Text = FundoPdfManager.DescricaoFundoAtual();
+            }
+
+            void BtnRestaurarEstilos_Click(object sender, WpfRoutedEventArgs e)
+            {
+                PdfEstiloManager.ResetarParaPadrao();
+                estiloPdf = PdfEstiloManager.Carregar();
+                gridCores.Children.Clear();
+                AdicionarCelulaCor(0, "Header tabela",    () => estiloPdf.CorHeader,    v => estiloPdf.CorHeader = v);
+                AdicionarCelulaCor(1, "Linha de total",   () => estiloPdf.CorTotal,     v => estiloPdf.CorTotal = v);
+                AdicionarCelulaCor(2, "Titulo grande",    () => estiloPdf.CorTitulo,    v => estiloPdf.CorTitulo = v);
+                AdicionarCelulaCor(3, "Faixa categoria",  () => estiloPdf.CorCategoria, v => estiloPdf.CorCategoria = v);
+                cmbFonte.Text = estiloPdf.FonteFamilia;
+                txtTamanho.Text = estiloPdf.FonteTamanhoLinhas.ToString("0.#", ptInv);
+            }
         }
 
         // Card modernizado (estilo LM): borda + glyph no header
