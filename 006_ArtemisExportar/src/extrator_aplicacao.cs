@@ -292,7 +292,7 @@ namespace ListaMateriaisCore.CondicoesAvancadas
 
             bool final = regra.Negado ? !bruto : bruto;
             if (registrar) AppendTrilha(trilha, prof, descricaoValores + (regra.Negado ? " [NEG -> " + final + "]" : ""));
-            return final;
+            return bruto; // a negacao da regra e aplicada uma vez so, em AvaliarNo
         }
 
         private string ExtrairValorTexto(No regra, CondicaoContext ctx)

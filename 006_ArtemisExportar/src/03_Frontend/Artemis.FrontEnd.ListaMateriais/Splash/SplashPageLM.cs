@@ -147,7 +147,7 @@ namespace Artemis.FrontEnd.ListaMateriais.Splash
             try
             {
                 BitmapImage img = new BitmapImage(
-                    new Uri(@"W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png"));
+                    new Uri("pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png", UriKind.Absolute));
 
                 logoGrid.Children.Add(new Image
                 {
