@@ -19,6 +19,22 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
+        public bool IsHidden(View vista) => vista != null && vista.OcultosNaVista.Contains(Id);
+
+        /// <summary>Estado que uma transação desfaz: tipo, parâmetros e seus valores.</summary>
+        internal System.Action Fotografar()
+        {
+            var tipo = _tipoId;
+            var parametros = _parametros.ToList();
+            var valores = parametros.Select(p => p.Valor).ToList();
+            return () =>
+            {
+                _tipoId = tipo;
+                _parametros.Clear();
+                _parametros.AddRange(parametros);
+                for (int i = 0; i < parametros.Count; i++) parametros[i].Valor = valores[i];
+            };
+        }
         public Location Location { get; set; }
 
         /// <summary>Caixa do elemento: a dada ao stand-in ou, para uma curva, a caixa dos seus extremos
@@ -52,6 +68,8 @@ namespace Autodesk.Revit.DB
         public Parameter get_Parameter(BuiltInParameter parametro) => _parametros.FirstOrDefault(p => p.Definition.BuiltInParameter == parametro);
 
         /// <summary>Acrescenta (ou devolve) um parâmetro; é assim que o modelo de teste e as criações povoam os elementos.</summary>
+        internal Element Clonar() => (Element)MemberwiseClone();
+
         public Parameter AdicionarParametro(string nome, StorageType tipo, BuiltInParameter bip = BuiltInParameter.INVALID)
         {
             var p = bip != BuiltInParameter.INVALID ? get_Parameter(bip) : LookupParameter(nome);
@@ -94,7 +112,12 @@ namespace Autodesk.Revit.DB
         public ElementId Id { get; }
         public string Name { get; }
         public BuiltInCategory BuiltInCategory { get; }
+        public Color LineColor { get; set; }
+        public GraphicsStyle GetGraphicsStyle(GraphicsStyleType tipo) => null;
+        public CategoryType CategoryType => BuiltInCategory.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model;
     }
+
+    public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
 
     public enum StorageType { None, Integer, Double, String, ElementId }
 
@@ -108,6 +131,7 @@ namespace Autodesk.Revit.DB
     public class Parameter
     {
         private object _valor;
+        internal object Valor { get => _valor; set => _valor = value; }
 
         public Parameter(Element dono, Definition definicao, StorageType tipo)
         {

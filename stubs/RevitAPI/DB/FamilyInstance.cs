@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Element
     {
         public FamilyInstance(Document document) : base(document) { }
+        public FamilySymbol Symbol { get; set; }
         public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
 
         private MEPModel _mepModel;

@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB.Plumbing
     public class PipingSystemType : ElementType
     {
         public PipingSystemType(Document document) : base(document) { }
+        public MEPSystemClassification SystemClassification { get; set; }
     }
 }

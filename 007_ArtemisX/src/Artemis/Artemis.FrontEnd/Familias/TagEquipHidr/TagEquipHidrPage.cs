@@ -11,7 +11,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shell;
 using System.Xml;
-using Artemis.Core;
 using Artemis.FrontEnd.Familias.TagPeca;
 using Artemis.FrontEnd.Shared;
 using Autodesk.Revit.DB;
@@ -437,8 +436,8 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
             {
                 cmbTagTipo.Items.Clear();
                 var fam = _familias.FirstOrDefault(f => f.Nome == nomeFamilia);
-                if (fam is { TiposTag.Count: > 0 })
-                    foreach (var t in fam.TiposTag) cmbTagTipo.Items.Add(t.Nome);
+                if (fam is { Tipos.Count: > 0 })
+                    foreach (var t in fam.Tipos) cmbTagTipo.Items.Add(t);
                 else
                     cmbTagTipo.Items.Add(nomeFamilia);
             };
