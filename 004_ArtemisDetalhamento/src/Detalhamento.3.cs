@@ -1,4 +1,3 @@
-using Artemis.Preferencias;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,10 +10,7 @@ using System.Xml.Linq;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using static DetalharColunas.Program;
-using Binding = Autodesk.Revit.DB.Binding;
 using ComboBox = System.Windows.Controls.ComboBox;
-using SectionType = Artemis.Preferencias.SectionType;
 using View = Autodesk.Revit.DB.View;
 using Transform = Autodesk.Revit.DB.Transform;
 

@@ -10,7 +10,7 @@ namespace DetalharColunas
     {
         private static void PosicionarBlocoSuperior(List<int> supSorted, List<int> infSorted,
             int nSupEsq, int nInfEsq, (double x, double y)[] outPos,
-            ref FgEnvelopes a)
+            ref LimitesColunas a)
         {
             var slSup1 = supSorted.Take(nSupEsq).ToList();
             var slSup2 = supSorted.Skip(nSupEsq).Reverse().ToList();
@@ -37,7 +37,7 @@ namespace DetalharColunas
         // Bloco dois colunas para tags laterais (tubos laterais verticais).
         private static void PosicionarBlocoLateral(List<int> esqSorted, List<int> dirSorted,
             int nEsqSup, int nDirSup, (double x, double y)[] outPos,
-            ref FgFootprint a)
+            ref LimitesLinhas a)
         {
             var slEsq1 = esqSorted.Take(nEsqSup).ToList();
             var slEsq2 = esqSorted.Skip(nEsqSup).Reverse().ToList();
@@ -119,7 +119,7 @@ namespace DetalharColunas
             public string nome;
             public int score;
             public int prioridade;
-            public List<(double x, double y)> posicoes;
+            public List<(double u, double v)> posicoes;
             public bool leaderVertical;
         }
 

@@ -13,6 +13,12 @@ namespace Autodesk.Revit.ApplicationServices
             new System.Collections.Generic.Dictionary<string, Autodesk.Revit.DB.Document>(System.StringComparer.OrdinalIgnoreCase);
 
         public string DefaultProjectTemplate { get; set; } = "";
+        public Autodesk.Revit.Creation.Application Create { get; } = new Autodesk.Revit.Creation.Application();
+
+        /// <summary>Arquivo de parâmetros compartilhados em uso; OpenSharedParameterFile o lê (null se não existe).</summary>
+        public string SharedParametersFilename { get; set; } = "";
+        public Autodesk.Revit.DB.DefinitionFile OpenSharedParameterFile() =>
+            System.IO.File.Exists(SharedParametersFilename) ? new Autodesk.Revit.DB.DefinitionFile(SharedParametersFilename) : null;
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
 
         public Autodesk.Revit.DB.Document OpenDocumentFile(Autodesk.Revit.DB.ModelPath caminho, Autodesk.Revit.DB.OpenOptions opcoes) =>

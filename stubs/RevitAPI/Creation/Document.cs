@@ -11,7 +11,10 @@ namespace Autodesk.Revit.Creation
         internal Document(Autodesk.Revit.DB.Document doc) { _doc = doc; }
 
         public Dimension NewDimension(View vista, Line linha, ReferenceArray referencias) =>
-            _doc.Adicionar(new Dimension(_doc) { OwnerViewId = vista.Id });
+            _doc.Adicionar(new Dimension(_doc) { OwnerViewId = vista.Id, Curve = linha, References = referencias });
+
+        public DetailCurve NewDetailCurve(View vista, Curve curva) =>
+            _doc.Adicionar(new DetailCurve(_doc) { OwnerViewId = vista.Id, Location = new LocationCurve(curva), Category = new Category(BuiltInCategory.OST_Lines, "Linhas") });
 
         public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType)
         {

@@ -7,10 +7,12 @@ namespace Autodesk.Revit.DB
         public abstract XYZ GetEndPoint(int indice);
         public abstract double Length { get; }
         /// <summary>Ponto no parâmetro dado (normalizado: 0 = início, 1 = fim).</summary>
-        public abstract XYZ Evaluate(double parametro, bool normalizado);
+        public abstract XYZ Evaluate(double parametro, bool normalized);
         public abstract Curve CreateTransformed(Transform transformacao);
         /// <summary>Projeta o ponto na curva; o parâmetro é o bruto (distância desde o início).</summary>
         public abstract IntersectionResult Project(XYZ ponto);
         public double ComputeNormalizedParameter(double parametroBruto) => Length <= 0 ? 0 : parametroBruto / Length;
+        /// <summary>Pontos ao longo da curva: aqui os dois extremos (as curvas do stand-in são retas).</summary>
+        public virtual System.Collections.Generic.IList<XYZ> Tessellate() => new System.Collections.Generic.List<XYZ> { GetEndPoint(0), GetEndPoint(1) };
     }
 }

@@ -19,6 +19,9 @@ namespace Autodesk.Revit.DB
         public ProjectInfo ProjectInformation { get; set; }
         private Autodesk.Revit.Creation.Document _criacao;
         public Autodesk.Revit.Creation.Document Create => _criacao ??= new Autodesk.Revit.Creation.Document(this);
+        public Settings Settings { get; } = new Settings();
+        private BindingMap _vinculos;
+        public BindingMap ParameterBindings => _vinculos ??= new BindingMap(this);
 
         /// <summary>Põe um elemento no documento e lhe dá o próximo id (o que toda criação faz).</summary>
         public T Adicionar<T>(T elemento) where T : Element
@@ -33,6 +36,7 @@ namespace Autodesk.Revit.DB
 
         public Element GetElement(ElementId id) =>
             id != null && _elementos.TryGetValue(id.Value, out var e) ? e : null;
+        public Element GetElement(Reference referencia) => GetElement(referencia?.ElementId);
 
         public ICollection<ElementId> Delete(ElementId id)
         {

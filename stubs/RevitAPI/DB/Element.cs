@@ -36,6 +36,10 @@ namespace Autodesk.Revit.DB
             };
         }
         public Location Location { get; set; }
+        public bool Pinned { get; set; }
+
+        /// <summary>Não há dependências entre elementos aqui: nenhum dependente.</summary>
+        public System.Collections.Generic.IList<ElementId> GetDependentElements(ElementFilter filtro) => new System.Collections.Generic.List<ElementId>();
 
         /// <summary>Caixa do elemento: a dada ao stand-in ou, para uma curva, a caixa dos seus extremos
         /// alargada pela meia seção (diâmetro, ou a maior entre largura e altura).</summary>
@@ -66,6 +70,8 @@ namespace Autodesk.Revit.DB
         public Parameter LookupParameter(string nome) => _parametros.FirstOrDefault(p => p.Definition.Name == nome);
         public IList<Parameter> GetParameters(string nome) => _parametros.Where(p => p.Definition.Name == nome).ToList();
         public Parameter get_Parameter(BuiltInParameter parametro) => _parametros.FirstOrDefault(p => p.Definition.BuiltInParameter == parametro);
+        /// <summary>Parâmetro compartilhado pelo GUID (os que um vínculo de parâmetro pôs no elemento).</summary>
+        public Parameter get_Parameter(System.Guid guid) => _parametros.FirstOrDefault(p => p.Definition is ExternalDefinition ed && ed.GUID == guid);
 
         /// <summary>Acrescenta (ou devolve) um parâmetro; é assim que o modelo de teste e as criações povoam os elementos.</summary>
         internal Element Clonar() => (Element)MemberwiseClone();
@@ -74,7 +80,7 @@ namespace Autodesk.Revit.DB
         {
             var p = bip != BuiltInParameter.INVALID ? get_Parameter(bip) : LookupParameter(nome);
             if (p != null) return p;
-            p = new Parameter(this, new Definition(nome, bip), tipo);
+            p = new Parameter(this, new InternalDefinition(nome, bip), tipo);
             _parametros.Add(p);
             return p;
         }
@@ -115,6 +121,9 @@ namespace Autodesk.Revit.DB
         public Color LineColor { get; set; }
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType tipo) => null;
         public CategoryType CategoryType => BuiltInCategory.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model;
+        /// <summary>Subcategorias: não modeladas aqui (nenhuma).</summary>
+        public IList<Category> SubCategories { get; } = new List<Category>();
+        public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Settings.Categories.get_Item(bic);
     }
 
     public enum CategoryType { Invalid, Model, Annotation, Internal, AnalyticalModel }
@@ -126,6 +135,8 @@ namespace Autodesk.Revit.DB
         public Definition(string nome, BuiltInParameter bip = BuiltInParameter.INVALID) { Name = nome; BuiltInParameter = bip; }
         public string Name { get; }
         internal BuiltInParameter BuiltInParameter { get; }
+        internal ForgeTypeId TipoDeDado { get; set; } = new ForgeTypeId("");
+        public ForgeTypeId GetDataType() => TipoDeDado;
     }
 
     public class Parameter
@@ -143,6 +154,7 @@ namespace Autodesk.Revit.DB
         public StorageType StorageType { get; }
         public bool IsReadOnly { get; set; }
         public bool HasValue => _valor != null;
+        public bool IsShared => Definition is ExternalDefinition;
 
         public string AsString() => _valor as string;
         public double AsDouble() => _valor is double d ? d : 0.0;

@@ -9,6 +9,19 @@ namespace Autodesk.Revit.DB
 
     public static class ElementTransformUtils
     {
+        public static bool CanMirrorElement(Document doc, ElementId id) => doc.GetElement(id) != null;
+
+        /// <summary>Copia o elemento no mesmo documento, deslocado (ponto ou extremos da curva).</summary>
+        public static ICollection<ElementId> CopyElement(Document doc, ElementId id, XYZ translacao)
+        {
+            var e = doc.GetElement(id);
+            if (e == null) throw new System.ArgumentException("Element not found.");
+            var copia = doc.Adicionar(e.Clonar());
+            if (e.Location is LocationPoint lp) copia.Location = new LocationPoint(lp.Point + translacao);
+            else if (e.Location is LocationCurve lc) copia.Location = new LocationCurve(Line.CreateBound(lc.Curve.GetEndPoint(0) + translacao, lc.Curve.GetEndPoint(1) + translacao));
+            return new List<ElementId> { copia.Id };
+        }
+
         public static void MoveElement(Document doc, ElementId id, XYZ translacao) { doc.GetElement(id)?.Location?.Move(translacao); }
 
         /// <summary>Gira a posição do elemento (ponto ou extremos da curva) em torno do eixo.</summary>

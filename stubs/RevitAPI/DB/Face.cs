@@ -14,5 +14,6 @@ namespace Autodesk.Revit.DB
         public bool IsInside(UV ponto) => false;
         public ElementId MaterialElementId { get; set; } = ElementId.InvalidElementId;
         public Mesh Triangulate(double nivelDeDetalhe) => null;
+        public Mesh Triangulate() => null;
     }
 }

@@ -10,6 +10,9 @@ namespace Autodesk.Revit.DB
         public Family(Document document) : base(document) { }
         public ISet<ElementId> GetFamilySymbolIds() => new SortedSet<ElementId>(_simbolos);
         public bool IsEditable { get; set; } = true;
+        /// <summary>Categoria dos elementos da família (para uma família de etiqueta, a categoria de tag).</summary>
+        public Category FamilyCategory { get; set; }
+        public ElementId FamilyCategoryId => FamilyCategory?.Id ?? ElementId.InvalidElementId;
 
         /// <summary>Põe um tipo na família (é assim que o modelo de teste monta famílias com tipos).</summary>
         public FamilySymbol AdicionarSimbolo(FamilySymbol simbolo)

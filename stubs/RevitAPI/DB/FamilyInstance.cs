@@ -10,6 +10,14 @@ namespace Autodesk.Revit.DB
         public FamilySymbol Symbol { get => Document?.GetElement(GetTypeId()) as FamilySymbol; set => ChangeTypeId(value?.Id ?? ElementId.InvalidElementId); }
         public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
 
+        /// <summary>Transformação da instância: translação até o seu ponto de inserção.</summary>
+        public Transform GetTotalTransform()
+        {
+            var t = Transform.Identity;
+            if (Location is LocationPoint lp) t.Origin = lp.Point;
+            return t;
+        }
+
         private MEPModel _mepModel;
         public MEPModel MEPModel => _mepModel ??= new MEPModel(this);
     }

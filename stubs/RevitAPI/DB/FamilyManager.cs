@@ -7,6 +7,7 @@ namespace Autodesk.Revit.DB
     {
         public List<FamilyType> Types { get; } = new List<FamilyType>();
         public FamilyType CurrentType { get; set; }
+        public List<FamilyParameter> Parameters { get; } = new List<FamilyParameter>();
     }
 
     public class FamilyType

@@ -3,5 +3,6 @@ namespace Autodesk.Revit.DB
 {
     public class GeometryObject
     {
+        public ElementId GraphicsStyleId { get; set; } = ElementId.InvalidElementId;
     }
 }

@@ -3,6 +3,7 @@ namespace Autodesk.Revit.DB
 {
     public enum TagMode { TM_ADDBY_CATEGORY, TM_ADDBY_MULTICATEGORY, TM_ADDBY_MATERIAL }
     public enum TagOrientation { Horizontal, Vertical, AnyModelDirection }
+    public enum LeaderEndCondition { Attached, Free }
 
     public class IndependentTag : Element
     {
@@ -19,5 +20,35 @@ namespace Autodesk.Revit.DB
         }
 
         public System.Collections.Generic.ICollection<ElementId> GetTaggedLocalElementIds() => new System.Collections.Generic.List<ElementId>(_etiquetados);
+
+        /// <summary>Etiqueta do tipo dado (a categoria vem da família do tipo), com a cabeça no ponto.</summary>
+        public static IndependentTag Create(Document doc, ElementId tipoId, ElementId vistaId, Reference referencia,
+            bool comChamada, TagOrientation orientacao, XYZ ponto)
+        {
+            var tag = Create(doc, vistaId, referencia, comChamada, TagMode.TM_ADDBY_CATEGORY, orientacao, ponto);
+            tag.ChangeTypeId(tipoId);
+            tag.Category = (doc.GetElement(tipoId) as FamilySymbol)?.Family?.FamilyCategory;
+            tag.HasLeader = comChamada;
+            tag.TagOrientation = orientacao;
+            tag._referencias.Add(referencia);
+            return tag;
+        }
+
+        private readonly System.Collections.Generic.List<Reference> _referencias = new System.Collections.Generic.List<Reference>();
+        private readonly System.Collections.Generic.Dictionary<ElementId, XYZ> _cotovelos = new System.Collections.Generic.Dictionary<ElementId, XYZ>();
+        private readonly System.Collections.Generic.Dictionary<ElementId, XYZ> _fins = new System.Collections.Generic.Dictionary<ElementId, XYZ>();
+
+        public XYZ TagHeadPosition { get => (Location as LocationPoint)?.Point; set => Location = new LocationPoint(value); }
+        public bool HasLeader { get; set; }
+        public LeaderEndCondition LeaderEndCondition { get; set; }
+        public TagOrientation TagOrientation { get; set; }
+        public double RotationAngle { get; set; }
+        /// <summary>Texto da etiqueta: o rótulo não é avaliado aqui, fica o que foi dado.</summary>
+        public string TagText { get; set; } = "";
+        public System.Collections.Generic.IList<Reference> GetTaggedReferences() => new System.Collections.Generic.List<Reference>(_referencias);
+        public void SetLeaderElbow(Reference referencia, XYZ ponto) { _cotovelos[referencia.ElementId] = ponto; }
+        public XYZ GetLeaderElbow(Reference referencia) => _cotovelos.TryGetValue(referencia.ElementId, out var p) ? p : throw new System.InvalidOperationException("Sem cotovelo.");
+        public void SetLeaderEnd(Reference referencia, XYZ ponto) { _fins[referencia.ElementId] = ponto; }
+        public XYZ GetLeaderEnd(Reference referencia) => _fins.TryGetValue(referencia.ElementId, out var p) ? p : throw new System.InvalidOperationException("Sem fim de chamada livre.");
     }
 }

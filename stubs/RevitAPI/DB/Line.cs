@@ -14,8 +14,8 @@ namespace Autodesk.Revit.DB
         public XYZ Direction => (_fim - _inicio).Normalize();
         public override XYZ GetEndPoint(int indice) => indice == 0 ? _inicio : _fim;
         public override double Length => _inicio.DistanceTo(_fim);
-        public override XYZ Evaluate(double parametro, bool normalizado) =>
-            _inicio + (_fim - _inicio) * (normalizado ? parametro : parametro / Length);
+        public override XYZ Evaluate(double parametro, bool normalized) =>
+            _inicio + (_fim - _inicio) * (normalized ? parametro : parametro / Length);
         public override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(_inicio), t.OfPoint(_fim));
 
         public override IntersectionResult Project(XYZ ponto)

@@ -8,6 +8,7 @@ namespace Autodesk.Revit.DB
         private ConnectorManager _conectores;
         public ConnectorManager ConnectorManager => _conectores ??= new ConnectorManager(this);
         public MEPSystem MEPSystem { get; set; }
+        public Level ReferenceLevel => Document?.GetElement(LevelId) as Level;
 
         /// <summary>O que Pipe.Create e Duct.Create fazem: põe a curva no documento com tipo, nível e sistema.
         /// Como no Revit, o nome do elemento é o nome do seu tipo.</summary>

@@ -8,6 +8,6 @@ namespace Autodesk.Revit.DB
         public IList<XYZ> Vertices { get; } = new List<XYZ>();
         public List<MeshTriangle> Triangulos { get; } = new List<MeshTriangle>();
         public int NumTriangles => Triangulos.Count;
-        public MeshTriangle get_Triangle(int indice) => Triangulos[indice];
+        public MeshTriangle get_Triangle(int indice) { Triangulos[indice].Malha = this; return Triangulos[indice]; }
     }
 }

@@ -6,5 +6,7 @@ namespace Autodesk.Revit.DB
         private readonly uint[] _indices;
         public MeshTriangle(uint a, uint b, uint c) { _indices = new[] { a, b, c }; }
         public uint get_Index(int i) => _indices[i];
+        internal Mesh Malha;
+        public XYZ get_Vertex(int i) => Malha.Vertices[(int)_indices[i]];
     }
 }

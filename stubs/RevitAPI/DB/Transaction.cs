@@ -22,5 +22,8 @@ namespace Autodesk.Revit.DB
         public TransactionStatus Commit() => _status = TransactionStatus.Committed;
         public TransactionStatus RollBack() { _desfazer?.Invoke(); return _status = TransactionStatus.RolledBack; }
         public void Dispose() { if (_status == TransactionStatus.Started) RollBack(); }
+        private FailureHandlingOptions _falhas = new FailureHandlingOptions();
+        public FailureHandlingOptions GetFailureHandlingOptions() => _falhas;
+        public void SetFailureHandlingOptions(FailureHandlingOptions opcoes) { _falhas = opcoes; }
     }
 }

@@ -1,4 +1,6 @@
 // Stand-in do RevitAPI: vistas.
+using System.Linq;
+
 namespace Autodesk.Revit.DB
 {
     public class View : Element
@@ -14,6 +16,20 @@ namespace Autodesk.Revit.DB
         public ElementId ViewTemplateId { get; set; } = ElementId.InvalidElementId;
         public ViewDetailLevel DetailLevel { get; set; }
         public DisplayStyle DisplayStyle { get; set; }
+
+        // Orientação do plano da vista (planta: X para a direita, Y para cima).
+        public XYZ RightDirection { get; set; } = XYZ.BasisX;
+        public XYZ UpDirection { get; set; } = XYZ.BasisY;
+        public bool IsCallout { get; set; }
+        /// <summary>Vista principal de uma vista dependente (InvalidElementId quando não é dependente).</summary>
+        internal ElementId VistaPrincipalId = ElementId.InvalidElementId;
+        public ElementId GetPrimaryViewId() => VistaPrincipalId;
+        public System.Collections.Generic.ICollection<ElementId> GetDependentViewIds() =>
+            Document.Elementos.OfType<View>().Where(v => v.VistaPrincipalId == Id).Select(v => v.Id).ToList();
+        private ViewCropRegionShapeManager _recorte;
+        public ViewCropRegionShapeManager GetCropRegionShapeManager() => _recorte ??= new ViewCropRegionShapeManager(this);
+        public static ViewCropRegionShapeManager GetCropRegionShapeManagerForReferenceCallout(Document doc, ElementId calloutId) =>
+            (doc.GetElement(calloutId) as View)?.GetCropRegionShapeManager();
 
         private System.Collections.Generic.List<ElementId> _isolados;
         public bool IsTemporaryHideIsolateActive() => _isolados != null;

@@ -13,6 +13,10 @@ namespace Autodesk.Revit.DB
         }
 
         public bool IsSectionBoxActive { get; set; }
-        public void SetSectionBox(BoundingBoxXYZ caixa) { IsSectionBoxActive = true; }
+        private BoundingBoxXYZ _caixaCorte;
+        public void SetSectionBox(BoundingBoxXYZ caixa) { IsSectionBoxActive = true; _caixaCorte = caixa; }
+        public BoundingBoxXYZ GetSectionBox() => _caixaCorte;
+        /// <summary>Orientação travada (o que o detalhamento em 3D exige para etiquetar).</summary>
+        public bool IsLocked { get; set; }
     }
 }

@@ -14,5 +14,7 @@ namespace Autodesk.Revit.DB
             v.Name = nivel?.Name ?? "";
             return v;
         }
+
+        public PlanViewRange GetViewRange() => new PlanViewRange();
     }
 }

@@ -28,6 +28,7 @@ namespace Autodesk.Revit.DB
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
         public static XYZ operator *(XYZ a, double k) => new XYZ(a.X * k, a.Y * k, a.Z * k);
         public static XYZ operator *(double k, XYZ a) => a * k;
+        public static XYZ operator /(XYZ a, double k) => new XYZ(a.X / k, a.Y / k, a.Z / k);
 
         public override string ToString() => $"({X}, {Y}, {Z})";
     }

@@ -1,4 +1,3 @@
-using Artemis.Preferencias;
 using Artemis.Acesso;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
@@ -119,7 +118,7 @@ namespace DetalharColunas
             "nivel", "nível", "level", "marca", "mark"
         };
 
-        private static readonly (double maxMm, int dn)[] TABELA_DISTANCIA = new (double maxMm, int dn)[]
+        private static readonly (double limMm, int peso)[] TABELA_DISTANCIA = new (double limMm, int peso)[]
         {
             (5, 1), (10, 2), (15, 5), (20, 15), (30, 60), (50, 250), (70, 1000), (100, 5000), (150, 20000)
         };

@@ -107,7 +107,7 @@ namespace DetalharColunas
                             for (int n2 = 0; n2 <= segundo.Count; n2++)
                             {
                                 (double, double)[] tentativa = new (double, double)[total];
-                                mf(primeiro, segundo, n1, n2, tentativa, ref limites);
+                                PosicionarBlocoSuperior(primeiro, segundo, n1, n2, tentativa, ref limites);
                                 int custo = anq(tentativa.ToList());
                                 if (custo < melhorCusto)
                                 {
@@ -159,7 +159,7 @@ namespace DetalharColunas
                             for (int n2 = 0; n2 <= segundo.Count; n2++)
                             {
                                 (double, double)[] tentativa = new (double, double)[total];
-                                mg(primeiro, segundo, n1, n2, tentativa, ref limites);
+                                PosicionarBlocoLateral(primeiro, segundo, n1, n2, tentativa, ref limites);
                                 int custo = anq(tentativa.ToList());
                                 if (custo < melhorCusto)
                                 {

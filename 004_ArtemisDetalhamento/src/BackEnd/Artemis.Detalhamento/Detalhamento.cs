@@ -149,7 +149,7 @@ public partial class Detalhamento : IExternalCommand
         var faltaCriar = new List<(Guid Guid, string Nome)>();
         foreach (var tup in _paramsSharedDaTag)
         {
-            if (bindsAtuais.ContainsKey(tup.Guid)) jaBound.Add(tup);
+            if (bindsAtuais.ContainsKey(tup.id)) jaBound.Add(tup);
             else faltaCriar.Add(tup);
         }
 
@@ -472,7 +472,7 @@ public partial class Detalhamento : IExternalCommand
                     var p1 = ln.GetEndPoint(1);
                     var (u0, v0) = UvDePt(p0);
                     var (u1, v1) = UvDePt(p1);
-                    var du = u1 - u0, dv = v1 - v0;
+                    double du = u1 - u0, dv = v1 - v0;
                     if (du * du + dv * dv > 1e-9)
                     {
                         var ang = Math.Atan2(dv, du);

@@ -4,29 +4,18 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using Autodesk.Revit.Attributes;
-using Artemis.BackEnd.Canais;
-using Artemis.BackEnd.Canais.Eventos;
-using Artemis.BackEnd.Canais.Handlers;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Analysis;
-using Autodesk.Revit.DB.Architecture;
 using Autodesk.Revit.DB.Mechanical;
-using Autodesk.Revit.DB.Structure;
-using Autodesk.Revit.DB.Events;
 using ElementId = Autodesk.Revit.DB.ElementId;
 using Line = Autodesk.Revit.DB.Line;
 using Transform = Autodesk.Revit.DB.Transform;
 using Txn = Autodesk.Revit.DB.Transaction;
-using DWG = Autodesk.Revit.DB.DWGImportOptions;
-using Artemis.BackEnd.Objetos;
 using System;
 using System.IO.Compression;
 using Autodesk.Revit.UI;
 using System.Windows.Forms;
 using Artemis.BackEnd;
-using Artemis.BackEnd.Diagnosticos;
 using Artemis.Acesso;
-using Artemis.BackEnd.Objetos.FamPresets;
 using Artemis.BackEnd.Detalhamento;
 
 namespace DetalharColunas
@@ -620,6 +609,9 @@ namespace DetalharColunas
                     prioridade = 99,
                     posicoes = grupoTemp.Select(e => (e.uTag, e.vTag)).ToList()
                 });
+
+                // Pontuação final: as regras de ScorePosicoes com as tags já postas e o próprio grupo.
+                int CalcularFinalScore(List<(double u, double v)> posicoes, HashSet<long> ids) => ScorePosicoes(posicoes, ids, tagsPosicionadas, grupoTemp);
 
                 // Limita cada posição à view e calcula a pontuação da opção.
                 foreach (var opcao in opcoes)

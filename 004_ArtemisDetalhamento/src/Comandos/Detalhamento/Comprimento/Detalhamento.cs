@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Artemis.Preferencias;
 using Autodesk.Revit.Attributes;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;

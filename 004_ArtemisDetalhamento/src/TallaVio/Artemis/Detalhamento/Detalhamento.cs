@@ -1,4 +1,3 @@
-using Artemis.Preferencias;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
-using Autodesk.Revit.DB.Electrical;
-using Autodesk.Revit.DB.Structure;
 using Autodesk.Revit.UI;
-using Artemis.Core;
 using Artemis.BackEnd.Detalhamento;
 
 namespace DetalharColunas

@@ -436,12 +436,12 @@ namespace DetalharColunas
                     sentido = "DESCE";
                     motivo = "desce e sai da vista";
                 }
-                else if (ateTopo == ResultadoPercurso.Esbarra)
+                else if (ateTopo == ResultadoPercurso.Gaveta)
                 {
                     sentido = "SOBE";
                     motivo = "sobe p/ gaveta";
                 }
-                else if (ateBase == ResultadoPercurso.Esbarra)
+                else if (ateBase == ResultadoPercurso.Gaveta)
                 {
                     sentido = "DESCE";
                     motivo = "desce p/ gaveta";

@@ -1,0 +1,10 @@
+// Stand-in do RevitAPI (Autodesk.Revit.DB.InternalDefinition): definição de um parâmetro do documento
+// (interno, com o BuiltInParameter, ou de projeto, com INVALID).
+namespace Autodesk.Revit.DB
+{
+    public class InternalDefinition : Definition
+    {
+        public InternalDefinition(string nome, BuiltInParameter bip = BuiltInParameter.INVALID) : base(nome, bip) { }
+        public new BuiltInParameter BuiltInParameter => base.BuiltInParameter;
+    }
+}
