@@ -179,7 +179,7 @@ namespace DetalharEqHidr
             {
                 _skipKeywords = SKIP_KEYWORDS_DEFAULT;
             }
-            if (!int.TryParse(ArtemisConfig.GetRaw("poluicao_eq. hidraulico", "50"), out _densidadePoluicao))
+            if (!int.TryParse(ArtemisConfig.GetRaw("poluicao_equiphidr", "50"), out _densidadePoluicao))
                 _densidadePoluicao = 50;
             _densidadePoluicao = Math.Max(0, Math.Min(100, _densidadePoluicao));
 

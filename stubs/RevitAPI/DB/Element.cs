@@ -58,8 +58,9 @@ namespace Autodesk.Revit.DB
             };
         }
 
-        /// <summary>Sem núcleo geométrico: os elementos não têm geometria aqui.</summary>
-        public GeometryElement get_Geometry(Options opcoes) => null;
+        /// <summary>Sem núcleo geométrico: o elemento só tem a geometria dada ao stand-in (null sem ela).</summary>
+        public GeometryElement Geometria { get; set; }
+        public GeometryElement get_Geometry(Options opcoes) => Geometria;
         public GeometryObject GetGeometryObjectFromReference(Reference referencia) => null;
 
         public ParameterSet Parameters { get { var s = new ParameterSet(); foreach (var p in _parametros) s.Insert(p); return s; } }

@@ -1,5 +1,6 @@
-// Stand-in do RevitAPI (Autodesk.Revit.DB.PlanViewRange): faixa de vista de uma planta. Aqui todo
-// plano é ilimitado (nenhum nível o corta).
+// Stand-in do RevitAPI (Autodesk.Revit.DB.PlanViewRange): faixa de vista de uma planta. Toda planta
+// tem a faixa padrão do modelo métrico, presa ao nível da vista: topo 2300 mm, corte 1200 mm,
+// fundo e profundidade 0.
 namespace Autodesk.Revit.DB
 {
     public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, ViewDepthPlane }
@@ -11,7 +12,8 @@ namespace Autodesk.Revit.DB
         public static readonly ElementId LevelAbove = new ElementId(-3L);
         public static readonly ElementId LevelBelow = new ElementId(-4L);
 
-        public ElementId GetLevelId(PlanViewPlane plano) => Unlimited;
-        public double GetOffset(PlanViewPlane plano) => 0.0;
+        public ElementId GetLevelId(PlanViewPlane plano) => Current;
+        public double GetOffset(PlanViewPlane plano) =>
+            plano == PlanViewPlane.TopClipPlane ? 2300 / 304.8 : plano == PlanViewPlane.CutPlane ? 1200 / 304.8 : 0.0;
     }
 }
