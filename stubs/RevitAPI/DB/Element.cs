@@ -44,7 +44,7 @@ namespace Autodesk.Revit.DB
         /// <summary>Caixa do elemento: a dada ao stand-in ou, para uma curva, a caixa dos seus extremos
         /// alargada pela meia seção (diâmetro, ou a maior entre largura e altura).</summary>
         public BoundingBoxXYZ CaixaEnvolvente { get; set; }
-        public BoundingBoxXYZ get_BoundingBox(View vista)
+        public virtual BoundingBoxXYZ get_BoundingBox(View vista)
         {
             if (CaixaEnvolvente != null || !(Location is LocationCurve lc)) return CaixaEnvolvente;
             XYZ a = lc.Curve.GetEndPoint(0), b = lc.Curve.GetEndPoint(1);

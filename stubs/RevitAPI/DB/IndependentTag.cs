@@ -39,6 +39,26 @@ namespace Autodesk.Revit.DB
         private readonly System.Collections.Generic.Dictionary<ElementId, XYZ> _fins = new System.Collections.Generic.Dictionary<ElementId, XYZ>();
 
         public XYZ TagHeadPosition { get => (Location as LocationPoint)?.Point; set => Location = new LocationPoint(value); }
+
+        /// <summary>Caixa da etiqueta na vista: a caixa dada ao seu tipo (X e Y em pés do papel, em torno da
+        /// cabeça) levada à escala e aos eixos da vista dona; null sem ela (não há texto desenhado aqui).</summary>
+        public override BoundingBoxXYZ get_BoundingBox(View vista)
+        {
+            var dada = base.get_BoundingBox(vista);
+            var caixaTipo = Document?.GetElement(GetTypeId())?.CaixaEnvolvente;
+            var dona = Document?.GetElement(OwnerViewId) as View;
+            if (dada != null || caixaTipo == null || TagHeadPosition == null || dona == null) return dada;
+            double escala = dona.Scale > 0 ? dona.Scale : 1;
+            XYZ min = null, max = null;
+            foreach (double x in new[] { caixaTipo.Min.X, caixaTipo.Max.X })
+                foreach (double y in new[] { caixaTipo.Min.Y, caixaTipo.Max.Y })
+                {
+                    XYZ p = TagHeadPosition + dona.RightDirection * (x * escala) + dona.UpDirection * (y * escala);
+                    min = min == null ? p : new XYZ(System.Math.Min(min.X, p.X), System.Math.Min(min.Y, p.Y), System.Math.Min(min.Z, p.Z));
+                    max = max == null ? p : new XYZ(System.Math.Max(max.X, p.X), System.Math.Max(max.Y, p.Y), System.Math.Max(max.Z, p.Z));
+                }
+            return new BoundingBoxXYZ { Min = min, Max = max };
+        }
         public bool HasLeader { get; set; }
         public LeaderEndCondition LeaderEndCondition { get; set; }
         public TagOrientation TagOrientation { get; set; }

@@ -55,12 +55,32 @@ namespace Artemis.Tests.MotoresDetalhamento
         {
             Pipe p = Pipe.Create(doc, sistema.Id, tipo.Id, ElementId.InvalidElementId, a, b);
             p.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(diametroMm * MM);
+            p.AdicionarParametro("Diâmetro externo", StorageType.Double, BuiltInParameter.RBS_PIPE_OUTER_DIAMETER).Set(diametroMm * MM);
+            p.MEPSystem = doc.Adicionar(new PipingSystem(doc));
+            p.MEPSystem.ChangeTypeId(sistema.Id);
             p.Geometria = new GeometryElement(((LocationCurve)p.Location).Curve);
             return p;
         }
 
+        /// <summary>Instância de família (aparelho, conexão, equipamento) com a caixa dada e um conector no centro.</summary>
+        public static FamilyInstance Instancia(Document doc, BuiltInCategory categoria, string familia, string tipo, XYZ centro, double meiaLargura = 0.5)
+        {
+            Family f = doc.Adicionar(new Family(doc) { Name = familia });
+            var s = f.AdicionarSimbolo(new FamilySymbol(doc) { Name = tipo, FamilyName = familia, Category = new Category(categoria, familia) });
+            s.AdicionarParametro("Nome do tipo", StorageType.String, BuiltInParameter.SYMBOL_NAME_PARAM).Set(tipo);
+            s.Activate();
+            var fi = doc.Create.NewFamilyInstance(centro, s, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
+            fi.CaixaEnvolvente = new BoundingBoxXYZ { Min = centro - new XYZ(meiaLargura, meiaLargura, meiaLargura), Max = centro + new XYZ(meiaLargura, meiaLargura, meiaLargura) };
+            fi.MEPModel.ConnectorManager.Adicionar(centro, XYZ.BasisZ, 20 * MM);
+            return fi;
+        }
+
         /// <summary>Família de etiqueta (categoria de tag) com os tipos dados.</summary>
-        public static Family FamiliaTag(Document doc, BuiltInCategory categoria, string nome, params string[] tipos)
+        public static Family FamiliaTag(Document doc, BuiltInCategory categoria, string nome, params string[] tipos) =>
+            FamiliaTag(doc, categoria, nome, 0, 0, tipos);
+
+        /// <summary>Família de etiqueta cujos tipos têm a largura e altura dadas (mm do papel, centradas na cabeça).</summary>
+        public static Family FamiliaTag(Document doc, BuiltInCategory categoria, string nome, double larguraMm, double alturaMm, params string[] tipos)
         {
             Family f = doc.Adicionar(new Family(doc) { Name = nome, FamilyCategory = new Category(categoria, nome) });
             foreach (var t in tipos)
@@ -68,6 +88,8 @@ namespace Artemis.Tests.MotoresDetalhamento
                 var s = f.AdicionarSimbolo(new FamilySymbol(doc) { Name = t, FamilyName = nome, Category = f.FamilyCategory });
                 s.AdicionarParametro("Nome do tipo", StorageType.String, BuiltInParameter.ALL_MODEL_TYPE_NAME).Set(t);
                 s.AdicionarParametro("Nome do tipo", StorageType.String, BuiltInParameter.SYMBOL_NAME_PARAM).Set(t);
+                if (larguraMm > 0)
+                    s.CaixaEnvolvente = new BoundingBoxXYZ { Min = P(-larguraMm / 2 * MM, -alturaMm / 2 * MM, 0), Max = P(larguraMm / 2 * MM, alturaMm / 2 * MM, 0) };
             }
             return f;
         }

@@ -1,0 +1,32 @@
+using System.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI;
+using Xunit;
+using static Artemis.Tests.MotoresDetalhamento.ModeloDetalhamento;
+
+namespace Artemis.Tests.MotoresDetalhamento
+{
+    // DetalharEqHidr e DetalharEqMec não têm chamador (nenhum botão nem etapa os chama): rodam direto.
+    [Collection("Preferencias")]
+    public class DetalharEquipamentosTests
+    {
+        [Fact]
+        public void Equipamentos_hidraulicos_e_mecanicos_recebem_a_tag_das_suas_familias()
+        {
+            PrepararPreferencias("poluicao_equiphidr=100", "poluicao_equipmec=100");
+            var doc = new Document();
+            var vista = Planta(doc);
+            FamiliaTag(doc, DetalharEqHidr.CompatCat.OST_PlumbingEquipmentTags, "Tag Eq Hidr", 20, 6, "BeltanoBIM_Descrição");
+            FamiliaTag(doc, (BuiltInCategory)(-2005022L), "Tag Eq Mec", 20, 6, "BeltanoBIM_Descrição");
+            var bomba = Instancia(doc, BuiltInCategory.OST_PlumbingEquipment, "Bomba Recalque", "1cv", P(0, 0, 0));
+            var aquecedor = Instancia(doc, BuiltInCategory.OST_MechanicalEquipment, "Aquecedor", "Gás", P(20, 0, 0));
+
+            string msg = "";
+            Assert.Equal(Result.Succeeded, new DetalharEqHidr.Detalhamento().Execute(Comando(doc, vista), ref msg, new ElementSet()));
+            Assert.Equal(Result.Succeeded, new DetalharEqMec.Detalhamento().Execute(Comando(doc, vista), ref msg, new ElementSet()));
+
+            var tags = new FilteredElementCollector(doc, vista.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().ToList();
+            Assert.Equal(new[] { bomba.Id, aquecedor.Id }, tags.SelectMany(t => t.GetTaggedLocalElementIds()).OrderBy(i => i.Value));
+        }
+    }
+}
