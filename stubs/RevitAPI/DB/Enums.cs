@@ -27,6 +27,7 @@ namespace Autodesk.Revit.DB
         OST_PipeTags = -2008206,
         OST_MultiCategoryTags = -2008209,
         OST_PlumbingEquipment = -2001350,
+        OST_SectionBox = -2000301,
     }
 
     public enum BuiltInParameter

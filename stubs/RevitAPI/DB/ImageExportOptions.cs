@@ -13,6 +13,7 @@ namespace Autodesk.Revit.DB
         public ExportRange ExportRange { get; set; }
         public string FilePath { get; set; }
         public ImageFileType HLRandWFViewsFileType { get; set; }
+        public ImageFileType ShadowViewsFileType { get; set; }
         public ImageResolution ImageResolution { get; set; }
         public ZoomFitType ZoomType { get; set; }
         public int PixelSize { get; set; }

@@ -19,6 +19,9 @@ namespace Autodesk.Revit.DB
         public double GetLength() => Math.Sqrt(X * X + Y * Y + Z * Z);
         public XYZ Normalize() { double l = GetLength(); return l < 1e-12 ? new XYZ(0, 0, 0) : new XYZ(X / l, Y / l, Z / l); }
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
+        public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
+        public XYZ Multiply(double k) => this * k;
+        public XYZ Negate() => -this;
         public double DistanceTo(XYZ o) => (this - o).GetLength();
         public bool IsAlmostEqualTo(XYZ o, double tolerancia) => DistanceTo(o) <= tolerancia;
 

@@ -57,6 +57,33 @@ namespace CriarVistas
             return Regex.Replace(t, @"^[\-\d]+\.\s*", "").Trim();
         }
 
+        /// <summary>Nome de vista pelo padrão das preferências (ArtemisConfig.Nome*):
+        /// troca {area}, {subarea} e {detalhe} pelos nomes dados.</summary>
+        public static string NomeVista(string padrao, string area, string subarea = null, string detalhe = null)
+            => padrao.Replace("{area}", area ?? "").Replace("{subarea}", subarea ?? "").Replace("{detalhe}", detalhe ?? "").Trim();
+
+        // Conta, para cada lado da caixa em planta (N = Y máx., S = Y mín., L = X máx., O = X mín.),
+        // as peças hidrossanitárias da vista cujo centro cai dentro da caixa: cada uma conta para o
+        // lado mais próximo. O lado com mais peças é a parede equipada: a direção sugerida do corte e
+        // o lado para onde a vista 3D olha (Criar3D). Sem peças, todos ficam em 0 e vale "N".
+        public static Dictionary<string, int> ContarPorLado(Document doc, View view, BoundingBoxXYZ bb)
+        {
+            var contagem = new Dictionary<string, int> { { "N", 0 }, { "S", 0 }, { "L", 0 }, { "O", 0 } };
+            var categorias = new List<BuiltInCategory> { BuiltInCategory.OST_PlumbingFixtures,
+                BuiltInCategory.OST_PipeCurves, BuiltInCategory.OST_PipeFitting, BuiltInCategory.OST_PipeAccessory };
+            var coletor = view != null ? new FilteredElementCollector(doc, view.Id) : new FilteredElementCollector(doc);
+            foreach (var e in coletor.WherePasses(new ElementMulticategoryFilter(categorias)).WhereElementIsNotElementType())
+            {
+                var caixa = e.get_BoundingBox(null);
+                var c = caixa != null ? (caixa.Min + caixa.Max) * 0.5 : (e.Location as LocationPoint)?.Point;
+                if (c == null || c.X < bb.Min.X || c.X > bb.Max.X || c.Y < bb.Min.Y || c.Y > bb.Max.Y) continue;
+                var distancias = new Dictionary<string, double>
+                    { { "N", bb.Max.Y - c.Y }, { "S", c.Y - bb.Min.Y }, { "L", bb.Max.X - c.X }, { "O", c.X - bb.Min.X } };
+                contagem[distancias.OrderBy(kv => kv.Value).First().Key]++;
+            }
+            return contagem;
+        }
+
         public static bool SetarParamTexto(View v, string nome, string valor)
         {
             foreach (Parameter p in v.Parameters)

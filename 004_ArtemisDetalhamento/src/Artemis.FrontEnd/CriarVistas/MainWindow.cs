@@ -84,7 +84,7 @@ namespace Artemis.FrontEnd.CriarVistas
 
         public bool CancelarVistas { get; set; }
 
-        public List<ElementId> VistasJaCriadas { get; set; } = new List<ElementId>();
+        public List<ElementId> VistasJaCriadas => _vistasCriadas;
 
         public List<ElementId> VistasSelecionadasParaDetalhar
         {
@@ -330,10 +330,10 @@ namespace Artemis.FrontEnd.CriarVistas
                     <!-- ── Logo ARTEMIS (topo da sidebar) — animacao Euler Disk ── -->
                     <Border Name='navLogo' Padding='0,12,0,20' Cursor='Hand' ClipToBounds='False'>
                         <Grid Name='sidebarLogoGrid' HorizontalAlignment='Center'>
-                            <Image Source='W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png'
+                            <Image Source='pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png'
                                    Width='60' Height='60' Opacity='1.0'/>
                             <Image Name='sidebarLogoGlow'
-                                   Source='W:\Meu Drive\Artemis\Artemis\Imagens\00. Logotipo\IconLightBlue.png'
+                                   Source='pack://application:,,,/Hidráulico;component/Imagens/00. Logotipo/IconLightBlue.png'
                                    Width='60' Height='60'>
                                 <Image.Effect>
                                     <DropShadowEffect Color='#00D9FF' ShadowDepth='0' BlurRadius='15' Opacity='1'/>
@@ -1335,7 +1335,7 @@ namespace Artemis.FrontEnd.CriarVistas
             }
         }
 
-        private void _CriarVistasNoRevit()
+        internal void _CriarVistasNoRevit()
         {
             var areas = _configuracaoPage.Areas;
             if (!areas.Any()) return;
@@ -1363,6 +1363,10 @@ namespace Artemis.FrontEnd.CriarVistas
 
             var hidChecks = _configuracaoPage.GetHidChecks();
             var sanChecks = _configuracaoPage.GetSanChecks();
+            var subHidChecks = _configuracaoPage.GetSubHidChecks();
+            var subSanChecks = _configuracaoPage.GetSubSanChecks();
+            var detHidChecks = _configuracaoPage.GetDetHidChecks();
+            var detSanChecks = _configuracaoPage.GetDetSanChecks();
             var criadas = new List<string>();
             var erros = new List<string>();
 
@@ -1378,16 +1382,17 @@ namespace Artemis.FrontEnd.CriarVistas
                     {
                         bool doSan = !sanChecks.ContainsKey(area.Nome) || sanChecks[area.Nome];
                         bool doHid = !hidChecks.ContainsKey(area.Nome) || hidChecks[area.Nome];
+                        var nivelArea = area.LevelId >= 0 ? _doc.GetElement(ElementIdCompat.DeId(area.LevelId)) as Level ?? nivel : nivel;
 
                         // ── PRANCHAS (plantas gerais) + Detalhes ──
                         if (doSan)
                         {
-                            string nomeVista = area.Nome + " Sanitario";
+                            string nomeVista = ViewCreator.NomeVista(ArtemisConfig.NomePlantaEsg, area.Nome);
                             _TryCriarSeNovo(nomeVista, () =>
                             {
                                 var vista = ViewCreator.CriarPlanta(_doc,
                                     nomeVista,
-                                    area.BB, area.Escala, tid["pe"], nivel.Id);
+                                    area.BB, area.Escala, tid["pe"], nivelArea.Id);
                                 if (vista != null) _vistasCriadas.Add(vista.Id);
                                 criadas.Add(nomeVista);
                             }, erros);
@@ -1395,12 +1400,12 @@ namespace Artemis.FrontEnd.CriarVistas
 
                         if (doHid)
                         {
-                            string nomeVista = area.Nome + " Hidraulico";
+                            string nomeVista = ViewCreator.NomeVista(ArtemisConfig.NomePlantaHid, area.Nome);
                             _TryCriarSeNovo(nomeVista, () =>
                             {
                                 var vista = ViewCreator.CriarPlanta(_doc,
                                     nomeVista,
-                                    area.BB, area.Escala, tid["ph"], nivel.Id);
+                                    area.BB, area.Escala, tid["ph"], nivelArea.Id);
                                 if (vista != null) _vistasCriadas.Add(vista.Id);
                                 criadas.Add(nomeVista);
                             }, erros);
@@ -1418,7 +1423,7 @@ namespace Artemis.FrontEnd.CriarVistas
                                 {
                                     pde = ViewCreator.CriarPlanta(_doc,
                                         nomeVista,
-                                        area.BB, area.Escala, tid["pe"], nivel.Id);
+                                        area.BB, area.Escala, tid["pe"], nivelArea.Id);
                                     if (pde != null) _vistasCriadas.Add(pde.Id);
                                     criadas.Add(nomeVista);
                                 }, erros);
@@ -1431,7 +1436,7 @@ namespace Artemis.FrontEnd.CriarVistas
                                 {
                                     pdh = ViewCreator.CriarPlanta(_doc,
                                         nomeVista,
-                                        area.BB, area.Escala, tid["ph"], nivel.Id);
+                                        area.BB, area.Escala, tid["ph"], nivelArea.Id);
                                     if (pdh != null) _vistasCriadas.Add(pdh.Id);
                                     criadas.Add(nomeVista);
                                 }, erros);
@@ -1440,10 +1445,14 @@ namespace Artemis.FrontEnd.CriarVistas
                             // ── DETALHES (dependentes + cortes + 3D) ──
                             foreach (var sub in area.Subs)
                             {
+                                string chaveSub = ConfiguracaoPage.ChaveSub(area, sub);
+                                bool subSan = doSan && (!subSanChecks.ContainsKey(chaveSub) || subSanChecks[chaveSub]);
+                                bool subHid = doHid && (!subHidChecks.ContainsKey(chaveSub) || subHidChecks[chaveSub]);
+
                                 // Dependentes do "- Detalhes" da área
-                                if (doSan && pde != null)
+                                if (subSan && pde != null)
                                 {
-                                    string nomeVista = area.Nome + " - " + sub.Nome + " Sanitario";
+                                    string nomeVista = ViewCreator.NomeVista(ArtemisConfig.NomeDependEsg, area.Nome, sub.Nome);
                                     _TryCriarSeNovo(nomeVista, () =>
                                     {
                                         ViewCreator.CriarDependente(_doc, pde,
@@ -1453,9 +1462,9 @@ namespace Artemis.FrontEnd.CriarVistas
                                     }, erros);
                                 }
 
-                                if (doHid && pdh != null)
+                                if (subHid && pdh != null)
                                 {
-                                    string nomeVista = area.Nome + " - " + sub.Nome + " Hidraulico";
+                                    string nomeVista = ViewCreator.NomeVista(ArtemisConfig.NomeDependHid, area.Nome, sub.Nome);
                                     _TryCriarSeNovo(nomeVista, () =>
                                     {
                                         ViewCreator.CriarDependente(_doc, pdh,
@@ -1467,35 +1476,41 @@ namespace Artemis.FrontEnd.CriarVistas
 
                                 foreach (var det in sub.Detalhes)
                                 {
-                                    if (det.Tipo == DetalheItem.TipoCorte)
+                                    string chaveDet = ConfiguracaoPage.ChaveDet(area, sub, det);
+                                    bool detSan = subSan && (!detSanChecks.ContainsKey(chaveDet) || detSanChecks[chaveDet]);
+                                    bool detHid = subHid && (!detHidChecks.ContainsKey(chaveDet) || detHidChecks[chaveDet]);
+
+                                    if (det.Tipo == TipoDetalhe.Corte)
                                     {
-                                        if (doSan)
+                                        if (detSan)
                                         {
-                                            string nomeVista = area.Nome + " - " + sub.Nome + " - " + det.Nome + " Sanitario";
+                                            string nomeVista = ViewCreator.NomeVista(ArtemisConfig.NomeCorteEsg, area.Nome, sub.Nome, det.Nome);
                                             _TryCriarSeNovo(nomeVista, () =>
                                             {
-                                                ViewCreator.CriarCorte(_doc,
+                                                var corte = ViewCreator.CriarCorte(_doc,
                                                     nomeVista,
                                                     det.BB, det.Escala, tid["ce"], det.Direcao);
+                                                if (corte != null) _vistasCriadas.Add(corte.Id);
                                                 criadas.Add("  " + det.Nome + " Sanitario (Corte)");
                                             }, erros);
                                         }
 
-                                        if (doHid)
+                                        if (detHid)
                                         {
-                                            string nomeVista = area.Nome + " - " + sub.Nome + " - " + det.Nome + " Hidraulico";
+                                            string nomeVista = ViewCreator.NomeVista(ArtemisConfig.NomeCorteHid, area.Nome, sub.Nome, det.Nome);
                                             _TryCriarSeNovo(nomeVista, () =>
                                             {
-                                                ViewCreator.CriarCorte(_doc,
+                                                var corte = ViewCreator.CriarCorte(_doc,
                                                     nomeVista,
                                                     det.BB, det.Escala, tid["ch"], det.Direcao);
+                                                if (corte != null) _vistasCriadas.Add(corte.Id);
                                                 criadas.Add("  " + det.Nome + " Hidraulico (Corte)");
                                             }, erros);
                                         }
                                     }
                                     else
                                     {
-                                        double elevNivel = nivel.Elevation;
+                                        double elevNivel = nivelArea.Elevation;
                                         var bb3 = new BoundingBoxXYZ
                                         {
                                             Min = new XYZ(det.BB.Min.X, det.BB.Min.Y, elevNivel - ViewCreator.M2Ft(0.5)),
@@ -1504,9 +1519,9 @@ namespace Artemis.FrontEnd.CriarVistas
 
                                         var cnt = ViewCreator.ContarPorLado(_doc, snapView, det.BB);
 
-                                        if (doSan)
+                                        if (detSan)
                                         {
-                                            string nomeVista = area.Nome + " - " + sub.Nome + " - " + det.Nome + " Sanitario";
+                                            string nomeVista = ViewCreator.NomeVista(ArtemisConfig.Nome3DEsg, area.Nome, sub.Nome, det.Nome);
                                             _TryCriarSeNovo(nomeVista, () =>
                                             {
                                                 var (v, _) = ViewCreator.Criar3D(_doc,
@@ -1517,9 +1532,9 @@ namespace Artemis.FrontEnd.CriarVistas
                                             }, erros);
                                         }
 
-                                        if (doHid)
+                                        if (detHid)
                                         {
-                                            string nomeVista = area.Nome + " - " + sub.Nome + " - " + det.Nome + " Hidraulico";
+                                            string nomeVista = ViewCreator.NomeVista(ArtemisConfig.Nome3DHid, area.Nome, sub.Nome, det.Nome);
                                             _TryCriarSeNovo(nomeVista, () =>
                                             {
                                                 var (v, _) = ViewCreator.Criar3D(_doc,

@@ -11,5 +11,7 @@ namespace Autodesk.Revit.UI.Selection
         public ICollection<ElementId> GetElementIds() => new List<ElementId>(_ids);
         public void SetElementIds(ICollection<ElementId> ids) { _ids = new List<ElementId>(ids); }
         public IList<Reference> PickObjects(ObjectType tipo, ISelectionFilter filtro, string instrucao) => new List<Reference>();
+        /// <summary>Sem tela para desenhar a caixa: é como o usuário apertar Esc.</summary>
+        public PickedBox PickBox(PickBoxStyle estilo, string instrucao) => throw new Autodesk.Revit.Exceptions.OperationCanceledException();
     }
 }

@@ -1,0 +1,16 @@
+// Stand-in do RevitAPI (Autodesk.Revit.DB.ViewSection): corte (e elevação); o recorte é a caixa dada,
+// com a sua transformação (BasisX à direita, BasisY para cima, BasisZ a direção da vista).
+namespace Autodesk.Revit.DB
+{
+    public class ViewSection : View
+    {
+        public ViewSection(Document document) : base(document) { }
+
+        public static ViewSection CreateSection(Document document, ElementId viewFamilyTypeId, BoundingBoxXYZ sectionBox)
+        {
+            var corte = document.Adicionar(new ViewSection(document) { Name = "Corte", ViewType = ViewType.Section, CropBox = sectionBox, CropBoxActive = true, Scale = 100 });
+            corte.ChangeTypeId(viewFamilyTypeId);
+            return corte;
+        }
+    }
+}
