@@ -105,6 +105,15 @@ namespace Artemis.Tests.CriarVistas
         }
 
         [Fact]
+        public void Botao_Criar_Vistas_aponta_para_um_comando_do_Artemis_dll()
+        {
+            // O ribbon nomeia a classe por texto, no assembly do módulo.
+            var tipo = typeof(Artemis.Detalhamento.DetalhamentoModule).Assembly.GetType("CriarVistas_FrontEnd.CriarVistas_FrontEnd");
+            Assert.NotNull(tipo);
+            Assert.True(typeof(Autodesk.Revit.UI.IExternalCommand).IsAssignableFrom(tipo));
+        }
+
+        [Fact]
         public void Pecas_contam_para_o_lado_mais_proximo_da_caixa_e_so_as_de_dentro()
         {
             var (doc, nivel) = Projeto();
