@@ -57,6 +57,10 @@ namespace Artemis.Produtividade
             AcessoManager.Registrar(linha4[0], "botao_modo_protecao");
             AcessoManager.Registrar(linha4[1], "botao_biblioteca");
             AcessoManager.Registrar(linha4[2], "botao_tracejar_tubos");
+
+            var colorizar = Botao("cmdColorizar", "Colorizar", "ColorizarCommand", "Colore os tubos por sistema nos templates de vista.", "ColorizarIcon16");
+            colorizar.LargeImage = img(isDark, "ColorizarIcon32");
+            AcessoManager.Registrar(panel.AddItem(colorizar), "botao_colorizar");
         }
 
         private static RibbonPanel _GetOrCreate(UIControlledApplication app, string tab, string name)

@@ -15,6 +15,9 @@ namespace Autodesk.Revit.ApplicationServices
         public string DefaultProjectTemplate { get; set; } = "";
         public event System.EventHandler<Autodesk.Revit.DB.Events.DocumentChangedEventArgs> DocumentChanged;
 
+        /// <summary>Dispara o evento DocumentChanged uma vez (o que o Revit faz a cada transação confirmada).</summary>
+        public void DispararDocumentChanged() => DocumentChanged?.Invoke(this, new Autodesk.Revit.DB.Events.DocumentChangedEventArgs());
+
         public Autodesk.Revit.DB.Document OpenDocumentFile(Autodesk.Revit.DB.ModelPath caminho, Autodesk.Revit.DB.OpenOptions opcoes) =>
             Gravados.TryGetValue(System.IO.Path.GetFullPath(caminho.Caminho), out var doc) ? doc : null;
 

@@ -17,6 +17,7 @@ namespace Autodesk.Revit.DB
         public bool IsFamilyDocument { get; set; }
         public View ActiveView { get; set; }
         public ProjectInfo ProjectInformation { get; set; }
+        public Settings Settings { get; } = new Settings();
         private Autodesk.Revit.Creation.Document _criacao;
         public Autodesk.Revit.Creation.Document Create => _criacao ??= new Autodesk.Revit.Creation.Document(this);
 
@@ -119,6 +120,13 @@ namespace Autodesk.Revit.DB
             System.IO.File.WriteAllText(caminho, Title);
             PathName = caminho;
             Autodesk.Revit.ApplicationServices.Application.Gravados[System.IO.Path.GetFullPath(caminho)] = this;
+        }
+
+        /// <summary>Grava no próprio caminho; como o Revit, recusa documento nunca salvo.</summary>
+        public void Save()
+        {
+            if (string.IsNullOrEmpty(PathName)) throw new System.InvalidOperationException("O documento ainda não foi salvo.");
+            System.IO.File.WriteAllText(PathName, Title);
         }
 
         public bool Close(bool salvar) => true;

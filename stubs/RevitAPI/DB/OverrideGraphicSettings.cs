@@ -18,6 +18,7 @@ namespace Autodesk.Revit.DB
         public ElementId CutLinePatternId { get; private set; } = ElementId.InvalidElementId;
 
         public OverrideGraphicSettings SetProjectionLineColor(Color c) { ProjectionLineColor = c; return this; }
+        public OverrideGraphicSettings SetCutLineColor(Color c) { CutLineColor = c; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternColor(Color c) { SurfaceForegroundPatternColor = c; return this; }
         public OverrideGraphicSettings SetCutForegroundPatternColor(Color c) { CutForegroundPatternColor = c; return this; }
         public OverrideGraphicSettings SetSurfaceForegroundPatternId(ElementId id) { SurfaceForegroundPatternId = id; return this; }

@@ -33,6 +33,7 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.ICollection<ElementId> GetFilters() => new System.Collections.Generic.List<ElementId>(_filtros);
         public bool IsFilterApplied(ElementId id) => _filtros.Contains(id);
         public void AddFilter(ElementId id) { if (!_filtros.Contains(id)) _filtros.Add(id); }
+        public void RemoveFilter(ElementId id) { _filtros.Remove(id); _visibFiltro.Remove(id); _overridesFiltro.Remove(id); }
         public bool GetFilterVisibility(ElementId id) => !_visibFiltro.TryGetValue(id, out var v) || v;
         public void SetFilterVisibility(ElementId id, bool visivel) { _visibFiltro[id] = visivel; }
         public OverrideGraphicSettings GetFilterOverrides(ElementId id) => _overridesFiltro.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();

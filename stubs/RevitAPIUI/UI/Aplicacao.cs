@@ -57,6 +57,9 @@ namespace Autodesk.Revit.UI
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
         public event EventHandler<IdlingEventArgs> Idling;
+
+        /// <summary>Dispara o evento Idling uma vez (o que o Revit faz quando fica ocioso).</summary>
+        public void DispararIdling() => Idling?.Invoke(this, new IdlingEventArgs());
     }
 
     public class UIDocument

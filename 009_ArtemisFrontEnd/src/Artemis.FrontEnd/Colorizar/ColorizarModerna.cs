@@ -8,6 +8,7 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Artemis.FrontEnd.Produtividade;
 using DetalhamentoArtemis.Colorizar;
+using Color = System.Windows.Media.Color;
 
 namespace Artemis.FrontEnd.Colorizar
 {

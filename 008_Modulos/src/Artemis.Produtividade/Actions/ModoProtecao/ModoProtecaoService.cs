@@ -88,7 +88,10 @@ namespace ProdutividadeArtemis.ModoProtecao
                     MaximumBackups = 1,
                     Compact = false
                 };
-                doc.SaveAs(fullPath, opts);
+                // SaveAs levaria o documento ativo para o backup (e os backups seguintes para dentro dele):
+                // com o projeto já gravado, salva-o no lugar e copia o arquivo.
+                if (File.Exists(doc.PathName)) { doc.Save(); File.Copy(doc.PathName, fullPath, true); }
+                else doc.SaveAs(fullPath, opts);
                 UltimoArquivo = fullPath;
                 UltimoSave = DateTime.Now;
                 TotalSalvamentos++;
