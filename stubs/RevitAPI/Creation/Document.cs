@@ -1,5 +1,7 @@
-// Stand-in do RevitAPI (Autodesk.Revit.Creation.Document): criações de anotação no documento.
+// Stand-in do RevitAPI (Autodesk.Revit.Creation.Document): criações de anotação, instâncias e conexões no documento.
+using System;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Structure;
 
 namespace Autodesk.Revit.Creation
 {
@@ -10,5 +12,25 @@ namespace Autodesk.Revit.Creation
 
         public Dimension NewDimension(View vista, Line linha, ReferenceArray referencias) =>
             _doc.Adicionar(new Dimension(_doc) { OwnerViewId = vista.Id });
+
+        public FamilyInstance NewFamilyInstance(XYZ location, FamilySymbol symbol, StructuralType structuralType)
+        {
+            if (symbol == null) throw new ArgumentNullException(nameof(symbol));
+            if (!symbol.IsActive) throw new InvalidOperationException("The symbol is not active.");
+            var fi = _doc.Adicionar(new FamilyInstance(_doc) { Category = symbol.Category, Location = new LocationPoint(location) });
+            fi.ChangeTypeId(symbol.Id);
+            return fi;
+        }
+
+        /// <summary>Põe uma curva (peça de conexão) ligando os dois conectores, no ponto médio entre eles.</summary>
+        public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
+        {
+            var fi = _doc.Adicionar(new FamilyInstance(_doc));
+            fi.Category = new Category(BuiltInCategory.OST_PipeFitting, "Conexões de tubo");
+            fi.Location = new LocationPoint((connector1.Origin + connector2.Origin) * 0.5);
+            fi.MEPModel.ConnectorManager.Adicionar(connector1.Origin, -connector1.CoordinateSystem.BasisZ, connector1.Radius).ConnectTo(connector1);
+            fi.MEPModel.ConnectorManager.Adicionar(connector2.Origin, -connector2.CoordinateSystem.BasisZ, connector2.Radius).ConnectTo(connector2);
+            return fi;
+        }
     }
 }

@@ -9,16 +9,29 @@ namespace Autodesk.Revit.DB
         public Connector(Element dono, int id, XYZ origem, XYZ direcao)
         {
             Owner = dono; Id = id;
-            CoordinateSystem = new Transform(origem, XYZ.BasisX, XYZ.BasisY, direcao);
+            _sistema = new Transform(origem, XYZ.BasisX, XYZ.BasisY, direcao);
         }
+
+        /// <summary>Conector de extremo de tubo: origem e raio acompanham a curva e o diâmetro do dono.</summary>
+        internal Connector(Element dono, int id, System.Func<XYZ> origem, XYZ direcao, System.Func<double> raio)
+            : this(dono, id, origem(), direcao)
+        {
+            _origemViva = origem; _raioVivo = raio;
+        }
+
+        private readonly Transform _sistema;
+        private readonly System.Func<XYZ> _origemViva;
+        private System.Func<double> _raioVivo;
+        private double _raio;
 
         public Element Owner { get; }
         public int Id { get; }
         public XYZ Origin => CoordinateSystem.Origin;
-        public Transform CoordinateSystem { get; }
+        public Transform CoordinateSystem =>
+            _origemViva == null ? _sistema : new Transform(_origemViva(), _sistema.BasisX, _sistema.BasisY, _sistema.BasisZ);
         public ConnectorProfileType Shape { get; set; } = ConnectorProfileType.Round;
         /// <summary>Raio em pés.</summary>
-        public double Radius { get; set; }
+        public double Radius { get => _raioVivo?.Invoke() ?? _raio; set { _raio = value; _raioVivo = null; } }
         public MEPSystem MEPSystem { get; set; }
 
         public ConnectorSet AllRefs => _refs;
@@ -29,6 +42,12 @@ namespace Autodesk.Revit.DB
         {
             if (!_refs.Contains(outro)) _refs.Insert(outro);
             if (!outro._refs.Contains(this)) outro._refs.Insert(this);
+        }
+
+        public void DisconnectFrom(Connector outro)
+        {
+            _refs.Erase(outro);
+            outro?._refs.Erase(this);
         }
     }
 }

@@ -14,5 +14,12 @@ namespace Autodesk.Revit.DB
             Connectors.Insert(c);
             return c;
         }
+
+        internal Connector Adicionar(System.Func<XYZ> origem, XYZ direcao, System.Func<double> raio)
+        {
+            var c = new Connector(Owner, Connectors.Size, origem, direcao, raio);
+            Connectors.Insert(c);
+            return c;
+        }
     }
 }

@@ -11,6 +11,7 @@ namespace Autodesk.Revit.DB
         public bool IsEmpty => _itens.Count == 0;
         public bool Contains(Connector c) => _itens.Contains(c);
         public bool Insert(Connector c) { _itens.Add(c); return true; }
-        public IEnumerator GetEnumerator() => _itens.GetEnumerator();
+        public void Erase(Connector c) { _itens.Remove(c); }
+        public IEnumerator GetEnumerator() => new List<Connector>(_itens).GetEnumerator();
     }
 }

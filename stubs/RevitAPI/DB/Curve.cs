@@ -9,5 +9,8 @@ namespace Autodesk.Revit.DB
         /// <summary>Ponto no parâmetro dado (normalizado: 0 = início, 1 = fim).</summary>
         public abstract XYZ Evaluate(double parametro, bool normalizado);
         public abstract Curve CreateTransformed(Transform transformacao);
+        /// <summary>Projeta o ponto na curva; o parâmetro é o bruto (distância desde o início).</summary>
+        public abstract IntersectionResult Project(XYZ ponto);
+        public double ComputeNormalizedParameter(double parametroBruto) => Length <= 0 ? 0 : parametroBruto / Length;
     }
 }

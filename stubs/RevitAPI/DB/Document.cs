@@ -16,6 +16,8 @@ namespace Autodesk.Revit.DB
         public bool IsReadOnly { get; set; }
         public bool IsFamilyDocument { get; set; }
         public View ActiveView { get; set; }
+        public ProjectInfo ProjectInformation { get; set; }
+        public Settings Settings { get; } = new Settings();
         private Autodesk.Revit.Creation.Document _criacao;
         public Autodesk.Revit.Creation.Document Create => _criacao ??= new Autodesk.Revit.Creation.Document(this);
 
@@ -49,6 +51,19 @@ namespace Autodesk.Revit.DB
 
         public void Regenerate() { }
 
+        /// <summary>Estado que uma transação desfaz: o conjunto de elementos e o estado de cada um.</summary>
+        internal System.Action Fotografar()
+        {
+            var elementos = new Dictionary<long, Element>(_elementos);
+            var estados = _elementos.Values.Select(e => e.Fotografar()).ToList();
+            return () =>
+            {
+                _elementos.Clear();
+                foreach (var kv in elementos) _elementos[kv.Key] = kv.Value;
+                estados.ForEach(desfazer => desfazer());
+            };
+        }
+
         /// <summary>Exportações pedidas (pasta, nome, vistas, opções): não há exportador aqui, só o registro.</summary>
         public List<(string Pasta, string Nome, IList<ElementId> Vistas, object Opcoes)> Exportacoes { get; } = new List<(string, string, IList<ElementId>, object)>();
 
@@ -57,6 +72,13 @@ namespace Autodesk.Revit.DB
 
         public bool Export(string folder, string name, ICollection<ElementId> views, DWGExportOptions options) =>
             _Exportar(folder, name, views.ToList(), options);
+
+        // IFC: a vista exportada vem nas opções (FilterViewId).
+        public bool Export(string folder, string name, IFCExportOptions options)
+        {
+            Exportacoes.Add((folder, name, new List<ElementId> { options.FilterViewId }, options));
+            return true;
+        }
 
         // Como o Revit, recusa vistas que não estão no documento.
         private bool _Exportar(string pasta, string nome, IList<ElementId> vistas, object opcoes)
@@ -98,6 +120,13 @@ namespace Autodesk.Revit.DB
             System.IO.File.WriteAllText(caminho, Title);
             PathName = caminho;
             Autodesk.Revit.ApplicationServices.Application.Gravados[System.IO.Path.GetFullPath(caminho)] = this;
+        }
+
+        /// <summary>Grava no próprio caminho; como o Revit, recusa documento nunca salvo.</summary>
+        public void Save()
+        {
+            if (string.IsNullOrEmpty(PathName)) throw new System.InvalidOperationException("O documento ainda não foi salvo.");
+            System.IO.File.WriteAllText(PathName, Title);
         }
 
         public bool Close(bool salvar) => true;

@@ -19,6 +19,22 @@ namespace Autodesk.Revit.DB
         public ElementId OwnerViewId { get; set; } = ElementId.InvalidElementId;
         public ElementId LevelId { get; set; } = ElementId.InvalidElementId;
         public bool IsValidObject => Document != null && Document.GetElement(Id) == this;
+        public bool IsHidden(View vista) => vista != null && vista.OcultosNaVista.Contains(Id);
+
+        /// <summary>Estado que uma transação desfaz: tipo, parâmetros e seus valores.</summary>
+        internal System.Action Fotografar()
+        {
+            var tipo = _tipoId;
+            var parametros = _parametros.ToList();
+            var valores = parametros.Select(p => p.Valor).ToList();
+            return () =>
+            {
+                _tipoId = tipo;
+                _parametros.Clear();
+                _parametros.AddRange(parametros);
+                for (int i = 0; i < parametros.Count; i++) parametros[i].Valor = valores[i];
+            };
+        }
         public Location Location { get; set; }
 
         /// <summary>Caixa do elemento: a dada ao stand-in ou, para uma curva, a caixa dos seus extremos
@@ -115,6 +131,7 @@ namespace Autodesk.Revit.DB
     public class Parameter
     {
         private object _valor;
+        internal object Valor { get => _valor; set => _valor = value; }
 
         public Parameter(Element dono, Definition definicao, StorageType tipo)
         {

@@ -25,5 +25,7 @@ namespace Autodesk.Revit.DB
     {
         public FamilySymbol(Document document) : base(document) { }
         public Family Family { get; internal set; }
+        public bool IsActive { get; set; }
+        public void Activate() { IsActive = true; }
     }
 }

@@ -6,7 +6,8 @@ namespace Autodesk.Revit.DB
     public class FamilyInstance : Element
     {
         public FamilyInstance(Document document) : base(document) { }
-        public FamilySymbol Symbol { get; set; }
+        /// <summary>O tipo da instância (o FamilySymbol do seu GetTypeId); pôr outro troca o tipo.</summary>
+        public FamilySymbol Symbol { get => Document?.GetElement(GetTypeId()) as FamilySymbol; set => ChangeTypeId(value?.Id ?? ElementId.InvalidElementId); }
         public ICollection<ElementId> GetSubComponentIds() => new List<ElementId>();
 
         private MEPModel _mepModel;

@@ -4,5 +4,7 @@ namespace Autodesk.Revit.DB
     public class GeometryInstance : GeometryObject
     {
         public GeometryElement GetInstanceGeometry() => new GeometryElement();
+        public GeometryElement GetSymbolGeometry() => new GeometryElement();
+        public Transform Transform { get; set; } = Transform.Identity;
     }
 }

@@ -6,12 +6,18 @@ namespace Autodesk.Revit.DB
 
     public class IndependentTag : Element
     {
+        private readonly System.Collections.Generic.List<ElementId> _etiquetados = new System.Collections.Generic.List<ElementId>();
+
         public IndependentTag(Document document) : base(document) { }
 
         public static IndependentTag Create(Document doc, ElementId vistaId, Reference referencia, bool comChamada,
             TagMode modo, TagOrientation orientacao, XYZ ponto)
         {
-            return doc.Adicionar(new IndependentTag(doc) { OwnerViewId = vistaId });
+            var tag = doc.Adicionar(new IndependentTag(doc) { OwnerViewId = vistaId, Location = new LocationPoint(ponto) });
+            tag._etiquetados.Add(referencia.ElementId);
+            return tag;
         }
+
+        public System.Collections.Generic.ICollection<ElementId> GetTaggedLocalElementIds() => new System.Collections.Generic.List<ElementId>(_etiquetados);
     }
 }

@@ -5,5 +5,7 @@ namespace Autodesk.Revit.DB
     {
         public double Distance { get; set; }
         public UV UVPoint { get; set; }
+        public double Parameter { get; set; }
+        public XYZ XYZPoint { get; set; }
     }
 }

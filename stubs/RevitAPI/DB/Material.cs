@@ -7,5 +7,7 @@ namespace Autodesk.Revit.DB
         public static ElementId Create(Document doc, string nome) => doc.Adicionar(new Material(doc) { Name = nome }).Id;
         public Color Color { get; set; }
         public int Transparency { get; set; }
+        public int Shininess { get; set; }
+        public ElementId AppearanceAssetId { get; set; } = ElementId.InvalidElementId;
     }
 }

@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB
         public Reference(Element elemento) { ElementId = elemento.Id; }
         public ElementId ElementId { get; internal set; }
         public ElementId LinkedElementId { get; internal set; } = ElementId.InvalidElementId;
+        public XYZ GlobalPoint { get; set; }
     }
 }

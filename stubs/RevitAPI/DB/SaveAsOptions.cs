@@ -4,6 +4,7 @@ namespace Autodesk.Revit.DB
     public class SaveAsOptions
     {
         public bool OverwriteExistingFile { get; set; }
+        public int MaximumBackups { get; set; }
         public bool Compact { get; set; }
     }
 }

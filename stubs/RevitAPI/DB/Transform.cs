@@ -22,6 +22,7 @@ namespace Autodesk.Revit.DB
 
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
+        public Transform Multiply(Transform t) => new Transform(OfPoint(t.Origin), OfVector(t.BasisX), OfVector(t.BasisY), OfVector(t.BasisZ));
 
         public Transform Inverse
         {

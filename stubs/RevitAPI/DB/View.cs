@@ -20,6 +20,28 @@ namespace Autodesk.Revit.DB
         public void IsolateElementsTemporary(System.Collections.Generic.ICollection<ElementId> ids) { _isolados = new System.Collections.Generic.List<ElementId>(ids); }
         public void DisableTemporaryViewMode(TemporaryViewMode modo) { _isolados = null; }
 
+        // Sobreposições gráficas por elemento e filtros da vista (com visibilidade e sobreposição).
+        private readonly System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings> _overrides = new System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings>();
+        private readonly System.Collections.Generic.List<ElementId> _filtros = new System.Collections.Generic.List<ElementId>();
+        private readonly System.Collections.Generic.Dictionary<ElementId, bool> _visibFiltro = new System.Collections.Generic.Dictionary<ElementId, bool>();
+        private readonly System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings> _overridesFiltro = new System.Collections.Generic.Dictionary<ElementId, OverrideGraphicSettings>();
+        internal readonly System.Collections.Generic.HashSet<ElementId> OcultosNaVista = new System.Collections.Generic.HashSet<ElementId>();
+        private readonly System.Collections.Generic.HashSet<ElementId> _categoriasOcultas = new System.Collections.Generic.HashSet<ElementId>();
+
+        public OverrideGraphicSettings GetElementOverrides(ElementId id) => _overrides.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
+        public void SetElementOverrides(ElementId id, OverrideGraphicSettings o) { _overrides[id] = o; }
+        public System.Collections.Generic.ICollection<ElementId> GetFilters() => new System.Collections.Generic.List<ElementId>(_filtros);
+        public bool IsFilterApplied(ElementId id) => _filtros.Contains(id);
+        public void AddFilter(ElementId id) { if (!_filtros.Contains(id)) _filtros.Add(id); }
+        public void RemoveFilter(ElementId id) { _filtros.Remove(id); _visibFiltro.Remove(id); _overridesFiltro.Remove(id); }
+        public bool GetFilterVisibility(ElementId id) => !_visibFiltro.TryGetValue(id, out var v) || v;
+        public void SetFilterVisibility(ElementId id, bool visivel) { _visibFiltro[id] = visivel; }
+        public OverrideGraphicSettings GetFilterOverrides(ElementId id) => _overridesFiltro.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
+        public void SetFilterOverrides(ElementId id, OverrideGraphicSettings o) { _overridesFiltro[id] = o; }
+        public bool GetCategoryHidden(ElementId categoriaId) => _categoriasOcultas.Contains(categoriaId);
+        public void HideElements(System.Collections.Generic.ICollection<ElementId> ids) { foreach (var id in ids) OcultosNaVista.Add(id); }
+        public void UnhideElements(System.Collections.Generic.ICollection<ElementId> ids) { foreach (var id in ids) OcultosNaVista.Remove(id); }
+
         public bool CropBoxVisible { get; set; }
 
         // Vista dependente: aponta a primária (Duplicate AsDependent); as demais não têm primária.
@@ -42,9 +64,5 @@ namespace Autodesk.Revit.DB
             if (opcao == ViewDuplicateOption.AsDependent) copia._primariaId = Id;
             return copia.Id;
         }
-
-        // Elementos ocultos na vista (HideElements).
-        private readonly System.Collections.Generic.HashSet<ElementId> _ocultos = new System.Collections.Generic.HashSet<ElementId>();
-        public void HideElements(System.Collections.Generic.ICollection<ElementId> ids) { foreach (var id in ids) _ocultos.Add(id); }
     }
 }

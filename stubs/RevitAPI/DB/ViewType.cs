@@ -5,5 +5,6 @@ namespace Autodesk.Revit.DB
     {
         Undefined, FloorPlan, CeilingPlan, Elevation, ThreeD, Schedule, DrawingSheet,
         Report, DraftingView, Legend, EngineeringPlan, AreaPlan, Section, Detail,
+        ProjectBrowser, SystemBrowser, Internal,
     }
 }

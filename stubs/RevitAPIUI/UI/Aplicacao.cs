@@ -56,6 +56,10 @@ namespace Autodesk.Revit.UI
         internal static UIApplication Atual { get; private set; }
         public Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
+        public event EventHandler<IdlingEventArgs> Idling;
+
+        /// <summary>Dispara o evento Idling uma vez (o que o Revit faz quando fica ocioso).</summary>
+        public void DispararIdling() => Idling?.Invoke(this, new IdlingEventArgs());
     }
 
     public class UIDocument

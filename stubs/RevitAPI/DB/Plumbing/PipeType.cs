@@ -6,5 +6,6 @@ namespace Autodesk.Revit.DB.Plumbing
     public class PipeType : ElementType
     {
         public PipeType(Document document) : base(document) { }
+        public RoutingPreferenceManager RoutingPreferenceManager { get; set; } = new RoutingPreferenceManager();
     }
 }
