@@ -1,4 +1,4 @@
-// Stand-in do RevitAPI (Autodesk.Revit.DB.DetailCurve): linha de detalhe desenhada numa vista.
+// Stand-in do RevitAPI (Autodesk.Revit.DB.DetailCurve): linha de detalhe numa vista (elemento da vista dona).
 namespace Autodesk.Revit.DB
 {
     public class DetailCurve : Element

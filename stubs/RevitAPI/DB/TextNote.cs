@@ -1,4 +1,4 @@
-// Stand-in do RevitAPI (Autodesk.Revit.DB.TextNote): texto solto numa vista.
+// Stand-in do RevitAPI (Autodesk.Revit.DB.TextNote): nota de texto numa vista (elemento da vista dona).
 namespace Autodesk.Revit.DB
 {
     public class TextNote : Element

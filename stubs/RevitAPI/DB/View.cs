@@ -21,11 +21,8 @@ namespace Autodesk.Revit.DB
         public XYZ RightDirection { get; set; } = XYZ.BasisX;
         public XYZ UpDirection { get; set; } = XYZ.BasisY;
         public bool IsCallout { get; set; }
-        /// <summary>Vista principal de uma vista dependente (InvalidElementId quando não é dependente).</summary>
-        internal ElementId VistaPrincipalId = ElementId.InvalidElementId;
-        public ElementId GetPrimaryViewId() => VistaPrincipalId;
         public System.Collections.Generic.ICollection<ElementId> GetDependentViewIds() =>
-            Document.Elementos.OfType<View>().Where(v => v.VistaPrincipalId == Id).Select(v => v.Id).ToList();
+            Document.Elementos.OfType<View>().Where(v => v._primariaId == Id).Select(v => v.Id).ToList();
         private ViewCropRegionShapeManager _recorte;
         public ViewCropRegionShapeManager GetCropRegionShapeManager() => _recorte ??= new ViewCropRegionShapeManager(this);
         public static ViewCropRegionShapeManager GetCropRegionShapeManagerForReferenceCallout(Document doc, ElementId calloutId) =>
@@ -49,6 +46,7 @@ namespace Autodesk.Revit.DB
         public System.Collections.Generic.ICollection<ElementId> GetFilters() => new System.Collections.Generic.List<ElementId>(_filtros);
         public bool IsFilterApplied(ElementId id) => _filtros.Contains(id);
         public void AddFilter(ElementId id) { if (!_filtros.Contains(id)) _filtros.Add(id); }
+        public void RemoveFilter(ElementId id) { _filtros.Remove(id); _visibFiltro.Remove(id); _overridesFiltro.Remove(id); }
         public bool GetFilterVisibility(ElementId id) => !_visibFiltro.TryGetValue(id, out var v) || v;
         public void SetFilterVisibility(ElementId id, bool visivel) { _visibFiltro[id] = visivel; }
         public OverrideGraphicSettings GetFilterOverrides(ElementId id) => _overridesFiltro.TryGetValue(id, out var o) ? o : new OverrideGraphicSettings();
@@ -56,5 +54,28 @@ namespace Autodesk.Revit.DB
         public bool GetCategoryHidden(ElementId categoriaId) => _categoriasOcultas.Contains(categoriaId);
         public void HideElements(System.Collections.Generic.ICollection<ElementId> ids) { foreach (var id in ids) OcultosNaVista.Add(id); }
         public void UnhideElements(System.Collections.Generic.ICollection<ElementId> ids) { foreach (var id in ids) OcultosNaVista.Remove(id); }
+
+        public bool CropBoxVisible { get; set; }
+
+        // Vista dependente: aponta a primária (Duplicate AsDependent); as demais não têm primária.
+        private ElementId _primariaId = ElementId.InvalidElementId;
+        public ElementId GetPrimaryViewId() => _primariaId;
+
+        /// <summary>Cópia da vista no documento (mesma classe, tipo, nível, escala, recorte, modelo e parâmetros).</summary>
+        public ElementId Duplicate(ViewDuplicateOption opcao)
+        {
+            var copia = (View)System.Activator.CreateInstance(GetType(), Document);
+            copia.Name = Name + (opcao == ViewDuplicateOption.AsDependent ? " - Dependente" : " Cópia");
+            copia.Category = Category; copia.ViewType = ViewType; copia.GenLevel = GenLevel; copia.LevelId = LevelId;
+            copia.Scale = Scale; copia.ViewTemplateId = ViewTemplateId; copia.CropBox = CropBox;
+            copia.CropBoxActive = CropBoxActive; copia.CropBoxVisible = CropBoxVisible;
+            copia.DetailLevel = DetailLevel; copia.DisplayStyle = DisplayStyle;
+            foreach (var p in _parametros)
+                copia.AdicionarParametro(p.Definition.Name, p.StorageType, p.Definition.BuiltInParameter).CopiarDe(p);
+            Document.Adicionar(copia);
+            copia.ChangeTypeId(GetTypeId());
+            if (opcao == ViewDuplicateOption.AsDependent) copia._primariaId = Id;
+            return copia.Id;
+        }
     }
 }

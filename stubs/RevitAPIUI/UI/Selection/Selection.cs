@@ -15,5 +15,7 @@ namespace Autodesk.Revit.UI.Selection
         /// <summary>Sem clique aqui: responde como o Revit quando o usuário cancela.</summary>
         public Reference PickObject(ObjectType objectType, string statusPrompt) =>
             throw new Autodesk.Revit.Exceptions.OperationCanceledException("Seleção cancelada: " + statusPrompt);
+        /// <summary>Sem tela para desenhar a caixa: é como o usuário apertar Esc.</summary>
+        public PickedBox PickBox(PickBoxStyle estilo, string instrucao) => throw new Autodesk.Revit.Exceptions.OperationCanceledException();
     }
 }
