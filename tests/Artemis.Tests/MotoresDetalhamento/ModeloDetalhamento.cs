@@ -40,12 +40,6 @@ namespace Artemis.Tests.MotoresDetalhamento
             return v;
         }
 
-        public static ViewSection Corte(Document doc, int escala = 50)
-        {
-            // Corte olhando para +Y: direita = X, para cima = Z.
-            return doc.Adicionar(new ViewSection(doc) { Name = "Corte AA", Scale = escala, RightDirection = XYZ.BasisX, UpDirection = XYZ.BasisZ });
-        }
-
         public static PipingSystemType Sistema(Document doc, string nome) =>
             doc.Adicionar(new PipingSystemType(doc) { Name = nome });
 
