@@ -5,6 +5,8 @@ namespace Autodesk.Revit.DB
     {
         public Reference Reference { get; internal set; }
         public abstract XYZ GetEndPoint(int indice);
+        /// <summary>Referência de um extremo: a do elemento dono (com o ponto), null na curva sem referência.</summary>
+        public Reference GetEndPointReference(int indice) => Reference == null ? null : new Reference(Reference.ElementId) { GlobalPoint = GetEndPoint(indice) };
         public abstract double Length { get; }
         /// <summary>Ponto no parâmetro dado (normalizado: 0 = início, 1 = fim).</summary>
         public abstract XYZ Evaluate(double parametro, bool normalized);

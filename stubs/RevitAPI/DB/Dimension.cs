@@ -15,5 +15,17 @@ namespace Autodesk.Revit.DB
         public string ValueString { get; set; } = "";
         public bool HasLeader { get; set; }
         public XYZ LeaderEndPosition { get; set; }
+
+        /// <summary>Caixa da cota: a da sua linha (não há texto desenhado aqui).</summary>
+        public override BoundingBoxXYZ get_BoundingBox(View vista)
+        {
+            if (CaixaEnvolvente != null || Curve == null) return CaixaEnvolvente;
+            XYZ a = Curve.GetEndPoint(0), b = Curve.GetEndPoint(1);
+            return new BoundingBoxXYZ
+            {
+                Min = new XYZ(System.Math.Min(a.X, b.X), System.Math.Min(a.Y, b.Y), System.Math.Min(a.Z, b.Z)),
+                Max = new XYZ(System.Math.Max(a.X, b.X), System.Math.Max(a.Y, b.Y), System.Math.Max(a.Z, b.Z)),
+            };
+        }
     }
 }

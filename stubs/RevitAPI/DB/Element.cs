@@ -60,7 +60,13 @@ namespace Autodesk.Revit.DB
 
         /// <summary>Sem núcleo geométrico: o elemento só tem a geometria dada ao stand-in (null sem ela).</summary>
         public GeometryElement Geometria { get; set; }
-        public GeometryElement get_Geometry(Options opcoes) => Geometria;
+        /// <summary>Com ComputeReferences, as curvas da geometria dada ganham a referência do elemento (as dos extremos vêm dela).</summary>
+        public GeometryElement get_Geometry(Options opcoes)
+        {
+            if (opcoes != null && opcoes.ComputeReferences && Geometria != null)
+                foreach (var curva in System.Linq.Enumerable.OfType<Curve>(Geometria)) curva.Reference ??= new Reference(this);
+            return Geometria;
+        }
         public GeometryObject GetGeometryObjectFromReference(Reference referencia) => null;
 
         public ParameterSet Parameters { get { var s = new ParameterSet(); foreach (var p in _parametros) s.Insert(p); return s; } }
@@ -121,7 +127,7 @@ namespace Autodesk.Revit.DB
         public BuiltInCategory BuiltInCategory { get; }
         public Color LineColor { get; set; }
         public GraphicsStyle GetGraphicsStyle(GraphicsStyleType tipo) => null;
-        public CategoryType CategoryType => BuiltInCategory.ToString().EndsWith("Tags") ? CategoryType.Annotation : CategoryType.Model;
+        public CategoryType CategoryType => BuiltInCategory.ToString().EndsWith("Tags") || BuiltInCategory == BuiltInCategory.OST_GenericAnnotation ? CategoryType.Annotation : CategoryType.Model;
         /// <summary>Subcategorias: não modeladas aqui (nenhuma).</summary>
         public IList<Category> SubCategories { get; } = new List<Category>();
         public static Category GetCategory(Document doc, BuiltInCategory bic) => doc.Settings.Categories.get_Item(bic);

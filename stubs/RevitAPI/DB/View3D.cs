@@ -30,6 +30,7 @@ namespace Autodesk.Revit.DB
         private ViewOrientation3D _orientacao;
         public void SetOrientation(ViewOrientation3D orientacao) { _orientacao = orientacao; }
         public void SaveOrientationAndLock() { _travada = true; }
+        public void Unlock() { _travada = false; }
         private bool _travada;
 
         /// <summary>Orientação travada (SaveOrientationAndLock): o que o detalhamento em 3D exige para etiquetar.</summary>

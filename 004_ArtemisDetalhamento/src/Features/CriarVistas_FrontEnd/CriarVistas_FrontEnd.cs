@@ -82,9 +82,7 @@ namespace CriarVistas_FrontEnd
                     catch (Exception) { /* best-effort, como no Detalhar Vistas */ }
                 }
 
-                // PENDENTE (issue 14): o orquestrador DetalharVistas.Detalhamento ainda não existe. Quando existir:
-                //   return new DetalharVistas.Detalhamento { VistasParaDetalhar = vistas }.Execute(commandData, ref message, elements);
-                return Result.Succeeded;
+                return new DetalharVistas.Detalhamento { VistasParaDetalhar = vistas }.Execute(commandData, ref message, elements);
             }
             catch (Exception ex)
             {

@@ -16,6 +16,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
     /// Seção "Detalhamento": as vistas a detalhar (as recém-criadas, já marcadas, ou as plantas, cortes,
     /// elevações e 3D do projeto) e a configuração da execução: as preferências salvas, preferências
     /// ajustadas só para esta vez (PreferenciasViewer, "Utilizar uma vez") ou importadas de um arquivo.
+    /// No Detalhar Vistas (escolherModelo), cada vista tem ainda o modelo de vista a aplicar antes do detalhamento.
     /// </summary>
     public class DetalhamentoConfigPage
     {
@@ -23,6 +24,8 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
 
         private readonly Document _doc;
         private readonly List<(ElementId Id, CheckBox Marca)> _vistas = new List<(ElementId, CheckBox)>();
+        private readonly Dictionary<ElementId, ComboBox> _modelos = new Dictionary<ElementId, ComboBox>();
+        private const string MODELO_ATUAL = "(modelo atual)", SEM_MODELO = "(sem modelo)";
         private Dictionary<string, string> _valoresEditados;
         private string _arquivoImportado;
 
@@ -36,16 +39,21 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
         /// <summary>Preferências ajustadas só para esta execução (null = não ajustadas).</summary>
         public Dictionary<string, string> ValoresTemporarios => _rbUmaVez.IsChecked == true ? _valoresEditados : null;
 
-        public DetalhamentoConfigPage(Document doc, UIDocument uidoc, List<ElementId> vistasCriadas)
+        public DetalhamentoConfigPage(Document doc, UIDocument uidoc, List<ElementId> vistasCriadas, bool escolherModelo = false)
         {
             _doc = doc;
-            _Build(vistasCriadas);
+            _Build(vistasCriadas, escolherModelo);
         }
 
         public UIElement GetContent() => _root;
 
         public List<ElementId> ObterVistasSelecionadas() =>
             _vistas.Where(v => v.Marca.IsChecked == true).Select(v => v.Id).ToList();
+
+        /// <summary>Modelo de vista escolhido para as vistas marcadas (id → nome; "" = tirar o modelo); "(modelo atual)" fica de fora.</summary>
+        public Dictionary<long, string> ObterOverridesModeloVista() =>
+            _vistas.Where(v => v.Marca.IsChecked == true && _modelos.TryGetValue(v.Id, out var c) && c.SelectedIndex > 0)
+                   .ToDictionary(v => v.Id.ValorId(), v => _modelos[v.Id].SelectedItem as string == SEM_MODELO ? "" : (string)_modelos[v.Id].SelectedItem);
 
         /// <summary>A configuração importada de arquivo, se essa foi a opção escolhida (senão null).</summary>
         public ConfigImportada ResolverConfigImportada() =>
@@ -62,7 +70,7 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                 .ToList();
         }
 
-        private void _Build(List<ElementId> vistasCriadas)
+        private void _Build(List<ElementId> vistasCriadas, bool escolherModelo)
         {
             _root = new Grid { Margin = new Thickness(16, 10, 16, 10), Background = ArtemisTheme.FundoJanelaBrush };
             _root.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(3, GridUnitType.Star) });
@@ -92,7 +100,21 @@ namespace Artemis.FrontEnd.CriarVistas.DetalhamentoConfig
                 }
                 var chk = new CheckBox { Content = v.Name, IsChecked = vistasCriadas != null, Margin = new Thickness(8, 2, 0, 2), Foreground = ArtemisTheme.TextoCorpoBrush };
                 _vistas.Add((v.Id, chk));
-                lista.Children.Add(chk);
+                if (!escolherModelo) { lista.Children.Add(chk); continue; }
+                // Modelos do mesmo tipo de vista.
+                var cmb = new ComboBox { Width = 220, Margin = new Thickness(8, 2, 0, 2) };
+                cmb.Items.Add(MODELO_ATUAL);
+                cmb.Items.Add(SEM_MODELO);
+                foreach (var nome in new FilteredElementCollector(_doc).OfClass(typeof(View)).Cast<View>()
+                    .Where(t => t.IsTemplate && t.ViewType == v.ViewType).Select(t => t.Name).OrderBy(n => n))
+                    cmb.Items.Add(nome);
+                cmb.SelectedIndex = 0;
+                _modelos[v.Id] = cmb;
+                var linha = new DockPanel();
+                DockPanel.SetDock(cmb, Dock.Right);
+                linha.Children.Add(cmb);
+                linha.Children.Add(chk);
+                lista.Children.Add(linha);
             }
             if (_vistas.Count == 0)
                 lista.Children.Add(LayoutHelper.MakeDica("Nenhuma vista de planta, corte, elevacao ou 3D para detalhar."));
