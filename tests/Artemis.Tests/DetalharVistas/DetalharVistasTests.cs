@@ -26,6 +26,14 @@ namespace Artemis.Tests.DetalharVistas
         }
 
         [Fact]
+        public void Botao_Detalhar_Vistas_aponta_para_um_comando_do_Artemis_dll()
+        {
+            var tipo = typeof(Artemis.Detalhamento.DetalhamentoModule).Assembly.GetType("DetalharVistas_FrontEnd.DetalharVistas_FrontEnd");
+            Assert.NotNull(tipo);
+            Assert.True(typeof(IExternalCommand).IsAssignableFrom(tipo));
+        }
+
+        [Fact]
         public void Lote_manda_planta_corte_e_3D_aos_seus_detalhadores_e_conta_as_tags()
         {
             PrepararPreferencias(Itens("det_pb_", "tubos", "cotas").Concat(Itens("det_corte_", "tubos")).Concat(Itens("det_3d_", "tubos"))
