@@ -56,13 +56,16 @@ namespace CriarPranchasEngine
             }
 
             var template = layouts.GetTemplate(grupo.LayoutTemplateId) ?? layouts.GetTemplate("builtin_livre");
-            var size = SheetSize.GetStandardSizes().FirstOrDefault(s => s.Name == grupo.SheetSizeName)
-                    ?? new SheetSize
-                    {
-                        Name = grupo.SheetSizeName, WidthMm = template.LarguraMm, HeightMm = template.AlturaMm,
-                        MarginLeft = template.MargemEsq, MarginRight = template.MargemDir,
-                        MarginTop = template.MargemSup, MarginBottom = template.MargemInf
-                    };
+            var padrao = SheetSize.GetStandardSizes().FirstOrDefault(s => s.Name == grupo.SheetSizeName);
+            bool retrato = template.Orientacao == "Retrato";
+            var size = new SheetSize
+            {
+                Name = grupo.SheetSizeName,
+                WidthMm = padrao == null ? template.LarguraMm : retrato ? padrao.HeightMm : padrao.WidthMm,
+                HeightMm = padrao == null ? template.AlturaMm : retrato ? padrao.WidthMm : padrao.HeightMm,
+                MarginLeft = template.MargemEsq, MarginRight = template.MargemDir,
+                MarginTop = template.MargemSup, MarginBottom = template.MargemInf
+            };
 
             var titleBlockId = long.TryParse(grupo.TitleBlockId, out long tb) ? new ElementId(tb) : ElementId.InvalidElementId;
             var sheet = ViewSheet.Create(_doc, titleBlockId);
@@ -73,21 +76,33 @@ namespace CriarPranchasEngine
             // Regiao -> item: primeiro as atribuicoes do usuario, depois as regioes livres por tipo
             var regioes = template.Regions.Where(r => r.RegionType != "divisor").ToList();
             var porRegiao = new Dictionary<LayoutRegion, PlaceableItem>();
+            var itens = new List<PlaceableItem>();
+            foreach (var item in grupo.Items)
+            {
+                if (_doc.GetElement(item.Id) is ViewSchedule || Viewport.CanAddViewToSheet(_doc, sheet.Id, item.Id)) itens.Add(item);
+                else result.Warnings.Add($"'{item.Name}' ja esta em prancha{(string.IsNullOrEmpty(item.SheetNumber) ? "" : " (" + item.SheetNumber + ")")}: ignorada.");
+            }
             foreach (var r in regioes)
             {
                 if (grupo.RegionAssignments.TryGetValue(r.Id, out long itemId))
                 {
-                    var item = grupo.Items.FirstOrDefault(i => i.Id.ValorId() == itemId);
+                    var item = itens.FirstOrDefault(i => i.Id.ValorId() == itemId);
                     if (item != null) porRegiao[r] = item;
                 }
             }
-            foreach (var item in grupo.Items.Where(i => !porRegiao.ContainsValue(i)))
+            foreach (var item in itens.Where(i => !porRegiao.ContainsValue(i)))
             {
                 var livre = regioes.FirstOrDefault(r => !porRegiao.ContainsKey(r) && _TipoCabe(r.RegionType, item.Type));
                 if (livre != null) porRegiao[livre] = item;
                 else result.Warnings.Add($"'{item.Name}': sem regiao livre no layout '{template.Name}'.");
             }
 
+            if (porRegiao.Count == 0)
+            {
+                _doc.Delete(sheet.Id);
+                result.SheetsCreated--;
+                result.CreatedSheetIds.Remove(sheet.Id);
+            }
             foreach (var par in porRegiao)
             {
                 var r = par.Key;
@@ -102,11 +117,6 @@ namespace CriarPranchasEngine
                     continue;
                 }
 
-                if (!Viewport.CanAddViewToSheet(_doc, sheet.Id, item.Id))
-                {
-                    result.Warnings.Add($"'{item.Name}' ja esta em prancha{(string.IsNullOrEmpty(item.SheetNumber) ? "" : " (" + item.SheetNumber + ")")}: ignorada.");
-                    continue;
-                }
                 Viewport.Create(_doc, sheet.Id, item.Id, new XYZ((x + w / 2) / MmPorPe, (y + h / 2) / MmPorPe, 0));
                 result.ViewportsPlaced++;
             }
