@@ -159,6 +159,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             _externalEvent = ExternalEvent.Create(_handler);
             _viewCollector = new ViewCollector(doc);
             _layoutManager = new LayoutManager();
+            _layoutManager.LoadCustomTemplates(_CaminhoLayouts);
             _sheetGenerator= new SheetGenerator(doc);
             _allItems      = _viewCollector.CollectAll();
 

@@ -247,6 +247,9 @@ namespace Artemis.FrontEnd.CriarPranchasFE
             _TrocarSecao("Editor");
         }
 
+        // Layouts do usuario (LayoutManager), ao lado do preferencias.cfg
+        private static string _CaminhoLayouts => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Artemis", "pranchas_layouts.cfg");
+
         private void _SaveEditedLayout()
         {
             if (_editingTemplate == null) return;
@@ -284,6 +287,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 
             // Persiste tambem no preferencias.cfg
             _SalvarLayoutNoCfg(existing ?? _editingTemplate);
+            _layoutManager.SaveCustomTemplates(_CaminhoLayouts);
 
             _editingTemplate = null;
             _editingGroupIndex = -1;
