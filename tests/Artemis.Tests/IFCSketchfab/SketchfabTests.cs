@@ -86,6 +86,27 @@ namespace Artemis.Tests.IFCSketchfab
         }
 
         [Fact]
+        public void Sketchfab_GlbWriter_MalhaPequena_MantemNormaisEUVs()
+        {
+            // Dois triângulos que repetem dois vértices (cada um com normal e UV): abaixo do limite não há dedup.
+            var quad = Malha(255, 255, new float[] { 0, 0, 0, 1, 0, 0, 1, 0, 1, 0, 0, 0, 1, 0, 1, 0, 0, 1 }, new uint[] { 0, 1, 2, 3, 4, 5 });
+            quad.UVs.AddRange(new float[] { 0, 0, 1, 0, 1, 1, 0, 0, 1, 1, 0, 1 });
+            quad.TexturaCaminho = Path.Combine(_home, "textura.png");
+            File.WriteAllBytes(quad.TexturaCaminho, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+            string caminho = Path.Combine(_home, "texturizada.glb");
+
+            GlbWriter.Escrever(caminho, new List<GlbMeshBuilder> { quad }, null);
+
+            byte[] glb = File.ReadAllBytes(caminho);
+            int jsonLen = (int)BitConverter.ToUInt32(glb, 12);
+            using var json = JsonDocument.Parse(Encoding.UTF8.GetString(glb, 20, jsonLen).TrimEnd(' ', '\0'));
+            var acessores = json.RootElement.GetProperty("accessors");
+            var attrs = json.RootElement.GetProperty("meshes")[0].GetProperty("primitives")[0].GetProperty("attributes");
+            Assert.Equal(new[] { 6, 6, 6 }, new[] { "POSITION", "NORMAL", "TEXCOORD_0" }
+                .Select(a => attrs.TryGetProperty(a, out var i) ? acessores[i.GetInt32()].GetProperty("count").GetInt32() : 0));
+        }
+
+        [Fact]
         public void LinkOverrideStore_CarregaDoDisco_EGravaCadaMudanca()
         {
             string arq = Path.Combine(_home, ".config", "Artemis", "sketchfab_overrides.cfg");

@@ -35,7 +35,7 @@ namespace Artemis.Exportar.Sketchfab
 
             // Orçamento efetivo para compactar antes de gravar (acima disso, tenta dedup + quantização progressiva).
             const long LIMITE_GLB_BYTES = 150L * 1024L * 1024L; // 150 MB
-            _ReduzirProgressivo(meshes, LIMITE_GLB_BYTES, onLog);
+            if (_EstimarBytes(meshes) > LIMITE_GLB_BYTES) _ReduzirProgressivo(meshes, LIMITE_GLB_BYTES, onLog);
 
             var bin = new MemoryStream();
 
