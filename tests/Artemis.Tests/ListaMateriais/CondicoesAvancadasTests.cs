@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas;
 using ListaMateriaisCore.CondicoesAvancadas;
 using Xunit;
 
@@ -101,6 +102,29 @@ namespace Artemis.Tests.ListaMateriais
             Assert.Equal(CampoRegra.NomeTipo, curva.Raiz.Filhos[1].Campo);
             Assert.True(curva.Raiz.Filhos[1].Negado);
             Assert.Equal("Curva 45 DN100", new CondicoesEngine(lida).AvaliarChave("Tubo || PVC || 45 || DN100").DescricaoComposta);
+        }
+
+        [Fact]
+        public void Auto_preencher_do_Dicionario_propoe_o_nome_das_regras_salvas_para_cada_chave()
+        {
+            string home = Path.Combine(Path.GetTempPath(), "artemis-cond-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(home, ".config"));
+            Environment.SetEnvironmentVariable("HOME", home);
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, ".config"));
+            CondicoesPersistenciaManager.Salvar(Config().cfg);
+
+            var propostas = PropostaAutoPreencher.Montar(new Dictionary<string, string>
+            {
+                ["Tubo || PVC || 100mm"] = "Tubo - PVC - 100 mm",
+                ["Tubo || PVC || 50mm"] = "Tubo - PVC - 50 mm",
+            });
+
+            var dispara = propostas[0];
+            Assert.Equal(("Tubo || PVC || 100mm", "Tubo - PVC - 100 mm", "Tubo Esgoto PVC DN100", true),
+                         (dispara.Chave, dispara.NomeAntes, dispara.NomePropoto, dispara.CondicaoDispara));
+            Assert.Contains("Esgoto", dispara.Detalhes);
+            Assert.False(propostas[1].CondicaoDispara);
+            Assert.Equal("Tubo - PVC - 50 mm", propostas[1].NomeAntes);
         }
     }
 }

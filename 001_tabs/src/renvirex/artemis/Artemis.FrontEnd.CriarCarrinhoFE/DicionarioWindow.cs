@@ -8,6 +8,7 @@ using System.Windows.Media;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Artemis.FrontEnd.Shared;
+using Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas;
 using ComprasDoMeuJeito;
 using Microsoft.Win32;
 using Color = System.Windows.Media.Color;
@@ -381,10 +382,14 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             public CheckBox ChkIncluir;
         }
 
-        /// <summary>"Auto-preencher com regras" — informa que o recurso esta disponivel na Lista de Materiais.</summary>
+        /// <summary>"Auto-preencher com regras" — aplica as regras salvas as linhas; as propostas aceitas vao para os nomes (gravados em 'Salvar Alteracoes').</summary>
         private void _AcaoAutoPreencher()
         {
-            MessageBox.Show("O auto-preenchimento por regras esta disponivel na Lista de Materiais.", "Auto-preencher", MessageBoxButton.OK, MessageBoxImage.Information);
+            var propostas = PropostaAutoPreencher.Montar(_linhasDicionario.Select(l => new KeyValuePair<string, string>(l.Chave, l.TxtNome.Text)));
+            var wnd = new AutoPreenchimentoPreviewWindow(propostas) { Owner = this };
+            if (wnd.ShowDialog() != true) return;
+            foreach (var p in wnd.Aceitas)
+                _linhasDicionario.First(l => l.Chave == p.Chave).TxtNome.Text = p.NomePropoto;
         }
 
         /// <summary>
