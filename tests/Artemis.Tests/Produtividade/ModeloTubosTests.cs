@@ -38,6 +38,20 @@ namespace Artemis.Tests.Produtividade
         }
 
         [Fact]
+        public void Luvas_tubo_com_comprimento_multiplo_da_barra_leva_so_as_barras_inteiras()
+        {
+            var doc = new Document();
+            FamilySymbol luva = Simbolo(doc, BuiltInCategory.OST_PipeFitting, "Luva Soldável", "50 mm");
+            Tubo(doc, Sistema(doc, "Água Fria"), TipoTubo(doc, "PVC Soldável"), P(0, 0, 0), P(12000 * MM, 0, 0));
+
+            ResumoLuvas r = LuvasAction.Executar(doc, new LuvaConfig { TipoLuvaId = luva.Id, ComprimentoMaxMm = 6000 });
+
+            Assert.Equal(1, r.LuvasInseridas);
+            Assert.Equal(new[] { 6000.0, 6000.0 }, new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Cast<Pipe>()
+                .Select(p => System.Math.Round(((LocationCurve)p.Location).Curve.Length / MM, 3)));
+        }
+
+        [Fact]
         public void Transicoes_detecta_agrupa_e_troca_a_conexao_entre_materiais_diferentes()
         {
             var doc = new Document();

@@ -128,7 +128,7 @@ namespace ProdutividadeArtemis.Luvas
             double comprimento = lc.Curve.Length;
             if (comprimento <= limiteFt) { return 0; }
 
-            int numDivisoes = (int)Math.Floor(comprimento / limiteFt);
+            int numDivisoes = (int)Math.Ceiling(comprimento / limiteFt - 1e-9) - 1;
             if (numDivisoes <= 0) { return 0; }
 
             int inseridas = 0;
