@@ -99,6 +99,22 @@ namespace Artemis.Tests.Produtividade
         }
 
         [Fact]
+        public void Renomear_deixa_as_pranchas_fora_dos_alvos_de_vista()
+        {
+            var doc = new Document();
+            ViewPlan planta = ViewPlan.Create(doc, ElementId.InvalidElementId, doc.Adicionar(new Level(doc) { Name = "Térreo" }).Id);
+            planta.Scale = 50;
+            ViewSheet cortes = doc.Adicionar(new ViewSheet(doc) { Name = "Cortes", SheetNumber = "H-01" });
+            doc.Adicionar(new ViewSheet(doc) { Name = "Planta Baixa", SheetNumber = "H-02" });
+
+            List<ItemRenomeacao> itens = RenomearAction.Preview(doc, AlvoRenomeacao.NomeVista, "{nivel} - HID 1:{escala}");
+            Assert.Equal(new[] { "Térreo - HID 1:50" }, itens.Select(i => i.NomeNovo));
+            itens.Add(new ItemRenomeacao { ElementoId = cortes.Id, NomeAtual = "Cortes", NomeNovo = "- HID 1:0" });   // o que a prévia dava
+            Assert.Equal(1, RenomearAction.Aplicar(doc, AlvoRenomeacao.NomeVista, itens));
+            Assert.Equal("Cortes", cortes.Name);
+        }
+
+        [Fact]
         public void CorrigirInexistentes_varre_os_problemas_e_corrige_cada_tipo()
         {
             var doc = new Document();

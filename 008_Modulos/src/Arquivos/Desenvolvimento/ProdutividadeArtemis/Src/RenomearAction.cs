@@ -70,7 +70,7 @@ namespace ProdutividadeArtemis.Renomear
                 case AlvoRenomeacao.NomeVista:
                 case AlvoRenomeacao.TituloNoCarimbo:
                     var vistas = new FilteredElementCollector(doc).OfClass(typeof(View)).Cast<View>()
-                        .Where(v => !v.IsTemplate)
+                        .Where(v => !v.IsTemplate && !(v is ViewSheet))
                         .Where(v => v.ViewType != ViewType.SystemBrowser && v.ViewType != ViewType.ProjectBrowser
                                     && v.ViewType != ViewType.Internal)
                         .OrderBy(v => v.Name).ToList();
@@ -145,7 +145,7 @@ namespace ProdutividadeArtemis.Renomear
                     switch (alvo)
                     {
                         case AlvoRenomeacao.NomeVista:
-                            if (el is View vista && !vista.IsTemplate)
+                            if (el is View vista && !vista.IsTemplate && !(vista is ViewSheet))
                             {
                                 vista.Name = it.NomeNovo;
                                 feitos++;
@@ -155,7 +155,7 @@ namespace ProdutividadeArtemis.Renomear
                             var paramTitulo = el.get_Parameter(BuiltInParameter.VIEW_DESCRIPTION)
                                               ?? el.LookupParameter("Title on Sheet")
                                               ?? el.LookupParameter("Titulo na Folha");
-                            if (paramTitulo != null && !paramTitulo.IsReadOnly)
+                            if (paramTitulo != null && !paramTitulo.IsReadOnly && !(el is ViewSheet))
                             {
                                 paramTitulo.Set(it.NomeNovo);
                                 feitos++;
