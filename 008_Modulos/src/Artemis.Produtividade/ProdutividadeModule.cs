@@ -36,7 +36,7 @@ namespace Artemis.Produtividade
 
             var linha2 = panel.AddStackedItems(
                 Botao("cmdLuvas", "Luvas", "LuvasCommand", "Insere luvas nos tubos.", "LuvasIcon16"),
-                Botao("cmdTransicoes", "Transições", "TransicoesCommand", "Insere transições entre diâmetros.", "TransicoesIcon16"),
+                Botao("cmdTransicoes", "Transições", "TransicoesCommand", "Troca as conexões entre materiais diferentes por um adaptador de transição.", "TransicoesIcon16"),
                 Botao("cmdCorrigirInclinacao", "Corrigir Inclinação", "CorrigirInclinacaoCommand", "Corrige a inclinação dos tubos.", "CorrigirInclinacaoIcon16"));
             AcessoManager.Registrar(linha2[0], "botao_luvas");
             AcessoManager.Registrar(linha2[1], "botao_transicoes");
@@ -44,7 +44,7 @@ namespace Artemis.Produtividade
 
             var linha3 = panel.AddStackedItems(
                 Botao("cmdBuchaLatao", "Bucha Latão", "BuchaLatraoCommand", "Insere buchas de latão nos pontos de consumo.", "BuchaLatraoIcon16"),
-                Botao("cmdRenomear", "Renomear", "RenomearCommand", "Renomeia famílias, tipos e vistas em lote.", "RenomearIcon16"),
+                Botao("cmdRenomear", "Renomear", "RenomearCommand", "Renomeia vistas, pranchas e detalhes em lote a partir de um modelo.", "RenomearIcon16"),
                 Botao("cmdCorrigirInexistentes", "Corrigir Inexistentes", "CorrigirInexistentesCommand", "Encontra e corrige referências inexistentes no modelo.", "CorrigirInexistentesIcon16"));
             AcessoManager.Registrar(linha3[0], "botao_bucha_latao");
             AcessoManager.Registrar(linha3[1], "botao_renomear");
