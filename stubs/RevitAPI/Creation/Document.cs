@@ -25,9 +25,12 @@ namespace Autodesk.Revit.Creation
             return fi;
         }
 
-        /// <summary>Põe uma curva (peça de conexão) ligando os dois conectores, no ponto médio entre eles.</summary>
+        /// <summary>Põe uma curva (peça de conexão) ligando os dois conectores, no ponto médio entre eles;
+        /// como o Revit, recusa conectores de direções paralelas (não há curva entre eles).</summary>
         public FamilyInstance NewElbowFitting(Connector connector1, Connector connector2)
         {
+            if (connector1.CoordinateSystem.BasisZ.CrossProduct(connector2.CoordinateSystem.BasisZ).GetLength() < 1e-9)
+                throw new InvalidOperationException("The elbow fitting cannot be created between parallel connectors.");
             var fi = _doc.Adicionar(new FamilyInstance(_doc));
             fi.Category = new Category(BuiltInCategory.OST_PipeFitting, "Conexões de tubo");
             fi.Location = new LocationPoint((connector1.Origin + connector2.Origin) * 0.5);

@@ -123,34 +123,32 @@ namespace ProdutividadeArtemis.DesviarVigas
                     }
                 }
 
-                // 3) conectar elbows nas duas extremidades do desvio
+                // 3) tubos verticais de cada corte ate o ponto rebaixado (tipo, sistema, nivel e diametro do tubo)
                 Pipe pEsq = doc.GetElement(pipe.Id) as Pipe;
                 Pipe pDir = doc.GetElement(id2) as Pipe;
+                ElementId sisId = pipe.get_Parameter(BuiltInParameter.RBS_PIPING_SYSTEM_TYPE_PARAM).AsElementId();
+                double diam = pipe.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).AsDouble();
+                Pipe pVert1 = Pipe.Create(doc, sisId, pipe.GetTypeId(), pipe.LevelId, corte1, corte1Rebx);
+                Pipe pVert2 = Pipe.Create(doc, sisId, pipe.GetTypeId(), pipe.LevelId, corte2, corte2Rebx);
+                pVert1.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(diam);
+                pVert2.get_Parameter(BuiltInParameter.RBS_PIPE_DIAMETER_PARAM).Set(diam);
 
-                if (pEsq != null && pMeio != null)
+                // 4) conectar elbows nos quatro cantos do desvio
+                foreach (var (pA, pB, canto) in new[] { (pEsq, pVert1, corte1), (pVert1, pMeio, corte1Rebx), (pMeio, pVert2, corte2Rebx), (pVert2, pDir, corte2) })
                 {
-                    Connector c_esq1 = PegarConectorEm(pEsq, corte1);
-                    Connector c_meio1 = PegarConectorEm(pMeio, corte1Rebx);
-                    if (c_esq1 != null && c_meio1 != null)
+                    Connector cA = PegarConectorEm(pA, canto);
+                    Connector cB = PegarConectorEm(pB, canto);
+                    if (cA != null && cB != null)
                     {
-                        FamilyInstance f = doc.Create.NewElbowFitting(c_esq1, c_meio1);
-                        if (f != null) res.NovosElementos.Add(f.Id);
-                    }
-                }
-
-                if (pMeio != null && pDir != null)
-                {
-                    Connector c_meio2 = PegarConectorEm(pMeio, corte2Rebx);
-                    Connector c_dir2 = PegarConectorEm(pDir, corte2);
-                    if (c_meio2 != null && c_dir2 != null)
-                    {
-                        FamilyInstance f = doc.Create.NewElbowFitting(c_meio2, c_dir2);
+                        FamilyInstance f = doc.Create.NewElbowFitting(cA, cB);
                         if (f != null) res.NovosElementos.Add(f.Id);
                     }
                 }
 
                 res.NovosElementos.Add(id1);
                 res.NovosElementos.Add(id2);
+                res.NovosElementos.Add(pVert1.Id);
+                res.NovosElementos.Add(pVert2.Id);
                 res.Sucesso = true;
                 res.Mensagem = "Desvio criado.";
             }
