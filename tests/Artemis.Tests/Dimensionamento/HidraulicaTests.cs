@@ -147,6 +147,35 @@ namespace Artemis.Tests.Dimensionamento
         }
 
         [Fact]
+        public void Joelho_da_rede_soma_a_perda_do_seu_comprimento_equivalente()
+        {
+            // Alimentação → tê → (ramal → joelho 90 → sub-ramal → chuveiro) e (lavatório)
+            var doc = new Document();
+            XYZ s = new XYZ(0, 0, 0), t = new XYZ(10, 0, 0), j = new XYZ(10, 10, 0), a = new XYZ(20, 10, 0), l = new XYZ(20, 0, 0);
+            Tubo(doc, "Alimentacao", s, t, Oeste, Leste, out _, out var ps);
+            var te = Peca(doc, "Te 25", BuiltInCategory.OST_PipeFitting, t);
+            Tubo(doc, "Ramal chuveiro", t, j, Sul, Norte, out var pr0, out var pr1);
+            var joelho = Peca(doc, "Joelho 90 25", BuiltInCategory.OST_PipeFitting, j);
+            Tubo(doc, "Sub-ramal chuveiro", j, a, Oeste, Leste, out var pj0, out var pj1);
+            Tubo(doc, "Ramal lavatorio", t, l, Oeste, Leste, out var pl0, out var pl1);
+            ps.ConnectTo(te.MEPModel.ConnectorManager.Adicionar(t, Oeste, Raio25));
+            pr0.ConnectTo(te.MEPModel.ConnectorManager.Adicionar(t, Norte, Raio25));
+            pl0.ConnectTo(te.MEPModel.ConnectorManager.Adicionar(t, Leste, Raio25));
+            pr1.ConnectTo(joelho.MEPModel.ConnectorManager.Adicionar(j, Sul, Raio25));
+            pj0.ConnectTo(joelho.MEPModel.ConnectorManager.Adicionar(j, Leste, Raio25));
+            pj1.ConnectTo(Peca(doc, "Chuveiro", BuiltInCategory.OST_PlumbingFixtures, a).MEPModel.ConnectorManager.Adicionar(a, Oeste, Raio25));
+            pl1.ConnectTo(Peca(doc, "Lavatorio", BuiltInCategory.OST_PlumbingFixtures, l).MEPModel.ConnectorManager.Adicionar(l, Oeste, Raio25));
+
+            var analyzer = new NetworkAnalyzer(doc);
+            analyzer.AnalyzeNetwork(50);
+            var r = new HydraulicEngine(doc, analyzer.RootNode, analyzer.AllNodes).Calculate(HydraulicMethod.HazenWilliams, 15.0);
+
+            var seg = r.Segments.Single(x => x.Node.ElementName == "Joelho 90 25");
+            var tubo = r.Segments.Single(x => x.Node.ElementName == "Sub-ramal chuveiro");
+            Assert.Equal(tubo.HeadLoss / tubo.Length * 1.1, seg.LocalLosses, 9); // joelho 90° DN25 = 1,1 m
+        }
+
+        [Fact]
         public void Ponta_com_mais_de_um_conector_livre_e_possivel_erro_e_nao_ponto_final()
         {
             var doc = new Document();

@@ -670,6 +670,7 @@ namespace DimensionamentoHidraulico
                 ElementId = elem.Id,
                 ElementName = elem.Name ?? "",
                 Category = _GetCategoryString(elem),
+                FittingType = _GetCategoryString(elem) is "Fitting" or "Accessory" ? elem.Name ?? "" : "",
                 Position = position,
                 IsEndpoint = false,
                 IsSource = false,
