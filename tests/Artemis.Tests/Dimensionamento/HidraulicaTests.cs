@@ -29,8 +29,9 @@ namespace Artemis.Tests.Dimensionamento
             return doc.Adicionar(new FamilyInstance(doc) { Name = nome, Category = new Category(bic, bic.ToString()), Location = new LocationPoint(ponto) });
         }
 
-        /// <summary>Alimentação → tê → dois ramais (chuveiro e lavatório), tudo ligado por conectores.</summary>
-        private static Document RedeComDoisAparelhos()
+        /// <summary>Alimentação → tê → dois ramais (chuveiro e lavatório), tudo ligado por conectores
+        /// (com folga, o lavatório fica solto a essa distância, em mm, do seu tubo).</summary>
+        private static Document RedeComDoisAparelhos(double folgaLavatorioMm = 0)
         {
             var doc = new Document("Casa");
             XYZ o = new XYZ(0, 0, 10), t = new XYZ(10, 0, 10), n = new XYZ(10, 10, 10), l = new XYZ(20, 0, 10);
@@ -43,13 +44,15 @@ namespace Artemis.Tests.Dimensionamento
             Tubo(doc, "Ramal chuveiro", t, n, Sul, Norte, out var p1a, out var p1b);
             Tubo(doc, "Ramal lavatorio", t, l, Oeste, Leste, out var p2a, out var p2b);
             var chuveiro = Peca(doc, "Chuveiro", BuiltInCategory.OST_PlumbingFixtures, n);
-            var lavatorio = Peca(doc, "Lavatorio", BuiltInCategory.OST_PlumbingFixtures, l);
+            XYZ lv = l + new XYZ(folgaLavatorioMm / 304.8, 0, 0);
+            var lavatorio = Peca(doc, "Lavatorio", BuiltInCategory.OST_PlumbingFixtures, lv);
 
             p0t.ConnectTo(te0);
             te1.ConnectTo(p1a);
             te2.ConnectTo(p2a);
             p1b.ConnectTo(chuveiro.MEPModel.ConnectorManager.Adicionar(n, Sul, Raio25));
-            p2b.ConnectTo(lavatorio.MEPModel.ConnectorManager.Adicionar(l, Oeste, Raio25));
+            var cl = lavatorio.MEPModel.ConnectorManager.Adicionar(lv, Oeste, Raio25);
+            if (folgaLavatorioMm == 0) p2b.ConnectTo(cl);
             return doc;
         }
 
@@ -173,6 +176,19 @@ namespace Artemis.Tests.Dimensionamento
             var seg = r.Segments.Single(x => x.Node.ElementName == "Joelho 90 25");
             var tubo = r.Segments.Single(x => x.Node.ElementName == "Sub-ramal chuveiro");
             Assert.Equal(tubo.HeadLoss / tubo.Length * 1.1, seg.LocalLosses, 9); // joelho 90° DN25 = 1,1 m
+        }
+
+        [Fact]
+        public void Lavatorio_ligado_so_por_conexao_virtual_conta_com_a_opcao_ligada()
+        {
+            var ligada = new NetworkAnalyzer(RedeComDoisAparelhos(folgaLavatorioMm: 20));
+            ligada.AnalyzeNetwork(50, null, considerVirtualConnections: true);
+            var desligada = new NetworkAnalyzer(RedeComDoisAparelhos(folgaLavatorioMm: 20));
+            desligada.AnalyzeNetwork(50, null, considerVirtualConnections: false);
+
+            Assert.Single(ligada.VirtualConnections);
+            Assert.Equal(0.35, ligada.RootNode.AccumulatedFlow, 6);
+            Assert.Equal(0.2, desligada.RootNode.AccumulatedFlow, 6);
         }
 
         [Fact]

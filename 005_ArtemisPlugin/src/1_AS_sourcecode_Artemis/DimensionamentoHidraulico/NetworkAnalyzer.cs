@@ -242,7 +242,17 @@ namespace DimensionamentoHidraulico
             refConnector = null;
             try
             {
-                if (!conn.IsConnected) return null;
+                if (!conn.IsConnected)
+                {
+                    // conector livre: o outro lado da conexao virtual (ResolveVirtualConnections), se houver
+                    foreach (var v in _virtualConnections)
+                    {
+                        if (v.SourceElementId == conn.Owner.Id && v.SourceConnector.Id == conn.Id) refConnector = v.TargetConnector;
+                        else if (v.TargetElementId == conn.Owner.Id && v.TargetConnector.Id == conn.Id) refConnector = v.SourceConnector;
+                        if (refConnector != null) return _doc.GetElement(refConnector.Owner.Id);
+                    }
+                    return null;
+                }
 
                 foreach (Connector refConn in conn.AllRefs)
                 {
@@ -280,7 +290,7 @@ namespace DimensionamentoHidraulico
                 StartElementName = startElem.Name ?? ""
             };
 
-            if (startAnalysis.Connected == 0)
+            if (startAnalysis.Connected == 0 && !_GetConnectors(startElem).Any(c => _GetConnectedElement(c, out _) != null))
             {
                 ramal.EndElementId = startElem.Id;
                 ramal.EndElementName = startElem.Name ?? "";
@@ -337,7 +347,7 @@ namespace DimensionamentoHidraulico
                 }
 
                 var connectors = _GetConnectors(currentElem);
-                var connectedConns = connectors.Where(c => c.IsConnected).ToList();
+                var connectedConns = connectors.Where(c => _GetConnectedElement(c, out _) != null).ToList();
 
                 Element nextElem = null;
                 Connector outgoingConnector = null;
@@ -403,14 +413,16 @@ namespace DimensionamentoHidraulico
 
         /// <summary>
         /// Varre o modelo: tubos, conexoes, acessorios, aparelhos e equipamentos com conectores,
-        /// indexa os conectores livres, classifica pontos finais e possiveis erros e monta o grafo.
+        /// indexa os conectores livres, classifica pontos finais e possiveis erros e monta o grafo
+        /// (com considerVirtualConnections, resolve antes as conexoes virtuais, que o traco atravessa).
         /// As folhas recebem vazao e peso do aparelho (os customizados das preferencias, cuja chave ou tipo
         /// aparece no nome do elemento, antes da FixtureHydraulicTable); os acumulados sobem ate a raiz.
         /// </summary>
-        public void AnalyzeNetwork(double searchRadiusMm = 50.0, Dictionary<string, FixtureHydraulicData> customFixtures = null)
+        public void AnalyzeNetwork(double searchRadiusMm = 50.0, Dictionary<string, FixtureHydraulicData> customFixtures = null, bool considerVirtualConnections = false)
         {
             _customFixtures = customFixtures ?? new Dictionary<string, FixtureHydraulicData>();
             _endpoints.Clear();
+            _virtualConnections.Clear();
             _possibleErrors.Clear();
             _networkElements.Clear();
             _networkElementIds.Clear();
@@ -438,6 +450,7 @@ namespace DimensionamentoHidraulico
                 else if (analysis.IsEndpoint) _endpoints.Add(_CreateEndpointInfo(elem, analysis));
             }
 
+            if (considerVirtualConnections) ResolveVirtualConnections(searchRadiusMm);
             BuildNetworkGraph();
 
             foreach (var ep in _endpoints)

@@ -209,9 +209,7 @@ namespace Artemis.FrontEnd.DimensionamentoFE
             _NoRevit(() =>
             {
                 var analyzer = new NetworkAnalyzer(_doc);
-                analyzer.AnalyzeNetwork(_prefs.SearchRadius, _prefs.CustomFixtures);
-                if (_prefs.ConsiderVirtualConnections)
-                    analyzer.ResolveVirtualConnections(_prefs.SearchRadius);
+                analyzer.AnalyzeNetwork(_prefs.SearchRadius, _prefs.CustomFixtures, _prefs.ConsiderVirtualConnections);
                 _analyzer = analyzer;
                 _resultado = null;
                 _txtSaida.Text = analyzer.GetNetworkSummary()
