@@ -29,8 +29,9 @@ namespace Artemis.Tests.Dimensionamento
             return doc.Adicionar(new FamilyInstance(doc) { Name = nome, Category = new Category(bic, bic.ToString()), Location = new LocationPoint(ponto) });
         }
 
-        /// <summary>Alimentação → tê → dois ramais (chuveiro e lavatório), tudo ligado por conectores.</summary>
-        private static Document RedeComDoisAparelhos()
+        /// <summary>Alimentação → tê → dois ramais (chuveiro e lavatório), tudo ligado por conectores
+        /// (com folga, o lavatório fica solto a essa distância, em mm, do seu tubo).</summary>
+        private static Document RedeComDoisAparelhos(double folgaLavatorioMm = 0)
         {
             var doc = new Document("Casa");
             XYZ o = new XYZ(0, 0, 10), t = new XYZ(10, 0, 10), n = new XYZ(10, 10, 10), l = new XYZ(20, 0, 10);
@@ -43,13 +44,15 @@ namespace Artemis.Tests.Dimensionamento
             Tubo(doc, "Ramal chuveiro", t, n, Sul, Norte, out var p1a, out var p1b);
             Tubo(doc, "Ramal lavatorio", t, l, Oeste, Leste, out var p2a, out var p2b);
             var chuveiro = Peca(doc, "Chuveiro", BuiltInCategory.OST_PlumbingFixtures, n);
-            var lavatorio = Peca(doc, "Lavatorio", BuiltInCategory.OST_PlumbingFixtures, l);
+            XYZ lv = l + new XYZ(folgaLavatorioMm / 304.8, 0, 0);
+            var lavatorio = Peca(doc, "Lavatorio", BuiltInCategory.OST_PlumbingFixtures, lv);
 
             p0t.ConnectTo(te0);
             te1.ConnectTo(p1a);
             te2.ConnectTo(p2a);
             p1b.ConnectTo(chuveiro.MEPModel.ConnectorManager.Adicionar(n, Sul, Raio25));
-            p2b.ConnectTo(lavatorio.MEPModel.ConnectorManager.Adicionar(l, Oeste, Raio25));
+            var cl = lavatorio.MEPModel.ConnectorManager.Adicionar(lv, Oeste, Raio25);
+            if (folgaLavatorioMm == 0) p2b.ConnectTo(cl);
             return doc;
         }
 
@@ -144,6 +147,48 @@ namespace Artemis.Tests.Dimensionamento
 
             Assert.Equal(0.7, analyzer.RootNode.AccumulatedFlow, 6);
             Assert.Equal("Lavatorio especial", analyzer.Endpoints.Single(e => e.Name == "Lavatorio").SuggestedFixtureType);
+        }
+
+        [Fact]
+        public void Joelho_da_rede_soma_a_perda_do_seu_comprimento_equivalente()
+        {
+            // Alimentação → tê → (ramal → joelho 90 → sub-ramal → chuveiro) e (lavatório)
+            var doc = new Document();
+            XYZ s = new XYZ(0, 0, 0), t = new XYZ(10, 0, 0), j = new XYZ(10, 10, 0), a = new XYZ(20, 10, 0), l = new XYZ(20, 0, 0);
+            Tubo(doc, "Alimentacao", s, t, Oeste, Leste, out _, out var ps);
+            var te = Peca(doc, "Te 25", BuiltInCategory.OST_PipeFitting, t);
+            Tubo(doc, "Ramal chuveiro", t, j, Sul, Norte, out var pr0, out var pr1);
+            var joelho = Peca(doc, "Joelho 90 25", BuiltInCategory.OST_PipeFitting, j);
+            Tubo(doc, "Sub-ramal chuveiro", j, a, Oeste, Leste, out var pj0, out var pj1);
+            Tubo(doc, "Ramal lavatorio", t, l, Oeste, Leste, out var pl0, out var pl1);
+            ps.ConnectTo(te.MEPModel.ConnectorManager.Adicionar(t, Oeste, Raio25));
+            pr0.ConnectTo(te.MEPModel.ConnectorManager.Adicionar(t, Norte, Raio25));
+            pl0.ConnectTo(te.MEPModel.ConnectorManager.Adicionar(t, Leste, Raio25));
+            pr1.ConnectTo(joelho.MEPModel.ConnectorManager.Adicionar(j, Sul, Raio25));
+            pj0.ConnectTo(joelho.MEPModel.ConnectorManager.Adicionar(j, Leste, Raio25));
+            pj1.ConnectTo(Peca(doc, "Chuveiro", BuiltInCategory.OST_PlumbingFixtures, a).MEPModel.ConnectorManager.Adicionar(a, Oeste, Raio25));
+            pl1.ConnectTo(Peca(doc, "Lavatorio", BuiltInCategory.OST_PlumbingFixtures, l).MEPModel.ConnectorManager.Adicionar(l, Oeste, Raio25));
+
+            var analyzer = new NetworkAnalyzer(doc);
+            analyzer.AnalyzeNetwork(50);
+            var r = new HydraulicEngine(doc, analyzer.RootNode, analyzer.AllNodes).Calculate(HydraulicMethod.HazenWilliams, 15.0);
+
+            var seg = r.Segments.Single(x => x.Node.ElementName == "Joelho 90 25");
+            var tubo = r.Segments.Single(x => x.Node.ElementName == "Sub-ramal chuveiro");
+            Assert.Equal(tubo.HeadLoss / tubo.Length * 1.1, seg.LocalLosses, 9); // joelho 90° DN25 = 1,1 m
+        }
+
+        [Fact]
+        public void Lavatorio_ligado_so_por_conexao_virtual_conta_com_a_opcao_ligada()
+        {
+            var ligada = new NetworkAnalyzer(RedeComDoisAparelhos(folgaLavatorioMm: 20));
+            ligada.AnalyzeNetwork(50, null, considerVirtualConnections: true);
+            var desligada = new NetworkAnalyzer(RedeComDoisAparelhos(folgaLavatorioMm: 20));
+            desligada.AnalyzeNetwork(50, null, considerVirtualConnections: false);
+
+            Assert.Single(ligada.VirtualConnections);
+            Assert.Equal(0.35, ligada.RootNode.AccumulatedFlow, 6);
+            Assert.Equal(0.2, desligada.RootNode.AccumulatedFlow, 6);
         }
 
         [Fact]
