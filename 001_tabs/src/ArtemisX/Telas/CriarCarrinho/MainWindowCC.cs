@@ -410,10 +410,14 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(4),
                 Background = new SolidColorBrush(Colors.White), Height = double.NaN
             };
-            _lstNiveis = new ListBox { BorderThickness = new Thickness(0), Margin = new Thickness(4), SelectionMode = SelectionMode.Single };
+            bool novaLista = _lstNiveis == null;
+            if (novaLista)
+                _lstNiveis = new ListBox { BorderThickness = new Thickness(0), Margin = new Thickness(4), SelectionMode = SelectionMode.Single };
+            else if (_lstNiveis.Parent is Border bordaAnterior)
+                bordaAnterior.Child = null;
             listBorder.Child = _lstNiveis;
 
-            for (int i = _nativeBounds.Count - 1; i >= 0; i--)
+            for (int i = novaLista ? _nativeBounds.Count - 1 : -1; i >= 0; i--)
             {
                 var nb = _nativeBounds[i];
                 var node = new NivelNode { Name = nb.Level.Name, Bounds = new List<NativeBound> { nb } };
