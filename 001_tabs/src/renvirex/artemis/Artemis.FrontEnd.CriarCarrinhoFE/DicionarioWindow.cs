@@ -33,6 +33,9 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
         // Linhas do dicionário (Chave + TextBox por linha) - usada por Localizar/Substituir
         private List<LinhaDicionario> _linhasDicionario = new List<LinhaDicionario>();
 
+        // Edicoes feitas nas linhas e ainda nao salvas (preservadas ao refazer a lista pelo filtro)
+        private readonly Dictionary<string, EntradaNomenclatura> _edicoesPendentes = new Dictionary<string, EntradaNomenclatura>();
+
         // Conjunto de chaves coletadas no projeto (null = nao coletado ainda; vazio = projeto sem elementos)
         private HashSet<string> _chavesProjeto = null;
 
@@ -276,9 +279,9 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             root.Children.Add(footer);
 
             // ── Eventos ──
-            _txtBusca.TextChanged += (s, e) => _AtualizarLista();
-            _chkSoEsteProjeto.Checked += (s, e) => _AtualizarLista();
-            _chkSoEsteProjeto.Unchecked += (s, e) => _AtualizarLista();
+            _txtBusca.TextChanged += (s, e) => { _GuardarEdicoes(); _AtualizarLista(); };
+            _chkSoEsteProjeto.Checked += (s, e) => { _GuardarEdicoes(); _AtualizarLista(); };
+            _chkSoEsteProjeto.Unchecked += (s, e) => { _GuardarEdicoes(); _AtualizarLista(); };
 
             // Sem callback (ex.: aberto via CriarCarrinho FE direto) => desabilita o filtro
             // por projeto para nao exibir uma lista "projeto vazia" que confunde o usuario.
@@ -299,6 +302,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                 if (MessageBox.Show("Apagar todo o aprendizado do ArtemisX?", "Atenção", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
                     NomenclaturaManager.SalvarComStatus(new Dictionary<string, EntradaNomenclatura>());
+                    _edicoesPendentes.Clear();
                     _AtualizarLista();
                 }
             };
@@ -318,6 +322,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                 if (dlg.ShowDialog() == true)
                 {
                     NomenclaturaManager.ImportarDicionario(dlg.FileName);
+                    _edicoesPendentes.Clear();
                     _AtualizarLista();
                 }
             };
@@ -359,6 +364,11 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             btnSalvarInner.Click += (s, e) =>
             {
                 var dictAtual = NomenclaturaManager.CarregarComStatus();
+                foreach (var kv in _edicoesPendentes)
+                {
+                    if (!string.IsNullOrWhiteSpace(kv.Value.Nome))
+                        dictAtual[kv.Key] = new EntradaNomenclatura { Nome = kv.Value.Nome.Trim(), Incluir = kv.Value.Incluir };
+                }
                 foreach (var linha in _linhasDicionario)
                 {
                     if (!string.IsNullOrWhiteSpace(linha.TxtNome.Text))
@@ -373,6 +383,12 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                 NomenclaturaManager.SalvarComStatus(dictAtual);
                 Close();
             };
+        }
+
+        private void _GuardarEdicoes()
+        {
+            foreach (var l in _linhasDicionario)
+                _edicoesPendentes[l.Chave] = new EntradaNomenclatura { Nome = l.TxtNome.Text, Incluir = l.ChkIncluir.IsChecked == true };
         }
 
         private sealed class LinhaDicionario
@@ -407,7 +423,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             var linhasParaFiltro = new List<(string chave, EntradaNomenclatura entry, bool isNew)>();
 
             foreach (var kv in dictSalvo)
-                linhasParaFiltro.Add((kv.Key, kv.Value, false));
+                linhasParaFiltro.Add((kv.Key, _edicoesPendentes.TryGetValue(kv.Key, out var ed) ? ed : kv.Value, false));
 
             if (_chavesProjeto != null)
             {
@@ -416,7 +432,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                     if (!dictSalvo.ContainsKey(k))
                     {
                         var sugest = CarrinhoBackend.GerarSugestaoInteligente(k);
-                        linhasParaFiltro.Add((k, new EntradaNomenclatura { Nome = sugest, Incluir = true }, true));
+                        linhasParaFiltro.Add((k, _edicoesPendentes.TryGetValue(k, out var edN) ? edN : new EntradaNomenclatura { Nome = sugest, Incluir = true }, true));
                     }
                 }
             }
@@ -594,6 +610,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                     if (confirmar != MessageBoxResult.Yes) return;
                     var dict = NomenclaturaManager.CarregarComStatus();
                     if (dict.Remove(chaveApagar)) NomenclaturaManager.SalvarComStatus(dict);
+                    _edicoesPendentes.Remove(chaveApagar);
                     _AtualizarLista();
                 };
                 Grid.SetColumn(btnDel, 4);
