@@ -231,7 +231,7 @@ namespace FuracaoPlugin
                     {
                         if (c.Resolution == ConflictResolution.ManterOriginal) continue;
                         if (c.Resolution == ConflictResolution.CriarShaft) inf.IsShaft = true;
-                        doc.Delete(c.ExistingHole.Id);
+                        if (c.ExistingHole.IsValidObject) doc.Delete(c.ExistingHole.Id);
                     }
                     try
                     {

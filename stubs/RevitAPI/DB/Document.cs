@@ -41,7 +41,8 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> Delete(ElementId id)
         {
             var apagados = new List<ElementId>();
-            if (id != null && _elementos.Remove(id.Value)) apagados.Add(id);
+            if (id != null && !_elementos.Remove(id.Value)) throw new System.ArgumentException("The element does not exist in the document.");
+            if (id != null) apagados.Add(id);
             return apagados;
         }
 

@@ -126,6 +126,13 @@ namespace Artemis.Tests.Clashes
             Assert.Null(doc.GetElement(original));
             Assert.Equal("Artemis_Furo_Viga_HID", doc.GetElement(Assert.Single(novos)).Name);
             Assert.Single(FuracaoAction.ColetarFurosExistentes(doc));
+
+            // Dois furos novos dentro do mesmo furo existente: ele sai uma vez e os dois novos ficam.
+            var dois = Criar(doc, new HoleConfiguration(), new List<Interference> { FuroViga(10), FuroViga(10.2) }, ConflictResolution.Substituir, new List<ReportItem>(), erros);
+            Assert.Null(doc.GetElement(novos[0]));
+            Assert.Equal(2, dois.Count);
+            Assert.Equal(2, FuracaoAction.ColetarFurosExistentes(doc).Count);
+            Assert.Empty(erros);
         }
 
         [Fact]
