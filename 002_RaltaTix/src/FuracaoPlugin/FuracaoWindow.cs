@@ -91,7 +91,8 @@ namespace FuracaoPlugin
 </Window>";
 
             Window win = (Window)XamlReader.Load(XmlReader.Create(new StringReader(xaml)));
-            this.Content = win.Content; this.Background = win.Background; this.Title = win.Title;
+            object conteudo = win.Content; win.Content = null;
+            this.Content = conteudo; this.Background = win.Background; this.Title = win.Title;
             this.WindowStyle = win.WindowStyle; this.WindowStartupLocation = win.WindowStartupLocation; this.Width = win.Width; this.Height = win.Height;
             this.ResizeMode = win.ResizeMode;
 
