@@ -80,7 +80,8 @@ namespace FuracaoPlugin
 </Window>";
 
             Window win = (Window)XamlReader.Load(XmlReader.Create(new StringReader(xaml)));
-            this.Content = win.Content; this.Background = win.Background; this.AllowsTransparency = win.AllowsTransparency;
+            object content = win.Content; win.Content = null;
+            this.Content = content; this.Background = win.Background; this.AllowsTransparency = win.AllowsTransparency;
             this.WindowStyle = win.WindowStyle; this.WindowStartupLocation = win.WindowStartupLocation; this.Width = win.Width; this.Height = win.Height;
 
             TextBox txtFolgaV = (TextBox)win.FindName("txtFolgaV"); TextBox txtSobraV = (TextBox)win.FindName("txtSobraV");
