@@ -282,7 +282,7 @@ namespace FuracaoPlugin
                                 }
                                 else if (isColumn) 
                                 { 
-                                    hDir = new XYZ(-pd.Y, pd.X, 0).Normalize(); hL = GetWidthParam(vb) + ex; 
+                                    hDir = pd; hL = GetWidthParam(vb) + ex; 
                                     hW = pw + sp; hH = pw + sp; 
                                 }
                                 else 
