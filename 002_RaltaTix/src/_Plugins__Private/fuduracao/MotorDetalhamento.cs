@@ -316,8 +316,8 @@ namespace FuracaoPlugin
             try
             {
                 double leader = 0.5;
-                XYZ pMin = v.PosLinhaCota - v.AxisAlongFace * leader;
-                XYZ pMax = v.PosLinhaCota + v.AxisAlongFace * leader;
+                XYZ pMin = v.PosLinhaCota - v.RayDir * leader;
+                XYZ pMax = v.PosLinhaCota + v.RayDir * leader;
 
                 if (pMin.DistanceTo(pMax) < 0.017) return false;
 
