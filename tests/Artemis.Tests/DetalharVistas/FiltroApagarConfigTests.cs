@@ -28,6 +28,11 @@ namespace Artemis.Tests.DetalharVistas
             Assert.Equal(Result.Succeeded, cmd.Execute(Comando(doc, v), ref msg, new ElementSet()));
         }
 
+        // Callout da planta como o Revit o guarda: vista recortada com o parâmetro "Vista pai" (o nome da planta).
+        private static void Callout(Document doc, View pai, string nome, XYZ min, XYZ max) =>
+            doc.Adicionar(new ViewPlan(doc) { Name = nome, IsCallout = true, CropBoxActive = true, CropBox = new BoundingBoxXYZ { Min = min, Max = max } })
+                .AdicionarParametro("Vista pai", StorageType.String, BuiltInParameter.SECTION_PARENT_VIEW_NAME).Set(pai.Name);
+
         [Fact]
         public void Filtro_da_planta_remove_o_que_esta_dentro_do_callout_conforme_as_flags_PBL()
         {
@@ -38,7 +43,7 @@ namespace Artemis.Tests.DetalharVistas
                 doc.Adicionar(new ViewFamilyType(doc) { ViewFamily = ViewFamily.FloorPlan });
                 var nivel = Level.Create(doc, 0);
                 var planta = ViewCreator.CriarPlanta(doc, "Térreo", new BoundingBoxXYZ { Min = P(-5, -5, -1), Max = P(30, 30, 10) }, 50, ElementId.InvalidElementId, nivel.Id);
-                ViewCreator.CriarDependente(doc, planta, "Térreo - Banheiro", new BoundingBoxXYZ { Min = P(2, 2, -1), Max = P(12, 12, 10) }, 25);
+                Callout(doc, planta, "Térreo - Banheiro", P(2, 2, -1), P(12, 12, 10));
                 FamiliaTag(doc, BuiltInCategory.OST_PipeTags, "Tubo", "DN");
                 FamiliaTag(doc, BuiltInCategory.OST_PipeAccessoryTags, "Acessorio", "Nome");
                 var sis = Sistema(doc, "Água Fria");
@@ -63,6 +68,29 @@ namespace Artemis.Tests.DetalharVistas
                 Assert.Equal(tubosNoDetalhe ? 2 : 3, removidos);
                 Assert.NotNull(doc.GetElement(registro.Id));
             }
+        }
+
+        [Fact]
+        public void Filtro_da_planta_nao_toma_vista_dependente_nem_linha_de_detalhe_por_callout()
+        {
+            PrepararPreferencias(TAGS);
+            var doc = new Document();
+            doc.Adicionar(new ViewFamilyType(doc) { ViewFamily = ViewFamily.FloorPlan });
+            var planta = ViewCreator.CriarPlanta(doc, "Térreo", new BoundingBoxXYZ { Min = P(-5, -5, -1), Max = P(30, 30, 10) }, 50, ElementId.InvalidElementId, Level.Create(doc, 0).Id);
+            Callout(doc, planta, "Térreo - Banheiro", P(2, 2, -1), P(12, 12, 10));
+            ViewCreator.CriarDependente(doc, planta, "Térreo - Cozinha", new BoundingBoxXYZ { Min = P(14, 0, -1), Max = P(27, 8, 10) }, 25);
+            doc.Create.NewDetailCurve(planta, Line.CreateBound(P(14, 0, 0), P(27, 8, 0)));
+            FamiliaTag(doc, BuiltInCategory.OST_PipeTags, "Tubo", "DN");
+            var sis = Sistema(doc, "Água Fria");
+            var tipo = TipoTubo(doc, "PVC");
+            Tubo(doc, sis, tipo, P(3, 3, 0), P(11, 3, 0));
+            var cozinha = Tubo(doc, sis, tipo, P(15, 3, 0), P(25, 3, 0));
+            Rodar(new DetalharTubos.Detalhamento(), doc, planta);
+
+            // Só o callout tira a tag: a do tubo na área da dependente e da linha de detalhe fica.
+            Assert.Equal(1, FiltroPlantaBaixaLocal.Aplicar(doc, planta));
+            Assert.Equal(new[] { cozinha.Id }, new FilteredElementCollector(doc, planta.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>()
+                .SelectMany(t => t.GetTaggedLocalElementIds()).ToArray());
         }
 
         [Fact]

@@ -164,8 +164,8 @@ namespace Artemis.BackEnd.Detalhamento
         // {minX, minY, maxX, maxY}.
         //
         // Estratégias:
-        //  1. Todas as views do documento cuja PrimaryViewId é a vistaPai:
-        //     capta o CropBox (com Transform) da callout view.
+        //  1. Todas as views do documento (não dependentes) cuja vista pai
+        //     é a vistaPai: capta o CropBox (com Transform) da callout view.
         //  2. View.GetReferenceCallouts() — via reflection.
         //  3. Fallback: bounding boxes de linhas na vista primária.
         // ------------------------------------------------------------
@@ -178,8 +178,8 @@ namespace Artemis.BackEnd.Detalhamento
             int est1 = 0, est2 = 0, est3 = 0;
 
             // Estratégia 1 — percorre TODAS as views do documento.
-            // Para cada view != vistaPai, tenta PrimaryViewId; se o ID confere
-            // com o ID da vistaPai e o CropBox existe, captura o retângulo.
+            // Para cada view != vistaPai e não dependente, confere a vista pai;
+            // se for a vistaPai e o CropBox existir, captura o retângulo.
             try
             {
                 var todasViews = new FilteredElementCollector(doc)
@@ -198,9 +198,10 @@ namespace Artemis.BackEnd.Detalhamento
                     try { primaryId = candidata.GetPrimaryViewId(); }
                     catch { continue; }
 
-                    if (primaryId == null) continue;
-                    if (ElementIdCompat.ValorId(primaryId) == -1) continue;
-                    if (ElementIdCompat.ValorId(primaryId) != ElementIdCompat.ValorId(paiId)) continue;
+                    // Vistas dependentes (PrimaryViewId válido) não são callouts
+                    if (primaryId != null && ElementIdCompat.ValorId(primaryId) != -1) continue;
+                    var pPai = candidata.get_Parameter(BuiltInParameter.SECTION_PARENT_VIEW_NAME);
+                    if (pPai == null || pPai.AsString() != vistaPai.Name) continue;
 
                     var cb = candidata.CropBox;
                     if (cb == null) continue;
@@ -250,6 +251,7 @@ namespace Artemis.BackEnd.Detalhamento
             catch { }
 
             // Estratégia 3 — linhas na vista primária (fallback)
+            if (rets.Count == 0)
             try
             {
                 var lines = new FilteredElementCollector(doc, paiId)
