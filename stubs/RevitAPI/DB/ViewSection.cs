@@ -1,5 +1,5 @@
 // Stand-in do RevitAPI (Autodesk.Revit.DB.ViewSection): corte (e elevação); o recorte é a caixa dada,
-// com a sua transformação (BasisX à direita, BasisY para cima, BasisZ a direção da vista).
+// com a sua transformação (BasisX à direita, BasisY para cima, BasisZ para quem olha: a vista olha para -BasisZ).
 namespace Autodesk.Revit.DB
 {
     public class ViewSection : View

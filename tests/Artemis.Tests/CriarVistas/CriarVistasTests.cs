@@ -73,14 +73,14 @@ namespace Artemis.Tests.CriarVistas
             // Cortes: a linha na borda da direção pedida, olhando para ela, com meia profundidade e 0,5 m à frente.
             var tn = corteN.CropBox.Transform;
             Assert.Equal(ViewType.Section, corteN.ViewType);
-            Assert.True(tn.BasisZ.IsAlmostEqualTo(new XYZ(0, 1, 0), 1e-9) && tn.BasisX.IsAlmostEqualTo(new XYZ(1, 0, 0), 1e-9));
+            Assert.True(tn.BasisZ.IsAlmostEqualTo(new XYZ(0, -1, 0), 1e-9) && tn.BasisX.IsAlmostEqualTo(new XYZ(1, 0, 0), 1e-9));
             Assert.True(tn.Origin.IsAlmostEqualTo(new XYZ(6, 8, (2.5 + 16) / 2), 1e-9));
-            Assert.True(corteN.CropBox.Min.IsAlmostEqualTo(new XYZ(-4, -6.75, -3), 1e-9));
-            Assert.True(corteN.CropBox.Max.IsAlmostEqualTo(new XYZ(4, 6.75, 0.5 / Pe), 1e-9));
+            Assert.True(corteN.CropBox.Min.IsAlmostEqualTo(new XYZ(-4, -6.75, -0.5 / Pe), 1e-9));
+            Assert.True(corteN.CropBox.Max.IsAlmostEqualTo(new XYZ(4, 6.75, 3), 1e-9));
             var to = corteO.CropBox.Transform;
-            Assert.True(to.BasisZ.IsAlmostEqualTo(new XYZ(-1, 0, 0), 1e-9) && to.BasisX.IsAlmostEqualTo(new XYZ(0, 1, 0), 1e-9));
+            Assert.True(to.BasisZ.IsAlmostEqualTo(new XYZ(1, 0, 0), 1e-9) && to.BasisX.IsAlmostEqualTo(new XYZ(0, 1, 0), 1e-9));
             Assert.Equal(2, to.Origin.X, 9);
-            Assert.True(corteO.CropBox.Min.IsAlmostEqualTo(new XYZ(-3, -6.75, -4), 1e-9));
+            Assert.True(corteO.CropBox.Min.IsAlmostEqualTo(new XYZ(-3, -6.75, -0.5 / Pe), 1e-9));
             Assert.Equal(tCorte, corteO.ViewTemplateId);
             Assert.Equal(20, corteO.Scale);
 
@@ -102,6 +102,21 @@ namespace Artemis.Tests.CriarVistas
             Assert.All(criadas, id => Assert.Null(doc.GetElement(id)));
             Assert.NotNull(doc.GetElement(corteO.Id));
             Assert.NotNull(doc.GetElement(tPlanta));
+        }
+
+        [Fact]
+        public void Corte_tem_base_direita_e_olha_para_a_direcao_pedida_nas_quatro_direcoes()
+        {
+            var (doc, _) = Projeto();
+            var sub = Caixa(2, 2, 10, 8);
+            var olhar = new Dictionary<string, XYZ> { { "N", XYZ.BasisY }, { "S", -XYZ.BasisY }, { "L", XYZ.BasisX }, { "O", -XYZ.BasisX } };
+            foreach (var (dir, olha) in olhar)
+            {
+                var t = ViewCreator.CriarCorte(doc, "Corte " + dir, sub, 20, ElementId.InvalidElementId, dir).CropBox.Transform;
+                // No Revit a base é direita (X × Y = Z) e a vista olha para -BasisZ.
+                Assert.True(t.BasisX.CrossProduct(t.BasisY).IsAlmostEqualTo(t.BasisZ, 1e-9), dir);
+                Assert.True(t.BasisZ.Negate().IsAlmostEqualTo(olha, 1e-9), dir);
+            }
         }
 
         [Fact]

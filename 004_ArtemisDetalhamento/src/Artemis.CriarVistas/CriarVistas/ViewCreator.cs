@@ -142,7 +142,7 @@ namespace CriarVistas
 
             if (direcao == "N" || direcao == "S")
             {
-                viewRight = new XYZ(1, 0, 0); viewUp = new XYZ(0, 0, 1);
+                viewRight = direcao == "N" ? new XYZ(1, 0, 0) : new XYZ(-1, 0, 0); viewUp = new XYZ(0, 0, 1);
                 viewDir = direcao == "N" ? new XYZ(0, 1, 0) : new XYZ(0, -1, 0);
                 double lineY = direcao == "N" ? bb.Max.Y : bb.Min.Y;
                 origin = new XYZ(cx, lineY, cz);
@@ -150,21 +150,22 @@ namespace CriarVistas
             }
             else
             {
-                viewRight = new XYZ(0, 1, 0); viewUp = new XYZ(0, 0, 1);
+                viewRight = direcao == "L" ? new XYZ(0, -1, 0) : new XYZ(0, 1, 0); viewUp = new XYZ(0, 0, 1);
                 viewDir = direcao == "L" ? new XYZ(1, 0, 0) : new XYZ(-1, 0, 0);
                 origin = new XYZ(direcao == "L" ? bb.Max.X : bb.Min.X, cy, cz);
                 hW = (bb.Max.Y - bb.Min.Y) / 2; hD = (bb.Max.X - bb.Min.X) / 2;
             }
             double hH = (bb.Max.Z - bb.Min.Z) / 2;
 
+            // O Revit olha para -BasisZ: a vista olha para viewDir, da metade da caixa até 0,5 m além da borda.
             var t = Transform.Identity;
-            t.BasisX = viewRight; t.BasisY = viewUp; t.BasisZ = viewDir; t.Origin = origin;
+            t.BasisX = viewRight; t.BasisY = viewUp; t.BasisZ = viewDir.Negate(); t.Origin = origin;
 
             var box = new BoundingBoxXYZ
             {
                 Transform = t,
-                Min = new XYZ(-hW, -hH, -hD),
-                Max = new XYZ(hW, hH, M2Ft(0.5))
+                Min = new XYZ(-hW, -hH, -M2Ft(0.5)),
+                Max = new XYZ(hW, hH, hD)
             };
 
             var view = ViewSection.CreateSection(doc, vft.Id, box);
