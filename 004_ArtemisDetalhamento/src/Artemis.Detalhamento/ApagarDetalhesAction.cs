@@ -62,8 +62,10 @@ namespace Artemis.FrontEnd.DetalharVistasFE
                         try
                         {
                             var curves = new FilteredElementCollector(doc, view.Id)
-                                .OfClass(typeof(DetailCurve))
-                                .ToElementIds();
+                                .OfClass(typeof(CurveElement))
+                                .Where(c => c is DetailCurve)
+                                .Select(c => c.Id)
+                                .ToList();
                             coletados.AddRange(curves);
                         }
                         catch { }

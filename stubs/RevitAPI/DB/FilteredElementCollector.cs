@@ -22,7 +22,13 @@ namespace Autodesk.Revit.DB
                                           .Where(e => !(e is View)).ToList();
         }
 
-        public FilteredElementCollector OfClass(Type tipo) { _conjunto = _conjunto.Where(tipo.IsInstanceOfType); return this; }
+        public FilteredElementCollector OfClass(Type tipo)
+        {
+            // Como no Revit: as subclasses de CurveElement só existem na API e não servem de filtro de classe.
+            if (tipo != typeof(CurveElement) && typeof(CurveElement).IsAssignableFrom(tipo))
+                throw new ArgumentException("Input type(" + tipo.FullName + ") is of an element type that exists in the API, but not in Revit's native object model. Try using Autodesk.Revit.DB.CurveElement instead.");
+            _conjunto = _conjunto.Where(tipo.IsInstanceOfType); return this;
+        }
         public FilteredElementCollector OfCategory(BuiltInCategory bic) { _conjunto = _conjunto.Where(e => e.Category != null && e.Category.BuiltInCategory == bic); return this; }
         public FilteredElementCollector OfCategoryId(ElementId id) { _conjunto = _conjunto.Where(e => e.Category != null && e.Category.Id == id); return this; }
         public FilteredElementCollector WhereElementIsElementType() { _conjunto = _conjunto.Where(e => e is ElementType); return this; }
