@@ -73,6 +73,7 @@ namespace DetalharColunas
                 if (!dentroCrop) return false;
 
                 long id = Autodesk.Revit.DB.ElementIdCompat.ValorId(el.Id);
+                int rectsAntes = rects.Count;
                 if (razao > 3.0)
                 {
                     const double cutFrac = 0.20;
@@ -110,12 +111,14 @@ namespace DetalharColunas
                 else
                 {
                     double espessura = MmP(0.05);
+                    int obstAntes = _obstaculos.Count;
                     AddSegmentoLeaderObstaculo(uMin, vMin, uMax, vMin, espessura, id, cropFiltro);
                     AddSegmentoLeaderObstaculo(uMax, vMin, uMax, vMax, espessura, id, cropFiltro);
                     AddSegmentoLeaderObstaculo(uMax, vMax, uMin, vMax, espessura, id, cropFiltro);
                     AddSegmentoLeaderObstaculo(uMin, vMax, uMin, vMin, espessura, id, cropFiltro);
+                    rects.AddRange(_obstaculos.Skip(obstAntes).ToList());
                 }
-                return rects.Count > 0;
+                return rects.Count > rectsAntes;
             }
             catch { return false; }
         }
