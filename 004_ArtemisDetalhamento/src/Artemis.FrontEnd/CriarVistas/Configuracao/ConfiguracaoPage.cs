@@ -146,6 +146,10 @@ namespace Artemis.FrontEnd.CriarVistas.Configuracao
                 if (_atualizando) return;
                 int i = _lstAreas.SelectedIndex;
                 _area = i >= 0 && i < _areas.Count ? _areas[i] : null;
+                _atualizando = true;
+                _cmbArea.IsEnabled = _area != null;
+                if (_area != null) _SetEscala(_cmbArea, _area.Escala);
+                _atualizando = false;
                 _sub = null; _det = null;
                 _RefreshSubs(); _RefreshDets();
             };
@@ -162,6 +166,7 @@ namespace Artemis.FrontEnd.CriarVistas.Configuracao
                 if (_atualizando || _sub == null) return;
                 int i = _lstDets.SelectedIndex;
                 _det = i >= 0 && i < _sub.Detalhes.Count ? _sub.Detalhes[i] : null;
+                _cmbDet.IsEnabled = _det != null;
                 if (_det != null) { _atualizando = true; _SetEscala(_cmbDet, _det.Escala); _atualizando = false; }
             };
             _cmbArea.SelectionChanged += (s, e) =>
