@@ -1427,6 +1427,9 @@ namespace Artemis.FrontEnd.CriarVistas
                                     if (pde != null) _vistasCriadas.Add(pde.Id);
                                     criadas.Add(nomeVista);
                                 }, erros);
+                                if (pde == null)
+                                    pde = new FilteredElementCollector(_doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+                                        .FirstOrDefault(v => !v.IsTemplate && string.Equals(v.Name, nomeVista, StringComparison.OrdinalIgnoreCase));
                             }
 
                             if (doHid)
@@ -1440,6 +1443,9 @@ namespace Artemis.FrontEnd.CriarVistas
                                     if (pdh != null) _vistasCriadas.Add(pdh.Id);
                                     criadas.Add(nomeVista);
                                 }, erros);
+                                if (pdh == null)
+                                    pdh = new FilteredElementCollector(_doc).OfClass(typeof(ViewPlan)).Cast<ViewPlan>()
+                                        .FirstOrDefault(v => !v.IsTemplate && string.Equals(v.Name, nomeVista, StringComparison.OrdinalIgnoreCase));
                             }
 
                             // ── DETALHES (dependentes + cortes + 3D) ──
