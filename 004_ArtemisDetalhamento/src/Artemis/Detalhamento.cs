@@ -2464,9 +2464,9 @@ namespace DetalharPecasHidrossanitarias
 
                             // PONTA do leader SEMPRE no ponto de conexao.
                             // Elbow calculado como ponto de inflexao L (vertical + horizontal).
-                            var cabecaPosFinal = PtDeUv(e.uTag, e.vTag, ptOnPipe);
-                            double cabecaU = e.uTag + dU;
-                            double cabecaV = e.vTag + dV;
+                            var cabecaPosFinal = PtDeUv(e.uTag - dU, e.vTag - dV, ptOnPipe);
+                            double cabecaU = e.uTag;
+                            double cabecaV = e.vTag;
 
                             // Elbow em L: o trecho reto segue o eixo de maior afastamento
                             // entre a cabeca e a conexao.

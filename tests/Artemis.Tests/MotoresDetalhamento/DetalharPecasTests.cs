@@ -37,5 +37,29 @@ namespace Artemis.Tests.MotoresDetalhamento
             Assert.Equal(2, BatchMetrics.SnapshotTags()["Peças"]);
             Assert.NotNull(bacia.LookupParameter("Descricao 1 - Artemis"));
         }
+
+        [Fact]
+        public void Tag_com_a_cabeca_fora_do_centro_da_caixa_fica_no_lugar_planejado_sem_cobrir_a_peca()
+        {
+            PrepararPreferencias();
+            var doc = new Document();
+            var vista = Planta(doc);
+            // Cabeça no canto de cima à direita da caixa (20 x 5 mm do papel).
+            var familia = FamiliaTag(doc, BuiltInCategory.OST_PlumbingFixtureTags, "BeltanoBIM_Descrição - Peças", "BeltanoBIM_Descrição");
+            doc.GetElement(familia.GetFamilySymbolIds().Single()).CaixaEnvolvente =
+                new BoundingBoxXYZ { Min = P(-20 * MM, -5 * MM, 0), Max = P(0, 0, 0) };
+            var bacia = Instancia(doc, BuiltInCategory.OST_PlumbingFixtures, "Bacia Sanitária", "Caixa acoplada", P(0, 0, 0));
+
+            string msg = "";
+            Assert.Equal(Result.Succeeded, new DetalharPecasHidrossanitarias.Detalhamento().Execute(Comando(doc, vista), ref msg, new ElementSet()));
+
+            var tag = new FilteredElementCollector(doc, vista.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().Single();
+            var caixa = tag.get_BoundingBox(vista);
+            var caixaBacia = bacia.get_BoundingBox(vista);
+            bool cruza = caixa.Min.X < caixaBacia.Max.X && caixa.Max.X > caixaBacia.Min.X && caixa.Min.Y < caixaBacia.Max.Y && caixa.Max.Y > caixaBacia.Min.Y;
+            Assert.False(cruza);
+            // A chamada dobra na altura do centro da caixa.
+            Assert.True(System.Math.Abs(tag.GetLeaderElbow(new Reference(bacia)).Y - (caixa.Min.Y + caixa.Max.Y) / 2) < 1 * MM);
+        }
     }
 }
