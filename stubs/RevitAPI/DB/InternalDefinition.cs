@@ -6,5 +6,7 @@ namespace Autodesk.Revit.DB
     {
         public InternalDefinition(string nome, BuiltInParameter bip = BuiltInParameter.INVALID) : base(nome, bip) { }
         public new BuiltInParameter BuiltInParameter => base.BuiltInParameter;
+        /// <summary>Id do elemento do parâmetro (o SharedParameterElement de um compartilhado); InvalidElementId sem elemento.</summary>
+        public ElementId Id { get; } = ElementId.InvalidElementId;
     }
 }

@@ -121,16 +121,16 @@ public partial class Detalhamento : IExternalCommand
         var app = _doc.Application;
         var b   = _doc.ParameterBindings;
 
-        // 1. Mapa atual de bindings keyed pelo GUID do ExternalDefinition
+        // 1. Mapa atual de bindings keyed pelo GUID do SharedParameterElement
         var bindsAtuais = new Dictionary<Guid, (Definition Def, Binding Bnd)>();
         try
         {
             var iter = b.ForwardIterator();
             while (iter.MoveNext())
             {
-                if (iter.Key is ExternalDefinition ed)
+                if (iter.Key is InternalDefinition idef && _doc.GetElement(idef.Id) is SharedParameterElement spe)
                 {
-                    bindsAtuais[ed.GUID] = (ed, iter.Current as Binding);
+                    bindsAtuais[spe.GuidValue] = (idef, iter.Current as Binding);
                 }
             }
         }
