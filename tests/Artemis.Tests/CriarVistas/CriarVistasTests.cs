@@ -111,12 +111,15 @@ namespace Artemis.Tests.CriarVistas
             var sub = Caixa(2, 2, 10, 8);
             var olhar = new Dictionary<string, XYZ> { { "N", XYZ.BasisY }, { "S", -XYZ.BasisY }, { "L", XYZ.BasisX }, { "O", -XYZ.BasisX } };
             foreach (var (dir, olha) in olhar)
-            {
-                var t = ViewCreator.CriarCorte(doc, "Corte " + dir, sub, 20, ElementId.InvalidElementId, dir).CropBox.Transform;
-                // No Revit a base é direita (X × Y = Z) e a vista olha para -BasisZ.
-                Assert.True(t.BasisX.CrossProduct(t.BasisY).IsAlmostEqualTo(t.BasisZ, 1e-9), dir);
-                Assert.True(t.BasisZ.Negate().IsAlmostEqualTo(olha, 1e-9), dir);
-            }
+                foreach (var corte in new[] { ViewCreator.CriarCorte(doc, "Corte " + dir, sub, 20, ElementId.InvalidElementId, dir),
+                                              new global::CriarCorte.Detalhamento { BBReferencia = sub, DirecaoCardinal = dir, Escala = 20 }.CriarCorte(doc),
+                                              new global::CriarCorte.Detalhamento { Origem = new XYZ(6, 5, 3), Direcao = olha, Escala = 20 }.CriarCorte(doc) })
+                {
+                    var t = corte.CropBox.Transform;
+                    // No Revit a base é direita (X × Y = Z) e a vista olha para -BasisZ.
+                    Assert.True(t.BasisX.CrossProduct(t.BasisY).IsAlmostEqualTo(t.BasisZ, 1e-9), dir);
+                    Assert.True(t.BasisZ.Negate().IsAlmostEqualTo(olha, 1e-9), dir);
+                }
         }
 
         [Fact]

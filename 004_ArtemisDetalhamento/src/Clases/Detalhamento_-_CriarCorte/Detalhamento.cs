@@ -107,12 +107,12 @@ namespace CriarCorte
             // Direcao = vetor normal ao plano de corte (aponta para onde o corte olha)
             XYZ dirN = direcao.Normalize();
 
-            // Transform: Z = normal, X = perpendicular horizontal, Y = Z
+            // Transform: Z = -normal (o Revit olha para -BasisZ), X = perpendicular horizontal, Y = Z
             Transform t = Transform.Identity;
             t.Origin = origem;
             t.BasisX = dirN.CrossProduct(XYZ.BasisZ).Normalize();
             t.BasisY = XYZ.BasisZ;
-            t.BasisZ = dirN;
+            t.BasisZ = dirN.Negate();
 
             double halfW = _M2Ft(Largura > 0 ? Largura : 3.0);
             double halfH = _M2Ft(Altura > 0 ? Altura : 3.0);
@@ -121,8 +121,8 @@ namespace CriarCorte
             return new BoundingBoxXYZ
             {
                 Transform = t,
-                Min = new XYZ(-halfW / 2, -halfH / 2, 0),
-                Max = new XYZ(halfW / 2, halfH / 2, depth),
+                Min = new XYZ(-halfW / 2, -halfH / 2, -depth),
+                Max = new XYZ(halfW / 2, halfH / 2, 0),
             };
         }
 
@@ -137,7 +137,7 @@ namespace CriarCorte
 
             if (dir == "N" || dir == "S")
             {
-                xDir = new XYZ(1, 0, 0);
+                xDir = dir == "N" ? new XYZ(1, 0, 0) : new XYZ(-1, 0, 0);
                 yDir = new XYZ(0, 0, 1);
                 zDir = dir == "N" ? new XYZ(0, 1, 0) : new XYZ(0, -1, 0);
                 double edgeY = dir == "N" ? bb.Max.Y : bb.Min.Y;
@@ -147,7 +147,7 @@ namespace CriarCorte
             }
             else
             {
-                xDir = new XYZ(0, 1, 0);
+                xDir = dir == "L" ? new XYZ(0, -1, 0) : new XYZ(0, 1, 0);
                 yDir = new XYZ(0, 0, 1);
                 zDir = dir == "L" ? new XYZ(1, 0, 0) : new XYZ(-1, 0, 0);
                 double edgeX = dir == "L" ? bb.Max.X : bb.Min.X;
@@ -161,14 +161,14 @@ namespace CriarCorte
             Transform t = Transform.Identity;
             t.BasisX = xDir;
             t.BasisY = yDir;
-            t.BasisZ = zDir;
+            t.BasisZ = zDir.Negate();
             t.Origin = sectionOrigin;
 
             return new BoundingBoxXYZ
             {
                 Transform = t,
-                Min = new XYZ(-sectionWidth, -halfZ, -sectionHeight),
-                Max = new XYZ(sectionWidth, halfZ, _M2Ft(0.5)),
+                Min = new XYZ(-sectionWidth, -halfZ, -_M2Ft(0.5)),
+                Max = new XYZ(sectionWidth, halfZ, sectionHeight),
             };
         }
 
