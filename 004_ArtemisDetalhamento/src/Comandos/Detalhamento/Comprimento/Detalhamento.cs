@@ -316,14 +316,15 @@ namespace DetalharComprimentoDeTubo
                         XYZ meio = lc.Curve.Evaluate(0.5, true);
                         var refAlvo = new Reference(pipe);
 
-                        // Cria tag genérica temporária (sem leader).
+                        // Cria tag genérica temporária (sem leader), horizontal: a caixa medida é o tamanho
+                        // próprio da tag, que o planejamento gira ao longo de cada tubo.
                         IndependentTag novaTag = null;
                         try
                         {
                             novaTag = IndependentTag.Create(
                                 _doc, _symComprimento.Id, _view.Id,
                                 refAlvo, false,
-                                TagOrientation.AnyModelDirection, meio);
+                                TagOrientation.Horizontal, meio);
                         }
                         catch
                         {
@@ -332,7 +333,7 @@ namespace DetalharComprimentoDeTubo
                                 novaTag = IndependentTag.Create(
                                     _doc, _symComprimento.Id, _view.Id,
                                     refAlvo, false,
-                                    TagOrientation.Horizontal, meio);
+                                    TagOrientation.AnyModelDirection, meio);
                             }
                             catch { continue; }
                         }
