@@ -158,8 +158,10 @@ namespace DetalharColunas
                         {
                             var curve = (tub.Location as LocationCurve)?.Curve;
                             if (curve == null) { continue; }
-                            var pBase = curve.GetEndPoint(0);
-                            var pTopo = curve.GetEndPoint(1);
+                            var pRaw0 = curve.GetEndPoint(0);
+                            var pRaw1 = curve.GetEndPoint(1);
+                            var pBase = pRaw0.Z <= pRaw1.Z ? pRaw0 : pRaw1;
+                            var pTopo = pRaw0.Z <= pRaw1.Z ? pRaw1 : pRaw0;
 
                             Pipe pTub = tub as Pipe;
                             if (pTub == null) { continue; }
