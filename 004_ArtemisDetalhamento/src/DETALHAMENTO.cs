@@ -2500,7 +2500,8 @@ namespace DetalharEqHidr
                             };
                             if (CheckLista(ucC, vcC, X.meiaU, X.meiaV, _obstPhys, ignorarBump) > 0) continue;
                             if (CheckLista(ucC, vcC, X.meiaU, X.meiaV, _obstAnnot, ignorarBump) > 0) continue;
-                            if (ConflitaComAlgumaTag(ucC, vcC, X.meiaU, X.meiaV, tagsSim, ignorarBump)) continue;
+                            if (ConflitaComAlgumaTag(ucC, vcC, X.meiaU, X.meiaV, tagsSim,
+                                    new HashSet<long> { ElementIdCompat.ValorId(X.el.Id) })) continue;
 
                             MoverTag(R, ucRaw, vcRaw, tagsPos);
                             MoverTag(X, ucC,   vcC,   tagsPos);
