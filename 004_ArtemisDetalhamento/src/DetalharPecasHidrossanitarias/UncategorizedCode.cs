@@ -65,9 +65,9 @@ internal static class AvaliadorCondicoesPeca
                     return !AproximadamenteIgual(numVal.Value, ParaFeet(diff, r.Unidade));
                 return !string.Equals(strVal ?? "", norm, StringComparison.OrdinalIgnoreCase);
             case "maior que":
-                return numVal.HasValue && TryParseDouble(norm, out double gt) && numVal.Value > ParaFeet(gt, r.Unidade);
+                return numVal.HasValue && TryParseDouble(norm, out double gt) && numVal.Value > ParaFeet(gt, r.Unidade) + 1e-9;
             case "menor que":
-                return numVal.HasValue && TryParseDouble(norm, out double lt) && numVal.Value < ParaFeet(lt, r.Unidade);
+                return numVal.HasValue && TryParseDouble(norm, out double lt) && numVal.Value < ParaFeet(lt, r.Unidade) - 1e-9;
             case "maior ou igual":
                 return numVal.HasValue && TryParseDouble(norm, out double ge) && numVal.Value >= ParaFeet(ge, r.Unidade) - 1e-9;
             case "menor ou igual":
@@ -176,7 +176,7 @@ internal static class AvaliadorCondicoesPeca
 
     private static bool TryParseDouble(string s, out double v)
     {
-        if (double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out v))
+        if (double.TryParse(s, NumberStyles.Any & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out v))
             return true;
         if (double.TryParse(s?.Replace(',', '.'), NumberStyles.Any, CultureInfo.InvariantCulture, out v))
             return true;

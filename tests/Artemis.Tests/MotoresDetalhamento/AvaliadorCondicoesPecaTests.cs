@@ -51,5 +51,18 @@ namespace Artemis.Tests.MotoresDetalhamento
             var segunda = C("Esgoto", R("Sistema", "contem", "esgoto"));
             Assert.Same(primeira, AvaliadorCondicoesPeca.PrimeiraQueCasa(ralo, new List<CondicaoPeca> { semTag, C("vazia"), primeira, segunda }));
         }
+
+        [Fact]
+        public void Valor_com_virgula_decimal_e_lido_como_decimal()
+        {
+            var doc = new Document();
+            var ralo = Instancia(doc, BuiltInCategory.OST_PlumbingFixtures, "Ralo Sifonado", "150x150", P(0, 0, 0));
+            ralo.AdicionarParametro("Diâmetro", StorageType.Double).Set(100 * MM);
+            bool Casa(RegraPeca r) => AvaliadorCondicoesPeca.PrimeiraQueCasa(ralo, new List<CondicaoPeca> { C("x", r) }) != null;
+
+            Assert.True(Casa(R("Diâmetro", "e igual a", "0,1", "m")));
+            Assert.True(Casa(R("Diâmetro", "maior que", "0,05", "m")));
+            Assert.True(Casa(R("Diâmetro", "menor que", "10,5", "cm")));
+        }
     }
 }
