@@ -155,7 +155,7 @@ namespace Artemis.FrontEnd.DetalharVistasFE
                             <TextBlock Text='Preferências de Detalhamento'
                                        FontFamily='Segoe UI' FontSize='22' FontWeight='SemiBold'
                                        Foreground='White' HorizontalAlignment='Center'/>
-                            <TextBlock Text='{subtitulo.Replace("'", "&apos;")}'
+                            <TextBlock Text='{subtitulo.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("'", "&apos;")}'
                                        FontFamily='Segoe UI' FontSize='12' Foreground='#B0CCFF'
                                        Margin='0,4,0,0' HorizontalAlignment='Center'/>
                         </StackPanel>
