@@ -41,5 +41,33 @@ namespace Artemis.Tests.MotoresDetalhamento
                 Assert.False(cruza);
             }
         }
+
+        [Fact]
+        public void Familia_forcada_na_linha_do_sistema_da_a_tag_da_conexao()
+        {
+            PrepararPreferencias("poluicao_conexao=100", "selfam_conexao=ID.CONEXÃO - ARTEMIS", "seldisc_conexao_famov_Água Quente=Tag Quente");
+            var doc = new Document();
+            var vista = Planta(doc);
+            var padrao = FamiliaTag(doc, BuiltInCategory.OST_PipeFittingTags, "ID.CONEXÃO - ARTEMIS", 15, 5, "G");
+            var quente = FamiliaTag(doc, BuiltInCategory.OST_PipeFittingTags, "Tag Quente", 15, 5, "AQ");
+            var tipo = TipoTubo(doc, "PVC");
+            var tuboFrio = Tubo(doc, Sistema(doc, "Água Fria"), tipo, P(0, 0, 0), P(10, 0, 0));
+            var tuboQuente = Tubo(doc, Sistema(doc, "Água Quente"), tipo, P(0, 20, 0), P(10, 20, 0));
+            var joelhoFrio = Instancia(doc, BuiltInCategory.OST_PipeFitting, "Joelho 90", "50mm", P(10, 0, 0), 0.1);
+            var joelhoQuente = Instancia(doc, BuiltInCategory.OST_PipeFitting, "Joelho 90", "50mm", P(10, 20, 0), 0.1);
+            foreach (var (j, t) in new[] { (joelhoFrio, tuboFrio), (joelhoQuente, tuboQuente) })
+            {
+                var cj = j.MEPModel.ConnectorManager.Connectors.Cast<Connector>().Single();
+                cj.ConnectTo(t.ConnectorManager.Connectors.Cast<Connector>().OrderBy(c => c.Origin.DistanceTo(cj.Origin)).First());
+            }
+
+            string msg = "";
+            Assert.Equal(Result.Succeeded, new DetalharConexoes.Detalhamento().Execute(Comando(doc, vista), ref msg, new ElementSet()));
+
+            var tags = new FilteredElementCollector(doc, vista.Id).OfClass(typeof(IndependentTag)).Cast<IndependentTag>().ToList();
+            ElementId TipoDe(Element el) => tags.Single(t => t.GetTaggedLocalElementIds().Contains(el.Id)).GetTypeId();
+            Assert.Equal(padrao.GetFamilySymbolIds().Single(), TipoDe(joelhoFrio));
+            Assert.Equal(quente.GetFamilySymbolIds().Single(), TipoDe(joelhoQuente));
+        }
     }
 }

@@ -791,14 +791,23 @@ namespace DetalharConexoes
         // ========================= MAPA / PREFERENCIAS ==================
         private FamilySymbol GetSymParaElemento(ElementEntry entry)
         {
-            if (_discMappings == null || _discMappings.Count == 0)
-                return _tagSymbolPadrao;
-
             string key = "";
             if (_cfgModo == "sistema")
                 key = entry.SistemaConectado;
             else if (_cfgModo == "familia")
                 key = ObterTipoTuboConectado(entry.El);
+
+            if (!string.IsNullOrEmpty(key) && _familiaOverridePorChave != null
+                && _familiaOverridePorChave.TryGetValue(key, out var famOv))
+            {
+                string nomeSym = null;
+                if (_discMappings != null) _discMappings.TryGetValue(key, out nomeSym);
+                var fsOv = ObterSymDaFamilia(famOv, nomeSym);
+                if (fsOv != null) return fsOv;
+            }
+
+            if (_discMappings == null || _discMappings.Count == 0)
+                return _tagSymbolPadrao;
 
             if (!string.IsNullOrEmpty(key) && _discMappings.TryGetValue(key, out var symName))
             {
@@ -806,6 +815,21 @@ namespace DetalharConexoes
                     return fs;
             }
             return _tagSymbolPadrao;
+        }
+
+        private FamilySymbol ObterSymDaFamilia(string familia, string nomeSym)
+        {
+            var syms = new FilteredElementCollector(_doc).OfClass(typeof(FamilySymbol))
+                .Cast<FamilySymbol>()
+                .Where(fs => fs.Family != null && fs.Family.FamilyCategory != null
+                    && fs.Family.FamilyCategory.BicOf() == CAT_TAG
+                    && string.Equals(fs.Family.Name, familia, StringComparison.OrdinalIgnoreCase))
+                .ToList();
+            if (syms.Count == 0) return null;
+            var esc = syms.FirstOrDefault(fs => !string.IsNullOrEmpty(nomeSym)
+                && string.Equals(fs.Name, nomeSym, StringComparison.OrdinalIgnoreCase)) ?? syms.First();
+            if (!esc.IsActive) { esc.Activate(); _doc.Regenerate(); }
+            return esc;
         }
 
         private string ObterSistemaConectado(Element fitting)
@@ -1642,7 +1666,11 @@ namespace DetalharConexoes
                             }
 
                             // Criar com hasLeader=true
-                            var tag = IndependentTag.Create(_doc,
+                            bool ehAcessorio = el.Category?.BicOf() == BuiltInCategory.OST_PipeAccessory;
+                            var tag = ehAcessorio
+                                ? IndependentTag.Create(_doc, _vista.Id, elRef, true,
+                                    TagMode.TM_ADDBY_CATEGORY, TagOrientation.Horizontal, ptHead)
+                                : IndependentTag.Create(_doc,
                                 symToUse.Id,
                                 _vista.Id,
                                 elRef, true,
