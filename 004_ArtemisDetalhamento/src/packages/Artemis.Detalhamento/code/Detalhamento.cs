@@ -323,7 +323,7 @@ namespace DetalharColunas
                             if (ForaDaVista(cb.u, cb.v)) continue;
                             // O bump do bloqueador também valida conflito com as
                             // demais tags (não só R).
-                            if (ConflitaComAlgumaTag(cb.u, cb.v, tagsSim, igB)) continue;
+                            if (ConflitaComAlgumaTag(cb.u, cb.v, tagsSim, new HashSet<long> { bloqueador.el.Id.ValorId() })) continue;
 
                             MoverTag(R, c.u, c.v, tagsPos);
                             MoverTag(bloqueador, cb.u, cb.v, tagsPos);
