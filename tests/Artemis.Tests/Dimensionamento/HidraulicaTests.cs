@@ -192,6 +192,16 @@ namespace Artemis.Tests.Dimensionamento
         }
 
         [Fact]
+        public void Lavatorio_solto_no_mesmo_ponto_do_tubo_liga_por_conexao_virtual()
+        {
+            var analyzer = new NetworkAnalyzer(RedeComDoisAparelhos(folgaLavatorioMm: 0.01));
+            analyzer.AnalyzeNetwork(50, null, considerVirtualConnections: true);
+
+            Assert.Single(analyzer.VirtualConnections);
+            Assert.Equal(0.35, analyzer.RootNode.AccumulatedFlow, 6);
+        }
+
+        [Fact]
         public void Ponta_com_mais_de_um_conector_livre_e_possivel_erro_e_nao_ponto_final()
         {
             var doc = new Document();

@@ -210,7 +210,7 @@ namespace DimensionamentoHidraulico
                         if (nearbyConn.IsConnected) continue;
 
                         double distMm = connPoint.DistanceTo(nearbyConn.Origin) * FEET_TO_MM;
-                        if (distMm > searchRadiusMm || distMm < 0.1) continue;
+                        if (distMm > searchRadiusMm) continue;
 
                         long srcId = ep.ElementId.ValorId();
                         long tgtId = nearbyElem.Id.ValorId();
