@@ -91,8 +91,8 @@ namespace DimensionamentoHidraulico
             }
 
             // Parâmetro MATERIAL
-            Parameter matParam = elem.get_Parameter(BuiltInParameter.ALL_MODEL_TYPE_NAME);
-            string material = (matParam?.AsString() ?? "").ToUpperInvariant();
+            Parameter matParam = elem.get_Parameter(BuiltInParameter.RBS_PIPE_MATERIAL_PARAM);
+            string material = (matParam?.AsString() ?? matParam?.AsValueString() ?? "").ToUpperInvariant();
 
             // Combinar para buscar palavras-chave
             string combined = name + " " + typeName + " " + material;
