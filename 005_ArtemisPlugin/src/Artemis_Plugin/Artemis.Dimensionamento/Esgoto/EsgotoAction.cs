@@ -111,7 +111,7 @@ namespace DimensionamentoArtemis.Esgoto
             int dnAparelhoMin = itens.Where(i => i?.Aparelho != null && i.Quantidade > 0)
                                      .Select(i => i.Aparelho.DiametroMinRamalMm)
                                      .DefaultIfEmpty(0).Max();
-            if (tipo == TipoTrechoEsgoto.Ramal && dnAparelhoMin > dnMin) dnMin = dnAparelhoMin;
+            if (tipo == TipoTrechoEsgoto.Ramal && dnMin > 0 && dnAparelhoMin > dnMin) dnMin = dnAparelhoMin;
 
             r.DiametroMinMm = dnMin;
 
