@@ -189,6 +189,10 @@ namespace Artemis.FrontEnd.ListaMateriais
             btnRestaurarPadrao.Click += (s, e) =>
             {
                 ListaMateriaisCore.PdfEstiloManager.ResetarParaPadrao();
+                estiloPdf = ListaMateriaisCore.PdfEstiloManager.Carregar();
+                _estiloPdf = estiloPdf;
+                cmbFonte.Text = estiloPdf.FonteFamilia;
+                txtTamanho.Text = estiloPdf.FonteTamanhoLinhas.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture);
                 _TrocarSecao("Config");
             };
 
