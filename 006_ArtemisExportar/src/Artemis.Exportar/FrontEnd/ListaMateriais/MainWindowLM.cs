@@ -173,7 +173,7 @@ namespace Artemis.FrontEnd.ListaMateriais
                 bd.MouseLeftButtonDown += (s, e) =>
                 {
                     var win = new ClassificadorElementos.CorPickerWindow(null, getCor());
-                    if (win.ShowDialog() == true) { onMudou(win.CorSelecionada); Aplicar(); }
+                    if (win.ShowDialog() == true) { onMudou(win.CorSelecionada); ListaMateriaisCore.PdfEstiloManager.Salvar(_estiloPdf); Aplicar(); }
                 };
                 return bd;
             }
