@@ -380,6 +380,7 @@ namespace Artemis.Exportar.Sketchfab
 
         public static IReadOnlyDictionary<string, byte[]> ListarCoresMateriais(long linkId)
         {
+            GarantirCarregado();
             Dictionary<string, byte[]> mat;
             return _coresMateriais.TryGetValue(linkId, out mat)
                 ? (IReadOnlyDictionary<string, byte[]>)mat
