@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Numerics;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Artemis.Exportar.Sketchfab;
+using Autodesk.Revit.DB;
 using Xunit;
 
 namespace Artemis.Tests.IFCSketchfab
@@ -104,6 +107,36 @@ namespace Artemis.Tests.IFCSketchfab
             var attrs = json.RootElement.GetProperty("meshes")[0].GetProperty("primitives")[0].GetProperty("attributes");
             Assert.Equal(new[] { 6, 6, 6 }, new[] { "POSITION", "NORMAL", "TEXCOORD_0" }
                 .Select(a => attrs.TryGetProperty(a, out var i) ? acessores[i.GetInt32()].GetProperty("count").GetInt32() : 0));
+        }
+
+        [Fact]
+        public void Sketchfab_SolidGlbExporter_FiltroDeCimaDaVistaDaACor_ETrianguloDeFrenteParaANormal()
+        {
+            var doc = new Document("Hidro");
+            var vista = doc.Adicionar(new View3D(doc));
+            var tubos = new Category(BuiltInCategory.OST_PipeCurves, "Tubulações");
+            // Triângulo no plano XY do Revit, anti-horário visto de cima (normal +Z).
+            var malha = new Mesh();
+            foreach (var p in new[] { new XYZ(0, 0, 0), new XYZ(1, 0, 0), new XYZ(0, 1, 0) }) malha.Vertices.Add(p);
+            malha.Triangulos.Add(new MeshTriangle(0, 1, 2));
+            doc.Adicionar(new Element(doc) { Category = tubos, Geometria = new GeometryElement(malha) });
+            // Dois filtros da vista pegam o tubo: o de cima da lista prevalece, como no Revit.
+            foreach (var cor in new[] { new Color(0, 120, 255), new Color(200, 0, 0) })
+            {
+                var filtro = ParameterFilterElement.Create(doc, "F" + cor.Red, new List<ElementId> { tubos.Id }, null);
+                vista.AddFilter(filtro.Id);
+                vista.SetFilterOverrides(filtro.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternColor(cor));
+            }
+
+            var exp = new SolidGlbExporter(doc, vista, null, false);
+            exp.Export();
+
+            var mb = exp.Meshes.Values.Single();
+            Assert.Equal((0, 120, 255), (mb.R, mb.G, mb.B));
+            Vector3 P(int k) { int i = (int)mb.Indices[k] * 3; return new Vector3(mb.Positions[i], mb.Positions[i + 1], mb.Positions[i + 2]); }
+            var frente = Vector3.Cross(P(1) - P(0), P(2) - P(0));
+            Assert.Equal(new[] { 0f, 1f, 0f }, mb.Normals.Take(3));     // +Z do Revit é +Y no glTF
+            Assert.True(frente.Y > 0);                                 // a face da frente (anti-horária) olha para a normal
         }
 
         [Fact]

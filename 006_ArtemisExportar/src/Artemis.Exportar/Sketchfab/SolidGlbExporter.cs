@@ -352,6 +352,7 @@ namespace Artemis.Exportar.Sketchfab
                             break;
                         }
                     }
+                    if (encontrada != null) break;
                 }
 
                 return encontrada;
@@ -528,8 +529,8 @@ namespace Artemis.Exportar.Sketchfab
                 int b = (int)tri.get_Index(1);
                 int c = (int)tri.get_Index(2);
                 builder.Indices.Add(remap[a]);
-                builder.Indices.Add(remap[c]); // swap para converter de winding Revit → glTF
-                builder.Indices.Add(remap[b]);
+                builder.Indices.Add(remap[b]); // mesma ordem do Revit: a rotação de eixos preserva o winding
+                builder.Indices.Add(remap[c]);
             }
         }
 
