@@ -153,6 +153,14 @@ namespace Artemis.Tests.IFCSketchfab
             Assert.DoesNotContain(Tubos(doc), t => doc.GetElement(t.GetTypeId()).Name.StartsWith("ARTEMIS"));
         }
 
+        [Fact]
+        public void CoresPadrao_SiglaSoValeComoPalavra_SenaoDecideONome()
+        {
+            string Cor(string nomeTipo) { var c = CoresDefaultProvider.ResolverCorPorTipo(null, null, nomeTipo, null); return $"{c.Red},{c.Green},{c.Blue}"; }
+            Assert.Equal("32,128,200", Cor("PVC Água Fria Pressurizada"));
+            Assert.Equal("200,64,32", Cor("Tubo AQ-22"));
+        }
+
         // A faixa (ExportarModule) nomeia os comandos por texto: "ExportarIFCColorido.Exportar" e
         // "ExportarSketchfab.Exportar" em Artemis.dll. As janelas são WPF e não rodam aqui.
         [Theory]

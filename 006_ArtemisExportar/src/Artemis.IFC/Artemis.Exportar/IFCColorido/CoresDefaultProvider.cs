@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Autodesk.Revit.DB;
 using Artemis.FrontEnd.Shared;
 
@@ -384,7 +385,7 @@ namespace Artemis.Exportar.IFCColorido
                 if (string.IsNullOrEmpty(t)) continue;
                 foreach (string sigla in HARDCODED.Keys)
                 {
-                    if (t.IndexOf(sigla, StringComparison.OrdinalIgnoreCase) >= 0)
+                    if (Regex.IsMatch(t, @"(?<!\p{L})" + Regex.Escape(sigla) + @"(?!\p{L})", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant))
                         return sigla;
                 }
             }
