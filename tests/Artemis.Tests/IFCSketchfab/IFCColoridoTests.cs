@@ -161,6 +161,21 @@ namespace Artemis.Tests.IFCSketchfab
             Assert.Equal("200,64,32", Cor("Tubo AQ-22"));
         }
 
+        // No Revit vale o primeiro filtro da lista: o de tipo tem de vir antes do de sistema.
+        [Fact]
+        public void ColorizarTemplate_FiltroDoTipoVemAntesDoFiltroDoSistema()
+        {
+            var (doc, _, pvc, _) = Modelo();
+            var sis = new FilteredElementCollector(doc).OfClass(typeof(PipingSystemType)).First();
+            var tpl = doc.Adicionar(new View3D(doc) { Name = "Modelo 3D", IsTemplate = true });
+            AplicadorColorizacaoVistas.AplicarEmVista(doc, tpl,
+                new Dictionary<ElementId, Color> { [sis.Id] = new Color(0, 0, 255) },
+                new Dictionary<ElementId, Color> { [pvc.Id] = new Color(255, 0, 0) });
+            Assert.Equal(new[] { "ARTEMIS_COR_TIPO_" + ElementIdCompat.ValorId(pvc.Id), "ARTEMIS_COR_SIS_" + ElementIdCompat.ValorId(sis.Id) },
+                tpl.GetFilters().Select(id => doc.GetElement(id).Name));
+            Assert.Equal(255, tpl.GetFilterOverrides(tpl.GetFilters().Last()).ProjectionLineColor.Blue);
+        }
+
         // A faixa (ExportarModule) nomeia os comandos por texto: "ExportarIFCColorido.Exportar" e
         // "ExportarSketchfab.Exportar" em Artemis.dll. As janelas são WPF e não rodam aqui.
         [Theory]

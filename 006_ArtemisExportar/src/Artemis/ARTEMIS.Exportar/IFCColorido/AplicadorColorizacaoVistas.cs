@@ -215,6 +215,25 @@ namespace Artemis.Exportar.IFCColorido
 
                 _AplicarFiltroNoTemplate(template, filtro, kv.Value, solidFillId, onLog);
             }
+
+            // ── Filtros de SISTEMA reposicionados ao fim da lista: no Revit o filtro
+            // que vem antes prevalece, então os de TIPO ficam com prioridade.
+            foreach (var kv in coresPorSistema)
+            {
+                string nomeFiltroSis = "ARTEMIS_COR_SIS_" + Autodesk.Revit.DB.ElementIdCompat.ValorId(kv.Key);
+                if (!filtrosExistentes.TryGetValue(nomeFiltroSis, out ParameterFilterElement filtroSis)) continue;
+                try
+                {
+                    if (template.IsFilterApplied(filtroSis.Id))
+                        template.RemoveFilter(filtroSis.Id);
+                }
+                catch (Exception exRem)
+                {
+                    onLog($"[AplicadorColor] Falha ao reordenar filtro '{nomeFiltroSis}': {exRem.Message}");
+                    continue;
+                }
+                _AplicarFiltroNoTemplate(template, filtroSis, kv.Value, solidFillId, onLog);
+            }
         }
 
         private static void _AplicarFiltroNoTemplate(View template,
