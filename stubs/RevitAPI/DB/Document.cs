@@ -133,7 +133,9 @@ namespace Autodesk.Revit.DB
             System.IO.File.WriteAllText(PathName, Title);
         }
 
-        public bool Close(bool salvar) => true;
+        public bool Close(bool salvar) { IsValidObject = false; return true; }
+        /// <summary>Falso depois de <see cref="Close"/>.</summary>
+        public bool IsValidObject { get; private set; } = true;
 
         /// <summary>Exportação de imagens não é refeita: não gera arquivo.</summary>
         public void ExportImage(ImageExportOptions opcoes) { }

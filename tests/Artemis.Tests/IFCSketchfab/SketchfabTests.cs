@@ -8,6 +8,7 @@ using System.Text;
 using System.Text.Json;
 using Artemis.Exportar.Sketchfab;
 using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Visual;
 using Xunit;
 
 namespace Artemis.Tests.IFCSketchfab
@@ -137,6 +138,31 @@ namespace Artemis.Tests.IFCSketchfab
             var frente = Vector3.Cross(P(1) - P(0), P(2) - P(0));
             Assert.Equal(new[] { 0f, 1f, 0f }, mb.Normals.Take(3));     // +Z do Revit é +Y no glTF
             Assert.True(frente.Y > 0);                                 // a face da frente (anti-horária) olha para a normal
+        }
+
+        [Fact]
+        public void Sketchfab_TextureExtractor_MaterialDeMesmoIdEmOutroDocumento_DaATexturaDaquele()
+        {
+            Material ComTextura(Document doc, string arquivo)
+            {
+                string caminho = Path.Combine(_home, arquivo);
+                File.WriteAllBytes(caminho, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+                var bitmap = new Asset();
+                bitmap.Adicionar(new AssetPropertyString { Name = "unifiedbitmap_Bitmap", Value = caminho });
+                var raiz = new Asset();
+                raiz.Adicionar(new AssetProperty { Name = "generic_diffuse", Conectado = bitmap });
+                var assetEl = doc.Adicionar(new AppearanceAssetElement(doc) { Asset = raiz });
+                return doc.Adicionar(new Material(doc) { AppearanceAssetId = assetEl.Id });
+            }
+            Document host = new Document("Host"), vinculo = new Document("Vinculo");
+            var tijolo = ComTextura(host, "tijolo.png");
+            var madeira = ComTextura(vinculo, "madeira.png");
+            Assert.Equal(tijolo.Id, madeira.Id);
+
+            TextureExtractor.LimparCache();
+            Assert.Equal(Path.Combine(_home, "tijolo.png"), TextureExtractor.CaminhoTexturaDifusa(host, tijolo));
+            Assert.Equal(Path.Combine(_home, "madeira.png"), TextureExtractor.CaminhoTexturaDifusa(vinculo, madeira));
+            Assert.Equal(Path.Combine(_home, "tijolo.png"), TextureExtractor.CaminhoTexturaDifusa(host, tijolo));
         }
 
         [Fact]

@@ -60,6 +60,12 @@ namespace Artemis.Exportar.Sketchfab
         {
             if (doc == null || mat == null) return null;
 
+            if (_docDoCache == null || !_docDoCache.IsValidObject || !_docDoCache.Equals(doc))
+            {
+                _cachePorMaterialId.Clear();
+                _docDoCache = doc;
+            }
+
             long matId = ElementIdCompat.ValorId(mat.Id);
             if (_cachePorMaterialId.TryGetValue(matId, out string cached))
                 return string.IsNullOrEmpty(cached) ? null : cached;
@@ -249,5 +255,8 @@ namespace Artemis.Exportar.Sketchfab
         // ──────────────────────────────────────────────
 
         private static readonly Dictionary<long, string> _cachePorMaterialId = new Dictionary<long, string>();
+
+        // Documento a que as entradas do cache pertencem
+        private static Document _docDoCache;
     }
 }
