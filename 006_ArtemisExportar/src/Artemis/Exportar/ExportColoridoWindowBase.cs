@@ -46,7 +46,7 @@ namespace Artemis.FrontEnd.Exportar
                     ? "Cor do sistema MEP \"" + nomeSistema + "\""
                     : "Sem sistema MEP cadastrado",
             };
-            swatch.MouseLeftButtonUp += delegate
+            swatch.MouseLeftButtonUp += (s, e) =>
             {
                 Color c = _AbrirColorDialog(grupo.CorReferencia);
                 if (c != null)
@@ -55,6 +55,7 @@ namespace Artemis.FrontEnd.Exportar
                         sistemaMep.CorEscolhida = c;
                     swatch.Background = new SolidColorBrush(ExportColoridoWindowBase._RevitToWpf(c));
                 }
+                e.Handled = true;
             };
             Grid.SetColumn(swatch, 0);
             grid.Children.Add(swatch);
