@@ -210,7 +210,7 @@ namespace Artemis.Exportar.Sketchfab
                     double quedaAlvo = tierMb + 1;  // queda máxima aceitável para avançar
                     double quedaAlta = tierMb * 0.5; // queda mínima para avançar
 
-                    if (queda > quedaAlvo)
+                    if (queda > quedaAlvo && tam2 > MAX_BYTES)
                     {
                         // Pulou o tier alvo. Reverte e usa passo menor.
                         onLog(string.Format(
