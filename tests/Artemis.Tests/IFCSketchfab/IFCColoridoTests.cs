@@ -176,6 +176,16 @@ namespace Artemis.Tests.IFCSketchfab
             Assert.Equal(255, tpl.GetFilterOverrides(tpl.GetFilters().Last()).ProjectionLineColor.Blue);
         }
 
+        [Fact]
+        public void ExportarComConfig_CadaPresetDeFabricaExportaNaSuaVersaoIFC()
+        {
+            var (doc, vista, _, _) = Modelo();
+            foreach (var preset in IFCConfigRepository.ObterBuiltIns())
+                Assert.True(ExportadorIFCConfig.ExportarComConfig(doc, vista, Path.Combine(_home, "p.ifc"), null, preset));
+            Assert.Equal(new[] { IFCVersion.IFC2x3CV2, IFCVersion.IFC4RV, IFCVersion.IFC4DTV, IFCVersion.IFC2x3CV2 },
+                doc.Exportacoes.Select(e => ((IFCExportOptions)e.Opcoes).FileVersion));
+        }
+
         // A faixa (ExportarModule) nomeia os comandos por texto: "ExportarIFCColorido.Exportar" e
         // "ExportarSketchfab.Exportar" em Artemis.dll. As janelas são WPF e não rodam aqui.
         [Theory]

@@ -84,7 +84,11 @@ namespace Artemis.Exportar.IFCColorido
         {
             try
             {
-                doc.Export(pasta, arquivo, opts);
+                if (!doc.Export(pasta, arquivo, opts))
+                {
+                    if (onLog != null) onLog("[IFC] Falha na exportacao: " + caminhoCompleto);
+                    return false;
+                }
                 if (onLog != null) onLog("[IFC] Exportado: " + caminhoCompleto);
                 return true;
             }
@@ -199,7 +203,7 @@ namespace Artemis.Exportar.IFCColorido
                 case 11: return IFCVersion.IFC4DTV;
                 case 21: return IFCVersion.IFC2x3CV2;
                 case 25: return IFCVersion.IFC4RV;
-                case 26: return IFCVersion.IFC4RV;
+                case 26: return IFCVersion.IFC4DTV;
                 default: return IFCVersion.IFC2x3CV2;
             }
         }
