@@ -236,5 +236,22 @@ namespace Artemis.Tests.IFCSketchfab
             Assert.True(IFCConfigRepository.Excluir("Obra B"));
             Assert.Empty(IFCConfigRepository.ListarDoUsuario());
         }
+
+        [Fact]
+        public void IFCConfigRepository_RenomearGravaONomeNovo_NuloEEscapesDasListasVoltamComoForam()
+        {
+            var cfg = IFCConfigRepository.ObterBuiltIns()[3].Clone();
+            cfg.Nome = "Obra A";
+            cfg.HeaderAutor = null;
+            cfg.EntidadesIFCExcluidas = new List<string> { @"Pasta\IfcSpace", "linha 1\nlinha 2" };
+            IFCConfigRepository.Salvar(cfg);
+
+            Assert.True(IFCConfigRepository.Renomear("Obra A", "Obra B"));
+            var lido = Assert.Single(IFCConfigRepository.ListarDoUsuario());
+            Assert.Equal("Obra B", lido.Nome);
+            Assert.Null(lido.HeaderAutor);
+            Assert.Equal(cfg.EntidadesIFCExcluidas, lido.EntidadesIFCExcluidas);
+            Assert.True(IFCConfigRepository.Excluir(lido.Nome));
+        }
     }
 }

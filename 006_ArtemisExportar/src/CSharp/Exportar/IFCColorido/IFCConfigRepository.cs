@@ -96,7 +96,18 @@ namespace Artemis.Exportar.IFCColorido
             string antigoArq = Path.Combine(PastaPresets, _Sanitizar(nomeAntigo) + ".json");
             string novoArq = Path.Combine(PastaPresets, _Sanitizar(nomeNovo) + ".json");
             if (!File.Exists(antigoArq) || File.Exists(novoArq)) return false;
-            try { File.Move(antigoArq, novoArq); return true; } catch { return false; }
+            try
+            {
+                File.Move(antigoArq, novoArq);
+                IFCExportConfig cfg = Carregar(novoArq);
+                if (cfg != null)
+                {
+                    cfg.Nome = nomeNovo;
+                    File.WriteAllText(novoArq, _Serializar(cfg), new UTF8Encoding(false));
+                }
+                return true;
+            }
+            catch { return false; }
         }
 
         public static string ExportarParaArquivo(IFCExportConfig cfg, string destino)
@@ -272,7 +283,7 @@ namespace Artemis.Exportar.IFCColorido
                 try
                 {
                     Type t = pi.PropertyType;
-                    if (t == typeof(string)) pi.SetValue(cfg, _ParseStringJson(val), null);
+                    if (t == typeof(string)) pi.SetValue(cfg, val == "null" ? null : _ParseStringJson(val), null);
                     else if (t == typeof(bool)) pi.SetValue(cfg, val.Equals("true", StringComparison.OrdinalIgnoreCase), null);
                     else if (t == typeof(int))
                     {
@@ -294,7 +305,7 @@ namespace Artemis.Exportar.IFCColorido
                         string trimmed = val.Trim().TrimStart('[').TrimEnd(']');
                         List<string> lst = new List<string>();
                         foreach (Match mm in Regex.Matches(trimmed, @"""((?:\\.|[^""\\])*)"""))
-                            lst.Add(mm.Groups[1].Value.Replace("\\\"", "\""));
+                            lst.Add(_ParseStringJson(mm.Value));
                         pi.SetValue(cfg, lst, null);
                     }
                 }
