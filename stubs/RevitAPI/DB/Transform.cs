@@ -20,6 +20,10 @@ namespace Autodesk.Revit.DB
             Origin.IsAlmostEqualTo(new XYZ(0, 0, 0), 1e-9) && BasisX.IsAlmostEqualTo(XYZ.BasisX, 1e-9) &&
             BasisY.IsAlmostEqualTo(XYZ.BasisY, 1e-9) && BasisZ.IsAlmostEqualTo(XYZ.BasisZ, 1e-9);
 
+        public bool AlmostEqual(Transform t) =>
+            Origin.IsAlmostEqualTo(t.Origin, 1e-9) && BasisX.IsAlmostEqualTo(t.BasisX, 1e-9) &&
+            BasisY.IsAlmostEqualTo(t.BasisY, 1e-9) && BasisZ.IsAlmostEqualTo(t.BasisZ, 1e-9);
+
         public XYZ OfVector(XYZ v) => BasisX * v.X + BasisY * v.Y + BasisZ * v.Z;
         public XYZ OfPoint(XYZ p) => Origin + OfVector(p);
         public Transform Multiply(Transform t) => new Transform(OfPoint(t.Origin), OfVector(t.BasisX), OfVector(t.BasisY), OfVector(t.BasisZ));

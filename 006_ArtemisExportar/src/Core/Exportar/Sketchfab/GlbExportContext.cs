@@ -172,7 +172,7 @@ namespace Artemis.Exportar.Sketchfab
                 var linkInst = new FilteredElementCollector(_doc)
                     .OfClass(typeof(RevitLinkInstance))
                     .Cast<RevitLinkInstance>()
-                    .FirstOrDefault(i => i.GetTypeId() == linkSymId);
+                    .FirstOrDefault(i => i.GetTypeId() == linkSymId && i.GetTotalTransform().AlmostEqual(tx));
                 if (linkInst != null)
                 {
                     _linkInstanceIdAtual = linkInst.Id.ValorId();
@@ -510,9 +510,9 @@ namespace Artemis.Exportar.Sketchfab
             {
                 PolymeshFacet f = facets[i];
                 mb.Indices.Add(idx[f.V1]);
-                // Inverte winding pra bater com mão-direita GLB
-                mb.Indices.Add(idx[f.V3]);
+                // Mantém winding: o swap de eixos é uma rotação própria (mão-direita GLB)
                 mb.Indices.Add(idx[f.V2]);
+                mb.Indices.Add(idx[f.V3]);
             }
         }
 
@@ -608,7 +608,8 @@ namespace Artemis.Exportar.Sketchfab
                 if (matId != ElementId.InvalidElementId)
                 {
                     Material mat = _doc.GetElement(matId) as Material;
-                    if (mat != null && mat.Color != null && mat.Color.IsValid)
+                    if (mat != null && mat.Color != null && mat.Color.IsValid
+                        && (mat.Color.Red != 0 || mat.Color.Green != 0 || mat.Color.Blue != 0))
                     {
                         _curR = mat.Color.Red; _curG = mat.Color.Green; _curB = mat.Color.Blue; _curA = 255;
                         return true;
