@@ -371,6 +371,7 @@ namespace Artemis.FrontEnd.Exportar
             };
             btnUsar.Click += (s, e) =>
             {
+                if (_chkUsarTextura.IsChecked != true) _edit.Textura = null;
                 UsouMaterial = true;
                 Close();
             };
