@@ -166,6 +166,27 @@ namespace Artemis.Tests.IFCSketchfab
         }
 
         [Fact]
+        public void Sketchfab_GlbWriter_DedupAcimaDoLimite_MantemVerticesLongeDaOrigemENormaisEUVs()
+        {
+            // A redução que Escrever aplica acima de 150 MB (um modelo desse tamanho não cabe num teste).
+            var dedup = typeof(GlbWriter).GetMethod("_DedupMesh", BindingFlags.NonPublic | BindingFlags.Static);
+            // Coordenadas a 3 km da origem: 3000 e 3001 são vértices diferentes; o último repete o primeiro.
+            var longe = Malha(255, 255, new float[] { 3000, 0, 0, 3001, 0, 0, 3000, 1, 0, 3000, 0, 0 }, new uint[] { 0, 1, 2, 3, 1, 2 });
+            longe.UVs.AddRange(new float[] { 0, 0, 1, 0, 0, 1, 0, 0 });
+            dedup.Invoke(null, new object[] { longe, 0.0 });
+            Assert.Equal(new float[] { 3000, 0, 0, 3001, 0, 0, 3000, 1, 0 }, longe.Positions);
+            Assert.Equal(new uint[] { 0, 1, 2, 0, 1, 2 }, longe.Indices);
+            Assert.Equal((9, 6), (longe.Normals.Count, longe.UVs.Count));
+            // Costura de textura: mesmo ponto com UVs diferentes fica em dois vértices; o repetido igual se funde.
+            var costura = Malha(255, 255, new float[] { 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0 }, new uint[] { 0, 1, 2, 3, 4, 2 });
+            costura.UVs.AddRange(new float[] { 0, 0, 1, 0, 0, 1, 1, 1, 1, 0 });
+            dedup.Invoke(null, new object[] { costura, 0.001 });
+            Assert.Equal(new uint[] { 0, 1, 2, 3, 1, 2 }, costura.Indices);
+            Assert.Equal((12, 12, 8), (costura.Positions.Count, costura.Normals.Count, costura.UVs.Count));
+            Assert.Equal(new float[] { 1, 1 }, costura.UVs.Skip(6));
+        }
+
+        [Fact]
         public void LinkOverrideStore_CarregaDoDisco_EGravaCadaMudanca()
         {
             string arq = Path.Combine(_home, ".config", "Artemis", "sketchfab_overrides.cfg");

@@ -458,19 +458,31 @@ namespace Artemis.Exportar.Sketchfab
             var map = new Dictionary<_Key3, int>(n);
             var newPos = new List<float>(n * 3);
             var remap = new int[n];
+            bool temN  = m.Normals != null && m.Normals.Count == n * 3;
+            bool temUV = m.UVs != null && m.UVs.Count == n * 2;
+            var newNorm = temN ? new List<float>(n * 3) : null;
+            var newUV   = temUV ? new List<float>(n * 2) : null;
             for (int i = 0; i < n; i++)
             {
                 float x = m.Positions[i * 3], y = m.Positions[i * 3 + 1], z = m.Positions[i * 3 + 2];
                 var key = new _Key3
                 {
-                    X = (int)Math.Round(x * inv),
-                    Y = (int)Math.Round(y * inv),
-                    Z = (int)Math.Round(z * inv),
+                    X = tolMeters > 0 ? (int)Math.Round(x * inv) : _Bits(x),
+                    Y = tolMeters > 0 ? (int)Math.Round(y * inv) : _Bits(y),
+                    Z = tolMeters > 0 ? (int)Math.Round(z * inv) : _Bits(z),
                 };
-                if (!map.TryGetValue(key, out int newIdx))
+                bool achou = map.TryGetValue(key, out int newIdx);
+                bool novo = !achou;
+                if (!novo && temN)
+                    for (int k = 0; k < 3; k++) if (newNorm[newIdx * 3 + k] != m.Normals[i * 3 + k]) novo = true;
+                if (!novo && temUV)
+                    for (int k = 0; k < 2; k++) if (newUV[newIdx * 2 + k] != m.UVs[i * 2 + k]) novo = true;
+                if (novo)
                 {
                     newIdx = newPos.Count / 3;
-                    map[key] = newIdx;
+                    if (!achou) map[key] = newIdx;
+                    if (temN) { newNorm.Add(m.Normals[i * 3]); newNorm.Add(m.Normals[i * 3 + 1]); newNorm.Add(m.Normals[i * 3 + 2]); }
+                    if (temUV) { newUV.Add(m.UVs[i * 2]); newUV.Add(m.UVs[i * 2 + 1]); }
                     if (tolMeters > 0)
                     {
                         newPos.Add((float)(key.X / inv));
@@ -487,8 +499,12 @@ namespace Artemis.Exportar.Sketchfab
             for (int i = 0; i < m.Indices.Count; i++)
                 m.Indices[i] = (uint)remap[(int)m.Indices[i]];
             m.Positions = newPos;
-            // Mantém normals e UVs como estão.
+            // Normals e UVs acompanham os vértices mantidos.
+            if (temN) m.Normals = newNorm;
+            if (temUV) m.UVs = newUV;
         }
+
+        private static int _Bits(float f) => BitConverter.ToInt32(BitConverter.GetBytes(f), 0);
 
         static void _Pad4(MemoryStream ms)
         {
