@@ -395,6 +395,7 @@ namespace Artemis.FrontEnd.Preferencias {
 
             // Se o chip removido estava entre texto dos dois lados, une os textos
             if (chipIdx > 0 && chipIdx < Tokens.Count && !Tokens[chipIdx - 1].IsChip && !Tokens[chipIdx].IsChip) {
+                if (Tokens[chipIdx] == pai) { splitOffset += (Tokens[chipIdx - 1].Texto ?? "").Length; pai = Tokens[chipIdx - 1]; }
                 Tokens[chipIdx - 1].Texto = Tokens[chipIdx - 1].Texto + Tokens[chipIdx].Texto;
                 Tokens.RemoveAt(chipIdx);
             }
@@ -403,6 +404,7 @@ namespace Artemis.FrontEnd.Preferencias {
             int newPaiIdx = Tokens.IndexOf(pai);
             if (newPaiIdx < 0) { Tokens.Add(chip); Tokens.Add(new Token { IsChip = false, Texto = "" }); Renderizar(); return; }
 
+            texto = pai.Texto ?? "";
             string antesTexto = texto.Substring(0, splitOffset);
             string depoisTexto = texto.Substring(splitOffset);
 
