@@ -48,6 +48,7 @@ namespace Artemis.FrontEnd.Familias.TagPeca
 
         private string _tipoSalvoCfg;
         private bool _suppressTipoPersist;
+        private bool _suppressBusca;
         private List<CondicaoPeca> _condicoes = new();
         private StackPanel _stackCondicoes;
 
@@ -632,7 +633,9 @@ namespace Artemis.FrontEnd.Familias.TagPeca
                 {
                     if (_txtBusca.Text == "Buscar familia...")
                     {
-                        _txtBusca.Text = "";
+                        _suppressBusca = true;
+                        try { _txtBusca.Text = ""; }
+                        finally { _suppressBusca = false; }
                         _txtBusca.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ArtemisTheme.IsEscuro ? ArtemisTheme.TextoCorpoHex : "#1F2937"));
                     }
                 };
@@ -640,12 +643,15 @@ namespace Artemis.FrontEnd.Familias.TagPeca
                 {
                     if (string.IsNullOrWhiteSpace(_txtBusca.Text))
                     {
-                        _txtBusca.Text = "Buscar familia...";
+                        _suppressBusca = true;
+                        try { _txtBusca.Text = "Buscar familia..."; }
+                        finally { _suppressBusca = false; }
                         _txtBusca.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString(ArtemisTheme.IsEscuro ? "#6B7280" : "#9CA3AF"));
                     }
                 };
                 _txtBusca.TextChanged += (s, e) =>
                 {
+                    if (_suppressBusca) return;
                     string busca = _txtBusca.Text == "Buscar familia..." ? "" : _txtBusca.Text;
                     _FiltrarListaFamilias(busca);
                 };
