@@ -99,7 +99,7 @@ namespace Autodesk.Revit.DB
         public string FamilyName { get; set; } = "";
 
         /// <summary>Cópia do tipo com outro nome, posta no documento (propriedades e parâmetros iguais).</summary>
-        public ElementType Duplicate(string nome)
+        public virtual ElementType Duplicate(string nome)
         {
             var copia = (ElementType)System.Activator.CreateInstance(GetType(), Document);
             foreach (var prop in GetType().GetProperties())

@@ -306,6 +306,24 @@ public static class ColorizadorPipes
                     if (pipeTypeId == null || pipeTypeId == ElementId.InvalidElementId) continue;
                     var partType = tipo.Document.GetElement(pipeTypeId);
                     if (partType == null) continue;
+                    // Segmento próprio para o tipo duplicado, com o material novo.
+                    if (partType is PipeSegment seg)
+                    {
+                        try
+                        {
+                            var novoSeg = PipeSegment.Create(tipo.Document, matId, seg.ScheduleTypeId, seg.GetSizes());
+                            if (novoSeg != null)
+                            {
+                                var novaRegra = new RoutingPreferenceRule(novoSeg.Id, rule.Description);
+                                for (int c = 0; c < rule.NumberOfCriteria; c++)
+                                    novaRegra.AddCriterion(rule.GetCriterion(c));
+                                rpm.RemoveRule(RoutingPreferenceRuleGroupType.Segments, i);
+                                rpm.AddRule(RoutingPreferenceRuleGroupType.Segments, novaRegra, i);
+                            }
+                        }
+                        catch { }
+                        continue;
+                    }
                     try
                     {
                         var p = partType.get_Parameter((BuiltInParameter)(-1002107L));

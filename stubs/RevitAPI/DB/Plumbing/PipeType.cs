@@ -7,5 +7,13 @@ namespace Autodesk.Revit.DB.Plumbing
     {
         public PipeType(Document document) : base(document) { }
         public RoutingPreferenceManager RoutingPreferenceManager { get; set; } = new RoutingPreferenceManager();
+
+        /// <summary>Como no Revit, a cópia tem as suas regras de roteamento (as mesmas peças do original).</summary>
+        public override ElementType Duplicate(string nome)
+        {
+            var copia = (PipeType)base.Duplicate(nome);
+            copia.RoutingPreferenceManager = RoutingPreferenceManager.Copiar();
+            return copia;
+        }
     }
 }
