@@ -115,7 +115,7 @@ public partial class TagEquipHidrPage : ITagPage
                 Text = "Familia", FontSize = 10, Foreground = brDim,
                 Margin = new Thickness(0, 0, 0, 6), FontFamily = Comuns.FonteSans
             };
-            var cmbTagTipo = new ComboBox { Style = styleCB, IsEnabled = false };
+            var cmbTagTipo = new ComboBox { Style = styleCB };
             var stackTipo = new StackPanel { Children = { lblFam, cmbTagTipo } };
 
             var lblParam = new TextBlock
@@ -230,6 +230,9 @@ public partial class TagEquipHidrPage : ITagPage
 
             // -- Cabecalho Familia / Tipo ----------------------------------------
             var styleCard = Comuns.StyleCard(brBorder, brDim, brFgHi);
+            var stackCards = new StackPanel();
+            Grid.SetRow(stackCards, 4);
+            root.Children.Add(stackCards);
 
             Border criarCard(string titulo, SolidColorBrush accent, out StackPanel body)
             {
@@ -242,10 +245,9 @@ public partial class TagEquipHidrPage : ITagPage
                     Foreground = accent, FontFamily = Comuns.FonteSans
                 });
                 outer.Children.Add(body);
-                var outerRoot = new Grid { Background = chrome.Background };
-                outerRoot.Children.Add(outer);
-                root.Children.Add(outerRoot);
-                return null!;
+                var outerRoot = new Border { Background = chrome.Background, Child = outer };
+                stackCards.Children.Add(outerRoot);
+                return outerRoot;
             }
 
             var cardTipo = criarCard("Tipo de Sistema", accent: brGreen, out var cardTipoBody);
@@ -534,7 +536,7 @@ public partial class TagEquipHidrPage : ITagPage
     {
         try
         {
-            return c?.Id.Value == (long)BuiltInCategory.OST_PipeCurves;
+            return c != null && ElementIdCompat.ValorId(c.Id) == -2005009L;
         }
         catch
         {
