@@ -620,7 +620,7 @@ namespace Artemis.FrontEnd.Familias.TagColuna
             _PreencherListaFamilias();
             _lstFamilias.SelectionChanged += (s, e) =>
             {
-                if (_cmbFamiliaPorItem.Count > 0)
+                if (_cmbFamiliaPorItem.Count > 0 && _famSelecionada != null)
                     _CapturarSelsAtuais();
 
                 string nomeAnt = _famSelecionada?.Nome;
@@ -654,7 +654,7 @@ namespace Artemis.FrontEnd.Familias.TagColuna
 
                 FamiliaSelecionada = _famSelecionada?.Nome;
                 TiposPorDisciplina = _famSelecionada != null
-                    ? ColetarMapeamentoAction.Execute(DISCIPLINAS, _cmbDisc)
+                    ? ColetarMapeamentoAction.Execute(_cmbDisc.Keys.ToArray(), _cmbDisc)
                     : null;
             };
 
