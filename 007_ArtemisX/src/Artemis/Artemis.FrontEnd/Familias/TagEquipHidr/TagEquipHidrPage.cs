@@ -689,6 +689,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
 
             Action actualizar = null!;
             Action<RegraPeca?> adicionarRegra = null!;
+            var regrasOrigem = new Dictionary<Grid, RegraPeca>();
 
             actualizar = () =>
             {
@@ -700,8 +701,10 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                     nomeP = nomeP.ToLowerInvariant();
 
                     var operadores = st == StorageType.String ? opsTexto : opsNumero;
+                    var opAtual = cmbO.SelectedItem as string;
                     cmbO.Items.Clear();
                     foreach (var op in operadores) cmbO.Items.Add(op);
+                    cmbO.SelectedIndex = Array.IndexOf(operadores, opAtual);
                     if (cmbO.SelectedIndex < 0) cmbO.SelectedIndex = 0;
 
                     if (cmbU is null) continue;
@@ -966,6 +969,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                 else if (parametros.Length > 0)
                     cmbParam.SelectedIndex = defaultParamIdx;
 
+                if (regraExistente != null) regrasOrigem[regraRow] = regraExistente;
                 regraWidgets.Add((cmbParam, cmbOp, txtValor, null!, null!, parametros, regraRow));
                 cmbParam.SelectionChanged += (_, _) => actualizar();
             };
@@ -997,21 +1001,24 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                 cond.TagTipoNome    = cmbTagTipo.SelectedItem?.ToString() ?? nomeFamilia;
                 cond.Regras         = new List<RegraPeca>();
 
-                foreach (var (cmbP, cmbO, txtV, cmbU, _, _, _) in regraWidgets)
+                foreach (var (cmbP, cmbO, txtV, cmbU, _, _, rowW) in regraWidgets)
                 {
                     if (cmbP.SelectedItem is not string param) continue;
+                    regrasOrigem.TryGetValue(rowW, out var orig);
                     paramMap.TryGetValue(param, out var st2);
                     var opsArr   = st2 == StorageType.String ? opsTexto : opsNumero;
                     var operador = cmbO.SelectedItem as string ?? opsArr[0];
                     var valor    = txtV.Text.Trim();
                     var finalValor = st2 == StorageType.String ? valor : _normalizar(valor);
-                    cond.Regras.Add(new RegraPeca
+                    var regraNova = new RegraPeca
                     {
                         Parametro = param,
                         Operador  = operador,
                         Valor     = finalValor,
-                        Unidade   = cmbU?.SelectedItem as string ?? ""
-                    });
+                        Unidade   = cmbU?.SelectedItem as string ?? orig?.Unidade ?? ""
+                    };
+                    if (orig is not null) regraNova.Conector = orig.Conector;
+                    cond.Regras.Add(regraNova);
                 }
 
                 win.DialogResult = true;
