@@ -91,6 +91,8 @@ namespace Artemis.FrontEnd.Familias.TagTubo
 
         // ── label "DISCIPLINA | BLOCO" — atualizado ao mudar bloco ou disciplina
         private Action _atualizarLabelBloco;
+        // true enquanto as listas são repopuladas (ignora SelectionChanged)
+        private bool _resyncando;
         private const string _cfgPrefix = "metodo_tubo";
         // chaves por disciplina (tag_tubo_comprida_familia_esgoto, etc.)
         private const string _keyCompridaFamilia = "tag_tubo_comprida_familia";
@@ -293,6 +295,7 @@ namespace Artemis.FrontEnd.Familias.TagTubo
                 _btnRenomear.Click += (s, e) =>
                 {
                     var v = _GetAtivo();
+                    _resyncando = true; // a mesma família só muda de nome: mantém tipos marcados (o resync desliga)
                     RenomearFamiliaAction.Execute(_doc, _window, v.FamSel, ref _familias, v.LstFam, CATEGORIA_FILTRO);
                     _ResyncListasFamilias();
                 };
@@ -611,6 +614,7 @@ namespace Artemis.FrontEnd.Familias.TagTubo
             {
                 v.LstFam.SelectionChanged += (s, e) =>
                 {
+                    if (_resyncando) return;
                     EditarFamiliaAction.FecharFamiliaAberta(ref v.FamilyDocAberto, ref v.ViewPreviewAberta);
                     var nomeSel = v.LstFam.SelectedIndex >= 0 ? v.LstFam.SelectedItem?.ToString() : null;
                     v.FamSel = !string.IsNullOrEmpty(nomeSel)
@@ -671,10 +675,14 @@ namespace Artemis.FrontEnd.Familias.TagTubo
         /// IMPORTANTE: só mostra pipe tag (OST_PipeTags = -2008047); fitting tag e outras são excluídas.</summary>
         private void _ResyncListasFamilias()
         {
+            _resyncando = true;
+            try
+            {
             foreach (var v in _TodasVariantes())
             {
                 if (v.LstFam == null) continue;
-                var selNome = v.FamSel?.Nome;
+                var selNome = _familias.FirstOrDefault(f => v.FamSel != null && f.PrimeiroSimboloId == v.FamSel.PrimeiroSimboloId)?.Nome
+                           ?? v.LstFam.SelectedItem?.ToString() ?? v.FamSel?.Nome;
                 v.LstFam.Items.Clear();
                 foreach (var f in _familias)
                 {
@@ -688,7 +696,20 @@ namespace Artemis.FrontEnd.Familias.TagTubo
                     for (int i = 0; i < v.LstFam.Items.Count; i++)
                         if (v.LstFam.Items[i]?.ToString() == selNome) { v.LstFam.SelectedIndex = i; break; }
                 }
+                var nova = v.LstFam.SelectedIndex >= 0
+                    ? _familias.FirstOrDefault(f => f.Nome == v.LstFam.SelectedItem?.ToString())
+                    : null;
+                if (nova?.Nome != v.FamSel?.Nome)
+                {
+                    EditarFamiliaAction.FecharFamiliaAberta(ref v.FamilyDocAberto, ref v.ViewPreviewAberta);
+                    v.FamSel = nova;
+                    if (nova == null) v.TiposMarcados.Clear();
+                    _RefreshBloco(v);
+                }
             }
+            }
+            finally { _resyncando = false; }
+            _PropagarFamiliaSelecionada();
         }
 
         // ── preenchimento de um bloco (nome + tipos + preview) ──
