@@ -91,7 +91,16 @@ namespace Artemis.Exportar.IFCColorido
             string pAntigo = Path.Combine(PastaPresets, _Sanitizar(nomeAntigo) + ".json");
             string pNovo = Path.Combine(PastaPresets, _Sanitizar(nomeNovo) + ".json");
             if (!File.Exists(pAntigo) || File.Exists(pNovo)) return false;
-            try { File.Move(pAntigo, pNovo); return true; } catch { return false; }
+            try
+            {
+                var cfg = Carregar(pAntigo);
+                if (cfg == null) return false;
+                cfg.Nome = nomeNovo;
+                File.WriteAllText(pNovo, _Serializar(cfg), new UTF8Encoding(false));
+                File.Delete(pAntigo);
+                return true;
+            }
+            catch { return false; }
         }
 
         public static string ExportarParaArquivo(IFCExportConfig cfg, string destino)
