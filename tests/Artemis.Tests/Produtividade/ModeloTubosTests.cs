@@ -139,5 +139,30 @@ namespace Artemis.Tests.Produtividade
                 .Single(fi => fi.Symbol?.Id == bucha.Id);
             Assert.Equal(0, ((LocationPoint)nova.Location).Point.DistanceTo(P(3, 0, 2)), 9);
         }
+
+        [Fact]
+        public void BuchaLatrao_inverte_so_a_bucha_com_o_lado_estreito_no_aparelho()
+        {
+            var doc = new Document();
+            var sis = Sistema(doc, "Água Fria");
+            var tipo = TipoTubo(doc, "PVC Soldável");
+            FamilySymbol lavatorio = Simbolo(doc, BuiltInCategory.OST_PlumbingFixtures, "Lavatório", "Padrão");
+            FamilySymbol bucha = Simbolo(doc, BuiltInCategory.OST_PipeFitting, "Bucha de Latão", "1/2\"");
+            bucha.Activate();
+            void Bucha(double y, bool estreitoNoTubo)
+            {
+                XYZ ponto = P(3, y, 2);
+                Connector tubo = ConectorEm(Tubo(doc, sis, tipo, P(0, y, 2), ponto, 20).ConnectorManager, ponto);
+                Connector aparelho = ConectorEm(Aparelho(doc, lavatorio, ponto).MEPModel.ConnectorManager, ponto);
+                ConnectorManager cm = doc.Create.NewFamilyInstance(ponto, bucha, Autodesk.Revit.DB.Structure.StructuralType.NonStructural).MEPModel.ConnectorManager;
+                cm.Adicionar(ponto, XYZ.BasisX, 10 * MM).ConnectTo(estreitoNoTubo ? tubo : aparelho);
+                cm.Adicionar(ponto, -XYZ.BasisX, 15 * MM).ConnectTo(estreitoNoTubo ? aparelho : tubo);
+            }
+
+            Bucha(0, estreitoNoTubo: true);
+            Assert.Equal(0, BuchaLatraoAction.Executar(doc, new BuchaConfig { AjustarSentidoExistentes = true }).BuchasReorientadas);
+            Bucha(5, estreitoNoTubo: false);
+            Assert.Equal(1, BuchaLatraoAction.Executar(doc, new BuchaConfig { AjustarSentidoExistentes = true }).BuchasReorientadas);
+        }
     }
 }

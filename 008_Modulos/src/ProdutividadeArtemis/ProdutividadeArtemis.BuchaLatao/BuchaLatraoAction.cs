@@ -152,11 +152,11 @@ namespace ProdutividadeArtemis.BuchaLatao
                 List<Connector> conectores = cm.Connectors.Cast<Connector>().ToList();
                 if (conectores.Count != 2) { return false; }
 
-                // Lado de menor diametro = lado do tubo. Se o lado do tubo ja esta
+                // Lado de menor diametro = lado do tubo. Se o lado do tubo nao esta
                 // ligado a uma peca, nao inverter (mantem padrao).
                 Connector ladoTubo = conectores.OrderBy(c => c.Radius).First();
                 bool ladoTuboJaPeca = ConectorVizinhoEhPeca(ladoTubo);
-                if (ladoTuboJaPeca) { return false; }
+                if (!ladoTuboJaPeca) { return false; }
 
                 LocationPoint lp = bucha.Location as LocationPoint;
                 if (lp == null) { return false; }
