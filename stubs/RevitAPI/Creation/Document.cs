@@ -38,5 +38,19 @@ namespace Autodesk.Revit.Creation
             fi.MEPModel.ConnectorManager.Adicionar(connector2.Origin, -connector2.CoordinateSystem.BasisZ, connector2.Radius).ConnectTo(connector2);
             return fi;
         }
+
+        /// <summary>Põe uma luva (união) ligando os dois conectores, no ponto médio entre eles;
+        /// como o Revit, recusa conectores que não estão na mesma linha.</summary>
+        public FamilyInstance NewUnionFitting(Connector connector1, Connector connector2)
+        {
+            if (connector1.CoordinateSystem.BasisZ.CrossProduct(connector2.CoordinateSystem.BasisZ).GetLength() > 1e-9)
+                throw new InvalidOperationException("The union fitting cannot be created between non-aligned connectors.");
+            var fi = _doc.Adicionar(new FamilyInstance(_doc));
+            fi.Category = new Category(BuiltInCategory.OST_PipeFitting, "Conexões de tubo");
+            fi.Location = new LocationPoint((connector1.Origin + connector2.Origin) * 0.5);
+            fi.MEPModel.ConnectorManager.Adicionar(connector1.Origin, -connector1.CoordinateSystem.BasisZ, connector1.Radius).ConnectTo(connector1);
+            fi.MEPModel.ConnectorManager.Adicionar(connector2.Origin, -connector2.CoordinateSystem.BasisZ, connector2.Radius).ConnectTo(connector2);
+            return fi;
+        }
     }
 }

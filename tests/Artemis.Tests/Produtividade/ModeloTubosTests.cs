@@ -52,6 +52,23 @@ namespace Artemis.Tests.Produtividade
         }
 
         [Fact]
+        public void Luvas_a_luva_escolhida_liga_os_dois_trechos_do_tubo()
+        {
+            var doc = new Document();
+            FamilySymbol luva = Simbolo(doc, BuiltInCategory.OST_PipeFitting, "Luva Soldável", "50 mm");
+            Tubo(doc, Sistema(doc, "Água Fria"), TipoTubo(doc, "PVC Soldável"), P(0, 0, 0), P(12000 * MM, 0, 0));
+
+            LuvasAction.Executar(doc, new LuvaConfig { TipoLuvaId = luva.Id, ComprimentoMaxMm = 6000 });
+
+            FamilyInstance nova = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single();
+            Assert.Equal(luva.Id, nova.Symbol.Id);
+            var tubos = new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Select(p => p.Id.Value).OrderBy(x => x);
+            var ligados = nova.MEPModel.ConnectorManager.Connectors.Cast<Connector>()
+                .SelectMany(c => c.AllRefs.Cast<Connector>()).Select(c => c.Owner.Id.Value).OrderBy(x => x);
+            Assert.Equal(tubos, ligados);
+        }
+
+        [Fact]
         public void Transicoes_detecta_agrupa_e_troca_a_conexao_entre_materiais_diferentes()
         {
             var doc = new Document();

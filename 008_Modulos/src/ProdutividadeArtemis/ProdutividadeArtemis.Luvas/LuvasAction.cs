@@ -159,8 +159,15 @@ namespace ProdutividadeArtemis.Luvas
                     {
                         try
                         {
-                            doc.Create.NewFamilyInstance(pontoDivisao, simbolo, Autodesk.Revit.DB.Structure.StructuralType.NonStructural);
-                            inseridas++;
+                            Pipe novo = doc.GetElement(idAposCorte) as Pipe;
+                            Connector cA = ConectorProximo(p, pontoDivisao);
+                            Connector cB = ConectorProximo(novo, pontoDivisao);
+                            if (cA != null && cB != null)
+                            {
+                                FamilyInstance luva = doc.Create.NewUnionFitting(cA, cB);
+                                if (luva != null && luva.GetTypeId() != simbolo.Id) { luva.ChangeTypeId(simbolo.Id); }
+                                inseridas++;
+                            }
                         }
                         catch
                         { }
@@ -202,6 +209,19 @@ namespace ProdutividadeArtemis.Luvas
             {
                 return false;
             }
+        }
+
+        private static Connector ConectorProximo(Pipe p, XYZ ponto)
+        {
+            if (p == null || p.ConnectorManager == null) { return null; }
+            Connector melhor = null;
+            double menor = double.MaxValue;
+            foreach (Connector c in p.ConnectorManager.Connectors)
+            {
+                double d = c.Origin.DistanceTo(ponto);
+                if (d < menor) { menor = d; melhor = c; }
+            }
+            return melhor;
         }
 
         private static double ComprimentoTubo(Pipe p)
