@@ -78,6 +78,20 @@ namespace Artemis.Tests.Suporte
         }
 
         [Fact]
+        public void Indice_em_AppData_com_chave_sem_aspas_cai_para_o_da_pasta_do_plugin()
+        {
+            var pasta = Path.Combine(_home, ".config", "Artemis", "Conteudo");
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(Path.Combine(pasta, "indice.json"), "{ \"versao_atual\": \"2.0.1\", faq: [] }"); // editado à mão
+
+            var carga = System.Threading.Tasks.Task.Run(() => IndiceLoader.Carregar());
+
+            Assert.True(carga.Wait(TimeSpan.FromSeconds(10)), "o carregador não terminou");
+            Assert.Equal(Path.Combine(PastaDll, "Conteudo"), IndiceLoader.PastaConteudo());
+            Assert.NotEmpty(carga.Result.Tours);
+        }
+
+        [Fact]
         public void Progresso_do_usuario_persiste_em_suporte_progresso_cfg()
         {
             var dados = typeof(ProgressoUsuario).GetField("_dados", BindingFlags.NonPublic | BindingFlags.Static);

@@ -356,6 +356,7 @@ namespace Artemis.FrontEnd.Suporte.Conteudo
             int start = i;
             if (i < s.Length && (s[i] == '-' || s[i] == '+')) i++;
             while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.' || s[i] == 'e' || s[i] == 'E' || s[i] == '-' || s[i] == '+')) i++;
+            if (i == start) throw new FormatException("Caractere inesperado na posicao " + i);
             double.TryParse(s.Substring(start, i - start), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d);
             return d;
         }
