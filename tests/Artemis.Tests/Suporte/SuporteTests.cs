@@ -115,6 +115,24 @@ namespace Artemis.Tests.Suporte
         }
 
         [Fact]
+        public void Progresso_que_nao_pode_ser_lido_uma_vez_nao_e_apagado_no_proximo_salvamento()
+        {
+            var dados = typeof(ProgressoUsuario).GetField("_dados", BindingFlags.NonPublic | BindingFlags.Static);
+            var arquivo = Path.Combine(_home, ".config", "Artemis", "suporte_progresso.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(arquivo));
+            File.WriteAllText(arquivo, "tour_feito_dimensionar=true\n");
+            dados.SetValue(null, null);
+
+            using (new FileStream(arquivo, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) // outro processo segura o arquivo
+                Assert.False(ProgressoUsuario.TourFeito("dimensionar"));
+            ProgressoUsuario.MarcarTutorialConcluido("t1");
+
+            dados.SetValue(null, null); // relê do arquivo
+            Assert.True(ProgressoUsuario.TourFeito("dimensionar"));
+            Assert.True(ProgressoUsuario.TutorialConcluido("t1"));
+        }
+
+        [Fact]
         public void Tours_apontam_para_botoes_da_faixa_e_id_desconhecido_nao_tem_passos()
         {
             foreach (var id in new[] { "primeiro-contato", "primeiro-projeto", "dimensionar", "ifc-apresentacao" })

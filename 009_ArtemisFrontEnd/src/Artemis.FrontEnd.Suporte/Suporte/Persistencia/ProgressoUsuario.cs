@@ -14,6 +14,7 @@ namespace Artemis.FrontEnd.Suporte.Persistencia
     {
         private static readonly object _lock = new object();
         private static Dictionary<string, string> _dados;
+        private static bool _leituraFalhou;
         private static string _Path => Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
             "Artemis", "suporte_progresso.cfg");
@@ -77,8 +78,10 @@ namespace Artemis.FrontEnd.Suporte.Persistencia
         {
             lock (_lock)
             {
-                if (_dados != null) return;
+                if (_dados != null && !_leituraFalhou) return;
+                var pendentes = _dados;
                 _dados = new Dictionary<string, string>();
+                _leituraFalhou = false;
                 try
                 {
                     if (!File.Exists(_Path)) return;
@@ -93,12 +96,18 @@ namespace Artemis.FrontEnd.Suporte.Persistencia
                         _dados[k] = v;
                     }
                 }
-                catch { /* ignora erro, vai usar defaults */ }
+                catch { /* usa defaults por ora; nova leitura na próxima chamada */ _leituraFalhou = true; }
+                finally
+                {
+                    if (pendentes != null)
+                        foreach (var kv in pendentes) _dados[kv.Key] = kv.Value;
+                }
             }
         }
 
         private static void _Salvar()
         {
+            if (_leituraFalhou) return;
             try
             {
                 var dir = Path.GetDirectoryName(_Path);
