@@ -50,7 +50,8 @@ namespace Artemis.FrontEnd.Furos
 </Window>";
 
             Window win = (Window)XamlReader.Load(XmlReader.Create(new StringReader(xaml)));
-            this.Content = win.Content; this.Background = win.Background; this.Title = win.Title;
+            object conteudo = win.Content; win.Content = null;
+            this.Content = conteudo; this.Background = win.Background; this.Title = win.Title;
             this.Height = win.Height; this.Width = win.Width; this.WindowStartupLocation = win.WindowStartupLocation;
 
             _lst = (ListBox)win.FindName("lstConflitos");

@@ -48,7 +48,8 @@ namespace Artemis.FrontEnd.FurosFE
 </Window>";
 
             Window win = (Window)XamlReader.Load(XmlReader.Create(new StringReader(xaml)));
-            this.Content = win.Content; this.Background = win.Background; this.AllowsTransparency = win.AllowsTransparency;
+            object conteudo = win.Content; win.Content = null;
+            this.Content = conteudo; this.Background = win.Background; this.AllowsTransparency = win.AllowsTransparency;
             this.WindowStyle = win.WindowStyle; this.WindowStartupLocation = win.WindowStartupLocation; this.Width = win.Width; this.Height = win.Height;
 
             ((TextBlock)win.FindName("lblExistentes")).Text = $"Furos Artemis já no projeto: {FuracaoAction.ColetarFurosExistentes(doc).Count}";

@@ -79,7 +79,8 @@ namespace FuracaoPlugin
 
             Window win = (Window)System.Windows.Markup.XamlReader.Load(XmlReader.Create(new StringReader(xaml)));
 
-            this.Content = win.Content;
+            object conteudo = win.Content; win.Content = null;
+            this.Content = conteudo;
             this.Background = win.Background;
             this.Title = win.Title;
             this.Height = win.Height;

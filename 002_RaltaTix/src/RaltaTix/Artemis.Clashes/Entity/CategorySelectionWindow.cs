@@ -45,7 +45,8 @@ namespace FuracaoPlugin
 </Window>";
 
             Window win = (Window)XamlReader.Load(XmlReader.Create(new StringReader(xaml)));
-            this.Content = win.Content; this.Background = win.Background; this.AllowsTransparency = win.AllowsTransparency;
+            object conteudo = win.Content; win.Content = null;
+            this.Content = conteudo; this.Background = win.Background; this.AllowsTransparency = win.AllowsTransparency;
             this.WindowStyle = win.WindowStyle; this.WindowStartupLocation = win.WindowStartupLocation; this.Width = win.Width; this.Height = win.Height;
 
             ((Button)win.FindName("btnVigas")).Click += (s, e) => { SelectedCategory = TargetCategory.Vigas; this.DialogResult = true; };
