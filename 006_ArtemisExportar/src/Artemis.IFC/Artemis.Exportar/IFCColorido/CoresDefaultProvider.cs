@@ -337,7 +337,7 @@ namespace Artemis.Exportar.IFCColorido
                     OverrideGraphicSettings ovrFiltro = vista.GetFilterOverrides(filtroId);
                     if (ovrFiltro == null) continue;
                     Color cFiltro = _CorDoOverride(ovrFiltro);
-                    if (cFiltro != null) melhor = cFiltro;
+                    if (cFiltro != null) { melhor = cFiltro; break; }
                 }
 
                 return melhor;
