@@ -492,7 +492,9 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                 {
                     if (_txtBusca.Text == "Buscar familia...")
                     {
-                        _txtBusca.Text = "";
+                        _suppressBusca = true;
+                        try { _txtBusca.Text = ""; }
+                        finally { _suppressBusca = false; }
                         _txtBusca.Foreground = new System.Windows.Media.SolidColorBrush(
                             (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(
                                 ArtemisTheme.IsEscuro ? ArtemisTheme.TextoCorpoHex : "#1F2937"));
@@ -502,7 +504,9 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                 {
                     if (string.IsNullOrWhiteSpace(_txtBusca.Text))
                     {
-                        _txtBusca.Text = "Buscar familia...";
+                        _suppressBusca = true;
+                        try { _txtBusca.Text = "Buscar familia..."; }
+                        finally { _suppressBusca = false; }
                         _txtBusca.Foreground = new System.Windows.Media.SolidColorBrush(
                             (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(
                                 ArtemisTheme.IsEscuro ? "#6B7280" : "#9CA3AF"));
@@ -510,6 +514,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                 };
                 _txtBusca.TextChanged += (s, e) =>
                 {
+                    if (_suppressBusca) return;
                     var txt = _txtBusca.Text == "Buscar familia..." ? "" : _txtBusca.Text;
                     _FiltrarListaFamilias(txt);
                 };

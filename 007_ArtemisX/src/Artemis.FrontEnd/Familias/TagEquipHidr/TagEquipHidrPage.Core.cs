@@ -36,6 +36,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
 
         private ListBox _lstFamilias;
         private TextBox _txtBusca;
+        private bool _suppressBusca;
         private TextBox _txtFiltros;
         private TextBlock _lblInfo;
         private TextBlock _lblPreviewVazio;
