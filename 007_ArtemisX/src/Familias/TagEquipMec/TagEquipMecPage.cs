@@ -634,7 +634,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
                 _RefreshPrevia();
                 FamiliaSelecionada   = _famSelecionada?.Nome;
                 TiposPorDisciplina   = _famSelecionada != null
-                    ? ColetarMapeamentoAction.Execute(DISCIPLINAS, _cmbDisc)
+                    ? ColetarMapeamentoAction.Execute(_cmbDisc.Keys.ToArray(), _cmbDisc)
                     : null;
             };
 

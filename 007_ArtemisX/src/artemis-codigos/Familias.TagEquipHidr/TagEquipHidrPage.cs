@@ -641,7 +641,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                 _RefreshPrevia();
                 FamiliaSelecionada = _famSelecionada?.Nome;
                 TiposPorDisciplina = _famSelecionada != null
-                    ? Artemis.FrontEnd.Familias.Actions.ColetarMapeamentoAction.Execute(DISCIPLINAS, _cmbDisc)
+                    ? Artemis.FrontEnd.Familias.Actions.ColetarMapeamentoAction.Execute(_cmbDisc.Keys.ToArray(), _cmbDisc)
                     : null;
             };
 
