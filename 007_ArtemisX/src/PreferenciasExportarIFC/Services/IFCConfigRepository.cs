@@ -277,7 +277,7 @@ namespace Artemis.Exportar.IFCColorido
                 {
                     var t = prop.PropertyType;
                     if (t == typeof(string))
-                        prop.SetValue(cfg, _ParseStringJson(val), null);
+                        prop.SetValue(cfg, val == "null" ? null : _ParseStringJson(val), null);
                     else if (t == typeof(bool))
                         prop.SetValue(cfg, val.Equals("true", StringComparison.OrdinalIgnoreCase), null);
                     else if (t == typeof(int))
@@ -300,7 +300,7 @@ namespace Artemis.Exportar.IFCColorido
                         var trimmed = val.Trim().TrimStart('[').TrimEnd(']');
                         var items = new List<string>();
                         foreach (Match mm in Regex.Matches(trimmed, "\"((?:\\\\.|[^\"\\\\])*)\""))
-                            items.Add(mm.Groups[1].Value.Replace("\\\"", "\""));
+                            items.Add(_ParseStringJson(mm.Value));
                         prop.SetValue(cfg, items, null);
                     }
                 }
