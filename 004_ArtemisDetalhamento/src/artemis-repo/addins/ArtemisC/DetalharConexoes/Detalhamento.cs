@@ -524,8 +524,8 @@ namespace DetalharConexoes
                 var it = doc.ParameterBindings.ForwardIterator();
                 while (it.MoveNext())
                 {
-                    if (it.Key is ExternalDefinition ed)
-                        existentes[ed.GUID] = (ed, it.Current as Binding);
+                    if (it.Key is InternalDefinition idef && doc.GetElement(idef.Id) is SharedParameterElement spe)
+                        existentes[spe.GuidValue] = (idef, it.Current as Binding);
                 }
             }
             catch { return; }
