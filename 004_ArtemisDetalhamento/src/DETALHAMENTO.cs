@@ -2832,9 +2832,9 @@ namespace DetalharEqHidr
                                 tag.HasLeader = true;
                                 tag.LeaderEndCondition = LeaderEndCondition.Free;
                                 var connPt   = entry.connPt;
-                                var leaderPt = PtDeUv(entry.uTag, entry.vTag, connPt);
-                                double offU = entry.uTag + meas.off;
-                                double offV = entry.vTag + meas.offV;
+                                var leaderPt = PtDeUv(entry.uTag - meas.off, entry.vTag - meas.offV, connPt);
+                                double offU = entry.uTag;
+                                double offV = entry.vTag;
                                 double cdu  = entry.uConn - offU;
                                 double cdv  = entry.vConn - offV;
                                 double elbowU, elbowV;

@@ -2142,10 +2142,10 @@ namespace DetalharEqMec
                                     tag.LeaderEndCondition = LeaderEndCondition.Free;
 
                                     var pconn = entry.connPt;
-                                    var headPos = PtDeUv(entry.uTag, entry.vTag, pconn);
+                                    var headPos = PtDeUv(entry.uTag - offU, entry.vTag - offV, pconn);
 
-                                    double cxTag = entry.uTag + offU;
-                                    double cyTag = entry.vTag + offV;
+                                    double cxTag = entry.uTag;
+                                    double cyTag = entry.vTag;
                                     double du = entry.uConn - cxTag;
                                     double dv = entry.vConn - cyTag;
 
