@@ -1866,7 +1866,7 @@ namespace DetalharEqMec
                             int fisConf2 = CheckLista(uX, vX, X.meiaU, X.meiaV, _obstPhys, ignorarIds2);
                             int annConf2 = CheckLista(uX, vX, X.meiaU, X.meiaV, _obstAnnot, ignorarIds2);
                             if (fisConf2 > 0 || annConf2 > 0) continue;
-                            if (ConflitaComAlgumaTag(uX, vX, X.meiaU, X.meiaV, tagsWithoutRandX, ignorarIds2)) continue;
+                            if (ConflitaComAlgumaTag(uX, vX, X.meiaU, X.meiaV, tagsWithoutRandX, new HashSet<long> { ElementIdCompat.ValorId(X.el.Id) })) continue;
 
                             MoverTag(R, uC, vC, tagsPos);
                             MoverTag(X, uX, vX, tagsPos);

@@ -2158,7 +2158,7 @@ namespace DetalharPecasHidrossanitarias
                             var ignoraSet = new HashSet<long> { R.el.Id.ValorId(), blocker.el.Id.ValorId() };
                             if (CheckLista(bu, bv, blocker.meiaU, blocker.meiaV, _obstPhys, ignoraSet) > 0) continue;
                             if (CheckLista(bu, bv, blocker.meiaU, blocker.meiaV, _obstAnnot, ignoraSet) > 0) continue;
-                            if (ConflitaComAlgumaTag(bu, bv, blocker.meiaU, blocker.meiaV, tagsSim, ignoraSet)) continue;
+                            if (ConflitaComAlgumaTag(bu, bv, blocker.meiaU, blocker.meiaV, tagsSim, new HashSet<long> { blocker.el.Id.ValorId() })) continue;
 
                             // Aceita o bump
                             MoverTag(R, cu, cv, tagsPos);

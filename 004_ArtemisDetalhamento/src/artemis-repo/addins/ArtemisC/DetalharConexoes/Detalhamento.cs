@@ -1775,7 +1775,7 @@ namespace DetalharConexoes
                             var ignPair = new HashSet<long> { R.El.Id.ValorId(), X.El.Id.ValorId() };
                             if (ContarConflitos(Q.Item1, Q.Item2, ignPair) > 0) continue;
                             if (ForaDaVista(Q.Item1, Q.Item2)) continue;
-                            if (ConflitaComAlgumaTag(Q.Item1, Q.Item2, concorrentes, ignPair)) continue;
+                            if (ConflitaComAlgumaTag(Q.Item1, Q.Item2, concorrentes, new HashSet<long> { X.El.Id.ValorId() })) continue;
 
                             MoverTag(R, P.Item1, P.Item2, tagsPos);
                             MoverTag(X, Q.Item1, Q.Item2, tagsPos);
