@@ -2500,7 +2500,8 @@ namespace DetalharEqHidr
                             };
                             if (CheckLista(ucC, vcC, X.meiaU, X.meiaV, _obstPhys, ignorarBump) > 0) continue;
                             if (CheckLista(ucC, vcC, X.meiaU, X.meiaV, _obstAnnot, ignorarBump) > 0) continue;
-                            if (ConflitaComAlgumaTag(ucC, vcC, X.meiaU, X.meiaV, tagsSim, ignorarBump)) continue;
+                            if (ConflitaComAlgumaTag(ucC, vcC, X.meiaU, X.meiaV, tagsSim,
+                                    new HashSet<long> { ElementIdCompat.ValorId(X.el.Id) })) continue;
 
                             MoverTag(R, ucRaw, vcRaw, tagsPos);
                             MoverTag(X, ucC,   vcC,   tagsPos);
@@ -2831,9 +2832,9 @@ namespace DetalharEqHidr
                                 tag.HasLeader = true;
                                 tag.LeaderEndCondition = LeaderEndCondition.Free;
                                 var connPt   = entry.connPt;
-                                var leaderPt = PtDeUv(entry.uTag, entry.vTag, connPt);
-                                double offU = entry.uTag + meas.off;
-                                double offV = entry.vTag + meas.offV;
+                                var leaderPt = PtDeUv(entry.uTag - meas.off, entry.vTag - meas.offV, connPt);
+                                double offU = entry.uTag;
+                                double offV = entry.vTag;
                                 double cdu  = entry.uConn - offU;
                                 double cdv  = entry.vConn - offV;
                                 double elbowU, elbowV;

@@ -41,7 +41,8 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> Delete(ElementId id)
         {
             var apagados = new List<ElementId>();
-            if (id != null && _elementos.Remove(id.Value)) apagados.Add(id);
+            if (id != null && !_elementos.Remove(id.Value)) throw new System.ArgumentException("The element does not exist in the document.");
+            if (id != null) apagados.Add(id);
             return apagados;
         }
 
@@ -132,7 +133,9 @@ namespace Autodesk.Revit.DB
             System.IO.File.WriteAllText(PathName, Title);
         }
 
-        public bool Close(bool salvar) => true;
+        public bool Close(bool salvar) { IsValidObject = false; return true; }
+        /// <summary>Falso depois de <see cref="Close"/>.</summary>
+        public bool IsValidObject { get; private set; } = true;
 
         /// <summary>Exportação de imagens não é refeita: não gera arquivo.</summary>
         public void ExportImage(ImageExportOptions opcoes) { }

@@ -2,9 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Numerics;
+using System.Reflection;
 using System.Text;
 using System.Text.Json;
 using Artemis.Exportar.Sketchfab;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Visual;
 using Xunit;
 
 namespace Artemis.Tests.IFCSketchfab
@@ -104,6 +108,82 @@ namespace Artemis.Tests.IFCSketchfab
             var attrs = json.RootElement.GetProperty("meshes")[0].GetProperty("primitives")[0].GetProperty("attributes");
             Assert.Equal(new[] { 6, 6, 6 }, new[] { "POSITION", "NORMAL", "TEXCOORD_0" }
                 .Select(a => attrs.TryGetProperty(a, out var i) ? acessores[i.GetInt32()].GetProperty("count").GetInt32() : 0));
+        }
+
+        [Fact]
+        public void Sketchfab_SolidGlbExporter_FiltroDeCimaDaVistaDaACor_ETrianguloDeFrenteParaANormal()
+        {
+            var doc = new Document("Hidro");
+            var vista = doc.Adicionar(new View3D(doc));
+            var tubos = new Category(BuiltInCategory.OST_PipeCurves, "Tubulações");
+            // Triângulo no plano XY do Revit, anti-horário visto de cima (normal +Z).
+            var malha = new Mesh();
+            foreach (var p in new[] { new XYZ(0, 0, 0), new XYZ(1, 0, 0), new XYZ(0, 1, 0) }) malha.Vertices.Add(p);
+            malha.Triangulos.Add(new MeshTriangle(0, 1, 2));
+            doc.Adicionar(new Element(doc) { Category = tubos, Geometria = new GeometryElement(malha) });
+            // Dois filtros da vista pegam o tubo: o de cima da lista prevalece, como no Revit.
+            foreach (var cor in new[] { new Color(0, 120, 255), new Color(200, 0, 0) })
+            {
+                var filtro = ParameterFilterElement.Create(doc, "F" + cor.Red, new List<ElementId> { tubos.Id }, null);
+                vista.AddFilter(filtro.Id);
+                vista.SetFilterOverrides(filtro.Id, new OverrideGraphicSettings().SetSurfaceForegroundPatternColor(cor));
+            }
+
+            var exp = new SolidGlbExporter(doc, vista, null, false);
+            exp.Export();
+
+            var mb = exp.Meshes.Values.Single();
+            Assert.Equal((0, 120, 255), (mb.R, mb.G, mb.B));
+            Vector3 P(int k) { int i = (int)mb.Indices[k] * 3; return new Vector3(mb.Positions[i], mb.Positions[i + 1], mb.Positions[i + 2]); }
+            var frente = Vector3.Cross(P(1) - P(0), P(2) - P(0));
+            Assert.Equal(new[] { 0f, 1f, 0f }, mb.Normals.Take(3));     // +Z do Revit é +Y no glTF
+            Assert.True(frente.Y > 0);                                 // a face da frente (anti-horária) olha para a normal
+        }
+
+        [Fact]
+        public void Sketchfab_TextureExtractor_MaterialDeMesmoIdEmOutroDocumento_DaATexturaDaquele()
+        {
+            Material ComTextura(Document doc, string arquivo)
+            {
+                string caminho = Path.Combine(_home, arquivo);
+                File.WriteAllBytes(caminho, new byte[] { 0x89, 0x50, 0x4E, 0x47 });
+                var bitmap = new Asset();
+                bitmap.Adicionar(new AssetPropertyString { Name = "unifiedbitmap_Bitmap", Value = caminho });
+                var raiz = new Asset();
+                raiz.Adicionar(new AssetProperty { Name = "generic_diffuse", Conectado = bitmap });
+                var assetEl = doc.Adicionar(new AppearanceAssetElement(doc) { Asset = raiz });
+                return doc.Adicionar(new Material(doc) { AppearanceAssetId = assetEl.Id });
+            }
+            Document host = new Document("Host"), vinculo = new Document("Vinculo");
+            var tijolo = ComTextura(host, "tijolo.png");
+            var madeira = ComTextura(vinculo, "madeira.png");
+            Assert.Equal(tijolo.Id, madeira.Id);
+
+            TextureExtractor.LimparCache();
+            Assert.Equal(Path.Combine(_home, "tijolo.png"), TextureExtractor.CaminhoTexturaDifusa(host, tijolo));
+            Assert.Equal(Path.Combine(_home, "madeira.png"), TextureExtractor.CaminhoTexturaDifusa(vinculo, madeira));
+            Assert.Equal(Path.Combine(_home, "tijolo.png"), TextureExtractor.CaminhoTexturaDifusa(host, tijolo));
+        }
+
+        [Fact]
+        public void Sketchfab_GlbWriter_DedupAcimaDoLimite_MantemVerticesLongeDaOrigemENormaisEUVs()
+        {
+            // A redução que Escrever aplica acima de 150 MB (um modelo desse tamanho não cabe num teste).
+            var dedup = typeof(GlbWriter).GetMethod("_DedupMesh", BindingFlags.NonPublic | BindingFlags.Static);
+            // Coordenadas a 3 km da origem: 3000 e 3001 são vértices diferentes; o último repete o primeiro.
+            var longe = Malha(255, 255, new float[] { 3000, 0, 0, 3001, 0, 0, 3000, 1, 0, 3000, 0, 0 }, new uint[] { 0, 1, 2, 3, 1, 2 });
+            longe.UVs.AddRange(new float[] { 0, 0, 1, 0, 0, 1, 0, 0 });
+            dedup.Invoke(null, new object[] { longe, 0.0 });
+            Assert.Equal(new float[] { 3000, 0, 0, 3001, 0, 0, 3000, 1, 0 }, longe.Positions);
+            Assert.Equal(new uint[] { 0, 1, 2, 0, 1, 2 }, longe.Indices);
+            Assert.Equal((9, 6), (longe.Normals.Count, longe.UVs.Count));
+            // Costura de textura: mesmo ponto com UVs diferentes fica em dois vértices; o repetido igual se funde.
+            var costura = Malha(255, 255, new float[] { 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 1, 0, 0 }, new uint[] { 0, 1, 2, 3, 4, 2 });
+            costura.UVs.AddRange(new float[] { 0, 0, 1, 0, 0, 1, 1, 1, 1, 0 });
+            dedup.Invoke(null, new object[] { costura, 0.001 });
+            Assert.Equal(new uint[] { 0, 1, 2, 3, 1, 2 }, costura.Indices);
+            Assert.Equal((12, 12, 8), (costura.Positions.Count, costura.Normals.Count, costura.UVs.Count));
+            Assert.Equal(new float[] { 1, 1 }, costura.UVs.Skip(6));
         }
 
         [Fact]

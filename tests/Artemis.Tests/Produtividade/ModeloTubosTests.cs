@@ -52,6 +52,23 @@ namespace Artemis.Tests.Produtividade
         }
 
         [Fact]
+        public void Luvas_a_luva_escolhida_liga_os_dois_trechos_do_tubo()
+        {
+            var doc = new Document();
+            FamilySymbol luva = Simbolo(doc, BuiltInCategory.OST_PipeFitting, "Luva Soldável", "50 mm");
+            Tubo(doc, Sistema(doc, "Água Fria"), TipoTubo(doc, "PVC Soldável"), P(0, 0, 0), P(12000 * MM, 0, 0));
+
+            LuvasAction.Executar(doc, new LuvaConfig { TipoLuvaId = luva.Id, ComprimentoMaxMm = 6000 });
+
+            FamilyInstance nova = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>().Single();
+            Assert.Equal(luva.Id, nova.Symbol.Id);
+            var tubos = new FilteredElementCollector(doc).OfClass(typeof(Pipe)).Select(p => p.Id.Value).OrderBy(x => x);
+            var ligados = nova.MEPModel.ConnectorManager.Connectors.Cast<Connector>()
+                .SelectMany(c => c.AllRefs.Cast<Connector>()).Select(c => c.Owner.Id.Value).OrderBy(x => x);
+            Assert.Equal(tubos, ligados);
+        }
+
+        [Fact]
         public void Transicoes_detecta_agrupa_e_troca_a_conexao_entre_materiais_diferentes()
         {
             var doc = new Document();
@@ -138,6 +155,31 @@ namespace Artemis.Tests.Produtividade
             FamilyInstance nova = new FilteredElementCollector(doc).OfClass(typeof(FamilyInstance)).Cast<FamilyInstance>()
                 .Single(fi => fi.Symbol?.Id == bucha.Id);
             Assert.Equal(0, ((LocationPoint)nova.Location).Point.DistanceTo(P(3, 0, 2)), 9);
+        }
+
+        [Fact]
+        public void BuchaLatrao_inverte_so_a_bucha_com_o_lado_estreito_no_aparelho()
+        {
+            var doc = new Document();
+            var sis = Sistema(doc, "Água Fria");
+            var tipo = TipoTubo(doc, "PVC Soldável");
+            FamilySymbol lavatorio = Simbolo(doc, BuiltInCategory.OST_PlumbingFixtures, "Lavatório", "Padrão");
+            FamilySymbol bucha = Simbolo(doc, BuiltInCategory.OST_PipeFitting, "Bucha de Latão", "1/2\"");
+            bucha.Activate();
+            void Bucha(double y, bool estreitoNoTubo)
+            {
+                XYZ ponto = P(3, y, 2);
+                Connector tubo = ConectorEm(Tubo(doc, sis, tipo, P(0, y, 2), ponto, 20).ConnectorManager, ponto);
+                Connector aparelho = ConectorEm(Aparelho(doc, lavatorio, ponto).MEPModel.ConnectorManager, ponto);
+                ConnectorManager cm = doc.Create.NewFamilyInstance(ponto, bucha, Autodesk.Revit.DB.Structure.StructuralType.NonStructural).MEPModel.ConnectorManager;
+                cm.Adicionar(ponto, XYZ.BasisX, 10 * MM).ConnectTo(estreitoNoTubo ? tubo : aparelho);
+                cm.Adicionar(ponto, -XYZ.BasisX, 15 * MM).ConnectTo(estreitoNoTubo ? aparelho : tubo);
+            }
+
+            Bucha(0, estreitoNoTubo: true);
+            Assert.Equal(0, BuchaLatraoAction.Executar(doc, new BuchaConfig { AjustarSentidoExistentes = true }).BuchasReorientadas);
+            Bucha(5, estreitoNoTubo: false);
+            Assert.Equal(1, BuchaLatraoAction.Executar(doc, new BuchaConfig { AjustarSentidoExistentes = true }).BuchasReorientadas);
         }
     }
 }

@@ -78,6 +78,20 @@ namespace Artemis.Tests.Suporte
         }
 
         [Fact]
+        public void Indice_em_AppData_com_chave_sem_aspas_cai_para_o_da_pasta_do_plugin()
+        {
+            var pasta = Path.Combine(_home, ".config", "Artemis", "Conteudo");
+            Directory.CreateDirectory(pasta);
+            File.WriteAllText(Path.Combine(pasta, "indice.json"), "{ \"versao_atual\": \"2.0.1\", faq: [] }"); // editado à mão
+
+            var carga = System.Threading.Tasks.Task.Run(() => IndiceLoader.Carregar());
+
+            Assert.True(carga.Wait(TimeSpan.FromSeconds(10)), "o carregador não terminou");
+            Assert.Equal(Path.Combine(PastaDll, "Conteudo"), IndiceLoader.PastaConteudo());
+            Assert.NotEmpty(carga.Result.Tours);
+        }
+
+        [Fact]
         public void Progresso_do_usuario_persiste_em_suporte_progresso_cfg()
         {
             var dados = typeof(ProgressoUsuario).GetField("_dados", BindingFlags.NonPublic | BindingFlags.Static);
@@ -98,6 +112,24 @@ namespace Artemis.Tests.Suporte
             Assert.Equal(-1, ProgressoUsuario.VotoFAQ("botoes-desabilitados"));
             Assert.True(ProgressoUsuario.ConquistaDesbloqueada("primeiro-tour"));
             Assert.Equal("1.4.0", ProgressoUsuario.UltimaVersaoVista);
+        }
+
+        [Fact]
+        public void Progresso_que_nao_pode_ser_lido_uma_vez_nao_e_apagado_no_proximo_salvamento()
+        {
+            var dados = typeof(ProgressoUsuario).GetField("_dados", BindingFlags.NonPublic | BindingFlags.Static);
+            var arquivo = Path.Combine(_home, ".config", "Artemis", "suporte_progresso.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(arquivo));
+            File.WriteAllText(arquivo, "tour_feito_dimensionar=true\n");
+            dados.SetValue(null, null);
+
+            using (new FileStream(arquivo, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) // outro processo segura o arquivo
+                Assert.False(ProgressoUsuario.TourFeito("dimensionar"));
+            ProgressoUsuario.MarcarTutorialConcluido("t1");
+
+            dados.SetValue(null, null); // relê do arquivo
+            Assert.True(ProgressoUsuario.TourFeito("dimensionar"));
+            Assert.True(ProgressoUsuario.TutorialConcluido("t1"));
         }
 
         [Fact]

@@ -91,7 +91,16 @@ namespace Artemis.Exportar.IFCColorido
             string pAntigo = Path.Combine(PastaPresets, _Sanitizar(nomeAntigo) + ".json");
             string pNovo = Path.Combine(PastaPresets, _Sanitizar(nomeNovo) + ".json");
             if (!File.Exists(pAntigo) || File.Exists(pNovo)) return false;
-            try { File.Move(pAntigo, pNovo); return true; } catch { return false; }
+            try
+            {
+                var cfg = Carregar(pAntigo);
+                if (cfg == null) return false;
+                cfg.Nome = nomeNovo;
+                File.WriteAllText(pNovo, _Serializar(cfg), new UTF8Encoding(false));
+                File.Delete(pAntigo);
+                return true;
+            }
+            catch { return false; }
         }
 
         public static string ExportarParaArquivo(IFCExportConfig cfg, string destino)
@@ -268,7 +277,7 @@ namespace Artemis.Exportar.IFCColorido
                 {
                     var t = prop.PropertyType;
                     if (t == typeof(string))
-                        prop.SetValue(cfg, _ParseStringJson(val), null);
+                        prop.SetValue(cfg, val == "null" ? null : _ParseStringJson(val), null);
                     else if (t == typeof(bool))
                         prop.SetValue(cfg, val.Equals("true", StringComparison.OrdinalIgnoreCase), null);
                     else if (t == typeof(int))
@@ -291,7 +300,7 @@ namespace Artemis.Exportar.IFCColorido
                         var trimmed = val.Trim().TrimStart('[').TrimEnd(']');
                         var items = new List<string>();
                         foreach (Match mm in Regex.Matches(trimmed, "\"((?:\\\\.|[^\"\\\\])*)\""))
-                            items.Add(mm.Groups[1].Value.Replace("\\\"", "\""));
+                            items.Add(_ParseStringJson(mm.Value));
                         prop.SetValue(cfg, items, null);
                     }
                 }
