@@ -7,12 +7,12 @@ using Autodesk.Revit.DB;
 namespace DetalharColunas
 {
     // Peça que faltava: as disposições candidatas do ET.07 (OrganizarGrupos), o contexto do
-    // grupo (a outra metade de fd), a medida da cabeça de chamada da vista e o OBB dos tubos.
+    // grupo (a outra metade de ContextoLayoutGrupo), a medida da cabeça de chamada da vista e o OBB dos tubos.
     public partial class Detalhamento
     {
-        // ── Contexto de um grupo (fd): o grupo, o comando, os limites e o custo ──
+        // ── Contexto de um grupo (ContextoLayoutGrupo): o grupo, o comando, os limites e o custo ──
 
-        private sealed partial class fd
+        private sealed partial class ContextoLayoutGrupo
         {
             internal ContextoGrupo anp;
             internal double vTopo, uEsqBase, uDirBase;
@@ -32,10 +32,10 @@ namespace DetalharColunas
 
         /// <summary>Limites do grupo como em OrganizarGrupos: vTopo = tubo mais alto; uEsq/uDir =
         /// centros de tag encostados no tubo externo. O custo avalia a disposição dentro do grupo.</summary>
-        private fd ContextoDoGrupo(List<TuboEntry> grupo)
+        private ContextoLayoutGrupo ContextoDoGrupo(List<TuboEntry> grupo)
         {
             var ids = new HashSet<long>(grupo.Select(e => e.el.Id.ValorId()));
-            return new fd
+            return new ContextoLayoutGrupo
             {
                 anp = new ContextoGrupo { grupo = grupo, amy = new ContextoComando { amv = this } },
                 vTopo = grupo.Max(e => e.vPipe),
@@ -45,7 +45,7 @@ namespace DetalharColunas
             };
         }
 
-        private double UBaseLado(fd ctx, string lado) => lado == "esq" ? ctx.uEsqBase : ctx.uDirBase;
+        private double UBaseLado(ContextoLayoutGrupo ctx, string lado) => lado == "esq" ? ctx.uEsqBase : ctx.uDirBase;
 
         // ── Disposições (vistas de corte, elevação e 3D) ─────────────────────
 
@@ -110,7 +110,7 @@ namespace DetalharColunas
         // ── Formas de planta ────────────────────────────────────────────────
 
         /// <summary>Cascata de planta: blocos em colunas (esq/dir) ou em linhas (acima/abaixo),
-        /// a divisão de menor custo (fd.PosicoesEmGrade).</summary>
+        /// a divisão de menor custo (ContextoLayoutGrupo.PosicoesEmGrade).</summary>
         private List<(double u, double v)> OpcaoCascataPlanta(List<TuboEntry> grupo, string lado) =>
             ContextoDoGrupo(grupo).PosicoesEmGrade(lado).Select(p => ((double u, double v))p).ToList();
 

@@ -10,7 +10,7 @@ namespace DetalharColunas
 {
     public partial class Detalhamento
     {
-        private sealed partial class fd
+        private sealed partial class ContextoLayoutGrupo
         {
             // Distribui os letreiros em colunas (esquerda/direita) ou em linhas (acima/abaixo),
             // escolhendo a divisão com menos conflitos e refinando o deslocamento por quadrante.
@@ -273,7 +273,7 @@ namespace DetalharColunas
         {
             public double uBase;
             public double uDesl;
-            public fd contexto;
+            public ContextoLayoutGrupo contexto;
 
             internal (double, double) Posicao(TuboEntry e, int i)
             {
@@ -290,7 +290,7 @@ namespace DetalharColunas
             public double uBase;
             public double uStep;
             public double vStep;
-            public fd contexto;
+            public ContextoLayoutGrupo contexto;
 
             internal (double, double) Posicao(TuboEntry e, int i)
             {
@@ -303,7 +303,7 @@ namespace DetalharColunas
             public double uBase;
             public double uStep;
             public double vStep;
-            public fd contexto;
+            public ContextoLayoutGrupo contexto;
 
             internal (double, double) Posicao(TuboEntry e, int i)
             {
