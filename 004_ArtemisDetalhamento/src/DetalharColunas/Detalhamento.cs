@@ -14,20 +14,20 @@ namespace DetalharColunas
 
         private sealed partial class ContextoLayoutGrupo
         {
-            internal ContextoGrupo anp;
+            internal ContextoGrupo contextoGrupo;
             internal double vTopo, uEsqBase, uDirBase;
-            internal Func<List<(double, double)>, int> anq;
+            internal Func<List<(double, double)>, int> avaliarCusto;
         }
 
         private sealed class ContextoGrupo
         {
             internal List<TuboEntry> grupo;
-            internal ContextoComando amy;
+            internal ContextoComando comando;
         }
 
         private sealed class ContextoComando
         {
-            internal Detalhamento amv;
+            internal Detalhamento detalhamento;
         }
 
         /// <summary>Limites do grupo como em OrganizarGrupos: vTopo = tubo mais alto; uEsq/uDir =
@@ -37,11 +37,11 @@ namespace DetalharColunas
             var ids = new HashSet<long>(grupo.Select(e => e.el.Id.ValorId()));
             return new ContextoLayoutGrupo
             {
-                anp = new ContextoGrupo { grupo = grupo, amy = new ContextoComando { amv = this } },
+                contextoGrupo = new ContextoGrupo { grupo = grupo, comando = new ContextoComando { detalhamento = this } },
                 vTopo = grupo.Max(e => e.vPipe),
                 uEsqBase = grupo.Min(e => e.uPipe - e.raioFt) - _offset - _meiaU,
                 uDirBase = grupo.Max(e => e.uPipe + e.raioFt) + _offset + _meiaU,
-                anq = posicoes => ScorePosicoes(posicoes, ids, new List<(double u, double v, TuboEntry tb)>(), grupo),
+                avaliarCusto = posicoes => ScorePosicoes(posicoes, ids, new List<(double u, double v, TuboEntry tb)>(), grupo),
             };
         }
 

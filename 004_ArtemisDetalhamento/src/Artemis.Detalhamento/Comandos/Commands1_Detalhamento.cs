@@ -16,28 +16,28 @@ namespace DetalharColunas
             // escolhendo a divisão com menos conflitos e refinando o deslocamento por quadrante.
             internal List<(double, double)> PosicoesEmGrade(string lado)
             {
-                int total = anp.grupo.Count;
-                double uMin = anp.grupo.Min(e => e.uPipe);
-                double uMax = anp.grupo.Max(e => e.uPipe);
-                double vMin = anp.grupo.Min(e => e.vPipe);
-                double vMax = anp.grupo.Max(e => e.vPipe);
+                int total = contextoGrupo.grupo.Count;
+                double uMin = contextoGrupo.grupo.Min(e => e.uPipe);
+                double uMax = contextoGrupo.grupo.Max(e => e.uPipe);
+                double vMin = contextoGrupo.grupo.Min(e => e.vPipe);
+                double vMax = contextoGrupo.grupo.Max(e => e.vPipe);
                 double largura = uMax - uMin;
                 double altura = vMax - vMin;
-                double folga = anp.amy.amv.MmP(0.5);
+                double folga = contextoGrupo.comando.detalhamento.MmP(0.5);
                 int[] linhaDoTubo = new int[total];
                 int[] colunaDoTubo = new int[total];
-                double tolLinha = Math.Max(anp.amy.amv.MmP(0.5), altura * 0.01);
+                double tolLinha = Math.Max(contextoGrupo.comando.detalhamento.MmP(0.5), altura * 0.01);
 
-                List<int> porV = Enumerable.Range(0, total).OrderByDescending(i => anp.grupo[i].vPipe).ToList();
+                List<int> porV = Enumerable.Range(0, total).OrderByDescending(i => contextoGrupo.grupo[i].vPipe).ToList();
                 int numLinha = 0;
                 double? vAtual = null;
                 Dictionary<int, List<int>> linhas = new Dictionary<int, List<int>>();
                 foreach (int idx in porV)
                 {
-                    if (!vAtual.HasValue || vAtual.Value - anp.grupo[idx].vPipe > tolLinha)
+                    if (!vAtual.HasValue || vAtual.Value - contextoGrupo.grupo[idx].vPipe > tolLinha)
                     {
                         numLinha++;
-                        vAtual = anp.grupo[idx].vPipe;
+                        vAtual = contextoGrupo.grupo[idx].vPipe;
                         linhas[numLinha] = new List<int>();
                     }
                     linhas[numLinha].Add(idx);
@@ -45,12 +45,12 @@ namespace DetalharColunas
                 }
                 foreach (KeyValuePair<int, List<int>> par in linhas)
                 {
-                    List<int> ordenados = par.Value.OrderBy(i => anp.grupo[i].uPipe).ToList();
+                    List<int> ordenados = par.Value.OrderBy(i => contextoGrupo.grupo[i].uPipe).ToList();
                     for (int j = 0; j < ordenados.Count; j++)
                         colunaDoTubo[ordenados[j]] = j + 1;
                 }
 
-                double raioMax = anp.grupo.Max(e => e.raioFt);
+                double raioMax = contextoGrupo.grupo.Max(e => e.raioFt);
                 double diametro = 2.0 * raioMax;
                 double maiorLado = Math.Max(largura, altura);
                 bool emColunas;
@@ -60,8 +60,8 @@ namespace DetalharColunas
                     emColunas = largura > altura;
 
                 (double, double)[] resultado = new (double, double)[total];
-                double tagU = 2.0 * anp.amy.amv._meiaU;
-                double tagV = 2.0 * anp.amy.amv._meiaV;
+                double tagU = 2.0 * contextoGrupo.comando.detalhamento._meiaU;
+                double tagV = 2.0 * contextoGrupo.comando.detalhamento._meiaV;
                 List<(List<int> primeiro, List<int> segundo)> divisoes = new List<(List<int> primeiro, List<int> segundo)>();
                 (double, double)[] melhor = null;
                 int melhorCusto = int.MaxValue;
@@ -81,7 +81,7 @@ namespace DetalharColunas
 
                     if (numLinhas == 1)
                     {
-                        List<int> porU = Enumerable.Range(0, total).OrderBy(i => anp.grupo[i].uPipe).ToList();
+                        List<int> porU = Enumerable.Range(0, total).OrderBy(i => contextoGrupo.grupo[i].uPipe).ToList();
                         divisoes.Add((porU, new List<int>()));
                         divisoes.Add((new List<int>(), porU));
                     }
@@ -91,13 +91,13 @@ namespace DetalharColunas
                         List<int> inferiores = new List<int>();
                         for (int i = 0; i < total; i++)
                         {
-                            if (anp.grupo[i].vPipe >= vMeio)
+                            if (contextoGrupo.grupo[i].vPipe >= vMeio)
                                 superiores.Add(i);
                             else
                                 inferiores.Add(i);
                         }
-                        divisoes.Add((superiores.OrderBy(i => anp.grupo[i].uPipe).ToList(),
-                                      inferiores.OrderBy(i => anp.grupo[i].uPipe).ToList()));
+                        divisoes.Add((superiores.OrderBy(i => contextoGrupo.grupo[i].uPipe).ToList(),
+                                      inferiores.OrderBy(i => contextoGrupo.grupo[i].uPipe).ToList()));
                     }
 
                     foreach ((List<int> primeiro, List<int> segundo) in divisoes)
@@ -108,7 +108,7 @@ namespace DetalharColunas
                             {
                                 (double, double)[] tentativa = new (double, double)[total];
                                 PosicionarBlocoSuperior(primeiro, segundo, n1, n2, tentativa, ref limites);
-                                int custo = anq(tentativa.ToList());
+                                int custo = avaliarCusto(tentativa.ToList());
                                 if (custo < melhorCusto)
                                 {
                                     melhorCusto = custo;
@@ -133,7 +133,7 @@ namespace DetalharColunas
 
                     if (numColunas == 1)
                     {
-                        List<int> porVDesc = Enumerable.Range(0, total).OrderByDescending(i => anp.grupo[i].vPipe).ToList();
+                        List<int> porVDesc = Enumerable.Range(0, total).OrderByDescending(i => contextoGrupo.grupo[i].vPipe).ToList();
                         divisoes.Add((porVDesc, new List<int>()));
                         divisoes.Add((new List<int>(), porVDesc));
                     }
@@ -143,13 +143,13 @@ namespace DetalharColunas
                         List<int> direitos = new List<int>();
                         for (int i = 0; i < total; i++)
                         {
-                            if (anp.grupo[i].uPipe <= uMeio)
+                            if (contextoGrupo.grupo[i].uPipe <= uMeio)
                                 esquerdos.Add(i);
                             else
                                 direitos.Add(i);
                         }
-                        divisoes.Add((esquerdos.OrderByDescending(i => anp.grupo[i].vPipe).ToList(),
-                                      direitos.OrderByDescending(i => anp.grupo[i].vPipe).ToList()));
+                        divisoes.Add((esquerdos.OrderByDescending(i => contextoGrupo.grupo[i].vPipe).ToList(),
+                                      direitos.OrderByDescending(i => contextoGrupo.grupo[i].vPipe).ToList()));
                     }
 
                     foreach ((List<int> primeiro, List<int> segundo) in divisoes)
@@ -160,7 +160,7 @@ namespace DetalharColunas
                             {
                                 (double, double)[] tentativa = new (double, double)[total];
                                 PosicionarBlocoLateral(primeiro, segundo, n1, n2, tentativa, ref limites);
-                                int custo = anq(tentativa.ToList());
+                                int custo = avaliarCusto(tentativa.ToList());
                                 if (custo < melhorCusto)
                                 {
                                     melhorCusto = custo;
@@ -195,7 +195,7 @@ namespace DetalharColunas
                         quadrante[i] = aEsquerda ? 2 : 3;
                 }
 
-                double passo = anp.amy.amv.MmP(OFFSET_LATERAL_MM);
+                double passo = contextoGrupo.comando.detalhamento.MmP(OFFSET_LATERAL_MM);
                 double[] deslU = new double[4];
                 double[] deslV = new double[4];
                 for (int rodada = 0; rodada < 4; rodada++)
@@ -224,7 +224,7 @@ namespace DetalharColunas
                                     double ov = qi == q ? dv : deslV[qi];
                                     teste[i] = (posicoes[i].Item1 + ou, posicoes[i].Item2 + ov);
                                 }
-                                int custo = anq(teste.ToList());
+                                int custo = avaliarCusto(teste.ToList());
                                 if (custo < custoQuadrante)
                                 {
                                     custoQuadrante = custo;
@@ -262,10 +262,10 @@ namespace DetalharColunas
             internal List<(double, double)> PosicoesEmEscada(string lado)
             {
                 double uBase = lado == "esq" ? uEsqBase : uDirBase;
-                double folga = anp.amy.amv.MmP(0.5);
-                double uStep = lado == "esq" ? -(anp.amy.amv._tagLarg + folga) : anp.amy.amv._tagLarg + folga;
-                double vStep = anp.amy.amv._meiaV + folga;
-                return anp.grupo.Select((e, i) => (uBase + i * uStep, vTopo - i * vStep)).ToList();
+                double folga = contextoGrupo.comando.detalhamento.MmP(0.5);
+                double uStep = lado == "esq" ? -(contextoGrupo.comando.detalhamento._tagLarg + folga) : contextoGrupo.comando.detalhamento._tagLarg + folga;
+                double vStep = contextoGrupo.comando.detalhamento._meiaV + folga;
+                return contextoGrupo.grupo.Select((e, i) => (uBase + i * uStep, vTopo - i * vStep)).ToList();
             }
         }
 
@@ -280,7 +280,7 @@ namespace DetalharColunas
                 int par = i / 2;
                 bool impar = i % 2 == 1;
                 double u = impar ? uBase + uDesl : uBase;
-                double v = contexto.vTopo - par * contexto.anp.amy.amv._vStep - (impar ? contexto.anp.amy.amv._vStep / 2.0 : 0.0);
+                double v = contexto.vTopo - par * contexto.contextoGrupo.comando.detalhamento._vStep - (impar ? contexto.contextoGrupo.comando.detalhamento._vStep / 2.0 : 0.0);
                 return (u, v);
             }
         }
