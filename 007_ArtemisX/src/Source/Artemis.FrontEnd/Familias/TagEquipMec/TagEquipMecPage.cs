@@ -9,7 +9,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
 {
     public partial class TagEquipMecPage : ITagPage
     {
-        private sealed partial class dp
+        private sealed partial class DialogoCondicao
         {
             // ── Montar painel de cada regra ──
             internal void AddRegraPanel(RegraPeca regra)
