@@ -154,7 +154,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipMec
                     {
                         var itemSel = cV.SelectedItem?.ToString() ?? tV.Text;
                         cV.Items.Clear();
-                        foreach (var v in aaj._ObterValoresParametro(param)) cV.Items.Add(v);
+                        foreach (var v in pagina._ObterValoresParametro(param)) cV.Items.Add(v);
                         if (!string.IsNullOrEmpty(itemSel))
                             for (int i = 0; i < cV.Items.Count; i++)
                                 if (cV.Items[i].ToString() == itemSel) { cV.SelectedIndex = i; break; }
