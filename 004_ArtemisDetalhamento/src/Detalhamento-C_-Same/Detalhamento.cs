@@ -16,22 +16,22 @@ namespace DetalharColunas
             var slSup2 = supSorted.Skip(nSupEsq).Reverse().ToList();
             var slInf1 = infSorted.Take(nInfEsq).ToList();
             var slInf2 = infSorted.Skip(nInfEsq).Reverse().ToList();
-            var sf1 = new List<int>(); var sf2 = new List<int>();
-            for (int k = 0; k < slSup1.Count; k++) (k % 2 == 0 ? sf1 : sf2).Add(slSup1[k]);
-            var a1 = new List<int>(); var a2 = new List<int>();
-            for (int k = 0; k < slSup2.Count; k++) (k % 2 == 0 ? a1 : a2).Add(slSup2[k]);
-            var i1 = new List<int>(); var i2 = new List<int>();
-            for (int k = 0; k < slInf1.Count; k++) (k % 2 == 0 ? i1 : i2).Add(slInf1[k]);
-            var n1 = new List<int>(); var n2 = new List<int>();
-            for (int k = 0; k < slInf2.Count; k++) (k % 2 == 0 ? n1 : n2).Add(slInf2[k]);
-            for (int k = 0; k < sf1.Count; k++) outPos[sf1[k]] = (a.xCol1Esq, a.yBaseSup + (2 * k + 1) * a.passoY);
-            for (int k = 0; k < sf2.Count; k++) outPos[sf2[k]] = (a.xCol2Esq, a.yBaseSup + (2 * k + 2) * a.passoY);
-            for (int k = 0; k < a1.Count; k++) outPos[a1[k]] = (a.xCol1Dir, a.yBaseSup + (2 * k + 1) * a.passoY);
-            for (int k = 0; k < a2.Count; k++) outPos[a2[k]] = (a.xCol2Dir, a.yBaseSup + (2 * k + 2) * a.passoY);
-            for (int k = 0; k < i1.Count; k++) outPos[i1[k]] = (a.xCol1Esq, a.yBaseInf - (2 * k + 1) * a.passoY);
-            for (int k = 0; k < i2.Count; k++) outPos[i2[k]] = (a.xCol2Esq, a.yBaseInf - (2 * k + 2) * a.passoY);
-            for (int k = 0; k < n1.Count; k++) outPos[n1[k]] = (a.xCol1Dir, a.yBaseInf - (2 * k + 1) * a.passoY);
-            for (int k = 0; k < n2.Count; k++) outPos[n2[k]] = (a.xCol2Dir, a.yBaseInf - (2 * k + 2) * a.passoY);
+            var supEsqCol1 = new List<int>(); var supEsqCol2 = new List<int>();
+            for (int k = 0; k < slSup1.Count; k++) (k % 2 == 0 ? supEsqCol1 : supEsqCol2).Add(slSup1[k]);
+            var supDirCol1 = new List<int>(); var supDirCol2 = new List<int>();
+            for (int k = 0; k < slSup2.Count; k++) (k % 2 == 0 ? supDirCol1 : supDirCol2).Add(slSup2[k]);
+            var infEsqCol1 = new List<int>(); var infEsqCol2 = new List<int>();
+            for (int k = 0; k < slInf1.Count; k++) (k % 2 == 0 ? infEsqCol1 : infEsqCol2).Add(slInf1[k]);
+            var infDirCol1 = new List<int>(); var infDirCol2 = new List<int>();
+            for (int k = 0; k < slInf2.Count; k++) (k % 2 == 0 ? infDirCol1 : infDirCol2).Add(slInf2[k]);
+            for (int k = 0; k < supEsqCol1.Count; k++) outPos[supEsqCol1[k]] = (a.xCol1Esq, a.yBaseSup + (2 * k + 1) * a.passoY);
+            for (int k = 0; k < supEsqCol2.Count; k++) outPos[supEsqCol2[k]] = (a.xCol2Esq, a.yBaseSup + (2 * k + 2) * a.passoY);
+            for (int k = 0; k < supDirCol1.Count; k++) outPos[supDirCol1[k]] = (a.xCol1Dir, a.yBaseSup + (2 * k + 1) * a.passoY);
+            for (int k = 0; k < supDirCol2.Count; k++) outPos[supDirCol2[k]] = (a.xCol2Dir, a.yBaseSup + (2 * k + 2) * a.passoY);
+            for (int k = 0; k < infEsqCol1.Count; k++) outPos[infEsqCol1[k]] = (a.xCol1Esq, a.yBaseInf - (2 * k + 1) * a.passoY);
+            for (int k = 0; k < infEsqCol2.Count; k++) outPos[infEsqCol2[k]] = (a.xCol2Esq, a.yBaseInf - (2 * k + 2) * a.passoY);
+            for (int k = 0; k < infDirCol1.Count; k++) outPos[infDirCol1[k]] = (a.xCol1Dir, a.yBaseInf - (2 * k + 1) * a.passoY);
+            for (int k = 0; k < infDirCol2.Count; k++) outPos[infDirCol2[k]] = (a.xCol2Dir, a.yBaseInf - (2 * k + 2) * a.passoY);
         }
 
         // Bloco dois colunas para tags laterais (tubos laterais verticais).
@@ -43,22 +43,22 @@ namespace DetalharColunas
             var slEsq2 = esqSorted.Skip(nEsqSup).Reverse().ToList();
             var slDir1 = dirSorted.Take(nDirSup).ToList();
             var slDir2 = dirSorted.Skip(nDirSup).Reverse().ToList();
-            var ef1 = new List<int>(); var ef2 = new List<int>();
-            for (int k = 0; k < slEsq1.Count; k++) (k % 2 == 0 ? ef1 : ef2).Add(slEsq1[k]);
-            var e3 = new List<int>(); var e4 = new List<int>();
-            for (int k = 0; k < slEsq2.Count; k++) (k % 2 == 0 ? e3 : e4).Add(slEsq2[k]);
-            var d3 = new List<int>(); var d4 = new List<int>();
-            for (int k = 0; k < slDir1.Count; k++) (k % 2 == 0 ? d3 : d4).Add(slDir1[k]);
-            var d7 = new List<int>(); var d8 = new List<int>();
-            for (int k = 0; k < slDir2.Count; k++) (k % 2 == 0 ? d7 : d8).Add(slDir2[k]);
-            for (int k = 0; k < ef1.Count; k++) outPos[ef1[k]] = (a.xBaseEsq - (2 * k + 1) * a.passoX, a.yLin1Sup);
-            for (int k = 0; k < ef2.Count; k++) outPos[ef2[k]] = (a.xBaseEsq - (2 * k + 2) * a.passoX, a.yLin2Sup);
-            for (int k = 0; k < e3.Count; k++) outPos[e3[k]] = (a.xBaseEsq - (2 * k + 1) * a.passoX, a.yLin1Inf);
-            for (int k = 0; k < e4.Count; k++) outPos[e4[k]] = (a.xBaseEsq - (2 * k + 2) * a.passoX, a.yLin2Inf);
-            for (int k = 0; k < d3.Count; k++) outPos[d3[k]] = (a.xBaseDir + (2 * k + 1) * a.passoX, a.yLin1Sup);
-            for (int k = 0; k < d4.Count; k++) outPos[d4[k]] = (a.xBaseDir + (2 * k + 2) * a.passoX, a.yLin2Sup);
-            for (int k = 0; k < d7.Count; k++) outPos[d7[k]] = (a.xBaseDir + (2 * k + 1) * a.passoX, a.yLin1Inf);
-            for (int k = 0; k < d8.Count; k++) outPos[d8[k]] = (a.xBaseDir + (2 * k + 2) * a.passoX, a.yLin2Inf);
+            var esqSupLin1 = new List<int>(); var esqSupLin2 = new List<int>();
+            for (int k = 0; k < slEsq1.Count; k++) (k % 2 == 0 ? esqSupLin1 : esqSupLin2).Add(slEsq1[k]);
+            var esqInfLin1 = new List<int>(); var esqInfLin2 = new List<int>();
+            for (int k = 0; k < slEsq2.Count; k++) (k % 2 == 0 ? esqInfLin1 : esqInfLin2).Add(slEsq2[k]);
+            var dirSupLin1 = new List<int>(); var dirSupLin2 = new List<int>();
+            for (int k = 0; k < slDir1.Count; k++) (k % 2 == 0 ? dirSupLin1 : dirSupLin2).Add(slDir1[k]);
+            var dirInfLin1 = new List<int>(); var dirInfLin2 = new List<int>();
+            for (int k = 0; k < slDir2.Count; k++) (k % 2 == 0 ? dirInfLin1 : dirInfLin2).Add(slDir2[k]);
+            for (int k = 0; k < esqSupLin1.Count; k++) outPos[esqSupLin1[k]] = (a.xBaseEsq - (2 * k + 1) * a.passoX, a.yLin1Sup);
+            for (int k = 0; k < esqSupLin2.Count; k++) outPos[esqSupLin2[k]] = (a.xBaseEsq - (2 * k + 2) * a.passoX, a.yLin2Sup);
+            for (int k = 0; k < esqInfLin1.Count; k++) outPos[esqInfLin1[k]] = (a.xBaseEsq - (2 * k + 1) * a.passoX, a.yLin1Inf);
+            for (int k = 0; k < esqInfLin2.Count; k++) outPos[esqInfLin2[k]] = (a.xBaseEsq - (2 * k + 2) * a.passoX, a.yLin2Inf);
+            for (int k = 0; k < dirSupLin1.Count; k++) outPos[dirSupLin1[k]] = (a.xBaseDir + (2 * k + 1) * a.passoX, a.yLin1Sup);
+            for (int k = 0; k < dirSupLin2.Count; k++) outPos[dirSupLin2[k]] = (a.xBaseDir + (2 * k + 2) * a.passoX, a.yLin2Sup);
+            for (int k = 0; k < dirInfLin1.Count; k++) outPos[dirInfLin1[k]] = (a.xBaseDir + (2 * k + 1) * a.passoX, a.yLin1Inf);
+            for (int k = 0; k < dirInfLin2.Count; k++) outPos[dirInfLin2[k]] = (a.xBaseDir + (2 * k + 2) * a.passoX, a.yLin2Inf);
         }
 
         private class PlanRegionInfo
