@@ -10,7 +10,7 @@ namespace DetalharColunas
     {
         private static void PosicionarBlocoSuperior(List<int> supSorted, List<int> infSorted,
             int nSupEsq, int nInfEsq, (double x, double y)[] outPos,
-            ref LimitesColunas a)
+            ref LimitesColunas limites)
         {
             var slSup1 = supSorted.Take(nSupEsq).ToList();
             var slSup2 = supSorted.Skip(nSupEsq).Reverse().ToList();
@@ -24,20 +24,20 @@ namespace DetalharColunas
             for (int k = 0; k < slInf1.Count; k++) (k % 2 == 0 ? infEsqCol1 : infEsqCol2).Add(slInf1[k]);
             var infDirCol1 = new List<int>(); var infDirCol2 = new List<int>();
             for (int k = 0; k < slInf2.Count; k++) (k % 2 == 0 ? infDirCol1 : infDirCol2).Add(slInf2[k]);
-            for (int k = 0; k < supEsqCol1.Count; k++) outPos[supEsqCol1[k]] = (a.xCol1Esq, a.yBaseSup + (2 * k + 1) * a.passoY);
-            for (int k = 0; k < supEsqCol2.Count; k++) outPos[supEsqCol2[k]] = (a.xCol2Esq, a.yBaseSup + (2 * k + 2) * a.passoY);
-            for (int k = 0; k < supDirCol1.Count; k++) outPos[supDirCol1[k]] = (a.xCol1Dir, a.yBaseSup + (2 * k + 1) * a.passoY);
-            for (int k = 0; k < supDirCol2.Count; k++) outPos[supDirCol2[k]] = (a.xCol2Dir, a.yBaseSup + (2 * k + 2) * a.passoY);
-            for (int k = 0; k < infEsqCol1.Count; k++) outPos[infEsqCol1[k]] = (a.xCol1Esq, a.yBaseInf - (2 * k + 1) * a.passoY);
-            for (int k = 0; k < infEsqCol2.Count; k++) outPos[infEsqCol2[k]] = (a.xCol2Esq, a.yBaseInf - (2 * k + 2) * a.passoY);
-            for (int k = 0; k < infDirCol1.Count; k++) outPos[infDirCol1[k]] = (a.xCol1Dir, a.yBaseInf - (2 * k + 1) * a.passoY);
-            for (int k = 0; k < infDirCol2.Count; k++) outPos[infDirCol2[k]] = (a.xCol2Dir, a.yBaseInf - (2 * k + 2) * a.passoY);
+            for (int k = 0; k < supEsqCol1.Count; k++) outPos[supEsqCol1[k]] = (limites.xCol1Esq, limites.yBaseSup + (2 * k + 1) * limites.passoY);
+            for (int k = 0; k < supEsqCol2.Count; k++) outPos[supEsqCol2[k]] = (limites.xCol2Esq, limites.yBaseSup + (2 * k + 2) * limites.passoY);
+            for (int k = 0; k < supDirCol1.Count; k++) outPos[supDirCol1[k]] = (limites.xCol1Dir, limites.yBaseSup + (2 * k + 1) * limites.passoY);
+            for (int k = 0; k < supDirCol2.Count; k++) outPos[supDirCol2[k]] = (limites.xCol2Dir, limites.yBaseSup + (2 * k + 2) * limites.passoY);
+            for (int k = 0; k < infEsqCol1.Count; k++) outPos[infEsqCol1[k]] = (limites.xCol1Esq, limites.yBaseInf - (2 * k + 1) * limites.passoY);
+            for (int k = 0; k < infEsqCol2.Count; k++) outPos[infEsqCol2[k]] = (limites.xCol2Esq, limites.yBaseInf - (2 * k + 2) * limites.passoY);
+            for (int k = 0; k < infDirCol1.Count; k++) outPos[infDirCol1[k]] = (limites.xCol1Dir, limites.yBaseInf - (2 * k + 1) * limites.passoY);
+            for (int k = 0; k < infDirCol2.Count; k++) outPos[infDirCol2[k]] = (limites.xCol2Dir, limites.yBaseInf - (2 * k + 2) * limites.passoY);
         }
 
         // Bloco dois colunas para tags laterais (tubos laterais verticais).
         private static void PosicionarBlocoLateral(List<int> esqSorted, List<int> dirSorted,
             int nEsqSup, int nDirSup, (double x, double y)[] outPos,
-            ref LimitesLinhas a)
+            ref LimitesLinhas limites)
         {
             var slEsq1 = esqSorted.Take(nEsqSup).ToList();
             var slEsq2 = esqSorted.Skip(nEsqSup).Reverse().ToList();
@@ -51,14 +51,14 @@ namespace DetalharColunas
             for (int k = 0; k < slDir1.Count; k++) (k % 2 == 0 ? dirSupLin1 : dirSupLin2).Add(slDir1[k]);
             var dirInfLin1 = new List<int>(); var dirInfLin2 = new List<int>();
             for (int k = 0; k < slDir2.Count; k++) (k % 2 == 0 ? dirInfLin1 : dirInfLin2).Add(slDir2[k]);
-            for (int k = 0; k < esqSupLin1.Count; k++) outPos[esqSupLin1[k]] = (a.xBaseEsq - (2 * k + 1) * a.passoX, a.yLin1Sup);
-            for (int k = 0; k < esqSupLin2.Count; k++) outPos[esqSupLin2[k]] = (a.xBaseEsq - (2 * k + 2) * a.passoX, a.yLin2Sup);
-            for (int k = 0; k < esqInfLin1.Count; k++) outPos[esqInfLin1[k]] = (a.xBaseEsq - (2 * k + 1) * a.passoX, a.yLin1Inf);
-            for (int k = 0; k < esqInfLin2.Count; k++) outPos[esqInfLin2[k]] = (a.xBaseEsq - (2 * k + 2) * a.passoX, a.yLin2Inf);
-            for (int k = 0; k < dirSupLin1.Count; k++) outPos[dirSupLin1[k]] = (a.xBaseDir + (2 * k + 1) * a.passoX, a.yLin1Sup);
-            for (int k = 0; k < dirSupLin2.Count; k++) outPos[dirSupLin2[k]] = (a.xBaseDir + (2 * k + 2) * a.passoX, a.yLin2Sup);
-            for (int k = 0; k < dirInfLin1.Count; k++) outPos[dirInfLin1[k]] = (a.xBaseDir + (2 * k + 1) * a.passoX, a.yLin1Inf);
-            for (int k = 0; k < dirInfLin2.Count; k++) outPos[dirInfLin2[k]] = (a.xBaseDir + (2 * k + 2) * a.passoX, a.yLin2Inf);
+            for (int k = 0; k < esqSupLin1.Count; k++) outPos[esqSupLin1[k]] = (limites.xBaseEsq - (2 * k + 1) * limites.passoX, limites.yLin1Sup);
+            for (int k = 0; k < esqSupLin2.Count; k++) outPos[esqSupLin2[k]] = (limites.xBaseEsq - (2 * k + 2) * limites.passoX, limites.yLin2Sup);
+            for (int k = 0; k < esqInfLin1.Count; k++) outPos[esqInfLin1[k]] = (limites.xBaseEsq - (2 * k + 1) * limites.passoX, limites.yLin1Inf);
+            for (int k = 0; k < esqInfLin2.Count; k++) outPos[esqInfLin2[k]] = (limites.xBaseEsq - (2 * k + 2) * limites.passoX, limites.yLin2Inf);
+            for (int k = 0; k < dirSupLin1.Count; k++) outPos[dirSupLin1[k]] = (limites.xBaseDir + (2 * k + 1) * limites.passoX, limites.yLin1Sup);
+            for (int k = 0; k < dirSupLin2.Count; k++) outPos[dirSupLin2[k]] = (limites.xBaseDir + (2 * k + 2) * limites.passoX, limites.yLin2Sup);
+            for (int k = 0; k < dirInfLin1.Count; k++) outPos[dirInfLin1[k]] = (limites.xBaseDir + (2 * k + 1) * limites.passoX, limites.yLin1Inf);
+            for (int k = 0; k < dirInfLin2.Count; k++) outPos[dirInfLin2[k]] = (limites.xBaseDir + (2 * k + 2) * limites.passoX, limites.yLin2Inf);
         }
 
         private class PlanRegionInfo
