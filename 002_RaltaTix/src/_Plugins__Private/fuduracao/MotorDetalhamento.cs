@@ -178,11 +178,11 @@ namespace FuracaoPlugin
                                 // Lajes: dispara em 4 direções PARALELAS ao plano horizontal (sem componente Z).
                                 var rightHit = LancarRaio(intersector, centerPlano, XYZ.BasisX, minDist, maxDist);
                                 var leftHit = LancarRaio(intersector, centerPlano, -XYZ.BasisX, minDist, maxDist);
-                                var toyHit = LancarRaio(intersector, centerPlano, XYZ.BasisY, minDist, maxDist);
-                                var tooyHit = LancarRaio(intersector, centerPlano, -XYZ.BasisY, minDist, maxDist);
+                                var upHit = LancarRaio(intersector, centerPlano, XYZ.BasisY, minDist, maxDist);
+                                var downHit = LancarRaio(intersector, centerPlano, -XYZ.BasisY, minDist, maxDist);
 
                                 var bestX = EscolherMaisProximo(rightHit, leftHit);
-                                var bestY = EscolherMaisProximo(toyHit, tooyHit);
+                                var bestY = EscolherMaisProximo(upHit, downHit);
 
                                 if (bestX.hit != null) ConstruirCotaVirtual(cotasVirtuais, furo, centerPlano, bestX, true, bestX.dir.X > 0 ? "X+" : "X-", baseTextHeight, altura);
                                 if (bestY.hit != null) ConstruirCotaVirtual(cotasVirtuais, furo, centerPlano, bestY, true, bestY.dir.Y > 0 ? "Y+" : "Y-", baseTextHeight, altura);
