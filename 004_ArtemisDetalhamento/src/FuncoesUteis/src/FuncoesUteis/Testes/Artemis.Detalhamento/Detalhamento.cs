@@ -141,8 +141,8 @@ namespace DetalharColunas
                         // Obstáculo de leader(s): segmentos anchor (na aresta da tag)
                         // → cotovelo → destino. Só entram os que intersectam o crop.
                         if (!tg.HasLeader) continue;
-                        bool ehOminTag = false;
-                        try { ehOminTag = tg.LeaderEndCondition == LeaderEndCondition.Free; }
+                        bool ehLeaderLivre = false;
+                        try { ehLeaderLivre = tg.LeaderEndCondition == LeaderEndCondition.Free; }
                         catch { }
                         try
                         {
@@ -153,7 +153,7 @@ namespace DetalharColunas
                             {
                                 XYZ elbowPt = null, endPt = null;
                                 try { elbowPt = tg.GetLeaderElbow(refEl); } catch { }
-                                if (ehOminTag)
+                                if (ehLeaderLivre)
                                 {
                                     try { endPt = tg.GetLeaderEnd(refEl); } catch { }
                                 }
