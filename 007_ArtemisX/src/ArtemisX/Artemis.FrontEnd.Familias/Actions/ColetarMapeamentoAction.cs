@@ -25,18 +25,18 @@ public static class ColetarMapeamentoAction
                     // Troca o sufixo final "Sobe"/"Desce" (e os espacos e
                     // hifens antes dele) por " - {sentido}". Exemplo:
                     //   "ID.COLUNA - ARTEMIS - 3535 Sobe" → "ID.COLUNA - ARTEMIS - 3535 - {sentido}"
-                    string nomeFamennedido = nomeFam;
+                    string nomeFamComSentido = nomeFam;
                     if (nomeFam.EndsWith("Sobe", System.StringComparison.OrdinalIgnoreCase))
                     {
-                        nomeFamennedido = nomeFam.Substring(0, nomeFam.Length - "Sobe".Length)
+                        nomeFamComSentido = nomeFam.Substring(0, nomeFam.Length - "Sobe".Length)
                             .TrimEnd(' ', '-') + " - {sentido}";
                     }
                     else if (nomeFam.EndsWith("Desce", System.StringComparison.OrdinalIgnoreCase))
                     {
-                        nomeFamennedido = nomeFam.Substring(0, nomeFam.Length - "Desce".Length)
+                        nomeFamComSentido = nomeFam.Substring(0, nomeFam.Length - "Desce".Length)
                             .TrimEnd(' ', '-') + " - {sentido}";
                     }
-                    mapeamentos[disc] = nomeFamennedido;
+                    mapeamentos[disc] = nomeFamComSentido;
                 }
             }
         }
