@@ -1165,7 +1165,7 @@ namespace DetalharEqHidr
             }
 
             // Conta elementos dentro de DIST_RUIM_MM mm-folha
-            double raioCelulite = MmP(DIST_RUIM_MM);
+            double raioRuim = MmP(DIST_RUIM_MM);
             int proximos = 0;
             foreach (var outro in todosNaVista)
             {
@@ -1174,7 +1174,7 @@ namespace DetalharEqHidr
                 if (ctrO == null) continue;
                 var (uO2, vO2) = UvDePt(ctrO);
                 double d = Math.Sqrt((uC - uO2) * (uC - uO2) + (vC - vO2) * (vC - vO2));
-                if (d < raioCelulite) proximos++;
+                if (d < raioRuim) proximos++;
             }
             score += proximos * 3;
 
