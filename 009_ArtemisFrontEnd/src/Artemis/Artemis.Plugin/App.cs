@@ -143,9 +143,9 @@ namespace Artemis
                 new Artemis.Dimensionamento.DimensionamentoModule()
                     .RegistrarRibbon(app, tab, dll, isDark, pngFn);
             }
-            catch (System.Exception dximEx)
+            catch (System.Exception dimEx)
             {
-                TaskDialog.Show("ArtemisX", "Erro ao registrar Dimensionamento:\n" + dximEx.ToString());
+                TaskDialog.Show("ArtemisX", "Erro ao registrar Dimensionamento:\n" + dimEx.ToString());
             }
 
             // -------------------- 3) PRODUTIVIDADE & SEGURANCA --------------------
