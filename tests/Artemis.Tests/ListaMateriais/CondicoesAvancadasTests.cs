@@ -121,7 +121,7 @@ namespace Artemis.Tests.ListaMateriais
 
             var dispara = propostas[0];
             Assert.Equal(("Tubo || PVC || 100mm", "Tubo - PVC - 100 mm", "Tubo Esgoto PVC DN100", true),
-                         (dispara.Chave, dispara.NomeAntes, dispara.NomePropoto, dispara.CondicaoDispara));
+                         (dispara.Chave, dispara.NomeAntes, dispara.NomeProposto, dispara.CondicaoDispara));
             Assert.Contains("Esgoto", dispara.Detalhes);
             Assert.False(propostas[1].CondicaoDispara);
             Assert.Equal("Tubo - PVC - 50 mm", propostas[1].NomeAntes);

@@ -405,7 +405,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             var wnd = new AutoPreenchimentoPreviewWindow(propostas) { Owner = this };
             if (wnd.ShowDialog() != true) return;
             foreach (var p in wnd.Aceitas)
-                _linhasDicionario.First(l => l.Chave == p.Chave).TxtNome.Text = p.NomePropoto;
+                _linhasDicionario.First(l => l.Chave == p.Chave).TxtNome.Text = p.NomeProposto;
         }
 
         /// <summary>

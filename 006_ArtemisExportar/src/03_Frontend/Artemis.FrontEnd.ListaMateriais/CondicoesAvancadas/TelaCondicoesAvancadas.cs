@@ -8,7 +8,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
     {
         public string Chave { get; set; }        // ex: "Beiral 1"
         public string NomeAntes { get; set; }
-        public string NomePropoto { get; set; }
+        public string NomeProposto { get; set; }
         public bool CondicaoDispara { get; set; }
         public string Detalhes { get; set; }         // ex: "25% sobre Catalogo22 @ ≤3300mm"
         public bool Aceitar { get; set; }
@@ -22,7 +22,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
                 var r = engine.AvaliarChave(l.Key);
                 return new PropostaAutoPreencher
                 {
-                    Chave = l.Key, NomeAntes = l.Value, NomePropoto = r.DescricaoComposta,
+                    Chave = l.Key, NomeAntes = l.Value, NomeProposto = r.DescricaoComposta,
                     CondicaoDispara = r.AlgumaCondicaoDisparou, Aceitar = r.AlgumaCondicaoDisparou,
                     Detalhes = r.AlgumaCondicaoDisparou
                         ? "Regra: " + string.Join(", ", r.CondicoesQueDispararam.Select(c => c.CondicaoNome + " -> " + c.CategoriaNome))

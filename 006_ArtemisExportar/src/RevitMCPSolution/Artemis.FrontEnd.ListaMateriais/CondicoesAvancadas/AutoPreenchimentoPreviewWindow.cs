@@ -236,7 +236,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
 
         UIElement _MontarLinha(PropostaAutoPreencher p)
         {
-            bool semProposta = string.IsNullOrWhiteSpace(p.NomePropoto);
+            bool semProposta = string.IsNullOrWhiteSpace(p.NomeProposto);
             bool temAntes = !string.IsNullOrWhiteSpace(p.NomeAntes);
 
             Border linha = new Border
@@ -338,7 +338,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
             {
                 valD = new TextBlock
                 {
-                    Text = p.NomePropoto, FontSize = 14, FontWeight = FontWeights.Bold,
+                    Text = p.NomeProposto, FontSize = 14, FontWeight = FontWeights.Bold,
                     // Quando disparou condicao, deixa o DEPOIS destacado em azul
                     Foreground = p.CondicaoDispara ? new SolidColorBrush(_Hex("#1E50A0")) : ProdutividadeUI.Texto(),
                     TextWrapping = TextWrapping.Wrap
@@ -423,7 +423,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
                     if (lui.Border.Visibility != Visibility.Visible) continue;
                     PropostaAutoPreencher p = lui.Proposta;
                     System.Windows.Controls.CheckBox cb = lui.CheckBox;
-                    if (string.IsNullOrWhiteSpace(p.NomePropoto)) continue;
+                    if (string.IsNullOrWhiteSpace(p.NomeProposto)) continue;
                     bool novo = soComRegras ? p.CondicaoDispara : marcar;
                     p.Aceitar = novo;
                     cb.IsChecked = novo;
@@ -444,7 +444,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
                 bool casaTexto = semFiltro
                     || (p.Chave ?? "").ToLowerInvariant().Contains(termoLower)
                     || (p.NomeAntes ?? "").ToLowerInvariant().Contains(termoLower)
-                    || (p.NomePropoto ?? "").ToLowerInvariant().Contains(termoLower);
+                    || (p.NomeProposto ?? "").ToLowerInvariant().Contains(termoLower);
                 bool passaCasadas = !_filtroSoCasadasAtivo || p.CondicaoDispara;
                 lui.Border.Visibility = (casaTexto && passaCasadas) ? Visibility.Visible : Visibility.Collapsed;
             }
