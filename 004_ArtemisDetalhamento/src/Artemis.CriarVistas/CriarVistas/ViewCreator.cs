@@ -195,10 +195,10 @@ namespace CriarVistas
                 { {"N",new XYZ(0,-1,0)}, {"S",new XYZ(0,1,0)},
                   {"L",new XYZ(-1,0,0)}, {"O",new XYZ(1,0,0)} };
 
-            string opposto = opostoOf[lado];
-            string perpOpp = perpOf[opposto];
-            var parede = new XYZ(dirMap[opposto].X + dirMap[perpOpp].X,
-                                 dirMap[opposto].Y + dirMap[perpOpp].Y, -1).Normalize();
+            string oposto = opostoOf[lado];
+            string perpOpp = perpOf[oposto];
+            var parede = new XYZ(dirMap[oposto].X + dirMap[perpOpp].X,
+                                 dirMap[oposto].Y + dirMap[perpOpp].Y, -1).Normalize();
             var up = new XYZ(0, 0, 1);
             var viewDir = (up - parede.Multiply(up.DotProduct(parede))).Normalize();
             var orient = new ViewOrientation3D(parede.Negate(), viewDir, parede);
