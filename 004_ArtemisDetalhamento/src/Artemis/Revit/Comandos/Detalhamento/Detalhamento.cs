@@ -428,12 +428,12 @@ namespace DetalharColunas
                 (BuiltInCategory)(-2000150L)
             };
             // OST_ReferenceViewer pode não existir em todas as versões da API.
-            foreach (string n20 in new[] { "OST_ReferenceViewer" })
+            foreach (string nomeCat in new[] { "OST_ReferenceViewer" })
             {
                 try
                 {
                     BuiltInCategory cat;
-                    if (Enum.TryParse(n20, out cat) && !lstCats.Contains(cat))
+                    if (Enum.TryParse(nomeCat, out cat) && !lstCats.Contains(cat))
                         lstCats.Add(cat);
                 }
                 catch { continue; }
@@ -531,12 +531,12 @@ namespace DetalharColunas
             {
                 (BuiltInCategory)(-2000537L)
             };
-            foreach (string n32 in new[] { "OST_ReferenceViewer" })
+            foreach (string nomeCat in new[] { "OST_ReferenceViewer" })
             {
                 try
                 {
                     BuiltInCategory cat;
-                    if (Enum.TryParse(n32, out cat)) lstCatsId.Add(cat);
+                    if (Enum.TryParse(nomeCat, out cat)) lstCatsId.Add(cat);
                 }
                 catch { continue; }
             }
