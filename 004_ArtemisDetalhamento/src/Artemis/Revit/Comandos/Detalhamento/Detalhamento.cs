@@ -476,18 +476,18 @@ namespace DetalharColunas
         {
             try
             {
-                IEnumerable<Element> els30 = new FilteredElementCollector(_doc, _view.Id)
+                IEnumerable<Element> marcadoresCorte = new FilteredElementCollector(_doc, _view.Id)
                     .OfCategory((BuiltInCategory)(-2000200L))
                     .WhereElementIsNotElementType()
                     .ToElements();
-                foreach (Element el30 in els30)
+                foreach (Element marcador in marcadoresCorte)
                 {
                     try
                     {
-                        if (TentarRenderAndMeasure(el30, cropFiltro) > 0) continue;
+                        if (TentarRenderAndMeasure(marcador, cropFiltro) > 0) continue;
 
                         // Fallback: section marker subdividido
-                        MapearSectionMarkerSubdividido(el30, cropFiltro);
+                        MapearSectionMarkerSubdividido(marcador, cropFiltro);
                     }
                     catch { }
                 }
@@ -503,18 +503,18 @@ namespace DetalharColunas
         {
             try
             {
-                IEnumerable<Element> els31 = new FilteredElementCollector(_doc, _view.Id)
+                IEnumerable<Element> marcadoresElevacao = new FilteredElementCollector(_doc, _view.Id)
                     .OfCategory((BuiltInCategory)(-2000535L))
                     .WhereElementIsNotElementType()
                     .ToElements();
-                foreach (Element el31 in els31)
+                foreach (Element marcador in marcadoresElevacao)
                 {
                     try
                     {
-                        if (TentarRenderAndMeasure(el31, cropFiltro) > 0) continue;
+                        if (TentarRenderAndMeasure(marcador, cropFiltro) > 0) continue;
 
                         // Fallback: elevation marker subdividido
-                        MapearElevationMarkerSubdividido(el31, cropFiltro);
+                        MapearElevationMarkerSubdividido(marcador, cropFiltro);
                     }
                     catch { }
                 }
@@ -544,13 +544,13 @@ namespace DetalharColunas
             {
                 try
                 {
-                    IEnumerable<Element> els32 = new FilteredElementCollector(_doc, _view.Id)
+                    IEnumerable<Element> identificadores = new FilteredElementCollector(_doc, _view.Id)
                         .OfCategory(cat3)
                         .WhereElementIsNotElementType()
                         .ToElements();
-                    foreach (Element el32 in els32)
+                    foreach (Element identificador in identificadores)
                     {
-                        try { MapearIdPlantaAabb(el32, cropFiltro); }
+                        try { MapearIdPlantaAabb(identificador, cropFiltro); }
                         catch { }
                     }
                 }
