@@ -27,10 +27,10 @@ namespace Artemis.Detalhamento
             Func<bool, string, ImageSource> img)
         {
             var panel = _GetOrCreate(app, tab, "Detalhamento");
-            string ns = typeof(DetalhamentoModule).Assembly.Location;
+            string asm = typeof(DetalhamentoModule).Assembly.Location;
 
             var d9 = new PushButtonData("cmdCriarVistas",
-                "Criar\nVistas", ns,
+                "Criar\nVistas", asm,
                 "CriarVistas_FrontEnd.CriarVistas_FrontEnd")
             { ToolTip = "Elabore as vistas de detalhe do projeto corrente!" };
             d9.Image = img(isDark, "CriarVistasIcon16");
@@ -40,7 +40,7 @@ namespace Artemis.Detalhamento
             try
             {
                 var d14 = new PushButtonData("cmdCriarPranchas",
-                    "Criar\nPranchas", ns,
+                    "Criar\nPranchas", asm,
                     "CriarPranchas_FrontEnd.CriarPranchas")
                 { ToolTip = "Crie pranchas automaticamente para o projeto!" };
                 d14.Image = img(isDark, "CriarPranchasIcon16");
@@ -50,7 +50,7 @@ namespace Artemis.Detalhamento
             catch (Exception ex2) { TaskDialog.Show("ArtemisX", "Erro ao registrar Criar Pranchas:\n" + ex2.ToString()); }
 
             var d12 = new PushButtonData("cmdDetailAll",
-                "Detalhar\nVistas", ns,
+                "Detalhar\nVistas", asm,
                 "DetalharVistas_FrontEnd.DetalharVistas_FrontEnd")
             { ToolTip = "Detalhe automaticamente as vistas do projeto!" };
             d12.Image = img(isDark, "DetalharVistasIcon16");
@@ -58,11 +58,11 @@ namespace Artemis.Detalhamento
             AcessoManager.Registrar(panel.AddItem(d12), "botao_detalhar_vistas");
 
             string prefDll = System.IO.Path.Combine(
-                System.IO.Path.GetDirectoryName(ns),
+                System.IO.Path.GetDirectoryName(asm),
                 "Artemis.Preferencias.dll");
 
             string prodDll = System.IO.Path.Combine(
-                System.IO.Path.GetDirectoryName(ns),
+                System.IO.Path.GetDirectoryName(asm),
                 "Artemis.Produtividade.dll");
 
             var dRenumCol = new PushButtonData("cmdRenumerarColunas",
