@@ -8,7 +8,7 @@ using Artemis.FrontEnd.Shared;
 using WpfTextWrap = System.Windows.TextWrapping;
 using MediaBrushes = System.Windows.Media.Brushes;
 using MediaColor = System.Windows.Media.Color;
-using MediaFrontier = System.Windows.Media.FontFamily;
+using MediaFontFamily = System.Windows.Media.FontFamily;
 using MediaSolidColorBrush = System.Windows.Media.SolidColorBrush;
 using WinControls = System.Windows.Controls;
 
@@ -305,7 +305,7 @@ namespace Artemis.FrontEnd.Familias.TagEquipHidr
                 var icon = new System.Windows.Controls.TextBlock
                 {
                     Text       = glyph,
-                    FontFamily = new MediaFrontier("Segoe MDL2 Assets"),
+                    FontFamily = new MediaFontFamily("Segoe MDL2 Assets"),
                     FontSize   = 11,
                     Foreground = fg,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
