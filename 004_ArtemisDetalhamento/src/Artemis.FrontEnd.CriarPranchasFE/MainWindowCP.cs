@@ -12,7 +12,6 @@ using Brushes = System.Windows.Media.Brushes;
 using MediaPoint = System.Windows.Point;
 using CriarPranchasEngine;
 using System.Windows.Shapes;
-using Quit = System.Windows.Media.Fonts;
 using FontFamily = System.Windows.Media.FontFamily;
 using System.Windows.Controls.Primitives;
 using Brush = System.Windows.Media.Brush;

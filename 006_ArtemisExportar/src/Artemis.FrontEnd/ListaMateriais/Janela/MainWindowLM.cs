@@ -31,7 +31,6 @@ using WpfControl = System.Windows.Controls.Control;
 using WpfScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility;
 using WpfColumnDefinition = System.Windows.Controls.ColumnDefinition;
 using WpfRowDefinition = System.Windows.Controls.RowDefinition;
-using WpfColumn = System.Windows.Controls.DockPanel;
 using WpfCanvas = System.Windows.Controls.Canvas;
 using WpfContentControl = System.Windows.Controls.ContentControl;
 using WpfComboBox = System.Windows.Controls.ComboBox;
