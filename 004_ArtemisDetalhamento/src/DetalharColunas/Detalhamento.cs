@@ -6,7 +6,7 @@ using Autodesk.Revit.DB;
 
 namespace DetalharColunas
 {
-    // Peça que faltava: as disposições candidatas do ET.07 (OrganizarGrupos), o contexto do
+    // As disposições candidatas do ET.07 (OrganizarGrupos), o contexto do
     // grupo (a outra metade de fd), a medida da cabeça de chamada da vista e o OBB dos tubos.
     public partial class Detalhamento
     {

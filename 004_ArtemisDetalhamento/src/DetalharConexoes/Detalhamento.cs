@@ -2,7 +2,7 @@ using Autodesk.Revit.DB;
 
 namespace DetalharConexoes
 {
-    // Peça que faltava: o mapeamento de obstáculos da vista (passo 7 do Execute).
+    // O mapeamento de obstáculos da vista (passo 7 do Execute).
     public partial class Detalhamento
     {
         // Conteúdo da vista que a tag de conexão deve contornar.
