@@ -9,7 +9,7 @@ using System.Windows.Markup;
 namespace Artemis.FrontEnd.RelatorioDetalhamento
 {
     /// <summary>
-    /// Modal de fim de batch (Fase 6.4/NF3) — Artemis X Éon v2.
+    /// Modal de fim de batch — Artemis X Éon v2.
     ///
     ///   - Header ARTEMIS X com logo oficial
     ///   - Hero: circulo verde com check + glow + heading bold Barlow
@@ -129,7 +129,7 @@ namespace Artemis.FrontEnd.RelatorioDetalhamento
         }
 
         // ════════════════════════════════════════════════════════════════
-        // TEMPLATE XAML DINAMICO (Fase 4 — tema)
+        // TEMPLATE XAML DINAMICO (tema)
         // ----------------------------------------------------------------
         // Placeholders @@TOKEN@@ sao substituidos a partir de
         // ArtemisTheme.IsEscuro no momento da ctor. As 8 cores do card bullet

@@ -7,7 +7,7 @@ using Artemis.FrontEnd.Shared;
 namespace Artemis.FrontEnd.Familias.Actions
 {
     /// <summary>
-    /// Etapa E3 — carrega no projeto as famílias (.rfa) de [pasta-base]\familias\ e da própria pasta-base
+    /// Carrega no projeto as famílias (.rfa) de [pasta-base]\familias\ e da própria pasta-base
     /// do pacote aplicado, mantendo uma cópia no cache local de famílias.
     /// </summary>
     public static class ImportarFamiliasPacoteAction

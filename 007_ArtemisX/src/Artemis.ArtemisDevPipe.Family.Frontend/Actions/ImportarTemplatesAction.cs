@@ -8,7 +8,7 @@ using Autodesk.Revit.UI;
 namespace Artemis.FrontEnd.Familias.Actions
 {
     /// <summary>
-    /// Etapa E2 — copia APENAS os ViewTemplates indicados de um .rvt de origem para o documento alvo.
+    /// Copia APENAS os ViewTemplates indicados de um .rvt de origem para o documento alvo.
     /// Templates que já existem no alvo com o mesmo nome não são copiados.
     /// </summary>
     /// <example>nomesTemplates = ["INF — Planta Baixa", "DGV — Cortes"]</example>
