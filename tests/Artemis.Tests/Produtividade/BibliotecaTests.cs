@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 using ProdutividadeArtemis.Biblioteca;
 using Xunit;
 
-namespace Artemis.Tests.Produtividade2
+namespace Artemis.Tests.Produtividade
 {
     // HOME (%AppData%) é do processo inteiro: mesma coleção dos outros testes que o trocam.
     [Collection("Sessao")]

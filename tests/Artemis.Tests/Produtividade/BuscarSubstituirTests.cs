@@ -4,7 +4,7 @@ using Autodesk.Revit.DB;
 using ProdutividadeArtemis.BuscarSubstituir;
 using Xunit;
 
-namespace Artemis.Tests.Produtividade2
+namespace Artemis.Tests.Produtividade
 {
     public class BuscarSubstituirTests
     {

@@ -4,7 +4,7 @@ using Autodesk.Revit.DB.Plumbing;
 using DetalhamentoArtemis.Colorizar;
 using Xunit;
 
-namespace Artemis.Tests.Produtividade2
+namespace Artemis.Tests.Produtividade
 {
     public class ColorizarTests
     {

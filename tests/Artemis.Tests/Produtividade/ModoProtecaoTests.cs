@@ -6,7 +6,7 @@ using Autodesk.Revit.UI;
 using ProdutividadeArtemis.ModoProtecao;
 using Xunit;
 
-namespace Artemis.Tests.Produtividade2
+namespace Artemis.Tests.Produtividade
 {
     // ModoProtecaoService é estático (estado do Revit aberto).
     [Collection("ModoProtecao")]

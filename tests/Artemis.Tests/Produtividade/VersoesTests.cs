@@ -5,7 +5,7 @@ using Autodesk.Revit.DB;
 using ProdutividadeArtemis.Versoes;
 using Xunit;
 
-namespace Artemis.Tests.Produtividade2
+namespace Artemis.Tests.Produtividade
 {
     public class VersoesTests
     {
