@@ -32,12 +32,11 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             {
                 Margin = new Thickness(20.0, 16.0, 20.0, 12.0)
             };
-            Grid grid2 = grid;
-            grid2.RowDefinitions.Add(new RowDefinition
+            grid.RowDefinitions.Add(new RowDefinition
             {
                 Height = GridLength.Auto
             });
-            grid2.RowDefinitions.Add(new RowDefinition
+            grid.RowDefinitions.Add(new RowDefinition
             {
                 Height = new GridLength(1.0, GridUnitType.Star)
             });
@@ -45,40 +44,38 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             {
                 Margin = new global::System.Windows.Thickness(2.0, 0.0, 12.0, 8.0)
             };
-            Grid grid4 = grid3;
-            grid4.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
+            grid3.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
             {
                 Width = new global::System.Windows.GridLength(1.0, global::System.Windows.GridUnitType.Star)
             });
-            grid4.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
+            grid3.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
             {
                 Width = new global::System.Windows.GridLength(1.0, global::System.Windows.GridUnitType.Star)
             });
             TextBlock textBlock = DlgUI.LabelColuna("Categoria no Revit", null);
             Grid.SetColumn(textBlock, 0);
-            grid4.Children.Add(textBlock);
+            grid3.Children.Add(textBlock);
             textBlock = DlgUI.LabelColuna("Parametro de Leitura", "#7355C8");
             Grid.SetColumn(textBlock, 1);
-            grid4.Children.Add(textBlock);
+            grid3.Children.Add(textBlock);
             Grid.SetRow(grid3, 0);
-            grid2.Children.Add(grid3);
-            UIElementCollection children = grid2.Children;
+            grid.Children.Add(grid3);
+            UIElementCollection children = grid.Children;
             StackPanel stackPanel;
             ScrollViewer scrollViewer = new ScrollViewer
             {
                 VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
                 HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled
             };
-            StackPanel stackPanel2 = (stackPanel = new StackPanel
+            stackPanel = new StackPanel
             {
                 Margin = new Thickness(0.0, 0.0, 10.0, 0.0)
-            });
+            };
             scrollViewer.Content = stackPanel;
-            StackPanel parent = stackPanel2;
             Grid.SetRow(scrollViewer, 1);
             children.Add(scrollViewer);
-            Grid.SetRow(grid2, 1);
-            chrome.Children.Add(grid2);
+            Grid.SetRow(grid, 1);
+            chrome.Children.Add(grid);
             Border rodape = global::Artemis.FrontEnd.Shared.DlgUI.Rodape();
             rodape.MinHeight = 60.0;
             StackPanel stackPanel3 = new StackPanel
@@ -87,14 +84,12 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                 HorizontalAlignment = HorizontalAlignment.Right,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            StackPanel stackPanel4 = stackPanel3;
             Border border3 = DlgUI.BotaoAcao("Cancelar", DlgUI.TipoBotao.Outline, out var btnCancel, 0, 84.0);
             border3.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
-            Border child = border3;
-            stackPanel4.Children.Add(child);
+            stackPanel3.Children.Add(border3);
             Border border4 = global::Artemis.FrontEnd.Shared.DlgUI.BotaoAcao("Salvar e Fechar", global::Artemis.FrontEnd.Shared.DlgUI.TipoBotao.Verde, out var btnOk, 59643, 0.0);
-            stackPanel4.Children.Add(border4);
-            rodape.Child = stackPanel4;
+            stackPanel3.Children.Add(border4);
+            rodape.Child = stackPanel3;
             Grid.SetRow(rodape, 2);
             chrome.Children.Add(rodape);
             global::System.Collections.Generic.Dictionary<string, string> dictionary = global::ComprasDoMeuJeito.ParametrosManager.Carregar();
@@ -140,7 +135,6 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                     Padding = new Thickness(10.0, 9.0, 12.0, 9.0),
                     Margin = new Thickness(0.0, 0.0, 0.0, 8.0)
                 };
-                Border decorator = border5;
                 Grid grid5 = new Grid();
                 grid5.ColumnDefinitions.Add(new ColumnDefinition
                 {
@@ -155,10 +149,9 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                     Orientation = Orientation.Horizontal,
                     VerticalAlignment = VerticalAlignment.Center
                 };
-                StackPanel stackPanel6 = stackPanel5;
                 global::System.Tuple<int, string> tuple = (dictionary3.ContainsKey(item.Key) ? dictionary3[item.Key] : global::System.Tuple.Create(59575, "#7355C8"));
-                stackPanel6.Children.Add(global::Artemis.FrontEnd.Shared.DlgUI.BadgeIcone(tuple.Item1, tuple.Item2, 26.0));
-                UIElementCollection children2 = stackPanel6.Children;
+                stackPanel5.Children.Add(global::Artemis.FrontEnd.Shared.DlgUI.BadgeIcone(tuple.Item1, tuple.Item2, 26.0));
+                UIElementCollection children2 = stackPanel5.Children;
                 TextBlock textBlock2 = new TextBlock
                 {
                     Text = item.Value,
@@ -167,8 +160,8 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                     Foreground = global::Artemis.FrontEnd.Shared.ArtemisTheme.TextoCorpoBrush
                 };
                 children2.Add(textBlock2);
-                Grid.SetColumn(stackPanel6, 0);
-                grid5.Children.Add(stackPanel6);
+                Grid.SetColumn(stackPanel5, 0);
+                grid5.Children.Add(stackPanel5);
                 global::System.Windows.Controls.ComboBox comboBox = new global::System.Windows.Controls.ComboBox
                 {
                     IsEditable = true,
@@ -178,19 +171,18 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
                     Margin = new global::System.Windows.Thickness(8.0, 0.0, 0.0, 0.0),
                     ToolTip = "Escolha um parametro ou digite o nome exato"
                 };
-                global::System.Windows.Controls.ComboBox comboBox2 = comboBox;
-                comboBox2.Items.Add("Automatico");
+                comboBox.Items.Add("Automatico");
                 if (parametrosPreCarregados.ContainsKey(item.Key))
                 {
                     foreach (string str in parametrosPreCarregados[item.Key])
-                        comboBox2.Items.Add(str);
+                        comboBox.Items.Add(str);
                 }
-                comboBox2.Text = ((!dictionary.ContainsKey(item.Key) ? "Automatico" : dictionary[item.Key]));
-                Grid.SetColumn(comboBox2, 1);
-                grid5.Children.Add(comboBox2);
-                decorator.Child = grid5;
-                parent.Children.Add(border5);
-                _combos.Add(global::System.Tuple.Create(item.Key, comboBox2));
+                comboBox.Text = ((!dictionary.ContainsKey(item.Key) ? "Automatico" : dictionary[item.Key]));
+                Grid.SetColumn(comboBox, 1);
+                grid5.Children.Add(comboBox);
+                border5.Child = grid5;
+                stackPanel.Children.Add(border5);
+                _combos.Add(global::System.Tuple.Create(item.Key, comboBox));
             }
             btnCancel.Click += delegate
             {
@@ -243,47 +235,45 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
 			{
 				Margin = new global::System.Windows.Thickness(20.0, 16.0, 20.0, 12.0)
 			};
-			global::System.Windows.Controls.Grid grid2 = grid;
-			grid2.RowDefinitions.Add(new global::System.Windows.Controls.RowDefinition
+			grid.RowDefinitions.Add(new global::System.Windows.Controls.RowDefinition
 			{
 				Height = global::System.Windows.GridLength.Auto
 			});
-			grid2.RowDefinitions.Add(new global::System.Windows.Controls.RowDefinition
+			grid.RowDefinitions.Add(new global::System.Windows.Controls.RowDefinition
 			{
 				Height = new global::System.Windows.GridLength(1.0, global::System.Windows.GridUnitType.Star)
 			});
-			grid2.RowDefinitions.Add(new global::System.Windows.Controls.RowDefinition { Height = global::System.Windows.GridLength.Auto });
+			grid.RowDefinitions.Add(new global::System.Windows.Controls.RowDefinition { Height = global::System.Windows.GridLength.Auto });
 			global::System.Windows.Controls.Grid grid3 = new global::System.Windows.Controls.Grid
 			{
 				Margin = new global::System.Windows.Thickness(12.0, 0.0, 12.0, 8.0)
 			};
-			global::System.Windows.Controls.Grid grid4 = grid3;
-			grid4.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
+			grid3.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
 			{
 				Width = new global::System.Windows.GridLength(1.0, global::System.Windows.GridUnitType.Star)
 			});
-			grid4.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
+			grid3.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
 			{
 				Width = new global::System.Windows.GridLength(86.0)
 			});
-			grid4.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
+			grid3.ColumnDefinitions.Add(new global::System.Windows.Controls.ColumnDefinition
 			{
 				Width = new global::System.Windows.GridLength(86.0)
 			});
 			TextBlock child = DlgUI.LabelColuna("Pavimento", null);
 			global::System.Windows.Controls.Grid.SetColumn(child, 0);
-			grid4.Children.Add(child);
+			grid3.Children.Add(child);
 			TextBlock child2 = DlgUI.LabelColuna("Topo (m)", null);
 			child2.HorizontalAlignment = global::System.Windows.HorizontalAlignment.Center;
 			global::System.Windows.Controls.Grid.SetColumn(child2, 1);
-			grid4.Children.Add(child2);
+			grid3.Children.Add(child2);
 			TextBlock child3 = DlgUI.LabelColuna("Base (m)", null);
 			child3.HorizontalAlignment = global::System.Windows.HorizontalAlignment.Center;
 			global::System.Windows.Controls.Grid.SetColumn(child3, 2);
-			grid4.Children.Add(child3);
+			grid3.Children.Add(child3);
 			global::System.Windows.Controls.Grid.SetRow(grid3, 0);
-			grid2.Children.Add(grid3);
-			global::System.Windows.Controls.UIElementCollection children = grid2.Children;
+			grid.Children.Add(grid3);
+			global::System.Windows.Controls.UIElementCollection children = grid.Children;
 
 			ScrollViewer scroll = new ScrollViewer
 			{
@@ -297,16 +287,15 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
 			};
 
 			scroll.Content = stackRows; // Linka o StackPanel no ScrollViewer
-			StackPanel parent = stackRows;
 
 			global::System.Windows.Controls.Grid.SetRow(scroll, 1);
 			children.Add(scroll);
 			Border h = DlgUI.CaixaInfo("Sobre os offsets", "Topo e Base deslocam os limites de captura de cada pavimento (em metros). Ao editar um valor, o nivel vizinho se ajusta automaticamente para os intervalos nao se sobreporem.", 59718);
 			h.Margin = new global::System.Windows.Thickness(0.0, 10.0, 0.0, 0.0);
 			global::System.Windows.Controls.Grid.SetRow(h, 2);
-			grid2.Children.Add(h);
-			global::System.Windows.Controls.Grid.SetRow(grid2, 1);
-			chrome.Children.Add(grid2);
+			grid.Children.Add(h);
+			global::System.Windows.Controls.Grid.SetRow(grid, 1);
+			chrome.Children.Add(grid);
 			Border rodape = global::Artemis.FrontEnd.Shared.DlgUI.Rodape();
 			rodape.MinHeight = 60.0;
 			StackPanel stackPanel = new StackPanel
@@ -315,14 +304,12 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
 				HorizontalAlignment = global::System.Windows.HorizontalAlignment.Right,
 				VerticalAlignment = global::System.Windows.VerticalAlignment.Center
 			};
-			StackPanel parent2 = stackPanel;
 			Border border2 = DlgUI.BotaoAcao("Cancelar", DlgUI.TipoBotao.Outline, out var btnCancel, 0, 84.0);
 			border2.Margin = new Thickness(0.0, 0.0, 8.0, 0.0);
-			Border element = border2;
-			parent2.Children.Add(element);
+			stackPanel.Children.Add(border2);
 			Border border3 = global::Artemis.FrontEnd.Shared.DlgUI.BotaoAcao("Salvar Limites", global::Artemis.FrontEnd.Shared.DlgUI.TipoBotao.Verde, out var save, 59643, 0.0);
-			parent2.Children.Add(border3);
-			rodape.Child = parent2;
+			stackPanel.Children.Add(border3);
+			rodape.Child = stackPanel;
 			global::System.Windows.Controls.Grid.SetRow(rodape, 2);
 			chrome.Children.Add(rodape);
 			for (int j = 0; j < nodes.Count; j++)
@@ -337,7 +324,6 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
 					Padding = new Thickness(10.0, 8.0, 10.0, 8.0),
 					Margin = new Thickness(0.0, 0.0, 0.0, 8.0)
 				};
-				Border decorator = border4;
 				Grid grid5 = new Grid();
 				grid5.ColumnDefinitions.Add(new ColumnDefinition
 				{
@@ -376,9 +362,8 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
 					VerticalContentAlignment = global::System.Windows.VerticalAlignment.Center,
 					Margin = new global::System.Windows.Thickness(5.0, 0.0, 5.0, 0.0)
 				};
-				global::System.Windows.Controls.TextBox element3 = textBox;
-				Grid.SetColumn(element3, 2);
-				grid5.Children.Add(element3);
+				Grid.SetColumn(textBox, 2);
+				grid5.Children.Add(textBox);
 				global::System.Windows.Controls.TextBox textBox2 = new global::System.Windows.Controls.TextBox
 				{
 					Text = node.OffsetBase.ToString("F2"),
@@ -387,38 +372,37 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
 					VerticalContentAlignment = global::System.Windows.VerticalAlignment.Center,
 					Margin = new global::System.Windows.Thickness(0.0, 0.0, 0.0, 0.0)
 				};
-				global::System.Windows.Controls.TextBox element4 = textBox2;
-				Grid.SetColumn(element4, 3);
-				grid5.Children.Add(element4);
-				decorator.Child = grid5;
-				global::System.Windows.Controls.UIElementCollection children2 = parent.Children;
+				Grid.SetColumn(textBox2, 3);
+				grid5.Children.Add(textBox2);
+				border4.Child = grid5;
+				global::System.Windows.Controls.UIElementCollection children2 = stackRows.Children;
 				children2.Add(border4);
 				int index = j;
 				RowData item = new RowData
 				{
 					Node = node,
-					TxtTopo = element3,
-					TxtBase = element4,
+					TxtTopo = textBox,
+					TxtBase = textBox2,
 					NativeZMin = node.Bounds.First().ZMin,
 					NativeZMax = node.Bounds.Last().ZMax
 				};
 				_rows.Add(item);
-				element3.LostFocus += delegate
+				textBox.LostFocus += delegate
 				{
 					SincronizarPeloTopo(index);
 				};
-				element3.KeyDown += delegate(object s, KeyEventArgs e)
+				textBox.KeyDown += delegate(object s, KeyEventArgs e)
 				{
 					if (e.Key == Key.Return)
 					{
 						SincronizarPeloTopo(index);
 					}
 				};
-				element4.LostFocus += delegate
+				textBox2.LostFocus += delegate
 				{
 					SincronizarPelaBase(index);
 				};
-				element4.KeyDown += delegate(object s, KeyEventArgs e)
+				textBox2.KeyDown += delegate(object s, KeyEventArgs e)
 				{
 					if (e.Key == Key.Return)
 					{
