@@ -117,8 +117,7 @@ namespace DetalharVistas_FrontEnd
                         }
 
                         var mensagemDetalhamento = "";
-                        var ret = detalharVistas.Execute(commandData, ref mensagemDetalhamento, elements);
-                        return ret;
+                        return detalharVistas.Execute(commandData, ref mensagemDetalhamento, elements);
                     }
                     finally
                     {
