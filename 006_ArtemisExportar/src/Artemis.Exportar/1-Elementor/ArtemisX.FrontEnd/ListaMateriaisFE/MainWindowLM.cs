@@ -30,40 +30,40 @@ namespace Artemis.FrontEnd.ListaMateriais
             storyboard.RepeatBehavior = RepeatBehavior.Forever;
             DoubleAnimationUsingKeyFrames scaleAnim = new DoubleAnimationUsingKeyFrames();
             scaleAnim.Duration = (Duration)TimeSpan.FromSeconds(7.0);
-            scaleAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(1.0, KeyTime.FromPercent(0.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            scaleAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(0.82, KeyTime.FromPercent(0.5), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            scaleAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(1.0, KeyTime.FromPercent(1.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            Storyboard.SetTarget((DependencyObject)scaleAnim, (DependencyObject)sidebarLogoGrid);
-            Storyboard.SetTargetProperty((DependencyObject)scaleAnim, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(ScaleTransform.ScaleX)"));
-            storyboard.Children.Add((Timeline)scaleAnim);
+            scaleAnim.KeyFrames.Add(new SplineDoubleKeyFrame(1.0, KeyTime.FromPercent(0.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            scaleAnim.KeyFrames.Add(new SplineDoubleKeyFrame(0.82, KeyTime.FromPercent(0.5), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            scaleAnim.KeyFrames.Add(new SplineDoubleKeyFrame(1.0, KeyTime.FromPercent(1.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            Storyboard.SetTarget(scaleAnim, sidebarLogoGrid);
+            Storyboard.SetTargetProperty(scaleAnim, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[0].(ScaleTransform.ScaleX)"));
+            storyboard.Children.Add(scaleAnim);
             DoubleAnimationUsingKeyFrames skewAnim = new DoubleAnimationUsingKeyFrames();
             skewAnim.Duration = (Duration)TimeSpan.FromSeconds(6.0);
-            skewAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            skewAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(-3.0, KeyTime.FromPercent(0.25), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            skewAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.5), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            skewAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(3.0, KeyTime.FromPercent(0.75), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            skewAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(1.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            Storyboard.SetTarget((DependencyObject)skewAnim, (DependencyObject)sidebarLogoGrid);
-            Storyboard.SetTargetProperty((DependencyObject)skewAnim, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[1].(SkewTransform.AngleY)"));
-            storyboard.Children.Add((Timeline)skewAnim);
+            skewAnim.KeyFrames.Add(new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            skewAnim.KeyFrames.Add(new SplineDoubleKeyFrame(-3.0, KeyTime.FromPercent(0.25), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            skewAnim.KeyFrames.Add(new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.5), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            skewAnim.KeyFrames.Add(new SplineDoubleKeyFrame(3.0, KeyTime.FromPercent(0.75), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            skewAnim.KeyFrames.Add(new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(1.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            Storyboard.SetTarget(skewAnim, sidebarLogoGrid);
+            Storyboard.SetTargetProperty(skewAnim, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[1].(SkewTransform.AngleY)"));
+            storyboard.Children.Add(skewAnim);
             DoubleAnimationUsingKeyFrames translateAnim = new DoubleAnimationUsingKeyFrames();
             translateAnim.Duration = (Duration)TimeSpan.FromSeconds(4.0);
-            translateAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            translateAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(-6.0, KeyTime.FromPercent(0.5), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            translateAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(1.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            Storyboard.SetTarget((DependencyObject)translateAnim, (DependencyObject)sidebarLogoGrid);
-            Storyboard.SetTargetProperty((DependencyObject)translateAnim, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[2].(TranslateTransform.Y)"));
-            storyboard.Children.Add((Timeline)translateAnim);
+            translateAnim.KeyFrames.Add(new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            translateAnim.KeyFrames.Add(new SplineDoubleKeyFrame(-6.0, KeyTime.FromPercent(0.5), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            translateAnim.KeyFrames.Add(new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(1.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            Storyboard.SetTarget(translateAnim, sidebarLogoGrid);
+            Storyboard.SetTargetProperty(translateAnim, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[2].(TranslateTransform.Y)"));
+            storyboard.Children.Add(translateAnim);
             DoubleAnimationUsingKeyFrames rotateAnim = new DoubleAnimationUsingKeyFrames();
             rotateAnim.Duration = (Duration)TimeSpan.FromSeconds(6.0);
-            rotateAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            rotateAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(-2.0, KeyTime.FromPercent(0.25), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            rotateAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.5), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            rotateAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(2.0, KeyTime.FromPercent(0.75), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            rotateAnim.KeyFrames.Add((DoubleKeyFrame)new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(1.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
-            Storyboard.SetTarget((DependencyObject)rotateAnim, (DependencyObject)sidebarLogoGrid);
-            Storyboard.SetTargetProperty((DependencyObject)rotateAnim, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[3].(RotateTransform.Angle)"));
-            storyboard.Children.Add((Timeline)rotateAnim);
+            rotateAnim.KeyFrames.Add(new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            rotateAnim.KeyFrames.Add(new SplineDoubleKeyFrame(-2.0, KeyTime.FromPercent(0.25), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            rotateAnim.KeyFrames.Add(new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(0.5), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            rotateAnim.KeyFrames.Add(new SplineDoubleKeyFrame(2.0, KeyTime.FromPercent(0.75), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            rotateAnim.KeyFrames.Add(new SplineDoubleKeyFrame(0.0, KeyTime.FromPercent(1.0), new KeySpline(0.4, 0.0, 0.6, 1.0)));
+            Storyboard.SetTarget(rotateAnim, sidebarLogoGrid);
+            Storyboard.SetTargetProperty(rotateAnim, new PropertyPath("(UIElement.RenderTransform).(TransformGroup.Children)[3].(RotateTransform.Angle)"));
+            storyboard.Children.Add(rotateAnim);
             storyboard.Begin();
             // O DropShadowEffect fica no Image, não no Grid
             Image image = sidebarLogoGrid.Children.Count > 0
@@ -80,7 +80,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             da.Duration = (Duration)TimeSpan.FromSeconds(4.0);
             da.AutoReverse = true;
             da.RepeatBehavior = RepeatBehavior.Forever;
-            da.EasingFunction = (IEasingFunction)new SineEase() { EasingMode = EasingMode.EaseInOut };
+            da.EasingFunction = new SineEase() { EasingMode = EasingMode.EaseInOut };
             effect.BeginAnimation(DropShadowEffect.BlurRadiusProperty, da);
         }
 
@@ -91,9 +91,9 @@ namespace Artemis.FrontEnd.ListaMateriais
                 (System.Windows.Media.Color)ColorConverter.ConvertFromString(hexColor);
             return new Button
             {
-                Content = (object)label,
-                Background = (Brush)new SolidColorBrush(color),
-                Foreground = (Brush)new SolidColorBrush(Colors.White),
+                Content = label,
+                Background = new SolidColorBrush(color),
+                Foreground = new SolidColorBrush(Colors.White),
                 Padding = new Thickness(6, 3, 6, 3),
                 BorderThickness = new Thickness(0),
                 FontSize = 10,
@@ -112,26 +112,26 @@ namespace Artemis.FrontEnd.ListaMateriais
                 (byte)(color.B * 0.87));
             Border border = new Border
             {
-                Background = (Brush)new SolidColorBrush(color),
+                Background = new SolidColorBrush(color),
                 CornerRadius = new CornerRadius(8.0),
                 SnapsToDevicePixels = true
             };
             Button button = new Button
             {
-                Content = (object)label,
-                Background = (Brush)Brushes.Transparent,
-                Foreground = (Brush)new SolidColorBrush(Colors.White),
+                Content = label,
+                Background = Brushes.Transparent,
+                Foreground = new SolidColorBrush(Colors.White),
                 FontWeight = FontWeights.SemiBold,
                 FontSize = 12,
                 Padding = new Thickness(14, 7, 14, 7),
                 BorderThickness = new Thickness(0),
                 Cursor = Cursors.Hand
             };
-            border.Child = (UIElement)button;
+            border.Child = button;
             button.MouseEnter += (s, e) =>
-                border.Background = (Brush)new SolidColorBrush(hoverColor);
+                border.Background = new SolidColorBrush(hoverColor);
             button.MouseLeave += (s, e) =>
-                border.Background = (Brush)new SolidColorBrush(color);
+                border.Background = new SolidColorBrush(color);
             return border;
         }
     }
