@@ -259,7 +259,7 @@ namespace DetalharPecasHidrossanitarias
                 double uMax = Math.Min(c.uMax, s.uMax);
                 double vMax = Math.Min(c.vMax, s.vMax);
                 _viewUv = uMin < uMax && vMin < vMax
-                    ? ((double uMin, double vMin, double uMax, double vMax)?)(uMin, vMin, uMax, vMax)
+                    ? (uMin, vMin, uMax, vMax)
                     : uvSecao;
                 return;
             }
@@ -2141,7 +2141,7 @@ namespace DetalharPecasHidrossanitarias
                         {
                             // DIRETO: movimento livre
                             MoverTag(R, cu, cv, tagsPos);
-                            log.Add((string)$"iter{iter+1}  DIRETO  {NomeCurto(R),-22} {distAntes,6:F1}mm -> {distC,6:F1}mm");
+                            log.Add($"iter{iter+1}  DIRETO  {NomeCurto(R),-22} {distAntes,6:F1}mm -> {distC,6:F1}mm");
                             trocasDir++;
                             tentou = true;
                             break;
@@ -2163,7 +2163,7 @@ namespace DetalharPecasHidrossanitarias
                             // Aceita o bump
                             MoverTag(R, cu, cv, tagsPos);
                             MoverTag(blocker, bu, bv, tagsPos);
-                            log.Add((string)$"iter{iter+1}  BUMP    {NomeCurto(R),-22} {distAntes,6:F1}mm -> {distC,6:F1}mm  (empurrou {NomeCurto(blocker)})");
+                            log.Add($"iter{iter+1}  BUMP    {NomeCurto(R),-22} {distAntes,6:F1}mm -> {distC,6:F1}mm  (empurrou {NomeCurto(blocker)})");
                             trocasBump++;
                             tentou = true;
                             moveu = true;
@@ -2386,11 +2386,11 @@ namespace DetalharPecasHidrossanitarias
                     double distDepois = DistMmFolha(bestU, bestV, e.uConn, e.vConn);
                     MoverTag(e, bestU, bestV, tagsPos);
                     resolvidos++;
-                    log.Add((string)$"{NomeCurto(e),-22} {distAntes,6:F1}mm -> {distDepois,6:F1}mm  (score={bestScore})");
+                    log.Add($"{NomeCurto(e),-22} {distAntes,6:F1}mm -> {distDepois,6:F1}mm  (score={bestScore})");
                 }
                 else
                 {
-                    log.Add((string)$"{NomeCurto(e),-22} NAO ACHOU POSICAO ALTERNATIVA");
+                    log.Add($"{NomeCurto(e),-22} NAO ACHOU POSICAO ALTERNATIVA");
                 }
             }
 
