@@ -76,7 +76,7 @@ namespace DetalharColunas
             var ctx = ContextoDoGrupo(grupo);
             double desl = 2 * _meiaU + 4 * MmP(0.5);
             var cap = new CapturaZigueZague { uBase = UBaseLado(ctx, lado), uDesl = lado == "esq" ? -desl : desl, contexto = ctx };
-            return grupo.Select((e, i) => ((double u, double v))cap.Posicao(e, i)).ToList();
+            return grupo.Select((e, i) => cap.Posicao(e, i)).ToList();
         }
 
         /// <summary>Coluna: todas as tags numa coluna ao lado do grupo, um passo abaixo da outra.</summary>
@@ -84,7 +84,7 @@ namespace DetalharColunas
         {
             var ctx = ContextoDoGrupo(grupo);
             var cap = new CapturaEscada { uBase = UBaseLado(ctx, lado), uStep = 0, vStep = _vStep, contexto = ctx };
-            return grupo.Select((e, i) => ((double u, double v))cap.Posicao(e, i)).ToList();
+            return grupo.Select((e, i) => cap.Posicao(e, i)).ToList();
         }
 
         /// <summary>Linha: tags acima do grupo, na ordem dos tubos em U, sem encostar uma na outra.</summary>
@@ -105,14 +105,14 @@ namespace DetalharColunas
 
         /// <summary>Escalonado: escada a partir do topo, uma tag por degrau para fora do grupo.</summary>
         private List<(double u, double v)> OpcaoEscalonado(List<TuboEntry> grupo, string lado) =>
-            ContextoDoGrupo(grupo).PosicoesEmEscada(lado).Select(p => ((double u, double v))p).ToList();
+            ContextoDoGrupo(grupo).PosicoesEmEscada(lado).ToList();
 
         // ── Formas de planta ────────────────────────────────────────────────
 
         /// <summary>Cascata de planta: blocos em colunas (esq/dir) ou em linhas (acima/abaixo),
         /// a divisão de menor custo (fd.PosicoesEmGrade).</summary>
         private List<(double u, double v)> OpcaoCascataPlanta(List<TuboEntry> grupo, string lado) =>
-            ContextoDoGrupo(grupo).PosicoesEmGrade(lado).Select(p => ((double u, double v))p).ToList();
+            ContextoDoGrupo(grupo).PosicoesEmGrade(lado).ToList();
 
         private List<(double u, double v)> OpcaoSplitPlanta(List<TuboEntry> grupo) => OpcaoSplitPos(grupo);
         private List<(double u, double v)> OpcaoColunaPlanta(List<TuboEntry> grupo, string lado) => OpcaoColuna(grupo, lado);
@@ -145,7 +145,7 @@ namespace DetalharColunas
         private ObstaculoRect? ExtrairObbTubo(Element el)
         {
             var o = ObbTubo.EmUv(el, _right, _up);
-            return o.HasValue ? ObstaculoRect.FromOBB(o.Value.cU, o.Value.cV, o.Value.hLen, o.Value.hWid, o.Value.ang, el.Id.ValorId()) : (ObstaculoRect?)null;
+            return o.HasValue ? ObstaculoRect.FromOBB(o.Value.cU, o.Value.cV, o.Value.hLen, o.Value.hWid, o.Value.ang, el.Id.ValorId()) : null;
         }
     }
 }
