@@ -32,9 +32,9 @@ namespace Artemis.FrontEnd.ListaMateriais
             {
                 CornerRadius = new CornerRadius(8),
                 Background = primario ? new SolidColorBrush(azul)
-                    : (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.FundoCardBrush,
+                    : Artemis.FrontEnd.Shared.ArtemisTheme.FundoCardBrush,
                 BorderBrush = primario ? Brushes.Transparent
-                    : (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.InputBordaBrush,
+                    : Artemis.FrontEnd.Shared.ArtemisTheme.InputBordaBrush,
                 BorderThickness = new System.Windows.Thickness(primario ? 0 : 1),
                 SnapsToDevicePixels = true,
             };
@@ -64,7 +64,7 @@ namespace Artemis.FrontEnd.ListaMateriais
                     Text = glyph,
                     FontFamily = new System.Windows.Media.FontFamily("Segoe Fluent Icons, Segoe MDL2 Assets"),
                     FontSize = 13,
-                    Foreground = primario ? Brushes.White : (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.TextoCorpoBrush,
+                    Foreground = primario ? Brushes.White : Artemis.FrontEnd.Shared.ArtemisTheme.TextoCorpoBrush,
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
                     Margin = new System.Windows.Thickness(0, 0, 7, 0)
                 });
@@ -74,7 +74,7 @@ namespace Artemis.FrontEnd.ListaMateriais
                 Text = texto,
                 FontSize = 13,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = primario ? Brushes.White : (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.TextoCorpoBrush,
+                Foreground = primario ? Brushes.White : Artemis.FrontEnd.Shared.ArtemisTheme.TextoCorpoBrush,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
             });
 
@@ -92,7 +92,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             Brush bgNormal = borda.Background;
             overlay.MouseEnter += (s, e) =>
                 borda.Background = primario ? new SolidColorBrush(roxoHover)
-                    : (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.NavAtivoFundoBrush;
+                    : Artemis.FrontEnd.Shared.ArtemisTheme.NavAtivoFundoBrush;
             overlay.MouseLeave += (s, e) => borda.Background = bgNormal;
 
             return borda;
@@ -146,8 +146,8 @@ namespace Artemis.FrontEnd.ListaMateriais
             {
                 Margin = new System.Windows.Thickness(14),
                 CornerRadius = new CornerRadius(14),
-                Background = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.FundoConteudoBrush,
-                BorderBrush = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.BordaBrush,
+                Background = Artemis.FrontEnd.Shared.ArtemisTheme.FundoConteudoBrush,
+                BorderBrush = Artemis.FrontEnd.Shared.ArtemisTheme.BordaBrush,
                 BorderThickness = new System.Windows.Thickness(1),
                 Effect = new DropShadowEffect { Color = Color.FromRgb(0, 0, 0), BlurRadius = 24, ShadowDepth = 0, Opacity = 0.32 }
             };
@@ -186,13 +186,13 @@ namespace Artemis.FrontEnd.ListaMateriais
                 Text = "Gerar Lista de Materiais",
                 FontSize = 16,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.TextoTituloBrush
+                Foreground = Artemis.FrontEnd.Shared.ArtemisTheme.TextoTituloBrush
             });
             header2.Children.Add(new TextBlock
             {
                 Text = "Escolha o formato de exportacao.",
                 FontSize = 11,
-                Foreground = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.TextoDicaBrush,
+                Foreground = Artemis.FrontEnd.Shared.ArtemisTheme.TextoDicaBrush,
                 Margin = new System.Windows.Thickness(0, 2, 0, 0)
             });
             header.Children.Add(header2);
@@ -245,8 +245,8 @@ namespace Artemis.FrontEnd.ListaMateriais
             var card = new Border
             {
                 CornerRadius = new CornerRadius(12),
-                Background = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.FundoCardBrush,
-                BorderBrush = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.BordaBrush,
+                Background = Artemis.FrontEnd.Shared.ArtemisTheme.FundoCardBrush,
+                BorderBrush = Artemis.FrontEnd.Shared.ArtemisTheme.BordaBrush,
                 BorderThickness = new System.Windows.Thickness(1),
                 Padding = new System.Windows.Thickness(18, 22, 18, 22),
                 Cursor = System.Windows.Input.Cursors.Hand
@@ -279,14 +279,14 @@ namespace Artemis.FrontEnd.ListaMateriais
                 Text = titulo,
                 FontSize = 15,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.TextoTituloBrush,
+                Foreground = Artemis.FrontEnd.Shared.ArtemisTheme.TextoTituloBrush,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center
             });
             inner.Children.Add(new TextBlock
             {
                 Text = desc,
                 FontSize = 10.5,
-                Foreground = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.TextoDicaBrush,
+                Foreground = Artemis.FrontEnd.Shared.ArtemisTheme.TextoDicaBrush,
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
                 TextAlignment = System.Windows.TextAlignment.Center,
                 TextWrapping = TextWrapping.Wrap,
@@ -303,7 +303,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             };
             card.MouseLeave += (s, e) =>
             {
-                card.BorderBrush = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.BordaBrush;
+                card.BorderBrush = Artemis.FrontEnd.Shared.ArtemisTheme.BordaBrush;
                 card.Background = bg;
                 card.Effect = null;
             };
@@ -400,7 +400,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             inner.Children.Add(new TextBlock
             {
                 Text = label,
-                Foreground = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.TextoCorpoBrush,
+                Foreground = Artemis.FrontEnd.Shared.ArtemisTheme.TextoCorpoBrush,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
             });
             return new Button
@@ -410,7 +410,7 @@ namespace Artemis.FrontEnd.ListaMateriais
                 FontWeight = FontWeights.SemiBold,
                 Padding = new System.Windows.Thickness(12, 7, 13, 7),
                 Cursor = System.Windows.Input.Cursors.Hand,
-                Background = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.FundoCardBrush,
+                Background = Artemis.FrontEnd.Shared.ArtemisTheme.FundoCardBrush,
                 BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString(Artemis.FrontEnd.Shared.ArtemisTheme.IsEscuro ? "#2E2E36" : "#D1D5DB")),
                 Template = _TemplatePill()
             };
@@ -442,7 +442,7 @@ namespace Artemis.FrontEnd.ListaMateriais
                 Text = texto,
                 FontSize = 16,
                 FontWeight = FontWeights.SemiBold,
-                Foreground = (Brush)Artemis.FrontEnd.Shared.ArtemisTheme.TextoTituloBrush,
+                Foreground = Artemis.FrontEnd.Shared.ArtemisTheme.TextoTituloBrush,
                 VerticalAlignment = System.Windows.VerticalAlignment.Center
             });
             return sp;
@@ -510,7 +510,7 @@ namespace Artemis.FrontEnd.ListaMateriais
                 new System.Windows.Point(0, 0),
                 new System.Windows.Point(1, 1));
 
-            tile.Background = ativo ? (Brush)grad : Brushes.Transparent;
+            tile.Background = ativo ? grad : Brushes.Transparent;
             if (acc != null) acc.Fill = ativo ? azul : Brushes.Transparent;
             if (ico != null) ico.Foreground = ativo ? azul : cinza;
             if (lbl != null) lbl.Foreground = ativo ? Brushes.White : cinza;
