@@ -6,7 +6,6 @@ using System.Windows.Media;
 using System.Windows.Media.Effects;
 using System.Windows.Shapes;
 using Artemis.FrontEnd.Shared;
-using WpfBrush     = System.Windows.Media.Brush;
 using WpfFont      = System.Windows.Media.FontFamily;
 using WpfColor     = System.Windows.Media.Color;
 using WpfColors    = System.Windows.Media.Colors;
@@ -202,8 +201,8 @@ namespace Artemis.FrontEnd.Exportar
             });
             _chipFonteAtual = new Border
             {
-                Background      = ArtemisTheme.IsEscuro ? System.Windows.Media.Brushes.Transparent : (WpfBrush)new SolidColorBrush(_Hex("#ECFDF5")),
-                BorderBrush     = (WpfBrush)new SolidColorBrush(_Hex(ArtemisTheme.IsEscuro ? "#34D399" : "#A7F3D0")),
+                Background      = ArtemisTheme.IsEscuro ? System.Windows.Media.Brushes.Transparent : new SolidColorBrush(_Hex("#ECFDF5")),
+                BorderBrush     = new SolidColorBrush(_Hex(ArtemisTheme.IsEscuro ? "#34D399" : "#A7F3D0")),
                 BorderThickness = new Thickness(1),
                 CornerRadius    = new CornerRadius(12),
                 Padding         = new Thickness(10, 5, 12, 5),
@@ -213,7 +212,7 @@ namespace Artemis.FrontEnd.Exportar
             chipInner.Children.Add(new Path
             {
                 Data             = Geometry.Parse("M 1,4 L 4,7 L 9,1"),
-                Stroke           = (WpfBrush)new SolidColorBrush(_Hex(ArtemisTheme.IsEscuro ? "#34D399" : "#047857")),
+                Stroke           = new SolidColorBrush(_Hex(ArtemisTheme.IsEscuro ? "#34D399" : "#047857")),
                 StrokeThickness  = 1.6,
                 Width            = 12,
                 Height           = 10,
@@ -224,7 +223,7 @@ namespace Artemis.FrontEnd.Exportar
             _lblFonteAtual = new TextBlock
             {
                 Text              = "(nenhuma)",
-                Foreground        = (WpfBrush)new SolidColorBrush(_Hex(ArtemisTheme.IsEscuro ? "#34D399" : "#047857")),
+                Foreground        = new SolidColorBrush(_Hex(ArtemisTheme.IsEscuro ? "#34D399" : "#047857")),
                 FontSize          = 10,
                 FontWeight        = FontWeights.SemiBold,
                 TextTrimming      = TextTrimming.CharacterEllipsis,
@@ -248,7 +247,7 @@ namespace Artemis.FrontEnd.Exportar
             _txtEmDesenvolvimento = new TextBlock
             {
                 Text              = "em desenvolvimento",
-                Foreground        = (WpfBrush)new SolidColorBrush(_Hex("#7355C8")),
+                Foreground        = new SolidColorBrush(_Hex("#7355C8")),
                 FontSize          = 10.5,
                 FontStyle         = FontStyles.Italic,
                 FontWeight        = FontWeights.SemiBold,
