@@ -979,17 +979,17 @@ namespace Artemis.FrontEnd.Exportar
                 Padding = new Thickness(20, 8, 20, 8),
                 FontSize = 12,
                 FontWeight = FontWeights.SemiBold,
-                Background = primario ? (Brush)new SolidColorBrush(_CorRoxo()) : new SolidColorBrush(_CorBgJanela()),
-                Foreground = primario ? (Brush)Brushes.White : new SolidColorBrush(_CorTextoBotao()),
-                BorderBrush = primario ? (Brush)new SolidColorBrush(_CorRoxo()) : new SolidColorBrush(_CorBordaForte()),
+                Background = primario ? new SolidColorBrush(_CorRoxo()) : new SolidColorBrush(_CorBgJanela()),
+                Foreground = primario ? Brushes.White : new SolidColorBrush(_CorTextoBotao()),
+                BorderBrush = primario ? new SolidColorBrush(_CorRoxo()) : new SolidColorBrush(_CorBordaForte()),
                 BorderThickness = new Thickness(1),
                 Cursor = Cursors.Hand,
                 MinWidth = 88,
                 FocusVisualStyle = null
             };
             btn.Template = _RoundedTemplate(8);
-            Brush bgNormal = primario ? (Brush)new SolidColorBrush(_CorRoxo()) : new SolidColorBrush(_CorBgJanela());
-            Brush bgHover = primario ? (Brush)new SolidColorBrush(_CorRoxoHover()) : new SolidColorBrush(_CorHoverCinza());
+            Brush bgNormal = primario ? new SolidColorBrush(_CorRoxo()) : new SolidColorBrush(_CorBgJanela());
+            Brush bgHover = primario ? new SolidColorBrush(_CorRoxoHover()) : new SolidColorBrush(_CorHoverCinza());
             btn.MouseEnter += (s, e) => btn.Background = bgHover;
             btn.MouseLeave += (s, e) => btn.Background = bgNormal;
             return btn;
