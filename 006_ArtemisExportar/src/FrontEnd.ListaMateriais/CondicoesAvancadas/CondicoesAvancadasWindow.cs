@@ -281,7 +281,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
             // textoBranco = botão primário (fundo gradiente azul): texto branco.
             // Sem textoBranco: botão secundário, texto na cor do tema.
             Brush fg = textoBranco
-                ? (Brush)System.Windows.Media.Brushes.White
+                ? System.Windows.Media.Brushes.White
                 : ArtemisTheme.TextoCorpoBrush;
             var p = new StackPanel
             {
@@ -474,11 +474,11 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
         private UIElement _BotaoChrome(string glifo, Action acao, bool fechar = false, bool claro = false)
         {
             var fgNormal = claro
-                ? (System.Windows.Media.Brush)new SolidColorBrush(System.Windows.Media.Color.FromArgb(225, 255, 255, 255))
+                ? new SolidColorBrush(System.Windows.Media.Color.FromArgb(225, 255, 255, 255))
                 : ArtemisTheme.TextoDicaBrush;
             var fgHover  = claro ? System.Windows.Media.Brushes.White : ArtemisTheme.TextoTituloBrush;
             var bgHover  = claro
-                ? (System.Windows.Media.Brush)new SolidColorBrush(System.Windows.Media.Color.FromArgb(42, 255, 255, 255))
+                ? new SolidColorBrush(System.Windows.Media.Color.FromArgb(42, 255, 255, 255))
                 : ArtemisTheme.BordaBrush;
             var bdr = new Border
             {
