@@ -122,7 +122,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
             txt.LostFocus += (s, e) =>
             {
                 regra.ValorTexto = txt.Text;
-                regra.ValorNum1 = double.TryParse(txt.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double n) ? n : (double?)null;
+                regra.ValorNum1 = double.TryParse(txt.Text.Replace(',', '.'), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double n) ? n : null;
                 _Mudou();
             };
             var btnX = ProdutividadeUI.BotaoSecundario("✕", 34);
