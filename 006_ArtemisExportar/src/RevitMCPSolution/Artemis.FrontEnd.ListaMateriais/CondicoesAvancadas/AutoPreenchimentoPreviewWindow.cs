@@ -75,7 +75,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
             Border icBorda = new Border
             {
                 Width = 38, Height = 38, CornerRadius = new System.Windows.CornerRadius(10),
-                Background = new SolidColorBrush(Color.FromArgb(ArtemisTheme.IsEscuro ? (byte)46 : (byte)26, (byte)0x73, (byte)0x55, (byte)0xC8)),
+                Background = new SolidColorBrush(Color.FromArgb(ArtemisTheme.IsEscuro ? (byte)46 : (byte)26, 0x73, 0x55, 0xC8)),
                 VerticalAlignment = VerticalAlignment.Top, Margin = new System.Windows.Thickness(0, 0, 13, 0)
             };
             icBorda.Child = new TextBlock
@@ -242,7 +242,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
             Border linha = new Border
             {
                 // Linhas sem regra que case ficam um tom mais apagadas
-                Background = semProposta ? (Brush)(ArtemisTheme.IsEscuro ? _Br("#1A1A1F") : _Br("#F3F4F8")) : ProdutividadeUI.BgCard(),
+                Background = semProposta ? (ArtemisTheme.IsEscuro ? _Br("#1A1A1F") : _Br("#F3F4F8")) : ProdutividadeUI.BgCard(),
                 BorderBrush = ProdutividadeUI.Borda(), BorderThickness = new System.Windows.Thickness(1),
                 CornerRadius = new System.Windows.CornerRadius(6),
                 Padding = new System.Windows.Thickness(10, 8, 10, 8),
