@@ -345,7 +345,7 @@ namespace Artemis.FrontEnd.Exportar
                 }
             };
             btnExpander.Click += (s, e) => toggleExpand();
-            (btnExpander as UIElement).AddHandler(Border.MouseLeftButtonUpEvent, new System.Windows.Input.MouseButtonEventHandler((s, e) => e.Handled = true), true);
+            btnExpander.AddHandler(Border.MouseLeftButtonUpEvent, new System.Windows.Input.MouseButtonEventHandler((s, e) => e.Handled = true), true);
             Grid.SetColumn(btnExpander, 3);
             grid.Children.Add(btnExpander);
 
@@ -414,7 +414,7 @@ namespace Artemis.FrontEnd.Exportar
                 Width = 22,
                 Height = 22,
                 CornerRadius = new CornerRadius(4),
-                BorderBrush = sub.CorEscolhida != null ? ArtemisTheme.AccentSecundarioBrush : (System.Windows.Media.Brush)ArtemisTheme.BordaBrush,
+                BorderBrush = sub.CorEscolhida != null ? ArtemisTheme.AccentSecundarioBrush : ArtemisTheme.BordaBrush,
                 BorderThickness = new Thickness(1),
                 Cursor = System.Windows.Input.Cursors.Hand,
                 Background = new SolidColorBrush(ExportColoridoWindowBase._RevitToWpf(corEfetiva())),
@@ -477,7 +477,7 @@ namespace Artemis.FrontEnd.Exportar
                     Width = 24,
                     Height = 24,
                     Padding = new Thickness(0),
-                    Background = ArtemisTheme.IsEscuro ? new SolidColorBrush(ExportColoridoWindowBase._Hex("#2A3050")) : (System.Windows.Media.Brush)new SolidColorBrush(ExportColoridoWindowBase._Hex("#DCE0EC")),
+                    Background = ArtemisTheme.IsEscuro ? new SolidColorBrush(ExportColoridoWindowBase._Hex("#2A3050")) : new SolidColorBrush(ExportColoridoWindowBase._Hex("#DCE0EC")),
                     BorderThickness = new Thickness(0),
                     Cursor = System.Windows.Input.Cursors.Hand,
                     ToolTip = "Voltar a herdar cor do sistema",
