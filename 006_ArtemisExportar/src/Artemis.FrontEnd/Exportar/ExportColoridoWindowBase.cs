@@ -105,7 +105,7 @@ namespace Artemis.FrontEnd.Exportar
             }
 
             var vista = fonte.UsarPrefs ? null : fonte.Vista;
-            var grayFallback = new Color((byte)156, (byte)163, (byte)175);
+            var grayFallback = new Color(156, 163, 175);
 
             foreach (SistemaInfo s in _sistemas)
             {
