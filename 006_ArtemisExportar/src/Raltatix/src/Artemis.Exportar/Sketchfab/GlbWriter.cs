@@ -312,8 +312,8 @@ namespace Artemis.Exportar.Sketchfab
                 // o white factor; caso contrário mantém a cor como multiplicador sobre a textura.
                 bool temPadraoBranco = (r >= 240 && g >= 240 && b >= 240);
                 pbr["baseColorFactor"] = temPadraoBranco
-                    ? (object)new object[] { 1.0, 1.0, 1.0, af }
-                    : (object)new object[] { rf, gf, bf, af };
+                    ? new object[] { 1.0, 1.0, 1.0, af }
+                    : new object[] { rf, gf, bf, af };
             }
             else
             {
