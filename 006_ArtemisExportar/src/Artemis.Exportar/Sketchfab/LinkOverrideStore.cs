@@ -383,7 +383,7 @@ namespace Artemis.Exportar.Sketchfab
             GarantirCarregado();
             Dictionary<string, byte[]> mat;
             return _coresMateriais.TryGetValue(linkId, out mat)
-                ? (IReadOnlyDictionary<string, byte[]>)mat
+                ? mat
                 : new Dictionary<string, byte[]>();
         }
     }
