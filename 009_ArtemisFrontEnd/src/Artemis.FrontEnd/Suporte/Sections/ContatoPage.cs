@@ -25,9 +25,9 @@ namespace Artemis.FrontEnd.Suporte.Secoes
             // Card de status
             var cardStatus = new Border
             {
-                Background = (Brush)new SolidColorBrush(
+                Background = new SolidColorBrush(
                     (Color)ColorConverter.ConvertFromString(ArtemisTheme.IsEscuro ? "#1B2144" : "#EEF0FF")),
-                BorderBrush = (Brush)new SolidColorBrush(
+                BorderBrush = new SolidColorBrush(
                     (Color)ColorConverter.ConvertFromString(ArtemisTheme.IsEscuro ? "#2E3566" : "#DADEFB")),
                 BorderThickness = new Thickness(1),
                 CornerRadius    = new CornerRadius(12),
@@ -136,7 +136,7 @@ namespace Artemis.FrontEnd.Suporte.Secoes
             var iconBox = new Border
             {
                 Width = 54, Height = 54, CornerRadius = new CornerRadius(27),
-                Background = (Brush)new SolidColorBrush(Color.FromArgb(ArtemisTheme.IsEscuro ? (byte)42 : (byte)28, color.R, color.G, color.B)),
+                Background = new SolidColorBrush(Color.FromArgb(ArtemisTheme.IsEscuro ? (byte)42 : (byte)28, color.R, color.G, color.B)),
                 HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                 Margin = new Thickness(0, 0, 0, 14)
             };
