@@ -332,7 +332,7 @@ namespace Artemis.FrontEnd.Familias.TagTubo
                 _tabDisciplinas.SelectedIndex = 0;
                 _tabDisciplinas.SelectionChanged += (s, e) =>
                 {
-                    if (e.OriginalSource != (object)_tabDisciplinas) return;
+                    if (e.OriginalSource != _tabDisciplinas) return;
                     _discAtiva = _tabDisciplinas.SelectedIndex == 1 ? "hidr" : "esgoto";
                     _atualizarLabelBloco?.Invoke();
                     _PropagarFamiliaSelecionada();
