@@ -529,7 +529,7 @@ namespace Artemis.FrontEnd.CriarCarrinhoFE
             nomenRow.Children.Add(btnDic);
             nomenRow.Children.Add(new UIElement());
             nomenRow.Children.Add(btnParams);
-            (((Panel)nomenRow).Children[0] as Border).Margin = new Thickness(0,0,8,0);
+            (nomenRow.Children[0] as Border).Margin = new Thickness(0,0,8,0);
             panel.Children.Add(nomenRow);
 
             if (innerBtnDic != null) innerBtnDic.Click += (s, e) => {
