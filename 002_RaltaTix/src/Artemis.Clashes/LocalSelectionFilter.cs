@@ -10,7 +10,7 @@ namespace FuracaoPlugin
         public bool AllowElement(Element elem)
         {
             if (elem.Category == null) return false;
-            long id = (long)(int)ElementIdCompat.ValorId(elem.Category.Id);
+            long id = (int)ElementIdCompat.ValorId(elem.Category.Id);
             bool isMep = (id == (long)BuiltInCategory.OST_PipeCurves || id == (long)BuiltInCategory.OST_DuctCurves || id == (long)BuiltInCategory.OST_PipeFitting || id == (long)BuiltInCategory.OST_DuctFitting || id == (long)BuiltInCategory.OST_PlumbingFixtures);
             bool isHost = id == (long)BuiltInCategory.OST_StructuralColumns;
             if (_mode == TargetCategory.Vigas || _mode == TargetCategory.Ambos) isHost = isHost || id == (long)BuiltInCategory.OST_StructuralFraming;
