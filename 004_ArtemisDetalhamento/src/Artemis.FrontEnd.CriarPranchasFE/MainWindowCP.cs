@@ -227,7 +227,7 @@ namespace Artemis.FrontEnd.CriarPranchasFE
 
             if (_embedded)
             {
-                ((ContentControl)_window).Content = null;
+                _window.Content = null;
                 _embeddedContent = _rootBorder;
                 _isCompact = false;
                 if (_mainGrid != null && _mainGrid.ColumnDefinitions.Count > 0)
