@@ -650,7 +650,7 @@ namespace DetalharEqHidr
             {
                 if (_condicoes != null && _condicoes.Count > 0 && el != null)
                 {
-                    long? catId = el.Category != null ? ElementIdCompat.ValorId(el.Category.Id) : (long?)null;
+                    long? catId = el.Category != null ? ElementIdCompat.ValorId(el.Category.Id) : null;
                     if (catId == (long)BuiltInCategory.OST_PlumbingEquipment)
                     {
                         var cond = AvaliadorCondicoesPeca.PrimeiraQueCasa(el, _condicoes);
