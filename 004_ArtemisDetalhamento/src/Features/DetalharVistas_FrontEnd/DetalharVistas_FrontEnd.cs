@@ -60,7 +60,7 @@ namespace DetalharVistas_FrontEnd
                             foreach (var kv in overrides)
                             {
                                 var view = document.GetElement(
-                                    Autodesk.Revit.DB.ElementIdCompat.DeId((long)kv.Key)) as View;
+                                    Autodesk.Revit.DB.ElementIdCompat.DeId(kv.Key)) as View;
                                 if (view == null) continue;
                                 string templateName = kv.Value;
 
