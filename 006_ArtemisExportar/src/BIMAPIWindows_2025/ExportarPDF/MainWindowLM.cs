@@ -275,7 +275,7 @@ namespace Artemis.FrontEnd.ListaMateriais
             {
                 bool isFirst = i == 0;
                 bool isLast  = i == n - 1;
-                double f     = isLast ? 1.0 - 0.694 : (isFirst ? 0.362 : 0.694 - 0.362);
+                double f     = isLast ? 1.0 - TERREO_Y0 : (isFirst ? COB_Y1 : TIPO_Y1 - TIPO_Y0);
                 double h     = f * 420;
                 totalH += h;
                 _previaHost.RowDefinitions.Add(new RowDefinition { Height = new GridLength(h) });
@@ -304,9 +304,9 @@ namespace Artemis.FrontEnd.ListaMateriais
 
                 // Fatia da miniatura correspondente a posicao da linha
                 BitmapSource frag;
-                if (isLast) frag = _Fatia(0.694, 1.0);
-                else if (isFirst) frag = _Fatia(0.00, 0.362);
-                else frag = _Fatia(0.362, 0.694);
+                if (isLast) frag = _Fatia(TERREO_Y0, 1.0);
+                else if (isFirst) frag = _Fatia(0.00, COB_Y1);
+                else frag = _Fatia(TIPO_Y0, TIPO_Y1);
 
                 // ---- Coluna 1: miniatura + linha tracejada ----
                 var left = new Grid();
