@@ -40,12 +40,12 @@ namespace CriarVistas
             // ===================== TEMPLATES =====================
             var tid = new Dictionary<string, ElementId>
             {
-                ["pe"] = ViewCreator.BuscarTemplate(doc, "NORVOVIO - ESG - Prancha"),
-                ["ph"] = ViewCreator.BuscarTemplate(doc, "NORVOVIO - HID - Prancha"),
-                ["ce"] = ViewCreator.BuscarTemplate(doc, "NORVOVIO - ESG - Corte"),
-                ["ch"] = ViewCreator.BuscarTemplate(doc, "NORVOVIO - HID - Corte"),
-                ["3e"] = ViewCreator.BuscarTemplate(doc, "NORVOVIO - ESG - 3D - Prancha"),
-                ["3h"] = ViewCreator.BuscarTemplate(doc, "NORVOVIO - HID - 3D - Prancha"),
+                ["pe"] = ViewCreator.BuscarTemplate(doc, ViewCreator.MODELO_PLANTA_ESG),
+                ["ph"] = ViewCreator.BuscarTemplate(doc, ViewCreator.MODELO_PLANTA_HID),
+                ["ce"] = ViewCreator.BuscarTemplate(doc, ViewCreator.MODELO_CORTE_ESG),
+                ["ch"] = ViewCreator.BuscarTemplate(doc, ViewCreator.MODELO_CORTE_HID),
+                ["3e"] = ViewCreator.BuscarTemplate(doc, ViewCreator.MODELO_3D_ESG),
+                ["3h"] = ViewCreator.BuscarTemplate(doc, ViewCreator.MODELO_3D_HID),
             };
 
             // ===================== CRIAR VISTAS =====================
