@@ -22,9 +22,9 @@ public partial class Detalhamento : IExternalCommand
 		View view = _uidoc.ActiveView;
 		if (view == null || view.IsTemplate)
 		{
-			if (_Mostrar(true))
+			if (_Mostrar(ERRO_VISTA_INVALIDA_ATIVO))
 			{
-				TaskDialog.Show("Erro", "Abra uma vista valida (Planta, Corte, Elevacao, 3D, etc).");
+				TaskDialog.Show(ERRO_VISTA_INVALIDA_TITULO, ERRO_VISTA_INVALIDA_MSG);
 			}
 			return false;
 		}
@@ -32,9 +32,9 @@ public partial class Detalhamento : IExternalCommand
 		View3D view3D = view as View3D;
 		if (view3D != null && !view3D.IsLocked)
 		{
-			if (_Mostrar(true))
+			if (_Mostrar(ERRO_VISTA_3D_BLOQUEADA_ATIVO))
 			{
-				TaskDialog.Show("Erro", "A vista 3D precisa estar com orientacao bloqueada.");
+				TaskDialog.Show(ERRO_VISTA_3D_BLOQUEADA_TITULO, ERRO_VISTA_3D_BLOQUEADA_MSG);
 			}
 			return false;
 		}
