@@ -190,14 +190,14 @@ namespace DetalharColunas {
             }
 
             if (candidatosFallback.Count == 0) {
-                if (_Mostrar(true)) TaskDialog.Show("Erro", ERRO_FAMILIA_NAO_ENCONTRADA_MSG);
+                if (_Mostrar(ERRO_FAMILIA_NAO_ENCONTRADA_ATIVO)) TaskDialog.Show(ERRO_FAMILIA_NAO_ENCONTRADA_TITULO, ERRO_FAMILIA_NAO_ENCONTRADA_MSG);
                 return false;
             }
 
             candidatosFallback.Sort((a, b) => string.Compare(a.rotulo, b.rotulo, StringComparison.OrdinalIgnoreCase));
             _tipoUnico = candidatosFallback[0].sym;
-            if (_Mostrar(true))
-                TaskDialog.Show("Aviso", $"Família '{_famEfetiva}' nao encontrada.\nUsando: {candidatosFallback[0].rotulo}");
+            if (_Mostrar(AVISO_FAMILIA_FALLBACK_ATIVO))
+                TaskDialog.Show(AVISO_FAMILIA_FALLBACK_TITULO, $"Família '{_famEfetiva}' nao encontrada.\nUsando: {candidatosFallback[0].rotulo}");
             return true;
         }
 
