@@ -105,9 +105,9 @@ namespace Artemis.FrontEnd.Familias.TagTubo
         private static readonly string[] _chavesLegadas = new[]
         {
             "tag_tubo_comprida", "tag_tubo_media", "tag_tubo_compacta",
-            "tag_tubo_comprida_familia", "tag_tubo_comprida_tipos",
-            "tag_tubo_media_familia", "tag_tubo_media_tipos",
-            "tag_tubo_compacta_familia", "tag_tubo_compacta_tipos",
+            _keyCompridaFamilia, _keyCompridaTipos,
+            _keyMediaFamilia, _keyMediaTipos,
+            _keyCompactaFamilia, _keyCompactaTipos,
             "selfam_tubo", "seldisc_tubo", "seldiscmed_tubo", "seldisccmp_tubo"
         };
 
