@@ -144,7 +144,7 @@ namespace ProdutividadeArtemis.Luvas
                 XYZ fim = pLc.Curve.GetEndPoint(1);
                 double comprimentoAtual = pLc.Curve.Length;
 
-                double distParaCortar = Math.Min(limiteFt, comprimentoAtual - (10.0 / 304.8));
+                double distParaCortar = Math.Min(limiteFt, comprimentoAtual - (10.0 / FT_TO_MM));
                 if (distParaCortar <= 0 || distParaCortar >= comprimentoAtual) { break; }
 
                 XYZ direcao = (fim - inicio).Normalize();
