@@ -73,7 +73,7 @@ namespace DimensionamentoHidraulico
         /// <summary>
         /// Verifica se dois conectores estao alinhados (direcoes opostas = alinhados).
         /// </summary>
-        private bool _AreDirectionsOpposite(Connector c1, Connector c2, double toleranceDeg = 10.0)
+        private bool _AreDirectionsOpposite(Connector c1, Connector c2, double toleranceDeg = ANGULAR_TOLERANCE_DEG)
         {
             try
             {
