@@ -332,8 +332,8 @@ namespace DetalharColunas
                                 var bbView = pf.get_BoundingBox(_view);
                                 if (bbReal != null && bbView != null)
                                 {
-                                    clipTopoBbox = bbView.Max.Z < bbReal.Max.Z - 1e-4;
-                                    clipFundoBbox = bbView.Min.Z > bbReal.Min.Z + 1e-4;
+                                    clipTopoBbox = bbView.Max.Z < bbReal.Max.Z - TOL_Z;
+                                    clipFundoBbox = bbView.Min.Z > bbReal.Min.Z + TOL_Z;
                                     diagBb = $"bbReal=[{Ft2Mm(bbReal.Min.Z):F1},{Ft2Mm(bbReal.Max.Z):F1}] bbView=[{Ft2Mm(bbView.Min.Z):F1},{Ft2Mm(bbView.Max.Z):F1}] clipTopo={clipTopoBbox} clipFundo={clipFundoBbox}";
                                 }
                                 else
