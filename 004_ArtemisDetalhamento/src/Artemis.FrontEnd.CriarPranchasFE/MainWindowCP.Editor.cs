@@ -65,7 +65,7 @@ public partial class MainWindowCP
         }
     }
 
-    // â”€â”€ EdiÃ§Ã£o inline de nome no canvas â”€â”€
+    // ── Edição inline de nome no canvas ──
     private void _IniciarEdicaoNomeRegiao(int regIdx)
     {
         if (_editingTemplate == null) return;
@@ -129,7 +129,7 @@ public partial class MainWindowCP
         };
     }
 
-    // -- Botǐes + nas adjacȆncias entre regiues --
+    // -- Botões + nas adjacências entre regiões --
     // Mostra + quando regiues estȈo lado a lado ou verticalmente empilhadas
 
     private void _DrawAdjacencyPlusButtons()
