@@ -75,7 +75,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
             Border icBorda = new Border
             {
                 Width = 38, Height = 38, CornerRadius = new System.Windows.CornerRadius(10),
-                Background = new SolidColorBrush(Color.FromArgb(ArtemisTheme.IsEscuro ? (byte)46 : (byte)26, (byte)0x73, (byte)0x55, (byte)0xC8)),
+                Background = new SolidColorBrush(Color.FromArgb(ArtemisTheme.IsEscuro ? (byte)46 : (byte)26, 0x73, 0x55, 0xC8)),
                 VerticalAlignment = VerticalAlignment.Top, Margin = new System.Windows.Thickness(0, 0, 13, 0)
             };
             icBorda.Child = new TextBlock
@@ -236,13 +236,13 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
 
         UIElement _MontarLinha(PropostaAutoPreencher p)
         {
-            bool semProposta = string.IsNullOrWhiteSpace(p.NomePropoto);
+            bool semProposta = string.IsNullOrWhiteSpace(p.NomeProposto);
             bool temAntes = !string.IsNullOrWhiteSpace(p.NomeAntes);
 
             Border linha = new Border
             {
                 // Linhas sem regra que case ficam um tom mais apagadas
-                Background = semProposta ? (Brush)(ArtemisTheme.IsEscuro ? _Br("#1A1A1F") : _Br("#F3F4F8")) : ProdutividadeUI.BgCard(),
+                Background = semProposta ? (ArtemisTheme.IsEscuro ? _Br("#1A1A1F") : _Br("#F3F4F8")) : ProdutividadeUI.BgCard(),
                 BorderBrush = ProdutividadeUI.Borda(), BorderThickness = new System.Windows.Thickness(1),
                 CornerRadius = new System.Windows.CornerRadius(6),
                 Padding = new System.Windows.Thickness(10, 8, 10, 8),
@@ -338,7 +338,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
             {
                 valD = new TextBlock
                 {
-                    Text = p.NomePropoto, FontSize = 14, FontWeight = FontWeights.Bold,
+                    Text = p.NomeProposto, FontSize = 14, FontWeight = FontWeights.Bold,
                     // Quando disparou condicao, deixa o DEPOIS destacado em azul
                     Foreground = p.CondicaoDispara ? new SolidColorBrush(_Hex("#1E50A0")) : ProdutividadeUI.Texto(),
                     TextWrapping = TextWrapping.Wrap
@@ -423,7 +423,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
                     if (lui.Border.Visibility != Visibility.Visible) continue;
                     PropostaAutoPreencher p = lui.Proposta;
                     System.Windows.Controls.CheckBox cb = lui.CheckBox;
-                    if (string.IsNullOrWhiteSpace(p.NomePropoto)) continue;
+                    if (string.IsNullOrWhiteSpace(p.NomeProposto)) continue;
                     bool novo = soComRegras ? p.CondicaoDispara : marcar;
                     p.Aceitar = novo;
                     cb.IsChecked = novo;
@@ -444,7 +444,7 @@ namespace Artemis.FrontEnd.ListaMateriais.CondicoesAvancadas
                 bool casaTexto = semFiltro
                     || (p.Chave ?? "").ToLowerInvariant().Contains(termoLower)
                     || (p.NomeAntes ?? "").ToLowerInvariant().Contains(termoLower)
-                    || (p.NomePropoto ?? "").ToLowerInvariant().Contains(termoLower);
+                    || (p.NomeProposto ?? "").ToLowerInvariant().Contains(termoLower);
                 bool passaCasadas = !_filtroSoCasadasAtivo || p.CondicaoDispara;
                 lui.Border.Visibility = (casaTexto && passaCasadas) ? Visibility.Visible : Visibility.Collapsed;
             }
