@@ -176,14 +176,13 @@ namespace Autodesk.Revit.DB
         internal void CopiarDe(Parameter outro) { _valor = outro._valor; IsReadOnly = outro.IsReadOnly; }
     }
 
-    public class ParameterSet : IEnumerable<Parameter>
+    public class ParameterSet : System.Collections.IEnumerable
     {
         private readonly List<Parameter> _itens = new List<Parameter>();
         public int Size => _itens.Count;
         public bool IsEmpty => _itens.Count == 0;
         public bool Insert(Parameter p) { _itens.Add(p); return true; }
-        public IEnumerator<Parameter> GetEnumerator() => _itens.GetEnumerator();
-        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
+        public System.Collections.IEnumerator GetEnumerator() => _itens.GetEnumerator();
     }
 }
 
