@@ -244,7 +244,7 @@ namespace DetalharEqHidr
             var (paraTagear, jaTagueados) = FiltrarJaTagueados(fixturesVista);
             if (paraTagear.Count == 0)
             {
-                TaskDialog.Show("Aviso", "Todos os eq. hidráulico ja possuem tag.");
+                TaskDialog.Show("Aviso", "Nenhum eq. hidráulico elegivel para tag.");
                 return Result.Succeeded;
             }
 

@@ -54,7 +54,7 @@ namespace DetalharEqMec
             var (paraTagear, tagsExistentes) = FiltrarJaTagueados(fixturesVista);
             if (paraTagear.Count == 0)
             {
-                TaskDialog.Show("Aviso", "Todos os eq. mecânico ja possuem tag.");
+                TaskDialog.Show("Aviso", "Nenhum eq. mecânico elegivel para tag.");
                 return Result.Succeeded;
             }
 

@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
@@ -52,6 +54,37 @@ namespace Artemis.Tests.MotoresDetalhamento
                 var e = doc.GetElement(t.GetTaggedLocalElementIds().Single()).get_BoundingBox(vista);
                 Assert.False(c.Min.X < e.Max.X && c.Max.X > e.Min.X && c.Min.Y < e.Max.Y && c.Max.Y > e.Min.Y);
             }
+        }
+
+        [Fact]
+        public void Equipamentos_todos_nas_palavras_de_exclusao_nao_sao_dados_como_ja_tagueados()
+        {
+            PrepararPreferencias("poluicao_equiphidr=100", "poluicao_equipmec=100");
+            var doc = new Document();
+            var vista = Planta(doc);
+            FamiliaTag(doc, DetalharEqHidr.CompatCat.OST_PlumbingEquipmentTags, "Tag Eq Hidr", 20, 6, "BeltanoBIM_Descrição");
+            FamiliaTag(doc, (BuiltInCategory)(-2005022L), "Tag Eq Mec", 20, 6, "BeltanoBIM_Descrição");
+            Instancia(doc, BuiltInCategory.OST_PlumbingEquipment, "Bomba Recalque", "1cv", P(0, 0, 0));
+            Instancia(doc, BuiltInCategory.OST_MechanicalEquipment, "Aquecedor", "Gás", P(20, 0, 0));
+            string msg = "";
+            new DetalharEqHidr.Detalhamento().Execute(Comando(doc, vista), ref msg, new ElementSet());
+            new DetalharEqMec.Detalhamento().Execute(Comando(doc, vista), ref msg, new ElementSet());
+
+            // As tags existentes são apagadas; com todos os equipamentos excluídos, nenhuma volta.
+            PrepararPreferencias("poluicao_equiphidr=100", "poluicao_equipmec=100", "equiphidr_skip_keywords=bomba", "equipmec_skip_keywords=aquecedor");
+            var saida = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(saida);
+            try
+            {
+                Assert.Equal(Result.Succeeded, new DetalharEqHidr.Detalhamento().Execute(Comando(doc, vista), ref msg, new ElementSet()));
+                Assert.Equal(Result.Succeeded, new DetalharEqMec.Detalhamento().Execute(Comando(doc, vista), ref msg, new ElementSet()));
+            }
+            finally { Console.SetOut(console); }
+
+            Assert.Empty(new FilteredElementCollector(doc, vista.Id).OfClass(typeof(IndependentTag)));
+            Assert.Contains("[Aviso] Nenhum eq. hidráulico elegivel para tag.", saida.ToString());
+            Assert.Contains("[Aviso] Nenhum eq. mecânico elegivel para tag.", saida.ToString());
         }
     }
 }
