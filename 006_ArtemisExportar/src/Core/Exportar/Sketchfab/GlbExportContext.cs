@@ -427,9 +427,12 @@ namespace Artemis.Exportar.Sketchfab
             int nPts = points.Count;
 
             // Normais por vértice no frame GLB. Com uma normal por ponto, cada uma é
-            // convertida pelo transform; em outros layouts usa a primeira normal pra
+            // convertida pelo transform; com uma por faceta, cada canto de faceta vira um
+            // vértice com a normal dela; em outros layouts usa a primeira normal pra
             // todos os pontos; sem normais (ou em caso de erro) usa +Y.
             Vector3D[] normaisPorVertice = new Vector3D[nPts];
+            Vector3D[] normaisPorFaceta = null;
+            IList<PolymeshFacet> facets = polymesh.GetFacets();
             try
             {
                 IList<XYZ> normais = polymesh.GetNormals();
@@ -442,6 +445,13 @@ namespace Artemis.Exportar.Sketchfab
                         // Uma normal por ponto.
                         for (int i = 0; i < nPts; i++)
                             normaisPorVertice[i] = _NormalParaY(tx.OfVector(normais[i]));
+                    }
+                    else if (dist == DistributionOfNormals.OnEachFacet && normais.Count >= facets.Count)
+                    {
+                        // Uma normal por faceta.
+                        normaisPorFaceta = new Vector3D[facets.Count];
+                        for (int i = 0; i < facets.Count; i++)
+                            normaisPorFaceta[i] = _NormalParaY(tx.OfVector(normais[i]));
                     }
                     else
                     {
@@ -469,10 +479,13 @@ namespace Artemis.Exportar.Sketchfab
             try { uvs = polymesh.GetUVs(); } catch { uvs = null; }
             bool temUv = uvs != null && uvs.Count >= nPts && mb.TexturaCaminho != null;
 
-            // Dedup por (posição, normal).
-            uint[] idx = new uint[nPts];
-            for (int i = 0; i < nPts; i++)
+            // Dedup por (posição, normal). Com normal por faceta, o laço corre os cantos das facetas.
+            int nVert = normaisPorFaceta != null ? 3 * facets.Count : nPts;
+            uint[] idx = new uint[nVert];
+            for (int k = 0; k < nVert; k++)
             {
+                int i = normaisPorFaceta == null ? k
+                    : k % 3 == 0 ? facets[k / 3].V1 : k % 3 == 1 ? facets[k / 3].V2 : facets[k / 3].V3;
                 XYZ p = tx.OfPoint(points[i]);
                 // Revit em pés → GLB em metros, com swap pra Y-up (mão direita).
                 const double FT_M = 0.3048;
@@ -480,7 +493,7 @@ namespace Artemis.Exportar.Sketchfab
                 float gy = (float)(p.Z * FT_M);
                 float gz = (float)(-p.Y * FT_M);
 
-                Vector3D n = normaisPorVertice[i];
+                Vector3D n = normaisPorFaceta != null ? normaisPorFaceta[k / 3] : normaisPorVertice[i];
                 float u = 0f, v = 0f;
                 if (temUv)
                 {
@@ -492,7 +505,7 @@ namespace Artemis.Exportar.Sketchfab
                 uint gIdx;
                 if (mb.VertexDedupCache.TryGetValue(hash, out gIdx))
                 {
-                    idx[i] = gIdx;
+                    idx[k] = gIdx;
                 }
                 else
                 {
@@ -501,18 +514,18 @@ namespace Artemis.Exportar.Sketchfab
                     mb.Normals.Add((float)n.X); mb.Normals.Add((float)n.Y); mb.Normals.Add((float)n.Z);
                     if (mb.TexturaCaminho != null) { mb.UVs.Add(u); mb.UVs.Add(v); }
                     mb.VertexDedupCache[hash] = novo;
-                    idx[i] = novo;
+                    idx[k] = novo;
                 }
             }
 
-            IList<PolymeshFacet> facets = polymesh.GetFacets();
             for (int i = 0; i < facets.Count; i++)
             {
                 PolymeshFacet f = facets[i];
-                mb.Indices.Add(idx[f.V1]);
+                bool porFaceta = normaisPorFaceta != null;
+                mb.Indices.Add(idx[porFaceta ? 3 * i : f.V1]);
                 // Mantém winding: o swap de eixos é uma rotação própria (mão-direita GLB)
-                mb.Indices.Add(idx[f.V2]);
-                mb.Indices.Add(idx[f.V3]);
+                mb.Indices.Add(idx[porFaceta ? 3 * i + 1 : f.V2]);
+                mb.Indices.Add(idx[porFaceta ? 3 * i + 2 : f.V3]);
             }
         }
 
