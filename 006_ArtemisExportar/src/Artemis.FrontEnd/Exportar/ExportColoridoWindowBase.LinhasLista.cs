@@ -49,10 +49,9 @@ namespace Artemis.FrontEnd.Exportar
             swatch.MouseLeftButtonUp += (s, e) =>
             {
                 Color c = _AbrirColorDialog(grupo.CorReferencia);
-                if (c != null)
+                if (c != null && sistemaMep != null)
                 {
-                    if (sistemaMep != null)
-                        sistemaMep.CorEscolhida = c;
+                    sistemaMep.CorEscolhida = c;
                     swatch.Background = new SolidColorBrush(ExportColoridoWindowBase._RevitToWpf(c));
                 }
                 e.Handled = true;
@@ -95,10 +94,9 @@ namespace Artemis.FrontEnd.Exportar
             wrapper.MouseLeftButtonUp += delegate
             {
                 Color c = _AbrirColorDialog(grupo.CorReferencia);
-                if (c != null)
+                if (c != null && sistemaMep != null)
                 {
-                    if (sistemaMep != null)
-                        sistemaMep.CorEscolhida = c;
+                    sistemaMep.CorEscolhida = c;
                     swatch.Background = new SolidColorBrush(ExportColoridoWindowBase._RevitToWpf(c));
                 }
             };
